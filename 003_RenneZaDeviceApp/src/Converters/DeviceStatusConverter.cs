@@ -1,0 +1,68 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Media;
+using System.Text.Json;
+using RenneZa.Device.Common;
+
+namespace RenneZa.Device.App.Converters
+{
+    /// <summary>
+    /// This converter inspects the appropriate device status and returns the corresponding brush.
+    /// </summary>
+    public static class DeviceStatusConverter
+    {
+        /// <summary>
+        /// Binds a DeviceStatus to a brush from the current theme, so status colours follow the
+        /// light or dark theme variant.
+        /// </summary>
+        public static readonly IValueConverter Instance = new FuncValueConverter<DeviceStatus, IBrush>(
+            (status) =>
+            {
+                // Maps each status to a theme resource key. Completed transfers get success, idle,
+                // in-flight and queued states get warning, failures get error. Any status not
+                // listed falls to a neutral foreground brush.
+                string resourceName = status switch
+                {
+                    DeviceStatus.DownloadCompleted => "NotificationCardSuccessBackgroundBrush",
+                    DeviceStatus.UploadCompleted => "NotificationCardSuccessBackgroundBrush",
+
+
+                    DeviceStatus.Stopped => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.DeviceFlyingNotReady => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.DeviceFlying => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.PendingFlash => "NotificationCardWarningBackgroundBrush",
+
+                    DeviceStatus.DownloadQueued => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.InstallQueued => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.UploadQueued => "NotificationCardWarningBackgroundBrush",
+
+                    DeviceStatus.Offline => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.NotConnected => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.Unrecoverable => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.Disabled => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.EnableSDCard => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.ImageError => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.Error => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.Timeout => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.Unsupported => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.ConfigError => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.FlashError => "NotificationCardErrorBackgroundBrush",
+
+                    _ => "SystemControlForegroundBaseMediumBrush"
+                };
+
+                // Looks the key up for the active theme variant, so the brush changes when the
+                // theme does.
+                if (Application.Current.TryFindResource(resourceName, Application.Current.ActualThemeVariant, out var brushResource))
+                {
+                    // Gives null if the resource exists but is not a brush.
+                    return brushResource as IBrush;
+                }
+
+                // Used only when no resource with that key is found.
+                return Brushes.Gray;
+            });
+    }
+}

@@ -1,0 +1,16 @@
+using RenneZa.Core.App.Models;
+using RenneZa.Core.App.Services;
+
+using RenneZa.Device.App.Models;
+
+namespace RenneZa.Device.App.Services;
+
+public interface ICredentialService : IBaseService
+{
+    /// <summary>
+    /// Each tuple carries a device model together with the passkey, username and password to apply
+    /// to it.
+    /// </summary>
+    ProgressBarModel SaveCredentials(
+        IEnumerable<(DeviceChangeCredentialModel, string passkey, string username, string password)> devices);
+}

@@ -1,0 +1,6 @@
+namespace RenneZa.Device.Common;
+
+public class DiscoveredDeviceEventArgs
+{
+    public IDevice Device { get; set; }
+}

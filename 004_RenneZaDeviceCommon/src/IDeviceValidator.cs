@@ -1,0 +1,10 @@
+namespace RenneZa.Device.Common
+{
+    /// <summary>
+    /// Answers whether a device belongs to the family one service handles.
+    /// </summary>
+    public interface IDeviceValidator
+    {
+        bool IsDeviceFamily(IDevice device);
+    }
+}

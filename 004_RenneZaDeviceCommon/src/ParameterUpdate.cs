@@ -1,0 +1,8 @@
+namespace RenneZa.Device.Common;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+public class ParameterUpdate
+{
+}

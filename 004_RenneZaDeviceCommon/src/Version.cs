@@ -1,0 +1,14 @@
+public class Version
+{
+    public string? Min { get; set; }
+
+    public string? Max { get; set; }
+}
+
+public class FirmwareVersion : Version
+{
+}
+
+public class MiddlewareVersion : Version
+{
+}

@@ -1,0 +1,7 @@
+namespace RenneZa.Device.MK64;
+
+public enum FirmwareType
+{
+    PIC,
+    MK64
+}

@@ -1,0 +1,9 @@
+namespace RenneZa.Device.MK64;
+
+
+public class XSeriesUnsupportedException : Exception
+{
+    public XSeriesUnsupportedException(string message) : base(message)
+    {
+    }
+}
