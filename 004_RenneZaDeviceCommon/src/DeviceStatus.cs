@@ -80,6 +80,8 @@ namespace RenneZa.Device.Common
         /// Returned when the number of simultaneous connections reaches the allowed limit.
         /// </summary>
         [Description("Upgrade to pro to unlock unlimited simultaneous connections")]
-        Limit
+        Limit,
+
+        UnInitialized
     }
 }

@@ -7,4 +7,16 @@ namespace RenneZa.Device.Common
     {
         bool IsDeviceFamily(IDevice device);
     }
+
+    public interface IRC4AValidator : IDeviceValidator
+    {
+    }
+
+    public interface IXSeriesValidator : IDeviceValidator
+    {
+    }
+
+    public interface IZSeriesValidator : IDeviceValidator
+    {
+    }
 }

@@ -81,12 +81,7 @@ public class IPRangeService : IIPRangeService
 
     private static bool IsValidPart(int parsedInt, int x)
     {
-        // Only index 3 checks the lower bound; other parts accept negative integers.
-        return x switch
-        {
-            3 => parsedInt >= MinValue && parsedInt <= MaxValue,
-            _ => parsedInt <= MaxValue
-        };
+        return parsedInt >= MinValue && parsedInt <= MaxValue;
     }
 
     private Queue<List<int>> GetEnumerableList(string ipRange)
@@ -101,17 +96,15 @@ public class IPRangeService : IIPRangeService
         {
             List<int> enumerable;
 
-            // Each test increments i, so the index passed to later checks no longer matches the
-            // part position.
-            if (IsWildCard(z, i++))
+            if (IsWildCard(z, i))
             {
                 enumerable = GetWildcardEnumerable().ToList();
             }
-            else if (IsInteger(z, i++))
+            else if (IsInteger(z, i))
             {
                 enumerable = GetIntegerEnumerable(z).ToList();
             }
-            else if (IsRange(z, i++))
+            else if (IsRange(z, i))
             {
                 enumerable = GetRangeEnumerable(z).ToList();
             }
@@ -121,6 +114,7 @@ public class IPRangeService : IIPRangeService
             }
 
             queue.Enqueue(enumerable);
+            i++;
         }
 
         return queue;

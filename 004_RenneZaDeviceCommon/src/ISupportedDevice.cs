@@ -24,7 +24,7 @@ namespace RenneZa.Device.Common
         event Action<AnnouncementStatus> OnAnnouncementReceived;
         bool IsAlarmNotified { get; set; }
         List<IAppParameter> Parameters { get; set; }
-        string UnformattedMACAddress { get; set; }
+        new string UnformattedMACAddress { get; set; }
         string FirmwareName { get; set; }
         string FirmwareVersion { get; set; }
         string MiddlewareVersion { get; set; }

@@ -32,6 +32,9 @@ public class RC4ADevice : ISupportedDevice
     public string IPAddress { get; set; }
     public string MACAddress { get; set; }
     public int? Port { get; set; }
+    public string Id { get; set; }
+    public bool IsSupported { get; set; }
+    public bool IsSelected { get; set; }
     public bool IsRebootRequired { get; set; }
     /// <summary>
     /// These getter-only values are never assigned in this class, so they keep their defaults.

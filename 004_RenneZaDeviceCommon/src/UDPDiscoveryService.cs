@@ -154,10 +154,17 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
         }
 
         var message = Encoding.ASCII.GetBytes(DISCOVERY_MESSAGE);
-        var broadcastEndpoint = new IPEndPoint(
-            IPAddress.Broadcast,
-            BROADCAST_PORT
-        );
+        // RENNEZA_UDP_DISCOVERY_ENDPOINT points the query at another endpoint, such as stand-in
+        // devices on this machine.
+        var broadcastEndpoint = IPEndPoint.TryParse(
+            Environment.GetEnvironmentVariable("RENNEZA_UDP_DISCOVERY_ENDPOINT") ?? "",
+            out var configuredEndpoint
+        )
+            ? configuredEndpoint
+            : new IPEndPoint(
+                IPAddress.Broadcast,
+                BROADCAST_PORT
+            );
 
         // Create a snapshot of active clients to avoid holding lock during I/O
         await _clientLock.WaitAsync();

@@ -1,3 +1,5 @@
+namespace RenneZa.Device.Common;
+
 public class Version
 {
     public string? Min { get; set; }

@@ -23,6 +23,10 @@ public class ZSeriesDevice : ISupportedDevice
     public string DisplayName { get; set; }
     public string IPAddress { get; set; }
     public string MACAddress { get; set; }
+    public string Id { get; set; }
+    public bool IsSupported { get; set; }
+    public bool IsSelected { get; set; }
+    public int? Port { get; set; }
     public bool IsRebootRequired { get; set; }
     public decimal? MiddlewareVersionDecimal { get; }
     public decimal? FirmwareVersionDecimal { get; }
