@@ -3,7 +3,6 @@ using System.IO;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Native;
-using Avalonia.WebView.Desktop;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -73,7 +72,7 @@ class Program
         {
             // Logs live in the app data folder, created up front so the file target can write
             // there.
-            string logPath = Path.Combine(DirectoryHelper.ZenvizoAppDirectory, "Logs");
+            string logPath = Path.Combine(DirectoryHelper.VikingAppDirectory, "Logs");
             Directory.CreateDirectory(logPath);
             
             var config = LogManager.Configuration;
@@ -105,7 +104,6 @@ class Program
                 DisableDefaultApplicationMenuItems = false
             })
             .WithInterFont()
-            .UseDesktopWebView()
             .LogToNLog()
             .ConfigureOSPreferences();
 }

@@ -8,11 +8,8 @@ using Avalonia.VisualTree;
 
 namespace RenneZa.Core.App.Controls;
 
-public class CustomCaptionButtons : UserControl
+public partial class CustomCaptionButtons : UserControl
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.10.0")]
-    internal global::Avalonia.Controls.Shapes.Path? RestoreButtonPath;
-
     public CustomCaptionButtons()
     {
         InitializeComponent();
@@ -42,18 +39,5 @@ public class CustomCaptionButtons : UserControl
         if (parentWindow is not null)
             parentWindow.Close();
         e.Handled = true;
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.10.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        RestoreButtonPath = nameScope?.Find<global::Avalonia.Controls.Shapes.Path>("RestoreButtonPath");
     }
 }

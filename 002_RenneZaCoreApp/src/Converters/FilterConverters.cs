@@ -25,7 +25,7 @@ public static class FilterConverters
 
     // Converter to show/hide dropdown input based on filter type
     public static readonly IValueConverter FilterTypeToDropdownVisibilityConverter = new FuncValueConverter<ColumnFilterType, bool>(
-        filterType => filterType == ColumnFilterType.Numeric || filterType == ColumnFilterType.Dropdown);
+        filterType => filterType is ColumnFilterType.Numeric or ColumnFilterType.Dropdown or ColumnFilterType.ValueDropdown or ColumnFilterType.MultiValueDropdown);
 
     // Converter to show/hide boolean checkbox based on filter type
     public static readonly IValueConverter FilterTypeToBooleanVisibilityConverter = new FuncValueConverter<ColumnFilterType, bool>(

@@ -30,7 +30,7 @@ public static class TimeConverter
             // giving "1 month 15 days ago".
             int years = (int)(timeSpan.TotalDays / 365);
             int months = (int)((timeSpan.TotalDays % 365) / 30);
-            int days = (int)(timeSpan.TotalDays % 30);
+            int days = (int)((timeSpan.TotalDays % 365) % 30);
             int hours = timeSpan.Hours;
             int minutes = timeSpan.Minutes;
             int seconds = timeSpan.Seconds;

@@ -84,7 +84,7 @@ public partial class ColumnFilterModel : ObservableObject
         return FilterType switch
         {
             ColumnFilterType.Text => MatchesText(value),
-            ColumnFilterType.ExactMatch => MatchesExact(value),
+            ColumnFilterType.ExactMatch or ColumnFilterType.ValueDropdown or ColumnFilterType.MultiValueDropdown => MatchesExact(value),
             ColumnFilterType.Boolean => MatchesBoolean(value),
             _ => true
         };

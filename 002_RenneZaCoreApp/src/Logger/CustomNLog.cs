@@ -2,7 +2,7 @@ using System;
 using Microsoft.Extensions.Logging;
 using NLog;
 
-namespace RenneZa.Core.App.Logger
+namespace RenneZa.Core.App.Logging
 {
     /// <summary>
     /// Adapts Microsoft.Extensions.Logging calls onto one NLog logger.

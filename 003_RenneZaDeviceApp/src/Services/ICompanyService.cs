@@ -1,11 +1,11 @@
 namespace RenneZa.Device.App.Services;
 
 /// <summary>
-/// IsZenvizo reports whether the current company is Zenvizo.
+/// IsViking reports whether the current company is Viking.
 /// </summary>
 public interface ICompanyService
 {
     public string CompanyName { get; }
     public string VerboseCompanyName { get; }
-    public bool IsZenvizo { get; }
+    public bool IsViking { get; }
 }

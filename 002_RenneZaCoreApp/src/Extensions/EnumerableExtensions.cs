@@ -1,0 +1,12 @@
+namespace RenneZa.Core.App.Extensions;
+
+public static class EnumerableExtensions
+{
+    public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+    {
+        foreach (var item in source)
+        {
+            action(item);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RenneZa.Core.App.Services;
+
+public interface ILogoProvider
+{
+    string IcoPath { get; }
+}

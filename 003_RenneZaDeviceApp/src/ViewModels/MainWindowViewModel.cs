@@ -1,0 +1,11 @@
+using RenneZa.Core.App.ViewModels;
+
+namespace RenneZa.Device.App.ViewModels;
+
+/// <summary>
+/// The main window: it hosts the program's pages.
+/// </summary>
+public class MainWindowViewModel : ViewModelBase
+{
+    public string Title => "RenneZa Device App";
+}
