@@ -48,4 +48,34 @@ public enum AnnouncementStatus
     /// </summary>
     [Description("Registration Message")]
     RegistrationMessage = 6,
+
+    /// <summary>
+    /// The link to the device was closed
+    /// </summary>
+    [Description("Disconnected")]
+    Disconnected = 7,
+
+    /// <summary>
+    /// Another user is logged in to the device
+    /// </summary>
+    [Description("Device In Use")]
+    DeviceInUse = 8,
+
+    /// <summary>
+    /// No one is logged in to the device
+    /// </summary>
+    [Description("Device Available")]
+    DeviceAvailable = 9,
+
+    /// <summary>
+    /// The device has taken the connection
+    /// </summary>
+    [Description("Connection Processed")]
+    ConnectionProcessed = 10,
+
+    /// <summary>
+    /// An announcement the app does not know
+    /// </summary>
+    [Description("Unknown")]
+    Unknown = 11,
 }

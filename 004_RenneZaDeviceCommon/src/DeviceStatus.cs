@@ -82,6 +82,12 @@ namespace RenneZa.Device.Common
         [Description("Upgrade to pro to unlock unlimited simultaneous connections")]
         Limit,
 
-        UnInitialized
+        UnInitialized,
+
+        [Description("An error occured while talking to the device")]
+        Error,
+
+        [Description("Logged in, but the security code was not checked")]
+        AuthenticatedButNotAccessControlCode
     }
 }

@@ -8,6 +8,12 @@ namespace RenneZa.Device.MK64
     /// </summary>
     public class BLEMismatchResponseException : Exception
     {
+        public BLEMismatchResponseException(BLEGenericResponse actual, BLEGenericResponse expected)
+            : base($"BLE response {actual} when {expected} was expected")
+        {
+            Response = actual;
+        }
+
         /// <summary>
         /// Gets or Sets the response from the last <seealso cref="BLEGenericRequest"/> when this exception was thrown. See <seealso cref="BLEGenericResponse"/>.
         /// </summary>

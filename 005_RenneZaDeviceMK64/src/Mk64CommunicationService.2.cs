@@ -24,7 +24,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 
         switch (parameter.MemoryDataType)
         {
-            case MemoryDataType.InternalEE :
+            case MemoryDataType.EE :
                 if(parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");
                 if (parameter.MemoryBlockSize == null) throw new InvalidDataException("EE Parameter is missing memory block size");
                 //EE data is read in blocks of bytes
@@ -41,7 +41,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                     returnBuffer[i] = tempVal;
                 }
                 return returnBuffer;
-            case MemoryDataType.Flags:
+            case MemoryDataType.EEFlag:
                 if(parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");
                 //Flags data is read as a single byte that is masked by the caller
                 var flagBuffer = new byte[1];
@@ -55,13 +55,13 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 var ramBuffer = new byte[1];
                 ramBuffer[0] = await GetDeviceRAM(device, parameter.Address.Value, retry).ConfigureAwait(false);
                 return ramBuffer;
-            case MemoryDataType.ExternalFlash:
+            case MemoryDataType.FlashRAM:
                 if(parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");
                 if (parameter.MemoryBlockSize == null) throw new InvalidDataException("EE Parameter is missing memory block size");
                 // MemoryBlockSize must be set, but a full 64-byte buffer is returned regardless of
                 // its value.
                 return await GetDeviceExternalFlash(device, parameter.Address.Value).ConfigureAwait(false);
-            case MemoryDataType.Nvram:
+            case MemoryDataType.Unknown:
                 throw new InvalidDataException("Unknown memory type for parameter");
             default:
                 throw new ArgumentOutOfRangeException();
@@ -85,7 +85,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 
         switch (parameter.MemoryDataType)
         {
-            case MemoryDataType.InternalEE:
+            case MemoryDataType.EE:
                 if(parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");
                 if (parameter.MemoryBlockSize == null) throw new InvalidDataException("EE Parameter is missing memory block size");
                 //EE data must be written as a single byte per call. PIC may not require this...
@@ -99,7 +99,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                     returnVal = returnVal & await SetDeviceInternalEE(device, (byte)(parameter.Address.Value + i), newVal).ConfigureAwait(false);
                 }
                 return returnVal;
-            case MemoryDataType.Flags:
+            case MemoryDataType.EEFlag:
                 if (parameter.Address == null) throw new InvalidDataException("EE Flag Parameter is missing memory address");
                 if (parameter.BitMask == null) throw new InvalidDataException("EE Flag parameter is missing bitmask");
                 var flagBuffer = new byte[1];
@@ -115,97 +115,21 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             case MemoryDataType.RAM:
                 if (parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");
                 return await SetDeviceRAM(device, (ushort)parameter.Address.Value, value[0], retry).ConfigureAwait(false);
-            case MemoryDataType.ExternalFlash:
+            case MemoryDataType.FlashRAM:
                 if (parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");
                 if (parameter.MemoryBlockSize == null) throw new InvalidDataException("EE Parameter is missing memory block size");
                 // 64 bytes is also the size of the buffer that external flash reads return.
                 if (parameter.MemoryBlockSize > 64) throw new InvalidDataException("Memory block size is too large for transfer");
                 return await SetDeviceExternalFlash(device, parameter.Address.Value, value).ConfigureAwait(false);
-            case MemoryDataType.Nvram:
+            case MemoryDataType.Unknown:
                 throw new InvalidDataException("Unknown memory type for parameter");
             default:
                 throw new ArgumentOutOfRangeException();
         }
     }
 
-    public async Task<List<MemoryWrite>> GetMemoryWriteList(MK64Device device, bool skipProcessing = true)
-    {
-        var writeCommands = new List<MemoryWrite>();
-        // Every key must be present in ASDAddresses, or the indexer throws before any write is
-        // built.
-        var arrayFirstIndexPairs = new List<(IList<int>? array, int firstIndex)>
-        {
-            ((IList<int>?)device.SerialNumber, device.ASDAddresses["Serial_Number"]),
-            ((IList<int>?)device.TemperatureRange, device.ASDAddresses["Temperature_Range"]),
-            ((IList<int>?)device.NoShows, device.ASDAddresses["No_Shows"]),
-            ((IList<int>?)device.HopperPayouts, device.ASDAddresses["Hopper_Payout"]),
-            ((IList<int>?)device.UnclaimedTicketCashout, device.ASDAddresses["Unclaimed"]),
-            ((IList<int>?)device.RestrictedTicketCashout, device.ASDAddresses["Restricted"]),
-            ((IList<int>?)device.NonRestrictedTicketCashout, device.ASDAddresses["NonRestricted"])
-        };
-        var rebootRequired = false;
-        foreach (var firstIndex in arrayFirstIndexPairs)
-        {
-            if (firstIndex.array == null) continue;
-            for (var i = 0; i < firstIndex.array.Count; i++)
-            {
-                writeCommands.Add(new ASDMemoryWrite
-                {
-                    Address = (uint)(firstIndex.firstIndex + i),
-                    ValueString = ((int)firstIndex.array[i]).ToString(),
-                    ASDCommand = device.ASDCommands[firstIndex.firstIndex - 500]
-                });
-            }
-
-            // Arrays starting at 2008 or 2032 need a restart, which is queued as CLS after all
-            // other writes.
-            if (firstIndex.firstIndex == 2008 || firstIndex.firstIndex == 2032) rebootRequired = true;
-        }
-        // Command 77 is optional. Only the first HandpayTimeout entry is used, with 30 when the
-        // array is null.
-        if(device.ASDCommands.TryGetValue(77, out var timeLimit))
-            writeCommands.Add(new ASDMemoryWrite
-            {
-                ASDCommand = timeLimit,
-                Address = 398,
-                ValueString = ((int)(device.HandpayTimeout?[0] ?? 30)).ToString()
-            });
-
-        // FLOOR and RC2 share one write set. Any other unlisted firmware type throws.
-        writeCommands.AddRange(device.FirmwareType switch
-        {
-            "FLOOR" => GetDefaultFirmwareWriteCommands(device),
-            "KIOSK" => GetKioskFirmwareWriteCommands(device),
-            "ATI_K17IP" => GetK17IpFirmwareWriteCommands(device),
-            "ATI_4TBIN" => Get4TBinFirmwareWriteCommands(device),
-            "RC2" => GetDefaultFirmwareWriteCommands(device),
-            "B300" => GetB300FirmwareWriteCommands(device),
-            _ => throw new ArgumentOutOfRangeException(device.FirmwareType)
-        });
-
-        if (rebootRequired) writeCommands.Add(new ASDMemoryWrite { ASDCommand = "CLS" });
-
-        // With the default skipProcessing, ASD commands are returned without the interface
-        // character prefix.
-        if (skipProcessing) return writeCommands;
-
-        // This pass prefixes ASD commands with the interface character and leaves PIC writes as
-        // they are. Any other MemoryWrite type throws.
-        for (var i = 0; i < writeCommands.Count; i++)
-        {
-            switch (writeCommands[i])
-            {
-                case ASDMemoryWrite asdMemoryWrite:
-                    asdMemoryWrite.ASDCommand = device.InterfaceCharacter + asdMemoryWrite.ASDCommand;
-                    break;
-                case PICMemoryWrite picMemoryWrite:
-                    break;
-                default:
-                    throw new ArgumentException();
-            }
-        }
-        return writeCommands;
-    }
+    public Task<List<MemoryWrite>> GetMemoryWriteList(MK64Device device, bool skipProcessing = true) =>
+        GetWriteableParameters(device, skipProcessing);
 
     private bool IsASDParameterChanged(MK64Device device, string command, string value)
     {
@@ -284,7 +208,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 throw new ArgumentException("Value is null");
             }
             
-            if (memory.MemoryDataType == MemoryDataType.InternalEE)
+            if (memory.MemoryDataType == MemoryDataType.EE)
             {
                 // Only the first byte is written for internal EE, and the address is truncated to
                 // 8 bits.
@@ -293,7 +217,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                     return DeviceInteractionStatus.Failed;
                 }
             }
-            else if (memory.MemoryDataType == MemoryDataType.ExternalFlash)
+            else if (memory.MemoryDataType == MemoryDataType.FlashRAM)
             {
                 if (!await SetDeviceExternalFlash(device, (uint)picMemoryWrite.Address, picMemoryWrite.Value).ConfigureAwait(false))
                 {
@@ -379,7 +303,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             .CopyTo(buffer, 0);
         buffer[2] = value;
         await PicCommand(device, (byte)PICCommands.RAMWrite, buffer, 
-            expectedResponse: PayloadResponse.WriteAck, retry: retry).ConfigureAwait(false);
+            expectedResponse: PayloadResponse.Ok, retry: retry).ConfigureAwait(false);
         // The PicCommand result is not inspected, so true is returned whenever PicCommand returns.
         return true;
     }
@@ -398,7 +322,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         int? timeout = longTimeout ? LongTimeoutMs : null;
         
         var returnedPic = await PicCommand(device, (byte)PICCommands.IntEEDataRead, [address], timeout,
-                true, PayloadResponse.EEData, retry)
+                true, PayloadResponse.IntEEData, retry)
             .ConfigureAwait(false);
         if (returnedPic == null || returnedPic.Length < 2) throw new DataException("Failed to get result from PIC read command");
         // Index 0 holds the response code and index 1 holds the EE byte.
@@ -416,7 +340,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
     public async Task<bool> SetDeviceInternalEE(MK64Device device, byte address, byte value)
     {
         var response = await PicCommand(device, (byte)PICCommands.IntEEDataWrite, [address, value], 
-                expectedResponse: PayloadResponse.WriteAck)
+                expectedResponse: PayloadResponse.Ok)
             .ConfigureAwait(false);
         // A write acknowledgement is exactly one byte. Any other length throws rather than
         // returning false.
@@ -467,7 +391,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             // The payload is 64 bytes alternating 153 at even positions and 102 at odd positions.
             var intResponse = await PicCommand(device, (byte)PICCommands.FlashInit,
                 Enumerable.Range(0, 64).Select(i => i % 2 != 0 ? (byte)102 : (byte)153).ToArray(),
-                FlashTimeoutMs, true, PayloadResponse.WriteAck, true).ConfigureAwait(false);
+                FlashTimeoutMs, true, PayloadResponse.Ok, true).ConfigureAwait(false);
 
             // Success needs the first reply byte to be Ok. An empty reply falls through to the
             // error path.
@@ -482,7 +406,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         catch (Exception ex)
         {
             Logger.WriteDeviceLog(LogLevel.Error, "Failed to initialize memory " + ex.Message, device);
-            return DeviceInteractionStatus.Error;
+            return DeviceInteractionStatus.Failed;
         }
         
     }
@@ -497,7 +421,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         {
             var intResponse = await PicCommand(device, (byte)PICCommands.FlashInit,
                 Enumerable.Range(0, 64).Select(i => i % 2 != 0 ? (byte)102 : (byte)153).ToArray(),
-                FlashTimeoutMs, true, PayloadResponse.WriteAck, true).ConfigureAwait(false);
+                FlashTimeoutMs, true, PayloadResponse.Ok, true).ConfigureAwait(false);
 
             // Success needs the first reply byte to be Ok. An empty or other reply is logged and
             // reported as Error.
@@ -511,7 +435,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         catch (Exception ex)
         {
             Logger.WriteDeviceLog(LogLevel.Error, "Failed to initialize memory " + ex.Message, device);
-            return DeviceInteractionStatus.Error;
+            return DeviceInteractionStatus.Failed;
         }
     }
 
@@ -521,7 +445,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         {
             var intResponse = await PicCommand(device, (byte)PICCommands.ExtFlashEraseMsg,
                 Enumerable.Range(0, 64).Select(i => i % 2 != 0 ? (byte)204 : (byte)51).ToArray(),
-                FlashTimeoutMs, true, PayloadResponse.WriteAck, true).ConfigureAwait(false);
+                FlashTimeoutMs, true, PayloadResponse.Ok, true).ConfigureAwait(false);
 
             if (intResponse.Length > 0 && intResponse[0] == (byte)PayloadResponse.Ok)
             {
@@ -533,7 +457,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         catch (Exception ex)
         {
             Logger.WriteDeviceLog(LogLevel.Error, "Failed to clear audio flash " + ex.Message, device);
-            return DeviceInteractionStatus.Error;
+            return DeviceInteractionStatus.Failed;
         }
     }
 
@@ -541,9 +465,9 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
     /// Retrieves the default credentials
     /// </summary>
     /// <returns>Returns a tuple of username, password, and pin</returns>
-    public (string username, string password, string pin) GetDefaultCredentials()
+    public (string username, string password, string securityCode) GetDefaultCredentials()
     {
-        return ("user", "password", "PIN_PLACEHOLDER");
+        return ("user", "password", "845464");
     }
 
     /// <summary>
@@ -601,10 +525,10 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         // The external-relay setting is the last parameter of the first group that contains an
         // internal EE parameter at address 320. With no such group, the relay is treated as
         // internal.
-        var externalCheck = device.Parameters?.FirstOrDefault(p => p.Parameters.Any(param => param is { MemoryDataType: MemoryDataType.InternalEE, Address: 320 }))?.Parameters.LastOrDefault();
+        var externalCheck = device.Parameters?.FirstOrDefault(p => p.Parameters.Any(param => param is { MemoryDataType: MemoryDataType.EE, Address: 320 }))?.Parameters.LastOrDefault();
         if (externalCheck != null)
         {
-            isExternal = await GetBoolParameter(device, externalCheck, skipProcessing: false).ConfigureAwait(false);
+            isExternal = await GetBoolParameter(device, externalCheck, forceRefresh: false).ConfigureAwait(false);
         }
         
         using var cts = new CancellationTokenSource();
@@ -693,7 +617,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         // the first relay and 0x01 for the second.
         var bitMask = device.FirmwareName == "4TBIN" ? 0x10 : isFirstRelay ? 0x02 : 0x01;
         
-        return (relayStatus & bitMask) > 0 ? RelayStatusResponse.Plugged : RelayStatusResponse.Unplugged;
+        return (relayStatus & bitMask) > 0 ? RelayStatusResponse.Activated : RelayStatusResponse.Relaxed;
     }
     
     public bool IsSecondRelaySupported(MK64Device device) => device.FirmwareName == "K17IP";
@@ -729,7 +653,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         // Any result other than Passed or Failed is reported as PicLockup.
         return state == MicrophoneTestResponse.Failed
             ? MicrophoneTestResponse.Failed
-            : MicrophoneTestResponse.PicLockup;
+            : MicrophoneTestResponse.Error;
     }
 
     /// <summary>
@@ -757,6 +681,6 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         // PicLockup.
         return Enum.IsDefined(typeof(PlayAudioResponse), state)
             ? state
-            : PlayAudioResponse.PicLockup;
+            : PlayAudioResponse.Error;
     }
 }

@@ -33,7 +33,7 @@ namespace RenneZa.Device.MK64
                     return (flagInput & 0x01) > 0;
                 default:
                     var input= await this.GetDeviceRAM(mk64Device, 45).ConfigureAwait(false);
-                    return input is 0x10 || (mk64Device.FirmwareName is "4TBIP" or "4TBIN" or "E16PG" && currentAnnouncementStatus != AnnouncementStatus.None && input == 0x35);
+                    return input is 0x10 || (mk64Device.FirmwareName is "4TBIP" or "4TBIN" or "E16PG" && currentAnnouncementStatus != AnnouncementStatus.Idle && input == 0x35);
             }
         }
 
@@ -123,8 +123,7 @@ namespace RenneZa.Device.MK64
                 await this.SetBoolParameter(
                     device,
                     parameter: tempParameter,
-                    isOn: newTemp, 
-                    overrideReset: true).ConfigureAwait(false);
+                    value: newTemp).ConfigureAwait(false);
             }
 
             if (initialPermanent != newPermanent)
@@ -132,8 +131,7 @@ namespace RenneZa.Device.MK64
                 await this.SetBoolParameter(
                     device,
                     parameter: permanentParameter, 
-                    isOn: newPermanent, 
-                    overrideReset: true).ConfigureAwait(false);
+                    value: newPermanent).ConfigureAwait(false);
                 await this.RebootPIC(device).ConfigureAwait(false);
             }
 
@@ -159,19 +157,19 @@ namespace RenneZa.Device.MK64
 
         private byte[] CreateKey(byte[] securityCode)
         {
-            if (securityCode.Length != _appkeys.Length)
+            if (securityCode.Length != AppKeys.Length)
             {
                 throw new ArgumentException("Security code length is invalid");
             }
 
             var key = new byte[8];
-            for (var i = 0; i < _appkeys.Length; i++)
+            for (var i = 0; i < AppKeys.Length; i++)
             {
-                key[i] = (byte) (securityCode[i] + _appkeys[i]);
-                key[i] ^= _appkeyops[i];
+                key[i] = (byte) (securityCode[i] + AppKeys[i]);
+                key[i] ^= AppKeyOps[i];
             }
 
-            _suffixkeyvals.CopyTo(key, key.Length - _suffixkeyvals.Length);
+            SuffixKeyValues.CopyTo(key, key.Length - SuffixKeyValues.Length);
             return key;
         }
 

@@ -321,7 +321,7 @@ namespace RenneZa.Device.MK64
         // false skips the hold-off reset and "Q", because the unit is already rebooting. The
         // socket is still disposed.
         await Disconnect(device, false).ConfigureAwait(false);
-        return DeviceStatus.Reboot;
+        return DeviceStatus.Rebooting;
       }
       catch (Exception)
       {
@@ -422,7 +422,7 @@ namespace RenneZa.Device.MK64
       }
 
       var bleCommand = BuildBLECommand(command, data);
-      var response = await PicCommand(device, PICCommands.BLEPassthrough.ToByte(), bleCommand, null, true, validatePayload ? PayloadResponse.BLEPassthrough : null).ConfigureAwait(false);
+      var response = await PicCommand(device, PICCommands.BLEPassthrough.ToByte(), bleCommand, null, true, validatePayload ? PayloadResponse.BLEResponse : null).ConfigureAwait(false);
       device.LastBLECommandTime = DateTime.Now;
 
       if (!validatePayload)
@@ -889,13 +889,13 @@ namespace RenneZa.Device.MK64
     /// </summary>
     private static BatteryStatus BLEDetermineBatteryStatus(ushort rawValue)
     {
-      // Exactly 0 means Start. Any nonzero reading below 680 means Replace.
+      // Exactly 0 means NoData. Any nonzero reading below 680 means Critical.
       return rawValue switch
       {
         >= 737 => BatteryStatus.Good,     // >= 2.6V
         >= 680 => BatteryStatus.Low,      // 2.4V - 2.5V
-        0 => BatteryStatus.Start,          // 0V (powered by reader)
-        _ => BatteryStatus.Replace        // < 2.4V
+        0 => BatteryStatus.NoData,         // 0V (powered by reader)
+        _ => BatteryStatus.Critical       // < 2.4V
       };
     }
 

@@ -40,7 +40,7 @@ namespace RenneZa.Device.MK64
                             // it does not parse.
                             await this.SetBinaryParameter(device, parameter, NumberHelper.ConvertHexOrBinaryToInteger(parameter.StaticOption.BinValue).Value).ConfigureAwait(false);
                             break;
-                        case ParameterDataType.Boolean:
+                        case ParameterDataType.Bool:
                             await this.SetBoolParameter(device, parameter, parameter.StaticOption.BoolValue).ConfigureAwait(false);
                             break;
                     }
@@ -151,13 +151,13 @@ namespace RenneZa.Device.MK64
                         if (syncPersonalEdition)
                         {
                             var sipServerParameterValueCopy = sipServerParameterValue;
-                            var currentPeSipAltServer = await this.GetAsciiParameter(device, eeSipAltServer, enforceDataType: true).ConfigureAwait(false);
+                            var currentPeSipAltServer = await this.GetAsciiParameter(device, eeSipAltServer).ConfigureAwait(false);
                             syncPersonalEdition = sipServerParameterValueCopy == currentPeSipAltServer;
                         }
 
                         if (syncPersonalEdition)
                         {
-                            var currentPeSipServer = await this.GetAsciiParameter(device, eeSipServer, enforceDataType: true).ConfigureAwait(false);
+                            var currentPeSipServer = await this.GetAsciiParameter(device, eeSipServer).ConfigureAwait(false);
                             if (!string.IsNullOrEmpty(currentPeSipServer))
                             {
                                 sipServerParameterValue = currentPeSipServer;
@@ -184,8 +184,8 @@ namespace RenneZa.Device.MK64
                             if (sipProxyPe != null &&
                                 device.Parameters?.FirstOrDefault(x => x.FullyQualifiedName == @"SIP.EE.Alternate.Proxy") is FirmwareParameter sipAltProxyPe)
                             {
-                                string peSipAltProxy = await this.GetAsciiParameter(device, sipAltProxyPe, enforceDataType: true).ConfigureAwait(false);
-                                string peSipProxy = await this.GetAsciiParameter(device, sipProxyPe, enforceDataType: true).ConfigureAwait(false);
+                                string peSipAltProxy = await this.GetAsciiParameter(device, sipAltProxyPe).ConfigureAwait(false);
+                                string peSipProxy = await this.GetAsciiParameter(device, sipProxyPe).ConfigureAwait(false);
 
                                 // A proxy equal to the alternate proxy is replaced by the primary
                                 // proxy; otherwise an empty proxy falls back to the SIP server.
@@ -209,7 +209,7 @@ namespace RenneZa.Device.MK64
                                 var isProxySyncRequired = string.IsNullOrEmpty(proxyParameterValue);
                                 if (!isProxySyncRequired && eeSipAltServer != null)
                                 {
-                                    var sipAltServerString = await this.GetAsciiParameter(device, eeSipAltServer, enforceDataType: true).ConfigureAwait(false);
+                                    var sipAltServerString = await this.GetAsciiParameter(device, eeSipAltServer).ConfigureAwait(false);
                                     isProxySyncRequired = sipAltServerString == proxyParameterValue;
                                 }
 
@@ -240,8 +240,8 @@ namespace RenneZa.Device.MK64
                     if (eeSipAltServer != null &&
                         device.Parameters?.FirstOrDefault(x => x.FullyQualifiedName == @"SIP.EE.Alternate.Proxy") is FirmwareParameter sipAltProxyParameter)
                     {
-                        var sipAltServerString = await this.GetAsciiParameter(device, eeSipAltServer, enforceDataType: true).ConfigureAwait(false);
-                        var sipAltProxyString = await this.GetAsciiParameter(device, sipAltProxyParameter, enforceDataType: true).ConfigureAwait(false);
+                        var sipAltServerString = await this.GetAsciiParameter(device, eeSipAltServer).ConfigureAwait(false);
+                        var sipAltProxyString = await this.GetAsciiParameter(device, sipAltProxyParameter).ConfigureAwait(false);
                         if (string.IsNullOrEmpty(sipAltProxyString) && !string.IsNullOrEmpty(sipAltServerString))
                         {
                             await this.SetAsciiParameter(device, sipAltProxyParameter, sipAltServerString).ConfigureAwait(false);

@@ -48,7 +48,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         try
         {
 
-            var asdResponse = await device.DeviceSocket.SocketAsciiCommandAsync(command).ConfigureAwait(false);
+            await device.DeviceSocket.SocketAsciiCommandAsync(command).ConfigureAwait(false);
             var value = await ProcessAsdResponse(device, command).ConfigureAwait(false);
             Logger.WriteDeviceLog(LogLevel.Debug, $"ASD Get: {command}={value}", device);
             return value;
@@ -261,7 +261,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             Logger.WriteDeviceLog(LogLevel.Debug, $"PIC Set {parameter.Address}={byteValue}", device);
             if (!setSuccess)
             {
-                return DeviceInteractionStatus.Failure;
+                return DeviceInteractionStatus.Failed;
             }
 
         }
@@ -397,7 +397,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         }
 
         var returnBuffer = buffer;
-        if (parameter is { ParameterDataType: ParameterDataType.String })
+        if (parameter is { ParameterDataType: ParameterDataType.Ascii })
         {
             if (parameter.MemoryBlockSize is > 1)
             {
@@ -428,7 +428,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 if (response.StartsWith("ER["))
                 {
                     Logger.WriteDeviceLog(LogLevel.Warn, $"Failed to set value of {parameter.ASDCommand} to {value}", device);
-                    return DeviceInteractionStatus.Failure;
+                    return DeviceInteractionStatus.Failed;
                 }
 
                 // A successful immediate ASD write means the environment must be saved to persist.
@@ -466,7 +466,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 var setSuccess = await SetDevicePICParameter(device, parameter, buffer).ConfigureAwait(false);
                 if (!setSuccess)
                 {
-                    return DeviceInteractionStatus.Failure;
+                    return DeviceInteractionStatus.Failed;
                 }
             }
         }
@@ -501,7 +501,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             var setSuccess = await SetDevicePICParameter(device, parameter, buffer).ConfigureAwait(false);
             if (!setSuccess)
             {
-                return DeviceInteractionStatus.Failure;
+                return DeviceInteractionStatus.Failed;
             }
         }
 
@@ -583,7 +583,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                     var parameterRequestSingle = new WritableParameter(
                         parameter.DefaultValue, parameter.Address.Value + i, 1,
                         null, parameter.MemoryType,
-                        null, parameter.DataType);
+                        null, parameter.DataType, parameter.RebootRequired, parameter.Priority, parameter.IsHidden);
 
                     buffer = await GetDevicePICParameter(device, parameterRequestSingle).ConfigureAwait(false);
                     device.SetCachedPICByte(parameter.Address.Value + i, parameter.MemoryDataType, buffer[0]);
@@ -677,13 +677,13 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 var parameterRequestSingle = new WritableParameter(
                     parameter.DefaultValue, parameterAddress, 1,
                     null, parameter.MemoryType,
-                    null, parameter.DataType);
+                    null, parameter.DataType, parameter.RebootRequired, parameter.Priority, parameter.IsHidden);
 
                 // Each byte is written separately. On the first failure the method returns at
                 // once, so earlier bytes are already written and later bytes are not yet cached.
                 if (!await SetDevicePICParameter(device, parameterRequestSingle, new[] { buffer[i] }).ConfigureAwait(false))
                 {
-                    return DeviceInteractionStatus.Failure;
+                    return DeviceInteractionStatus.Failed;
                 }
             }
 

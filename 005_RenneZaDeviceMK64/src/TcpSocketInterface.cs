@@ -224,7 +224,7 @@ public class TcpSocketInterface : IDisposable
                                 if (this.Device is MK64Device device)
                                     device.RegistrationMessage = registration;
 
-                                OnAnnouncementReceived?.Invoke(AnnouncementStatus.RegisterMessageReceived);
+                                OnAnnouncementReceived?.Invoke(AnnouncementStatus.RegistrationMessage);
 
                                 //we process SR states in the communication service, for NR we can ignore
                                 if (message.StartsWith("NR"))
