@@ -208,10 +208,10 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 throw new ArgumentException("Value is null");
             }
             
-            if (memory.MemoryDataType == MemoryDataType.EE)
+            if (memory.MemoryDataType is MemoryDataType.EE or MemoryDataType.EEFlag)
             {
-                // Only the first byte is written for internal EE, and the address is truncated to
-                // 8 bits.
+                // Only the first byte is written for internal EE (an EEFlag value is the whole
+                // byte), and the address is truncated to 8 bits.
                 if (!await SetDeviceInternalEE(device, (byte)picMemoryWrite.Address, picMemoryWrite.Value[0]).ConfigureAwait(false))
                 {
                     return DeviceInteractionStatus.Failed;
@@ -224,10 +224,15 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                     return DeviceInteractionStatus.Failed;
                 }
             }
+            else if (memory.MemoryDataType == MemoryDataType.RAM)
+            {
+                if (!await SetDeviceRAM(device, (ushort)picMemoryWrite.Address, picMemoryWrite.Value[0]).ConfigureAwait(false))
+                {
+                    return DeviceInteractionStatus.Failed;
+                }
+            }
 
-            // The cache is updated one entry per value byte at consecutive addresses. This also
-            // happens for memory types other than internal EE and external flash, where no device
-            // write is made above.
+            // The cache is updated one entry per value byte at consecutive addresses.
             uint i = 0;
             foreach (var value in picMemoryWrite.Value ?? Array.Empty<byte>())
             {

@@ -446,7 +446,8 @@ namespace RenneZa.Device.MK64
                                 int packetEnd = -1;
                                 for (int i = 0; i < rxBuffer.Length; i++)
                                 {
-                                    if (rxBuffer[i] == 0x4E && rxBuffer[i + 1] == 0x44)
+                                    // Only the first "ND" is the header; data bytes 4E 44 are data.
+                                    if (packetStart < 0 && i + 1 < rxBuffer.Length && rxBuffer[i] == 0x4E && rxBuffer[i + 1] == 0x44)
                                     {
                                         var rxStart = i + 5;
                                         packetStart = response.IndexOf(' ', rxStart) + 1;

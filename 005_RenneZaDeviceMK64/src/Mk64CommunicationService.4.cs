@@ -236,7 +236,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         var parameter = new WritableParameter
         {
             Address = primaryPhoneNumberPosition,
-            MemoryBlockSize = (int)FlashBlockSize,
+            MemoryBlockSize = 20,
             MemoryType = "FlashRAM"
         };
         await SetAsciiParameter(device, parameter, phoneEntry.PrimaryPhoneNumber, false);
@@ -245,7 +245,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         var rollOverParameter = new WritableParameter
         {
             Address = rollOverPhoneNumberPosition,
-            MemoryBlockSize = (int)FlashBlockSize,
+            MemoryBlockSize = 20,
             MemoryType = "FlashRAM"
         };
         await SetAsciiParameter(device, rollOverParameter, phoneEntry.RollOverPhoneNumber, false);

@@ -148,13 +148,8 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         }
         else
         {
+            // Cached under the parameter's own memory type, where the lookup above finds it.
             var memoryType = parameter.MemoryDataType;
-            // Any memory type whose name contains "EE" is cached under the plain EE type.
-            if (memoryType.ToString()?.Contains("EE") ?? false)
-            {
-                memoryType = MemoryDataType.EE;
-            }
-                
             parameter.MemoryBlockSize = 1;
             // Exactly one byte is read because the block size is forced to 1. That change stays on
             // the parameter object.
