@@ -12,6 +12,6 @@ public static class DeviceExtensions
             .Message(message)
             .LogEvent;
 
-        logger.Log(eventInfo);
+        if (eventInfo != null) logger.Log(eventInfo);
     }
 }
