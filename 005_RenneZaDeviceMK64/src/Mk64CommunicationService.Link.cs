@@ -107,7 +107,7 @@ public partial class Mk64CommunicationService
             device.MiddlewareVersion = identity[3];
             device.ProductCode = byte.Parse(identity[4]);
             device.UnformattedMACAddress = identity[5];
-            device.MACAddress = string.Join(":", identity[5].ToUpperInvariant().Chunk(2).Select(x => new string(x)));
+            device.MACAddress = string.Join(":", identity[5].ToUpperInvariant().ChunkSplitString(2));
             device.DisplayName = identity[6];
 
             if (!isReadPic) return DeviceStatus.AuthenticatedButNotAccessControlCode;

@@ -1,0 +1,27 @@
+// Stand-in for MK64 units (no unit is reachable here): serves [count] units (2 by default) on 127.0.0.2,
+// 127.0.0.3, ... at the MK64 port, and answers mDNS browse queries on RENNEZA_MDNS_ENDPOINT (127.0.0.1:15353
+// by default). A line "ga <unit> <code>" sends the announcement GA[code] from that unit; Ctrl+C ends it.
+using System.Net;
+using DeviceStandIn;
+using RenneZa.Device.MK64;
+
+var count = args.Length > 0 ? int.Parse(args[0]) : 2;
+var mdns = IPEndPoint.Parse(Environment.GetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT") ?? "127.0.0.1:15353");
+using var host = new StandInHost(count, IPAddress.Parse("127.0.0.2"), Mk64CommunicationService.DevicePort, mdns);
+
+Console.WriteLine($"mDNS on {host.MdnsEndpoint}");
+foreach (var device in host.Devices)
+{
+    Console.WriteLine($"{device.Address}:{device.Port}  {device.InstanceName}  {device.FirmwareName}  " +
+                      $"log in {device.Settings["AU"]} / {device.Settings["AP"]}, security code {device.SecurityCode}");
+}
+
+while (Console.ReadLine() is { } line)
+{
+    var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (parts.Length == 3 && parts[0] == "ga" && int.TryParse(parts[1], out var unit) && unit >= 1 && unit <= count)
+    {
+        host.Devices[unit - 1].Announce(parts[2]);
+    }
+}
+await Task.Delay(Timeout.Infinite);

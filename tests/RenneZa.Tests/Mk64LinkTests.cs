@@ -1,0 +1,237 @@
+using System.Collections.Concurrent;
+using System.Net;
+using DeviceStandIn;
+using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
+
+namespace RenneZa.Tests;
+
+/// <summary>
+/// Two stand-in units on 127.0.4.2 and 127.0.4.3 (free ports) and their mDNS answerer, shared by the
+/// MK64 tests, which run one after another.
+/// </summary>
+public sealed class StandInUnits : IDisposable
+{
+    public StandInHost Host { get; } = new(2, IPAddress.Parse("127.0.4.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+
+    public StandInUnits() => Environment.SetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT", Host.MdnsEndpoint.ToString());
+
+    public void Dispose() => Host.Dispose();
+}
+
+[CollectionDefinition(nameof(StandInUnits))]
+public sealed class StandInCollection : ICollectionFixture<StandInUnits>;
+
+[Collection(nameof(StandInUnits))]
+public class Mk64LinkTests(StandInUnits units)
+{
+    // What the stand-in host gives its units 1 and 2.
+    private static readonly (string User, string Password, string Code)[] Credentials =
+        [("user", "password", "845464"), ("admin", "gate-2", "222222")];
+
+    private readonly Mk64CommunicationService _service = new();
+
+    /// <summary>The unit as discovery hands it over, with the credentials it was given.</summary>
+    private MK64Device Unit(int index)
+    {
+        var standIn = units.Host.Devices[index];
+        var device = _service.ConvertToDevice(new DiscoveredDevice
+        {
+            DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
+        });
+        (device.Username, device.Password, device.SecurityCode) = Credentials[index];
+        device.MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2));
+        return device;
+    }
+
+    /// <summary>Connects once the unit has let the last client go (or is back from a reboot).</summary>
+    private async Task<MK64Device> Connected(int index, MK64Device? device = null)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            device ??= Unit(index);
+            var status = await _service.Connect(device, false, true);
+            if (status == DeviceStatus.Connected) return device;
+            Assert.True(status is DeviceStatus.UserAlreadyConnected or DeviceStatus.FailedToConnect && attempt < 20, status.ToString());
+            await Task.Delay(250);
+        }
+    }
+
+    private async Task WriteAll(MK64Device device)
+    {
+        foreach (var write in await _service.GetMemoryWriteList(device))
+        {
+            Assert.Equal(DeviceInteractionStatus.Success, await _service.WriteMemory(device, write));
+        }
+    }
+
+    [Fact]
+    public async Task ConnectLogsInAndTakesTheUnitsIdentity()
+    {
+        var device = await Connected(1);
+
+        Assert.Equal(("E16IP", (byte?)0, "18:E8:0F:5A:00:02", "Stand-in 2"), (device.FirmwareName, device.ProductCode, device.MACAddress, device.DisplayName));
+        Assert.True(device.IsPicAuthenticated);
+        Assert.Equal(DeviceStatus.Disconnected, await _service.Disconnect(device));
+    }
+
+    [Fact]
+    public async Task ConnectRefusesAWrongPasswordAWrongSecurityCodeAndAUnitInUse()
+    {
+        var wrongPassword = Unit(0);
+        wrongPassword.Password = "wrong";
+        Assert.Equal(DeviceStatus.UsernamePasswordFailed, await _service.Connect(wrongPassword, false, true));
+
+        var wrongCode = Unit(0);
+        wrongCode.SecurityCode = "123456";
+        Assert.Equal(DeviceStatus.SecurityCodeFailed, await _service.Connect(wrongCode, false, true));
+
+        var first = await Connected(0);
+        Assert.Equal(DeviceStatus.UserAlreadyConnected, await _service.Connect(Unit(0), false, true));
+        await _service.Disconnect(first);
+    }
+
+    [Fact]
+    public async Task ParametersSavedThroughTheWriteListReadBackAfterReconnect()
+    {
+        var name = new WritableParameter { Address = 0x40, MemoryBlockSize = 8, MemoryType = "EE", DataType = "Ascii" };
+        var liveLogging = new WritableParameter { Address = 0x39, FlagBitMask = "3", MemoryType = "EEFlag", DataType = "Bool" };
+        var delay = new WritableParameter { Address = 0x120, MemoryBlockSize = 1, MemoryType = "RAM", DataType = "Binary" };
+        var device = await Connected(0);
+        Assert.Equal("", await _service.GetAsciiParameter(device, name));
+        Assert.False(await _service.GetBoolParameter(device, liveLogging));
+
+        await _service.SetAsciiParameter(device, name, "Lobby", false);
+        await _service.SetBoolParameter(device, liveLogging, true, false);
+        await _service.SetBinaryParameter(device, delay, 7, false);
+        await WriteAll(device);
+        await _service.Disconnect(device);
+
+        device = await Connected(0);
+        Assert.Equal("Lobby", await _service.GetAsciiParameter(device, name));
+        Assert.True(await _service.GetBoolParameter(device, liveLogging));
+        Assert.Equal(7, await _service.GetBinaryParameter(device, delay));
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task AFlagReadIsTakenFromTheCacheUntilRefreshed()
+    {
+        var flag = new WritableParameter { Address = 0x50, FlagBitMask = "0", MemoryType = "EEFlag", DataType = "Bool" };
+        var device = await Connected(1);
+        Assert.False(await _service.GetBoolParameter(device, flag));
+
+        units.Host.Devices[1].EE[0x50] = 1;
+        Assert.False(await _service.GetBoolParameter(device, flag));
+        Assert.True(await _service.GetBoolParameter(device, flag, true));
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task AFlashBlockReadsAs64StoredBytesEvenWhenTheyHoldND()
+    {
+        var stored = Enumerable.Range(0, 64).Select(i => (byte)(i * 3)).ToArray();
+        stored[10] = (byte)'N';
+        stored[11] = (byte)'D';
+        stored.CopyTo(units.Host.Devices[0].Flash, 65536);
+        var device = await Connected(0);
+
+        Assert.Equal(stored, await _service.GetEventLogBlock(device, 0));
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task APhoneNumberWriteKeepsTheNextEntry()
+    {
+        "5550001"u8.ToArray().CopyTo(units.Host.Devices[0].Flash, 20040);
+        var device = await Connected(0);
+        await _service.GetPhoneNumberBlock(device, 0);
+        await _service.GetPhoneNumberBlock(device, 1);
+
+        await _service.SetPhoneNumber(device, new PhoneEntry("5551234", "5559876"), 0);
+        await WriteAll(device);
+        await _service.Disconnect(device);
+
+        device = await Connected(0);
+        var entries = _service.ConvertFlashBlocksToPhoneEntries([await _service.GetPhoneNumberBlock(device, 0), await _service.GetPhoneNumberBlock(device, 1)]);
+        Assert.Equal([new PhoneEntry("5551234", "5559876"), new PhoneEntry("5550001", "")], entries.Take(2));
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task ANewPasswordSentAsANonceCommandIsTheOneThatLogsIn()
+    {
+        var device = await Connected(1);
+        await _service.SetPassword(device, "gate-2b");
+        await _service.Disconnect(device);
+
+        await Task.Delay(300);
+        Assert.Equal(DeviceStatus.UsernamePasswordFailed, await _service.Connect(Unit(1), false, true));
+        var changed = Unit(1);
+        changed.Password = "gate-2b";
+        device = await Connected(1, changed);
+        await _service.SetPassword(device, Credentials[1].Password);
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task ASettingSavedBeforeARebootIsThereWhenTheUnitComesBack()
+    {
+        var sipServer = new WritableParameter { ASDCommand = "UR", DataType = "Ascii" };
+        var device = await Connected(1);
+        Assert.Equal(RegistrationStatus.NotRegistered, await _service.GetRegistrationStatus(device));
+        await _service.SetAsciiParameter(device, sipServer, "127.0.0.9");
+
+        Assert.Equal(DeviceStatus.Rebooting, await _service.RebootDevice(device));
+
+        device = await Connected(1);
+        Assert.Equal("127.0.0.9", await _service.GetAsciiParameter(device, sipServer));
+        Assert.Equal(RegistrationStatus.Registered, await _service.GetRegistrationStatus(device));
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task RelayAndMicrophoneTestsReportTheUnitsResults()
+    {
+        var device = await Connected(0);
+
+        Assert.Equal(RelayTestResponse.Activated, await _service.TestRelay(device, true));
+        Assert.Equal(RelayStatusResponse.Activated, await _service.ReadRelayStatus(device));
+        Assert.Equal(MicrophoneTestResponse.Passed, await _service.TestMicrophoneAndSpeaker(device));
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task PairingAddsARemoteAndRemovingTheBondTakesItAway()
+    {
+        var device = await Connected(0);
+
+        Assert.True(await _service.BLEStartPairing(device, 30));
+        var remote = Assert.Single(await _service.BLEGetAllPairedRemotes(device));
+        Assert.Equal("5A:00:01:B0:00:01", remote.MacAddress);
+        Assert.True(await _service.BLERemoveBond(device, remote.Index));
+        Assert.Equal(0, await _service.BLEGetBondedDevicesCount(device));
+        await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task AnMdnsBrowseFindsBothUnitsWithTheirFamiliesAndMacs()
+    {
+        using var discovery = new DeviceDiscovery();
+        var found = new ConcurrentDictionary<string, IDevice>();
+        var both = new TaskCompletionSource();
+        discovery.DeviceDiscovered += (_, e) =>
+        {
+            found[e.Device.IPAddress] = e.Device;
+            if (found.Count == 2) both.TrySetResult();
+        };
+
+        discovery.StartDiscoveryScanner(1);
+        await both.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        discovery.StopCountinousScanner();
+
+        Assert.Equal(
+            [("Stand-in 1", "VIK02", "18:E8:0F:5A:00:01"), ("Stand-in 2", "VIK01", "18:E8:0F:5A:00:02")],
+            new[] { "127.0.4.2", "127.0.4.3" }.Select(ip => (found[ip].DisplayName, found[ip].Family, found[ip].MACAddress)));
+    }
+}
