@@ -82,6 +82,9 @@ public sealed class StandInDevice
     /// <summary>Drops every link and answers again after the restart; RAM and the unsaved settings are lost.</summary>
     public async Task RebootAsync()
     {
+        // It takes no new link at once; the open ones drop a moment later, after the last answer is out.
+        _listener?.Stop();
+        await Task.Delay(200).ConfigureAwait(false);
         Stop();
         await Task.Delay(1000).ConfigureAwait(false);
         lock (_sync)
@@ -160,6 +163,7 @@ public sealed class StandInDevice
                         }
                     }
                     if (reply != null) session.Send(reply);
+                    if (session.RebootAfterReply) _ = RebootAsync();
                 }
             }
         }
@@ -235,12 +239,12 @@ public sealed class StandInDevice
                 _saved = new Dictionary<string, string>(Settings);
                 return Text(Reply(value));
             case "MR" when value == "1":
-                _ = Task.Delay(200).ContinueWith(_ => RebootAsync());
+                session.RebootAfterReply = true;
                 return Text(Reply(value));
             case Mk64CommunicationService.MiddlewareResetCommand when value == "1":
                 ResetIpSettings();
                 _saved = new Dictionary<string, string>(Settings);
-                _ = Task.Delay(200).ContinueWith(_ => RebootAsync());
+                session.RebootAfterReply = true;
                 return Text(Reply(value));
             case "AU" or "AP":
                 return Text($"ER[{command}]\n");
@@ -413,6 +417,7 @@ public sealed class StandInDevice
         public string? Username { get; set; }
         public byte Nonce { get; set; }
         public bool IsClosing { get; set; }
+        public bool RebootAfterReply { get; set; }
 
         public void Send(byte[] bytes)
         {

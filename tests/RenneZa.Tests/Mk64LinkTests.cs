@@ -45,16 +45,21 @@ public class Mk64LinkTests(StandInUnits units)
     }
 
     /// <summary>Connects once the unit has let the last client go (or is back from a reboot).</summary>
-    private async Task<MK64Device> Connected(int index, MK64Device? device = null)
+    private async Task<DeviceStatus> Connect(MK64Device device)
     {
         for (var attempt = 0; ; attempt++)
         {
-            device ??= Unit(index);
             var status = await _service.Connect(device, false, true);
-            if (status == DeviceStatus.Connected) return device;
-            Assert.True(status is DeviceStatus.UserAlreadyConnected or DeviceStatus.FailedToConnect && attempt < 20, status.ToString());
+            if (status is not (DeviceStatus.UserAlreadyConnected or DeviceStatus.FailedToConnect) || attempt == 20) return status;
             await Task.Delay(250);
         }
+    }
+
+    private async Task<MK64Device> Connected(int index, MK64Device? device = null)
+    {
+        device ??= Unit(index);
+        Assert.Equal(DeviceStatus.Connected, await Connect(device));
+        return device;
     }
 
     private async Task WriteAll(MK64Device device)
@@ -80,11 +85,11 @@ public class Mk64LinkTests(StandInUnits units)
     {
         var wrongPassword = Unit(0);
         wrongPassword.Password = "wrong";
-        Assert.Equal(DeviceStatus.UsernamePasswordFailed, await _service.Connect(wrongPassword, false, true));
+        Assert.Equal(DeviceStatus.UsernamePasswordFailed, await Connect(wrongPassword));
 
         var wrongCode = Unit(0);
         wrongCode.SecurityCode = "123456";
-        Assert.Equal(DeviceStatus.SecurityCodeFailed, await _service.Connect(wrongCode, false, true));
+        Assert.Equal(DeviceStatus.SecurityCodeFailed, await Connect(wrongCode));
 
         var first = await Connected(0);
         Assert.Equal(DeviceStatus.UserAlreadyConnected, await _service.Connect(Unit(0), false, true));
@@ -165,8 +170,7 @@ public class Mk64LinkTests(StandInUnits units)
         await _service.SetPassword(device, "gate-2b");
         await _service.Disconnect(device);
 
-        await Task.Delay(300);
-        Assert.Equal(DeviceStatus.UsernamePasswordFailed, await _service.Connect(Unit(1), false, true));
+        Assert.Equal(DeviceStatus.UsernamePasswordFailed, await Connect(Unit(1)));
         var changed = Unit(1);
         changed.Password = "gate-2b";
         device = await Connected(1, changed);
