@@ -88,6 +88,27 @@ namespace RenneZa.Device.Common
         Error,
 
         [Description("Logged in, but the security code was not checked")]
-        AuthenticatedButNotAccessControlCode
+        AuthenticatedButNotAccessControlCode,
+
+        [Description("Logged in, but the product is not one this application supports")]
+        AuthenticatedButInvalidDevice,
+
+        [Description("The connection to the device failed")]
+        ConnectionFailure,
+
+        [Description("The device's network is inactive")]
+        NetInactive,
+
+        [Description("Device is ready")]
+        Ready,
+
+        [Description("Device was not found")]
+        NotFound,
+
+        [Description("Device has come back after rebooting")]
+        RebootingComplete,
+
+        [Description("Device is back, waiting for it to finish starting")]
+        RebootingWaitComplete
     }
 }

@@ -8,5 +8,8 @@ public enum ParameterDataType
     Bool,
     Ascii,
     Binary,
-    Unknown
+    Unknown,
+    IpAddress,
+    Numeric,
+    NonVolatile
 }

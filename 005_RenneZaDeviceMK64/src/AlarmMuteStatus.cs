@@ -7,5 +7,7 @@ public enum AlarmMuteStatus
     [System.ComponentModel.Description("Next Muted")]
     TemporaryMute,
     [System.ComponentModel.Description("Permanent Mute")]
-    PermanentMute
+    PermanentMute,
+    [System.ComponentModel.Description("SIP Registration or Network Failure")]
+    NetworkFailure
 }

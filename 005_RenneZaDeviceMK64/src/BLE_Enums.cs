@@ -25,7 +25,9 @@ public enum BLEGenericResponse : byte
     [Description("Data is being returned")]
     Data = 0x09,
     [Description("String response is being returned")]
-    Text = 0x0A
+    Text = 0x0A,
+    [Description("The BLE radio is not enabled. \nNote: reboot the unit to enable it.")]
+    nFwExRadioNotEnabled = 0x0B
 }
 
 public enum BLECommand : byte

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Input;
 using Avalonia.Collections;
 using System.Threading.Tasks;
-using RenneZa.Core.App.Extensions;
+using RenneZa.Device.App.Extensions;
 using RenneZa.Core.App.Messages;
 
 namespace RenneZa.Core.App.ViewModels

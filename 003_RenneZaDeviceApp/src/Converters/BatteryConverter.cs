@@ -15,8 +15,8 @@ public static class BatteryConverter
 			var resourceKey = status switch
 			{
 				BatteryStatus.Good => "NotificationCardSuccessBackgroundBrush",
-				BatteryStatus.DropToLow => "NotificationCardWarningBackgroundBrush",
-				BatteryStatus.Bad => "NotificationCardErrorBackgroundBrush",
+				BatteryStatus.Low => "NotificationCardWarningBackgroundBrush",
+				BatteryStatus.Critical => "NotificationCardErrorBackgroundBrush",
 				_ => "SystemControlForegroundBaseMediumBrush"
 			};
 

@@ -20,35 +20,35 @@ namespace RenneZa.Device.App.Converters
         public static readonly IValueConverter Instance = new FuncValueConverter<DeviceStatus, IBrush>(
             (status) =>
             {
-                // Maps each status to a theme resource key. Completed transfers get success, idle,
-                // in-flight and queued states get warning, failures get error. Any status not
-                // listed falls to a neutral foreground brush.
+                // Maps each status to a theme resource key. Connected devices get success, states
+                // on the way (connecting, rebooting, partly authenticated) get warning, failures
+                // get error. Any status not listed falls to a neutral foreground brush.
                 string resourceName = status switch
                 {
-                    DeviceStatus.DownloadCompleted => "NotificationCardSuccessBackgroundBrush",
-                    DeviceStatus.UploadCompleted => "NotificationCardSuccessBackgroundBrush",
+                    DeviceStatus.Connected => "NotificationCardSuccessBackgroundBrush",
+                    DeviceStatus.Authenticated => "NotificationCardSuccessBackgroundBrush",
 
 
-                    DeviceStatus.Stopped => "NotificationCardWarningBackgroundBrush",
-                    DeviceStatus.DeviceFlyingNotReady => "NotificationCardWarningBackgroundBrush",
-                    DeviceStatus.DeviceFlying => "NotificationCardWarningBackgroundBrush",
-                    DeviceStatus.PendingFlash => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.Connecting => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.Rebooting => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.Rebooted => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.Bootloader => "NotificationCardWarningBackgroundBrush",
 
-                    DeviceStatus.DownloadQueued => "NotificationCardWarningBackgroundBrush",
-                    DeviceStatus.InstallQueued => "NotificationCardWarningBackgroundBrush",
-                    DeviceStatus.UploadQueued => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.AuthenticatedButNotAccessControlCode => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.RebootingComplete => "NotificationCardWarningBackgroundBrush",
+                    DeviceStatus.RebootingWaitComplete => "NotificationCardWarningBackgroundBrush",
 
-                    DeviceStatus.Offline => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.ConnectionLost => "NotificationCardErrorBackgroundBrush",
                     DeviceStatus.NotConnected => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.Unrecoverable => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.Disabled => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.EnableSDCard => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.ImageError => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.FailedToConnect => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.ConnectionFailure => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.UsernamePasswordFailed => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.SecurityCodeFailed => "NotificationCardErrorBackgroundBrush",
                     DeviceStatus.Error => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.Timeout => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.Unsupported => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.ConfigError => "NotificationCardErrorBackgroundBrush",
-                    DeviceStatus.FlashError => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.UserAlreadyConnected => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.UnsupportedDevice => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.AuthenticatedButInvalidDevice => "NotificationCardErrorBackgroundBrush",
+                    DeviceStatus.NetworkCommunicationFailed => "NotificationCardErrorBackgroundBrush",
 
                     _ => "SystemControlForegroundBaseMediumBrush"
                 };

@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RenneZa.Core.Updates;
 using RenneZa.Device.Common;
 using RenneZa.Device.MK64;
 

@@ -1,6 +1,5 @@
 using Avalonia.Collections;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RenneZa.Core.Updates;
 
 namespace RenneZa.Device.App.Models;
 public partial class ConnectedDeviceSession : ObservableObject, IConnectedDeviceSession

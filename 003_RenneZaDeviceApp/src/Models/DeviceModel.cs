@@ -1,20 +1,89 @@
 using Avalonia.Collections;
 using RenneZa.Device.App.ViewModels;
-using RenneZa.Device.SystemSettings;
+using CommunityToolkit.Mvvm.ComponentModel;
+using RenneZa.Device.App.Dto;
+using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
 
 namespace RenneZa.Device.App.Models;
 
-public partial class DeviceModel : BaseModel
+public partial class DeviceModel : ObservableObject
 {
     /// <summary>
-    /// The base constructor receives SerializationSource.Wpf, and Power starts as
-    /// PowerStatus.Invalid, so it holds no real reading until one is assigned.
+    /// A device as found or entered; Connect replaces Device with its family-specific type.
     /// </summary>
-    public DeviceModel()
-        : base(SerializationSource.Wpf)
+    public DeviceModel(IDevice device)
     {
-        Power = PowerStatus.Invalid;
+        _device = device;
+        _displayName = device.DisplayName;
+        _ipAddress = device.IPAddress;
+        _macAddress = device.MACAddress;
+        _deviceStatus = device.Status;
     }
+
+    /// <summary>
+    /// A device configured offline, from its stored record.
+    /// </summary>
+    public DeviceModel(OfflineDeviceDto offlineDevice)
+        : this(new DiscoveredDevice
+        {
+            DisplayName = offlineDevice.Name,
+            IPAddress = offlineDevice.LastConnectedIPAddress,
+            MACAddress = offlineDevice.MacAddress,
+            Status = DeviceStatus.NotConnected
+        })
+    {
+        _id = offlineDevice.Id;
+        _description = offlineDevice.Description;
+        _firmwareName = offlineDevice.FirmwareName;
+        _productCode = offlineDevice.ProductCode;
+    }
+
+    [ObservableProperty] private IDevice _device;
+    [ObservableProperty] private DeviceStatus _deviceStatus;
+    [ObservableProperty] private Guid? _id;
+    [ObservableProperty] private Guid? _connectionBatchId;
+    [ObservableProperty] private string? _displayName;
+    [ObservableProperty] private string? _macAddress;
+    [ObservableProperty] private string? _ipAddress;
+    [ObservableProperty] private string? _description;
+    [ObservableProperty] private string? _firmwareName;
+    [ObservableProperty] private string? _firmwareVersion;
+    [ObservableProperty] private string? _middlewareVersion;
+    [ObservableProperty] private string? _productName;
+    [ObservableProperty] private byte? _productCode;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsAnnouncementError))]
+    private AnnouncementStatus? _announcementStatus;
+    [ObservableProperty] private AlarmMuteStatus _alarmMuteStatus;
+    [ObservableProperty] private OfflineDeviceStatus _offlineDeviceStatus;
+    [ObservableProperty] private bool _connectAfterReboot;
+    [ObservableProperty] private bool _suppressConnectionLostNotification;
+    [ObservableProperty] private bool _remoteReboot;
+    [ObservableProperty] private bool _isEmergencyDevice;
+    [ObservableProperty] private bool _isAlternateServerSet;
+    [ObservableProperty] private bool _isOnline;
+    [ObservableProperty] private bool _isSoftwareOutdated;
+    [ObservableProperty] private string? _softwareUpgradeToolTip;
+    [ObservableProperty] private DateTime? _lastNetworkDate;
+    [ObservableProperty] private DateTime? _lastConnectedDate;
+
+    /// <summary>
+    /// The unit is announcing an alarm (an "Activated" announcement status).
+    /// </summary>
+    public bool IsAnnouncementError => AnnouncementStatus is Common.AnnouncementStatus.SipAndNetwork
+        or Common.AnnouncementStatus.Sip or Common.AnnouncementStatus.Network or Common.AnnouncementStatus.Other;
+
+    /// <summary>
+    /// Every MK64 unit runs the microphone test; one without a microphone answers so itself.
+    /// </summary>
+    public bool IsMicrophoneSupported => Device is MK64Device;
+
+    /// <summary>
+    /// The card reader belongs to the access-control unit, the one with the entry-code database.
+    /// </summary>
+    public bool IsCardReaderSupported => FirmwareName == ProductTypes.PK17IP;
+
 
     #region Tags
 
@@ -33,11 +102,6 @@ public partial class DeviceModel : BaseModel
 
     #region IsComplexLocation
 
-    /// <summary>
-    /// Through AlsoNotifyFor, a change here also raises a change for ShowForceRefreshButton, so
-    /// anything bound to that button updates too.
-    /// </summary>
-    [AlsoNotifyFor(nameof(ShowForceRefreshButton))]
     public bool IsComplexLocation
     {
         get => _IsComplexLocation;

@@ -2,10 +2,12 @@ using System.Text.RegularExpressions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Themes.Fluent;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Newtonsoft.Json;
 
 namespace RenneZa.Device.App.Models;
 
-public partial class TagModel : BaseBindingModel
+public partial class TagModel : ObservableObject
 {
     static Regex LastTokenRegex = LastIdentifierRegom();
     static int counter = 0;
@@ -34,6 +36,19 @@ public partial class TagModel : BaseBindingModel
         }
     }
 
+    public Guid? Id { get; set; } = Guid.NewGuid();
+    public int Sequence { get; set; }
+    [JsonIgnore] public string FileName => $"{Id}.json";
+
+    /// <summary>
+    /// The tag's colour as stored, #AARRGGBB; the brushes are not stored themselves.
+    /// </summary>
+    public string TagColor
+    {
+        get => ColorOrDefault.Color.ToString();
+        set => ColorOrDefault = new ImmutableSolidColorBrush(Avalonia.Media.Color.Parse(value));
+    }
+
     #region IsChecked
 
     public bool IsChecked
@@ -58,6 +73,7 @@ public partial class TagModel : BaseBindingModel
 
     #region ScreenColor
 
+    [JsonIgnore]
     public ImmutableSolidColorBrush? ScreenColor
     {
         get => _ImmutableSolidColorBrush;
@@ -69,6 +85,7 @@ public partial class TagModel : BaseBindingModel
 
     #region ColorOrDefault
 
+    [JsonIgnore]
     public ImmutableSolidColorBrush ColorOrDefault
     {
         get => _ColorOrDefault;
@@ -92,6 +109,7 @@ public partial class TagModel : BaseBindingModel
     /// Each read builds a new brush. The "#38" prefix is the alpha byte in #AARRGGBB form, so tags
     /// are translucent: for example "38C67BAE" gives an alpha of 0x38, which is 56 out of 255.
     /// </summary>
+    [JsonIgnore]
     public ImmutableSolidColorBrush RandomBrush => new ImmutableSolidColorBrush(Color.Parse($"#38{GenerateTagColor()}"));
 
     static readonly Random r = new();

@@ -61,7 +61,7 @@ public class DeviceParameterListService(
             yield return new ProgressTask(
             () => _genericDeviceCommunicationService.GetParameterAsObject(device,
                 appParameter.Parameters.First(),
-                ctsToken), $"Loading {appParameter.DisplayName}")
+                ctsToken, takeLock: false), $"Loading {appParameter.DisplayName}")
             {
                 // Each read is attempted up to three times before the session reports an error.
                 Retries = 3,
@@ -77,7 +77,7 @@ public class DeviceParameterListService(
                 yield return new ProgressTask(
                     () => _genericDeviceCommunicationService.GetParameterAsObject(device,
                         parameter,
-                        ctsToken),
+                        ctsToken, takeLock: false),
                     $"Loading {appParameter.DisplayName}[{++i}]")
                 {
                     Retries = 3, 
@@ -99,7 +99,7 @@ public class DeviceParameterListService(
         List<ProgressTask> tasks =
         [
             new ProgressTask(async () => { await device.DeviceSemaphore.WaitAsync(ctsToken); }, null),
-            .. (await _genericDeviceCommunicationService.GetMemoryWrite(device)).Select((write) =>
+            .. (await _genericDeviceCommunicationService.GetMemoryWrite(device, false)).Select((write) =>
             {
                 string? name = null;
 
@@ -138,7 +138,7 @@ public class DeviceParameterListService(
                     mk64.PendingSecurityCode = null;
                 }
                 
-                await _genericDeviceCommunicationService.RebootDevice(deviceModel).ConfigureAwait(false);
+                await _genericDeviceCommunicationService.RebootDevice(deviceModel, takeLock: false).ConfigureAwait(false);
             }
 
             // The lock is released before the cache update, so a slow cache write does not keep
@@ -164,7 +164,7 @@ public class DeviceParameterListService(
     {
         try
         {
-            var result = await _genericDeviceCommunicationService.WriteMemory(device, write).ConfigureAwait(false);
+            var result = await _genericDeviceCommunicationService.WriteMemory(device, write, takeLock: false).ConfigureAwait(false);
             if (result != DeviceInteractionStatus.Success)
             {
                 throw new Exception($"Memory Write Exception: {write.ParameterName} - {write.MemoryDataType}");
@@ -228,12 +228,12 @@ public class DeviceParameterListService(
                             Task<DeviceInteractionStatus> setValueTask;
                             switch (parameter.ParameterDataType)
                             {
-                                case ParameterDataType.ASCII:
+                                case ParameterDataType.Ascii:
                                     setValueTask =
                                         _genericDeviceCommunicationService.SetAsciiParameter(supportedDevice, parameter,
                                             newValueString ?? string.Empty, false);
                                     break;
-                                case ParameterDataType.Boolean:
+                                case ParameterDataType.Bool:
                                     if (newValue is null) throw new Exception("Bool parameter value cannot be null");
                                     bool boolValue;
                                     // "0" and "1" are accepted in addition to the text that

@@ -7,7 +7,6 @@ using RenneZa.Device.App.Models;
 using RenneZa.Device.Common;
 using RenneZa.Device.App.Extensions;
 using RenneZa.Device.App.Helpers;
-using RenneZa.Device.App.Services.Interfaces;
 using RenneZa.Device.App.Dto;
 using RenneZa.Device.App.ViewModels;
 
@@ -321,7 +320,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
             var allParameters = versionedParameters.Select(x => x.Value);
             // Every device in a group receives its own copy of the list, built from the same
             // parameter objects.
-            deviceGroup.ForEach((x) => x.Device.Parameters = allParameters.ToList());
+            deviceGroup.ForEach((x) => ((ISupportedDevice)x.Device).Parameters = allParameters.ToList());
         }
 
         return result;

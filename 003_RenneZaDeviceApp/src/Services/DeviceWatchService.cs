@@ -95,7 +95,7 @@ public class DeviceWatchService : BaseService, IDeviceWatchService, IRecipient<D
                                 // This is not awaited, so the loop does not wait for it.
                                 Task.Delay(8000).ContinueWith(delegate
                                 {
-                                    StrongReferenceMessenger.Default.Send(new DeviceRebootedMessage(x.IPAddress));
+                                    StrongReferenceMessenger.Default.Send(new IpRebootedMessage(x.IPAddress.ToString()));
                                 });
                             });
                     }

@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Injectio.Attributes;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ using RenneZa.Device.MK64;
 
 namespace RenneZa.Device.App.Services;
 
-[RegisterSingleton<IDiagnosticService, DiagnosticService>]
 public class DiagnosticService : BaseService, IDiagnosticService
 {
 	#region Private Members
@@ -61,10 +59,10 @@ public class DiagnosticService : BaseService, IDiagnosticService
 			if ((relay & MK64Relay.FirstRelay) == MK64Relay.FirstRelay
 				&& diagnosticDeviceModel.RelayModel1 is not null)
 			{
-				var testResponse = await _deviceCommunicationService.TestRelay(diagnosticDeviceModel.DeviceModel.Device, true).ConfigureAwait(false);
+				var testResponse = await _deviceCommunicationService.TestRelay((ISupportedDevice)diagnosticDeviceModel.DeviceModel.Device, true).ConfigureAwait(false);
 				// Only failures are written here; on success the status stays empty so the
 				// following read task fills it.
-				if (testResponse is not RelayTestResponse.Success)
+				if (testResponse is not RelayTestResponse.Activated)
 				{
 					await Dispatcher.UIThread.InvokeAsync(() =>
 					{
@@ -76,8 +74,8 @@ public class DiagnosticService : BaseService, IDiagnosticService
 			if ((relay & MK64Relay.SecondRelay) == MK64Relay.SecondRelay
 					 && diagnosticDeviceModel.RelayModel2 is not null)
 			{
-				var testResponse = await _deviceCommunicationService.TestRelay(diagnosticDeviceModel.DeviceModel.Device, false).ConfigureAwait(false);
-				if (testResponse is not RelayTestResponse.Success)
+				var testResponse = await _deviceCommunicationService.TestRelay((ISupportedDevice)diagnosticDeviceModel.DeviceModel.Device, false).ConfigureAwait(false);
+				if (testResponse is not RelayTestResponse.Activated)
 				{
 					await Dispatcher.UIThread.InvokeAsync(() =>
 					{
@@ -192,7 +190,7 @@ public class DiagnosticService : BaseService, IDiagnosticService
 				return;
 			}
 
-			var relayStatus = await _deviceCommunicationService.ReadRelayStatus(diagnosticDeviceModel.DeviceModel.Device, isFirstRelay).ConfigureAwait(false);
+			var relayStatus = await _deviceCommunicationService.ReadRelayStatus((ISupportedDevice)diagnosticDeviceModel.DeviceModel.Device, isFirstRelay).ConfigureAwait(false);
 			await Dispatcher.UIThread.InvokeAsync(SetModelProperties);
 	
 			return;
@@ -273,7 +271,7 @@ public class DiagnosticService : BaseService, IDiagnosticService
 			// "Testing" shows while the device call is pending; the result text replaces it once
 			// the call finishes.
 			diagnosticDeviceModel.MicSpeakerResult = "Testing";
-			var result = await _deviceCommunicationService.TestMicrophoneAndSpeaker(diagnosticDeviceModel.DeviceModel.Device);
+			var result = await _deviceCommunicationService.TestMicrophoneAndSpeaker((ISupportedDevice)diagnosticDeviceModel.DeviceModel.Device);
 			diagnosticDeviceModel.MicSpeakerResult = result.ToString();
 		}
 	}

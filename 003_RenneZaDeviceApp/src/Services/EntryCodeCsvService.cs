@@ -1,4 +1,3 @@
-using Injectio.Attributes;
 using RenneZa.Core.App.Services;
 using RenneZa.Device.MK64;
 
@@ -8,7 +7,6 @@ namespace RenneZa.Device.App.Services;
 /// Registered as a singleton; all CSV import and export for entry codes comes from the base
 /// service.
 /// </summary>
-[RegisterSingleton<IEntryCodeCsvService, EntryCodeCsvService>]
 public class EntryCodeCsvService : BaseCsvService<EntryCode>, IEntryCodeCsvService
 {
 	/// <summary>

@@ -151,7 +151,7 @@ public class EntryCodeService : BaseService, IEntryCodeService
 
         tasks.Add(new Core.App.Models.ProgressTask(CreateEntryCodes));
 
-        var progressSession =  CreateProgressSession(tasks, model.DeviceModel.DisplayName, updateMessageToUser: UpdateMessageToUser);
+        var progressSession =  CreateProgressSession(tasks, model.DeviceModel.DisplayName, messageUpdateFormat: UpdateMessageToUser);
 
         // A failed step must still free the device lock taken by the first task.
         progressSession.OnError = error =>
@@ -167,7 +167,7 @@ public class EntryCodeService : BaseService, IEntryCodeService
         // Every device is prepared and locked before any progress session begins.
         await Task.WhenAll(tasks);
 
-        return CreateAggregateProgressSession(tasks.Select(x => x.Result).ToList(), updateMessageToUser: tuple => $"Uploading Entry Codes");
+        return CreateAggregateProgressSession(tasks.Select(x => x.Result).ToList(), messageUpdateFormat: tuple => $"Uploading Entry Codes");
     }
 
     private async Task<Core.App.Models.ProgressTaskStream> GetTaskStreamForDevice(DeviceEntryCodeModel deviceModel)

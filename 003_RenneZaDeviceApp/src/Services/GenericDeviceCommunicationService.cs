@@ -133,7 +133,7 @@ namespace RenneZa.Device.App.Services
             selectedDevice.FirmwareName = ((ISupportedDevice)selectedDevice.Device).FirmwareName;
             selectedDevice.MiddlewareVersion = ((ISupportedDevice)selectedDevice.Device).MiddlewareVersion;
             selectedDevice.ProductCode = ((ISupportedDevice)selectedDevice.Device).ProductCode;
-            selectedDevice.AnnouncementStatus = AnnouncementStatus.NoAnnouncement;
+            selectedDevice.AnnouncementStatus = AnnouncementStatus.Idle;
             selectedDevice.ConnectAfterReboot = false;
             selectedDevice.SuppressConnectionLostNotification = false;
             ((ISupportedDevice)selectedDevice.Device).IsAlarmNotified = false;
@@ -439,13 +439,13 @@ namespace RenneZa.Device.App.Services
             {
                 return writableParameter.ParameterDataType switch
                 {
-                    ParameterDataType.ASCII => await GetAsciiParameter(device, writableParameter,
+                    ParameterDataType.Ascii => await GetAsciiParameter(device, writableParameter,
                         takeLock: takeLock, ctsToken: token).ConfigureAwait(false),
                     ParameterDataType.Binary => await GetBinaryParameter(device, writableParameter,
                         takeLock: takeLock, ctsToken: token).ConfigureAwait(false),
                     ParameterDataType.Bool => await GetBoolParameter(device, writableParameter, token, takeLock)
                         .ConfigureAwait(false),
-                    ParameterDataType.NullableErrorLogic => throw new Exception(
+                    ParameterDataType.Unknown => throw new Exception(
                         $"Unknown parameter data type {writableParameter.ASDCommand ?? writableParameter.Address.ToString()}"),
                     _ => throw new ArgumentOutOfRangeException()
                 };
@@ -542,7 +542,7 @@ namespace RenneZa.Device.App.Services
                         .ConfigureAwait(false);
                 }
 
-                deviceModel.AnnouncementStatus = AnnouncementStatus.NoAnnouncement;
+                deviceModel.AnnouncementStatus = AnnouncementStatus.Idle;
             }
             finally
             {
@@ -938,12 +938,12 @@ namespace RenneZa.Device.App.Services
                                     // The status passed to the unit is the model's current one,
                                     // not the new announcement. A null status is sent as
                                     // NoAnnouncement.
-                                    var alarmActive = await Mk64CommunicationService.IsAlarmActive(activeMk64Device, deviceModel.AnnouncementStatus ?? AnnouncementStatus.NoAnnouncement);
+                                    var alarmActive = await Mk64CommunicationService.IsAlarmActive(activeMk64Device, deviceModel.AnnouncementStatus ?? AnnouncementStatus.Idle);
                                     if (!alarmActive)
                                     {
                                         // With no active alarm, the posted status is forced to
                                         // NoAnnouncement whatever the unit announced.
-                                        announcementStatus = AnnouncementStatus.NoAnnouncement;
+                                        announcementStatus = AnnouncementStatus.Idle;
                                         break;
                                     }
                                     alarmIsActive = true;
@@ -986,7 +986,7 @@ namespace RenneZa.Device.App.Services
             {
                 switch (deviceModel.AlarmMuteStatus)
                 {
-                    case AlarmMuteStatus.Muted:
+                    case AlarmMuteStatus.TemporaryMute:
                         break;
                     case AlarmMuteStatus.NetworkFailure:
                         var notificationService =
@@ -1070,10 +1070,10 @@ namespace RenneZa.Device.App.Services
         /// </summary>
         private async Task MuteDeviceAlarm(DeviceModel deviceModel)
         {
-            await SetAlarmStatus((ISupportedDevice)deviceModel.Device, AlarmMuteStatus.Muted);
+            await SetAlarmStatus((ISupportedDevice)deviceModel.Device, AlarmMuteStatus.TemporaryMute);
             Dispatcher.UIThread.Post(() =>
             {
-                deviceModel.AlarmMuteStatus = AlarmMuteStatus.Muted;
+                deviceModel.AlarmMuteStatus = AlarmMuteStatus.TemporaryMute;
             });
         }
 
@@ -1172,7 +1172,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 acquired = true;
                 return device is MK64Device activeMk64Device &&
-                       await Mk64CommunicationService.IsAlarmActive(activeMk64Device, deviceModel.AnnouncementStatus ?? AnnouncementStatus.NoAnnouncement);
+                       await Mk64CommunicationService.IsAlarmActive(activeMk64Device, deviceModel.AnnouncementStatus ?? AnnouncementStatus.Idle);
             }
             finally
             {

@@ -8,9 +8,9 @@ namespace RenneZa.Device.App.Services;
 public interface ICredentialService : IBaseService
 {
     /// <summary>
-    /// Each tuple carries a device model together with the passkey, username and password to apply
-    /// to it.
+    /// Each tuple carries a device model together with the username, password and security code to
+    /// apply to it.
     /// </summary>
     ProgressBarModel SaveCredentials(
-        IEnumerable<(DeviceChangeCredentialModel, string passkey, string username, string password)> devices);
+        IEnumerable<(DeviceChangeCredentialModel Device, string Username, string Password, string SecurityCode)> devices);
 }

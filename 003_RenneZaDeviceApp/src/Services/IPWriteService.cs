@@ -120,7 +120,7 @@ public class IPWriteService : BaseService, IIPWriteService
 
             // String and byte-array values are sent as ASCII and the device converts them by type;
             // a null value is sent as an empty string.
-            if (parameter.ParameterDataType is ParameterDataType.String or ParameterDataType.ByteArray)
+            if (parameter.ParameterDataType is ParameterDataType.Ascii)
             {
                 // write ascii (device will convert to binary based on
                 // parameter.type)
@@ -131,7 +131,7 @@ public class IPWriteService : BaseService, IIPWriteService
 
                 status = result;
             }
-            else if (parameter.ParameterDataType == ParameterDataType.Int)
+            else if (parameter.ParameterDataType == ParameterDataType.Binary)
             {
                 // Int parameters must parse as a whole number, otherwise the task throws and its
                 // retries are used.

@@ -1,4 +1,5 @@
 using RenneZa.Core.App.Services;
+using RenneZa.Device.App.ViewModels;
 using RenneZa.Device.Common;
 
 namespace RenneZa.Device.App.Services;

@@ -46,7 +46,7 @@ namespace RenneZa.Device.App.Services;
                     {
                         _lastWindowState = window.WindowState;
                         window.WindowState = WindowState.FullScreen;
-                        Ioc.Default.GetRequiredService<INotificationService>().ShowNotification("Fullscreen Mode","To exit fullscreen mode press F11 key again");
+                        Ioc.Default.GetRequiredService<INotificationService>().NotifyInformational("Fullscreen Mode","To exit fullscreen mode press F11 key again");
                     }
                     else if(window != null && window.WindowState == WindowState.FullScreen)
                     {

@@ -1,6 +1,7 @@
 using RenneZa.Device.App.Dto;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.ViewModels;
+using RenneZa.Device.Common;
 
 namespace RenneZa.Device.App.Services;
 
@@ -44,8 +45,8 @@ public class OfflineMigrationService(
         {
             var model = deviceModel;
             var offlineValues = await deviceParameterService.GetOfflineParametersFromOnlineDevice(
-                deviceModel.Device, 
-                context: null
+                (ISupportedDevice)deviceModel.Device, 
+                filter: null
             );
             
             return (model, offlineValues);

@@ -207,7 +207,7 @@ public class PhoneNumberService(
         var streams = tasks.Select(x => x.Result).ToList();
 
         return CreateAggregateProgressSession(streams, null,
-            callback: (tuple) => { return "Uploading Phone Numbers and Dial Codes"; });
+            messageUpdateFormat: (tuple) => { return "Uploading Phone Numbers and Dial Codes"; });
     }
 
     private async Task<ProgressTaskStream> GetTaskStreamForDevice(DevicePhoneEntryModel deviceModel)

@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using RenneZa.Core.App.Services;
-using RenneZa.Core.Updates;
+using RenneZa.Device.App.ViewModels;
 using RenneZa.Device.Common;
 using RenneZa.Device.MK64;
 

@@ -21,7 +21,7 @@ public interface IMultiParameterValidator
     /// This returns null if there are no errors detected, otherwise returns an error
     /// A callback is passed in that requests a parameter from the device based on a name
     /// </summary>
-    Task<MultiParameterError?> GetError(string name, Func<string, Task<(bool isSuccess, string value)>> parameterRequester);
+    Task<MultiParameterError?> GetError(string name, Func<string, Task<(bool exists, string value)>> parameterRequester);
 
     /// <summary>
     /// Lists the other parameters that share a rule with the named one, so they can be checked

@@ -1,6 +1,7 @@
-namespace RenneZa.Core.App.Extensions;
+// The namespace the list view models import this from (BaseListViewModel.cs); 003 adds to it.
+namespace RenneZa.Device.App.Extensions;
 
-public static class EnumerableExtensions
+public static class ForEachExtensions
 {
     public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
     {

@@ -1,0 +1,7 @@
+namespace RenneZa.Device.App.Enums;
+
+public enum DeviceFamilyType
+{
+    E32,
+    MK64
+}
