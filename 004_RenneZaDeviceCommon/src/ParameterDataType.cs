@@ -11,5 +11,6 @@ public enum ParameterDataType
     Unknown,
     IpAddress,
     Numeric,
-    NonVolatile
+    NonVolatile,
+    HexOrBinary
 }

@@ -15,3 +15,11 @@ public class IpRebootedMessage(string ipAddress) : ValueChangedMessage<string>(i
 
 /// <summary>A device went online, offline or changed its connection.</summary>
 public class DeviceConnectionStatusChangedMessage;
+
+/// <summary>An option whose NotifyOnChanged names this text was chosen (true) or left (false).</summary>
+public class ParameterOptionChangedMessage((string NotifyOnChanged, bool IsSelected) value)
+    : ValueChangedMessage<(string NotifyOnChanged, bool IsSelected)>(value);
+
+/// <summary>A call priority was set; linked priorities (listening on Value.Item2) follow it.</summary>
+public class MatchingPriorityOverrideMessage(ViewModels.PriorityOptionParameterViewModel source, string notifyOnChanged)
+    : ValueChangedMessage<(ViewModels.PriorityOptionParameterViewModel, string)>((source, notifyOnChanged));

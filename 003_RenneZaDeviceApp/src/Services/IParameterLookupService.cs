@@ -27,7 +27,7 @@ public interface IParameterLookupService
     /// Registers the cache from DeviceCommunicationViewModel.
     /// Should be called once when the cache is populated.
     /// </summary>
-    void RegisterCache(Dictionary<(string Fqn, DeviceModel Device), BaseParameterViewModel> cache);
+    void RegisterCache(Dictionary<(string fqn, DeviceModel device), BaseParameterViewModel> cache);
 
     /// <summary>
     /// Clears the registered cache. Should be called when cache is cleared.

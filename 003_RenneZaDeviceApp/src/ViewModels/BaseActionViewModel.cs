@@ -1,8 +1,8 @@
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using RenneZa.Device.App.Models;
-using RenneZa.WPF.ViewModels;
-using RenneZa.WPF.Windows;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.Common;
 
 namespace RenneZa.Device.App.ViewModels;
 
@@ -10,8 +10,58 @@ namespace RenneZa.Device.App.ViewModels;
 /// This base class gives an action page one execute command plus a shared set of result fields that
 /// the view binds to.
 /// </summary>
-public abstract class BaseActionViewModel : VikingViewModel<MainWindow, DeviceModel, MainWindowViewModel>
+public abstract class BaseActionViewModel : BaseParameterViewModel
 {
+    protected BaseActionViewModel(IAppParameter parameter) : base(parameter)
+    {
+        Name = parameter.DisplayName;
+        Description = parameter.Description;
+    }
+
+    /// <summary>
+    /// The device a per-device instance runs on.
+    /// </summary>
+    public DeviceModel? Device { get; set; }
+
+    public IParameterLookupService? ParameterLookup { get; set; }
+
+    public abstract Task ExecuteAsync(DeviceModel device);
+
+    public virtual BaseActionViewModel CreatePerDeviceInstance(DeviceModel device) => this;
+
+    /// <summary>
+    /// The parameters whose values the action reads.
+    /// </summary>
+    protected virtual IEnumerable<string> GetWatchedParameterFqns() => [];
+
+    protected virtual (string OverallResult, string DetailedReport) GetAggregateResult(
+        List<(BaseActionViewModel Action, DeviceModel Device, bool IsSuccess, string Result)> results)
+    {
+        var failed = results.Count(x => !x.IsSuccess);
+        var report = string.Join("\n", results.Select(x => $"{x.Device.DisplayName}: {x.Result}"));
+        return (failed == 0 ? "Done" : $"{failed} failed", report);
+    }
+
+    public void ClearResult()
+    {
+        HasResult = false;
+        ResultIsError = false;
+        ResultText = null;
+        ResultToolTip = null;
+    }
+
+    public void SetResult(string result, bool isError, string? detailedResult = null)
+    {
+        HasResult = true;
+        ResultIsError = isError;
+        ResultText = result;
+        ResultToolTip = detailedResult;
+    }
+
+    /// <summary>
+    /// Actions hold no value to export.
+    /// </summary>
+    public override string? ExportValue() => null;
     #region ExecuteCommand
 
     /// <summary>
@@ -24,9 +74,37 @@ public abstract class BaseActionViewModel : VikingViewModel<MainWindow, DeviceMo
     Task Execute(object? parameter) => OnExecute(parameter);
 
     /// <summary>
-    /// The default does nothing and completes at once. Subclasses override it to do the real work.
+    /// Runs on the instance's own device, or, given devices, on a per-device instance of each and
+    /// reports the aggregate.
     /// </summary>
-    protected virtual async Task OnExecute(object? parameter) {}
+    protected virtual async Task OnExecute(object? parameter)
+    {
+        IsExecuting = true;
+        try
+        {
+            if (parameter is not IEnumerable<DeviceModel> devices)
+            {
+                if (Device is not null)
+                    await ExecuteAsync(Device);
+                return;
+            }
+
+            var results = new List<(BaseActionViewModel Action, DeviceModel Device, bool IsSuccess, string Result)>();
+            foreach (var device in devices)
+            {
+                var action = CreatePerDeviceInstance(device);
+                await action.ExecuteAsync(device);
+                results.Add((action, device, !action.ResultIsError, action.ResultText ?? string.Empty));
+            }
+
+            var (overall, report) = GetAggregateResult(results);
+            SetResult(overall, results.Any(x => !x.IsSuccess), report);
+        }
+        finally
+        {
+            IsExecuting = false;
+        }
+    }
     protected virtual void OnCancel() { }
     #endregion
 

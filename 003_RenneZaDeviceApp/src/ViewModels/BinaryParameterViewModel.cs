@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using RenneZa.Device.App.Extensions;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.Common;
@@ -35,11 +36,11 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
         // text can be shorter than the stored block.
         var buffer = CalculateByteArrayFromLocalOptions();
 
-        switch (Parameter is FirmwareParameter wp ? wp.ParameterDataType : ParameterDataType.NotSet1)
+        switch (Parameter is FirmwareParameter wp ? wp.ParameterDataType : ParameterDataType.Unknown)
         {
-            case ParameterDataType.String1:
+            case ParameterDataType.Ascii:
                 return System.Text.Encoding.ASCII.GetString(buffer);
-            case ParameterDataType.Number4:
+            case ParameterDataType.Binary:
                 // BitConverter.ToUInt32 needs at least 4 bytes; flags only up to bit 15 give a
                 // 2-byte buffer, padded here with zeros. Bytes past the fourth are ignored.
                 if (buffer.Length < 4)
@@ -159,9 +160,9 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
                 
             var buffer = CalculateByteArrayFromLocalOptions();
 
-            switch (Parameter is FirmwareParameter wp ? wp.ParameterDataType : ParameterDataType.NotSet1)
+            switch (Parameter is FirmwareParameter wp ? wp.ParameterDataType : ParameterDataType.Unknown)
             {
-                case ParameterDataType.String1:
+                case ParameterDataType.Ascii:
                     {
                         // Pads the flag bytes to the full block; throws if MemoryBlockSize is null
                         // or smaller than the buffer.
@@ -178,7 +179,7 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
                         Value = System.Text.Encoding.ASCII.GetString(fill);
                     }
                     break;
-                case ParameterDataType.Number4:
+                case ParameterDataType.Binary:
                     // Unlike export, a buffer longer than 4 bytes is also replaced by a zero one,
                     // so such flags produce 0.
                     if (buffer.Length != 4)
@@ -190,7 +191,7 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
                     Value = BitConverter.ToUInt32(buffer);
                     break;
                 default:
-                    // Only String1 and Number4 are supported; any other type, or a non-firmware
+                    // Only Ascii and Binary are supported; any other type, or a non-firmware
                     // parameter, throws while a check box is toggled.
                     throw new Exception("Unexpected state for binary view.");
             }
@@ -220,9 +221,9 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
         try
         {
             var parameter = Parameter as FirmwareParameter;
-            switch (parameter == null ? ParameterDataType.NotSet1 : parameter.ParameterDataType)
+            switch (parameter == null ? ParameterDataType.Unknown : parameter.ParameterDataType)
             {
-                case ParameterDataType.String1: 
+                case ParameterDataType.Ascii: 
                     {
                         var buffer = System.Text.Encoding.ASCII.GetBytes(Value?.ToString() ?? string.Empty);
                         var bitOptions = Options!
@@ -250,7 +251,7 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
                         _selectAllOption.IsEnabled = bitOptions.All(x => x.IsEnabled);
                         break;
                     }
-                case ParameterDataType.Number4: {
+                case ParameterDataType.Binary: {
                         // An unparsable value leaves val at 0, clearing every option; values above
                         // int.MaxValue are not parsed either.
                         int.TryParse(Value.ToString(), out var val);

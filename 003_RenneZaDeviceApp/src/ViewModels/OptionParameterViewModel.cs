@@ -163,7 +163,7 @@ public partial class OptionParameterViewModel : SingleParameterViewModel
         // converted.
         SelectedItem = Options!.FirstOrDefault(x => x.Values.Select((value, index) =>
             {
-                if (Parameter.Parameters[index].ParameterDataType == ParameterDataType.Boolean)
+                if (Parameter.Parameters[index].ParameterDataType == ParameterDataType.Bool)
                 {
                     return int.TryParse(value, out int integerValue) ? integerValue == 0 ? bool.FalseString : bool.TrueString : bool.Parse(value).ToString();
                 }

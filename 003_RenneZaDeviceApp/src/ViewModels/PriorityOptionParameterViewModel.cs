@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using RenneZa.Device.App.Extensions;
 using RenneZa.Device.App.Helpers;
 using RenneZa.Device.App.Messages;
-using RenneZa.Device.App.Parameters;
 using RenneZa.Device.Common;
 
 
