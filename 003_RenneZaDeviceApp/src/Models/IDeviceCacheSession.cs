@@ -11,7 +11,7 @@ public interface IDeviceCacheSession
 
     IEnumerable<DeviceModel> AllDevices { get; }
     /// <summary>
-    /// Each entry pairs an IP address with a username for a device that is rebooting.
+    /// Each entry pairs the MAC and the IP address of a device that is rebooting.
     /// </summary>
-    List<(string ipAddress, string username)> RebootingList { get; set; }
+    List<(string MacAddress, string IpAddress)> RebootingList { get; set; }
 }
