@@ -2,8 +2,9 @@
 // answers as the unit's middleware and PIC do, from its own state: the log in, identity and ASD text
 // commands ("XX" / "XX=value" answered "XX[value]" or "ER[..]"), the PIC frames ("TS <LEN> <CMD><SEC><payload><CHK>",
 // LEN, checksum and security bytes checked, answered "ND[S <LEN> <code><data>]"), the EE, RAM and external
-// flash, the test cells that turn a written 0x55 into a result, four BLE bonds, announcements ("GA[..]")
-// and reboot (the link drops and comes back). The protocol values are those of RenneZa.Device.MK64.
+// flash, the test cells that turn a written 0x55 into a result, four BLE bonds, announcements ("GA[..]"),
+// reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). The protocol
+// values are those of RenneZa.Device.MK64.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -12,14 +13,14 @@ using RenneZa.Device.MK64;
 
 namespace DeviceStandIn;
 
-public sealed class StandInDevice
+public sealed partial class StandInDevice
 {
     public required string Name { get; init; }
     public required string Family { get; init; }
     public required string Mac { get; init; }
-    public required string FirmwareName { get; init; }
-    public string FirmwareVersion { get; init; } = "1.52";
-    public string MiddlewareVersion { get; init; } = "6.2.1";
+    public required string FirmwareName { get; set; }
+    public string FirmwareVersion { get; set; } = "1.52";
+    public string MiddlewareVersion { get; set; } = "6.2.1";
     public required byte ProductCode { get; init; }
     public required IPAddress Address { get; init; }
     public int Port { get; private set; }
@@ -57,6 +58,7 @@ public sealed class StandInDevice
         ResetIpSettings();
         _saved = new Dictionary<string, string>(Settings);
         ResetRam();
+        WriteIdentityTable();
     }
 
     public void Start(int port = Mk64CommunicationService.DevicePort)
@@ -148,10 +150,17 @@ public sealed class StandInDevice
                 var count = await stream.ReadAsync(chunk).ConfigureAwait(false);
                 if (count == 0) break;
                 buffer.AddRange(chunk.Take(count));
-                while (!session.IsClosing && TakeRequest(buffer) is { } request)
+                while (!session.IsClosing)
                 {
                     byte[]? reply;
-                    lock (_sync)
+                    if (session.Upload is { IsComplete: false } upload)
+                    {
+                        // The IP image comes as raw bytes; each block received is acknowledged.
+                        if (!upload.Take(buffer)) break;
+                        reply = Text($"{Mk64CommunicationService.MiddlewareUploadDataCommand}[{upload.Image.Count:X}]\n");
+                    }
+                    else if (TakeRequest(buffer) is not { } request) break;
+                    else lock (_sync)
                     {
                         try
                         {
@@ -248,6 +257,10 @@ public sealed class StandInDevice
                 return Text(Reply(value));
             case "AU" or "AP":
                 return Text($"ER[{command}]\n");
+            case Mk64CommunicationService.MiddlewareUploadBeginCommand when value != null:
+                return BeginUpload(session, value) ? Text(Reply(value.Split(' ')[0])) : Text($"ER[{command}]\n");
+            case Mk64CommunicationService.MiddlewareUploadEndCommand when value == "1":
+                return EndUpload(session) is { } version ? Text(Reply(version)) : Text($"ER[{command}]\n");
         }
 
         if (value != null)
@@ -276,7 +289,10 @@ public sealed class StandInDevice
         if (!body.Slice(1, 6).SequenceEqual(security)) return Text("ER[SEC]\n");
 
         var payload = body[7..^1].ToArray();
-        var data = (PICCommands)body[0] switch
+        var data = IsInBootloader && (PICCommands)body[0] is not (PICCommands.FirmwareUpdateStart or PICCommands.FirmwareWriteBlock
+            or PICCommands.FirmwareBlockRead or PICCommands.FirmwareRestart)
+            ? Data(PICCommandResponses.BootloaderError)
+            : (PICCommands)body[0] switch
         {
             PICCommands.NonceRequest => Data(PICCommandResponses.IntEEData, session.Nonce = (byte)Random.Shared.Next(1, 256)),
             PICCommands.RAMRead => Data(PICCommandResponses.RAMData, RAM[payload[0] | payload[1] << 8]),
@@ -289,6 +305,10 @@ public sealed class StandInDevice
             PICCommands.FlashInit when IsPattern(payload, 0x99, 0x66) => Ok(() => Array.Clear(Flash)),
             PICCommands.NonceCommand => NonceCommand(session, payload),
             PICCommands.BLEPassthrough => Ble(session, payload),
+            PICCommands.FirmwareUpdateStart when IsPattern(payload, 0x55, 0xAA) => Ok(() => IsInBootloader = true),
+            PICCommands.FirmwareWriteBlock => WriteProgramBlock(payload),
+            PICCommands.FirmwareBlockRead => ReadProgramBlock(payload),
+            PICCommands.FirmwareRestart when IsPattern(payload, 0x55, 0xAA) => RestartFirmware(session),
             _ => null,
         };
         if (data == null) return Text($"ER[{body[0]:X2}]\n");
@@ -418,6 +438,7 @@ public sealed class StandInDevice
         public byte Nonce { get; set; }
         public bool IsClosing { get; set; }
         public bool RebootAfterReply { get; set; }
+        public Upload? Upload { get; set; }
 
         public void Send(byte[] bytes)
         {

@@ -23,7 +23,7 @@ public sealed class StandInUnits : IDisposable
 public sealed class StandInCollection : ICollectionFixture<StandInUnits>;
 
 [Collection(nameof(StandInUnits))]
-public class Mk64LinkTests(StandInUnits units)
+public partial class Mk64LinkTests(StandInUnits units)
 {
     // What the stand-in host gives its units 1 and 2.
     private static readonly (string User, string Password, string Code)[] Credentials =
