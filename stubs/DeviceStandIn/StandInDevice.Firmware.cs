@@ -2,10 +2,14 @@
 // block, 0xA5 read back, 0xAF restart; a refusal is the bootloader error 0x58) writes the program memory, and
 // after the restart the firmware name and version are read from the identity table there (RETLW words of
 // "<name> V<version>" at 0x3FA0). The middleware takes an IP image over the link (UB / raw blocks acknowledged
-// with UD / UE). An image starts with the line "MK64 R<x.y.z>", its version.
+// with UD / UE) or, for "BG <host> <port hex>", pulls the newest one itself from a firmware server
+// (FirmwareServer) on a loopback address. An image starts with the line "MK64 R<x.y.z>", its version.
 using System.Globalization;
+using System.IO.Compression;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using RenneZa.Device.MK64;
 
 namespace DeviceStandIn;
@@ -92,6 +96,53 @@ public sealed partial class StandInDevice
         if (header.Length != 2 || header[0] != "MK64" || !header[1].StartsWith('R') || !Version.TryParse(header[1][1..], out _)) return null;
         MiddlewareVersion = header[1][1..];
         return MiddlewareVersion;
+    }
+
+    /// <summary>"BG &lt;host&gt; &lt;port hex&gt;": the host must be a loopback address; the pull runs after the answer.</summary>
+    private bool PullMiddleware(string value)
+    {
+        var parts = value.Split(' ');
+        if (parts.Length != 2 || !IPAddress.TryParse(parts[0], out var host) || !IPAddress.IsLoopback(host) ||
+            !int.TryParse(parts[1], NumberStyles.HexNumber, null, out var port))
+        {
+            return false;
+        }
+        _ = PullAsync(new UriBuilder("http", host.ToString(), port).Uri);
+        return true;
+    }
+
+    /// <summary>Fetches the newest IP image ("Compressed") of the server's index, installs it and restarts; on any failure the unit stays as it is.</summary>
+    private async Task PullAsync(Uri server)
+    {
+        try
+        {
+            using var http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = server, Timeout = TimeSpan.FromSeconds(30) };
+            using var index = JsonDocument.Parse(await http.GetStringAsync("index.json").ConfigureAwait(false));
+            var newest = index.RootElement.EnumerateArray()
+                .Where(x => x.GetProperty("FirmwareType").GetString() == FirmwareServer.IpImageType)
+                .MaxBy(x => Version.Parse(x.GetProperty("FirmwareVersion").GetString()!.TrimStart('R')));
+            var file = await http.GetByteArrayAsync("files/" + Uri.EscapeDataString(newest.GetProperty("FirmwareFile").GetString()!)).ConfigureAwait(false);
+            lock (_sync)
+            {
+                if (Install(Unzip(file)) == null) throw new InvalidDataException("not an IP image");
+            }
+            await RebootAsync().ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine($"{Name}: remote upgrade from {server} failed: {e.Message}");
+        }
+    }
+
+    /// <summary>The .bin inside an .MBARX zip; any other file as it is.</summary>
+    private static byte[] Unzip(byte[] file)
+    {
+        if (!file.AsSpan().StartsWith("PK\x03\x04"u8)) return file;
+        using var archive = new ZipArchive(new MemoryStream(file));
+        var entry = archive.Entries.First(x => x.Name.EndsWith(".bin", StringComparison.OrdinalIgnoreCase));
+        using var image = new MemoryStream();
+        using (var stream = entry.Open()) stream.CopyTo(image);
+        return image.ToArray();
     }
 
     /// <summary>An IP image coming over one link: its length and SHA-256 as announced, and the bytes so far.</summary>

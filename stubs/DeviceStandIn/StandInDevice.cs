@@ -261,6 +261,8 @@ public sealed partial class StandInDevice
                 return BeginUpload(session, value) ? Text(Reply(value.Split(' ')[0])) : Text($"ER[{command}]\n");
             case Mk64CommunicationService.MiddlewareUploadEndCommand when value == "1":
                 return EndUpload(session) is { } version ? Text(Reply(version)) : Text($"ER[{command}]\n");
+            case "BG" when value != null:
+                return PullMiddleware(value) ? Text(Reply(value)) : Text($"ER[{command}]\n");
         }
 
         if (value != null)

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Net;
 using System.Text;
 using DeviceStandIn;
 using RenneZa.Device.Common;
@@ -110,5 +111,25 @@ public partial class Mk64LinkTests
         var error = await Assert.ThrowsAsync<ASDCommandFailureException>(() => _service.EndMiddlewareUpgrade(device));
         Assert.Equal("The unit refused the IP firmware: ER[UE]", error.Message);
         await _service.Disconnect(device);
+    }
+
+    [Fact]
+    public async Task ARemoteUpgradePullsTheNewestIpImageFromTheFirmwareServer()
+    {
+        var folder = Directory.CreateTempSubdirectory();
+        await File.WriteAllBytesAsync(Path.Combine(folder.FullName, "MK64-R6.4.0-.MBARX"), Mbarx("MK64-R6.4.0-.bin", "6.4.0"), TestContext.Current.CancellationToken);
+        await File.WriteAllBytesAsync(Path.Combine(folder.FullName, "MK64-R6.10.0-.MBARX"), Mbarx("MK64-R6.10.0-.bin", "6.10.0"), TestContext.Current.CancellationToken);
+        using var server = new FirmwareServer(folder.FullName, new IPEndPoint(IPAddress.Loopback, 0));
+        var device = await Connected(1);
+        var dropped = new TaskCompletionSource();
+        device.DeviceSocket!.OnAnnouncementReceived += status => { if (status == AnnouncementStatus.Disconnected) dropped.TrySetResult(); };
+
+        await _service.TriggerRemoteFirmwareUpgrade(device, "127.0.0.1", server.Endpoint.Port);
+        await dropped.Task.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken);
+
+        device = await Connected(1);
+        Assert.Equal("6.10.0", device.MiddlewareVersion);
+        await _service.Disconnect(device);
+        folder.Delete(true);
     }
 }
