@@ -3,6 +3,7 @@ using AsyncImageLoader.Loaders;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Styling;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using RenneZa.Core.App.Extensions;
@@ -10,9 +11,13 @@ using RenneZa.Core.App.Models;
 using RenneZa.Core.App.Services;
 using RenneZa.Core.App.ViewModels;
 using RenneZa.Core.App.Views;
+using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
+using RenneZa.Device.App.Validator;
 using RenneZa.Device.App.ViewModels;
 using RenneZa.Device.App.Views;
+using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
 
 namespace RenneZa.Device.App;
 
@@ -36,11 +41,48 @@ public partial class App : Application
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            desktop.MainWindow = CreateMainWindow();
+            // The start-up jobs run behind the splash window; the main window replaces it once
+            // they are done.
+            var splash = Services.GetRequiredService<SplashScreenViewModel>();
+            var splashWindow = new SplashScreenWindow { DataContext = splash };
+            desktop.MainWindow = splashWindow;
+            AddStartupJobs(splash);
+            splash.AddJob(() =>
+            {
+                desktop.MainWindow = CreateMainWindow();
+                desktop.MainWindow.Show();
+                splashWindow.Close();
+                return Task.CompletedTask;
+            });
+            splashWindow.Opened += (_, _) => splash.RunJobs();
         }
 
         base.OnFrameworkInitializationCompleted();
     }
+
+    private void AddStartupJobs(SplashScreenViewModel splash)
+    {
+        splash.AddJob(() => Services.GetRequiredService<ILicenseSession>().StartSession());
+        splash.AddJob(async () =>
+        {
+            splash.Message = "Loading settings...";
+            var settings = await Services.GetRequiredService<IApplicationSettingsService>().GetApplicationSettings();
+            RequestedThemeVariant = new[] { ThemeVariant.Default, ThemeVariant.Light, ThemeVariant.Dark }
+                .FirstOrDefault(x => x.ToString() == settings.SelectedTheme) ?? RequestedThemeVariant;
+        });
+        splash.AddJob(() =>
+        {
+            splash.Message = "Looking for devices...";
+            Services.GetRequiredService<IDeviceWatchService>();
+            Services.GetRequiredService<IDiscoveredDeviceSession>().StartDiscovery(DiscoveryScanSeconds);
+            return Task.CompletedTask;
+        });
+    }
+
+    /// <summary>
+    /// How long one round of the continuous mDNS scan listens.
+    /// </summary>
+    private const int DiscoveryScanSeconds = 10;
 
     /// <summary>
     /// The main window with its view model, registered for notifications and loading.
@@ -66,6 +108,68 @@ public partial class App : Application
         services.AddSingleton<ICompanyService, CompanyService>();
         services.AddSingleton<ILogoProvider, ManagerLogoProvider>();
 
+        // The device layer.
+        services.AddSingleton<Mk64CommunicationService>();
+        services.AddSingleton<IMk64CommunicationService>(x => x.GetRequiredService<Mk64CommunicationService>());
+        services.AddSingleton<IMK64FirmwareUpgradeService>(x => x.GetRequiredService<Mk64CommunicationService>());
+        services.AddSingleton<IRC4AValidator, RC4AValidator>();
+        services.AddSingleton<IXSeriesValidator, XSeriesValidator>();
+        services.AddSingleton<IZSeriesValidator, ZSeriesValidator>();
+        services.AddSingleton<IDeviceDiscovery, DeviceDiscovery>();
+        services.AddSingleton<IUDPDiscoveryService, UDPDiscoveryService>();
+        services.AddSingleton<IIPRangeService, IPRangeService>();
+        services.AddSingleton<IRandomPasswordService, RandomPasswordService>();
+
+        // Sessions.
+        services.AddSingleton<IDiscoveredDeviceSession, DiscoveredDeviceSession>();
+        services.AddSingleton<IConnectedDeviceSession, ConnectedDeviceSession>();
+        services.AddSingleton<IDeviceCacheSession, DeviceCacheSession>();
+        services.AddSingleton<ICurrentProjectSession, CurrentProjectSession>();
+        services.AddSingleton<ILicenseSession, LicenseSession>();
+        services.AddSingleton<IUpdateSession, UpdateSession>();
+
+        // The application's services.
+        services.AddSingleton<IAppDetailService, AppDetailService>();
+        services.AddSingleton<IApplicationSettingsService, ApplicationSettingService>();
+        services.AddSingleton<IAvailableIPAddressService, AvailableIPAddressService>();
+        services.AddSingleton<ICredentialService, CredentialService>();
+        services.AddSingleton<ICsvParameterService, CsvParameterService>();
+        services.AddSingleton<IDebugService, DebugService>();
+        services.AddSingleton<IDeviceAudioService, DeviceAudioService>();
+        services.AddSingleton<IDeviceConnectionCoordinator, DeviceConnectionCoordinator>();
+        services.AddSingleton<IDeviceCredentialService, DeviceCredentialService>();
+        services.AddSingleton<IDeviceParameterListService, DeviceParameterListService>();
+        services.AddSingleton<IDeviceParameterService, DeviceParameterService>();
+        services.AddSingleton<IDeviceWatchService, DeviceWatchService>();
+        services.AddSingleton<IDiagnosticService, DiagnosticService>();
+        services.AddSingleton<IEntryCodeCsvService, EntryCodeCsvService>();
+        services.AddSingleton<IEntryCodeService, EntryCodeService>();
+        services.AddSingleton<IEulaAssetService, EulaAssetService>();
+        services.AddSingleton<IEventLogCsvService, EventLogCsvService>();
+        services.AddSingleton<IEventLogService, EventLogService>();
+        services.AddSingleton<IFactoryResetService, FactoryResetService>();
+        services.AddSingleton<IGenericDeviceCommunicationService, GenericDeviceCommunicationService>();
+        services.AddSingleton<IHelpMarkdownService, HelpMarkdownService>();
+        services.AddSingleton<ILogService, LogService>();
+        services.AddSingleton<IManualDeviceEntryService, ManualDeviceEntryService>();
+        services.AddSingleton<IMasterPasswordService, MasterPasswordService>();
+        services.AddSingleton<IMultiParameterValidator, MultiParameterValidator>();
+        services.AddSingleton<IOfflineDeviceService, OfflineDeviceService>();
+        services.AddSingleton<IOfflineMigrationService, OfflineMigrationService>();
+        services.AddSingleton<IParameterLookupService, ParameterLookupService>();
+        services.AddSingleton<IPhoneNumberCsvService, PhoneNumberCsvService>();
+        services.AddSingleton<IPhoneNumberWithoutDialCodeCsvService, PhoneNumberWithoutDialCodeCsvService>();
+        services.AddSingleton<IPhoneNumberService, PhoneNumberService>();
+        services.AddSingleton<IPingService, PingService>();
+        services.AddSingleton<IProductService, ProductService>();
+        services.AddSingleton<IProjectKeyService, ProjectKeyService>();
+        services.AddSingleton<IProjectService, ProjectService>();
+        services.AddSingleton<IProjectSummaryService, ProjectSummaryService>();
+        services.AddSingleton<ITagService, TagService>();
+        services.AddSingleton<IUpdateService, UpdateService>();
+        services.AddSingleton<IViewAuthorizationService, ViewAuthorizationService>();
+        services.AddSingleton<IWirelessRemoteService, WirelessRemoteService>();
+
         services.AddTransient<ProgressBarModel>();
         services.AddTransient<AggregateProgressBarModel>();
         services.AddTransient<ProgressBarViewModel>();
@@ -75,6 +179,7 @@ public partial class App : Application
         services.AddTransient<ProgressBarListView>();
         services.AddTransient<CollapsibleProgressView>();
 
+        services.AddTransient<SplashScreenViewModel>();
         services.AddTransient<MainWindow>();
         services.AddTransient<MainWindowViewModel>();
 

@@ -7,6 +7,8 @@ using RenneZa.Device.App;
 [assembly: AvaloniaTestApplication(typeof(RenneZa.Tests.TestApp))]
 // One App for all tests, as in the program: its composition root configures Ioc.Default once.
 [assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+// Tests that open windows share the one App, so they take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RenneZa.Tests;
 
@@ -20,6 +22,16 @@ public class TestApp : App
 
     public override void RegisterServices()
     {
+        // Every target the program sends to is on this machine (stand-in tests may have set theirs).
+        foreach (var (name, value) in new[]
+                 {
+                     ("RENNEZA_MDNS_ENDPOINT", "127.0.0.1:15353"), ("RENNEZA_UDP_DISCOVERY_ENDPOINT", "127.0.0.1:30303"),
+                     ("RENNEZA_FIRMWARE_SERVER", "http://127.0.0.1:55599/")
+                 })
+        {
+            if (Environment.GetEnvironmentVariable(name) is null)
+                Environment.SetEnvironmentVariable(name, value);
+        }
         var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         // What starting the lifetime does first: it begins to keep the list of open windows.
         typeof(ClassicDesktopStyleApplicationLifetime)

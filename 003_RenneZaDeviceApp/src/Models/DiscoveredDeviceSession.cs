@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.NetworkInformation;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 using NLog;
 using RenneZa.Core.App.Extensions;
@@ -13,12 +14,45 @@ public class DiscoveredDeviceSession : UnconnectedDeviceSession, IDiscoveredDevi
     private const int PingInterval = 10000;
     private Logger _logger = LogManager.GetCurrentClassLogger();
 
-    public DiscoveredDeviceSession()
+    private readonly IDeviceDiscovery _deviceDiscovery;
+
+    public DiscoveredDeviceSession(IDeviceDiscovery deviceDiscovery)
     {
+       _deviceDiscovery = deviceDiscovery;
+       _deviceDiscovery.DeviceDiscovered += OnDeviceDiscovered;
        // Not awaited, so construction returns at once and the loop runs for the object's whole
        // lifetime with no way to stop it.
        this.StartPinger() .FireAndForget();
     }
+
+    /// <summary>
+    /// Starts the continuous mDNS scan; each device it finds lands in UnconnectedDevices.
+    /// </summary>
+    public void StartDiscovery(int scanSeconds) => _deviceDiscovery.StartDiscoveryScanner(scanSeconds);
+
+    /// <summary>
+    /// A device found again (by MAC) is updated in place and counts as online.
+    /// </summary>
+    public void OnDeviceDiscovered(object? sender, DiscoveredDeviceEventArgs e) => Dispatcher.UIThread.Post(() =>
+    {
+        var device = e.Device!;
+        var known = UnconnectedDevices.FirstOrDefault(x => x.MacAddress == device.MACAddress);
+        if (known is null)
+        {
+            known = new DeviceModel(device);
+            UnconnectedDevices.Add(known);
+        }
+        else if (known.Device is not ISupportedDevice)
+        {
+            known.Device = device;
+            known.IpAddress = device.IPAddress;
+            known.DisplayName = device.DisplayName;
+        }
+
+        known.LastNetworkDate = DateTime.Now;
+        known.IsOnline = true;
+        StrongReferenceMessenger.Default.Send(new DeviceConnectionStatusChangedMessage());
+    });
 
     private async Task StartPinger()
     {

@@ -9,4 +9,7 @@ public partial class UnconnectedDeviceSession : ObservableObject, IUnconnectedDe
     private AvaloniaList<DeviceModel> _unconnectedDevices = [];
 }
 
-public interface IDiscoveredDeviceSession : IUnconnectedDeviceSession;
+public interface IDiscoveredDeviceSession : IUnconnectedDeviceSession
+{
+    void StartDiscovery(int scanSeconds);
+}

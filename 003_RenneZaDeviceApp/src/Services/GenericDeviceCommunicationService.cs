@@ -112,6 +112,10 @@ namespace RenneZa.Device.App.Services
                     return supportedDevice;
                 case DiscoveredDevice discoveredDevice:
                     return ConvertToSupportedDeviceFamily(discoveredDevice);
+                // An entry made by IP address has no family until the unit reports it; it is reached
+                // over the MK64 link, whose log in refuses other platforms.
+                case ManualDeviceEntryModel { Family: null } manualDeviceEntryModel:
+                    return ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService).ConvertToDevice(manualDeviceEntryModel);
                 case ManualDeviceEntryModel manualDeviceEntryModel:
                     return ConvertToSupportedDeviceFamily(manualDeviceEntryModel);
             }
