@@ -150,6 +150,7 @@ public partial class App : Application
         services.AddSingleton<IFactoryResetService, FactoryResetService>();
         services.AddSingleton<IGenericDeviceCommunicationService, GenericDeviceCommunicationService>();
         services.AddSingleton<IHelpMarkdownService, HelpMarkdownService>();
+        services.AddSingleton<IKeyCredentialService, KeyCredentialService>();
         services.AddSingleton<ILogService, LogService>();
         services.AddSingleton<IManualDeviceEntryService, ManualDeviceEntryService>();
         services.AddSingleton<IMasterPasswordService, MasterPasswordService>();
@@ -180,6 +181,12 @@ public partial class App : Application
         services.AddTransient<CollapsibleProgressView>();
 
         services.AddTransient<SplashScreenViewModel>();
+        services.AddTransient<ChangeMasterPasswordWindow>();
+        services.AddTransient<ChangeMasterPasswordViewModel>();
+        services.AddTransient<CreateMasterPasswordWindow>();
+        services.AddTransient<CreateMasterPasswordViewModel>();
+        services.AddTransient<CredentialManagementLoginWindow>();
+        services.AddTransient<CredentialManagementLoginViewModel>();
         services.AddTransient<MainWindow>();
         services.AddTransient<MainWindowViewModel>();
 

@@ -54,6 +54,9 @@ public sealed partial class StandInDevice
         {
             ["AU"] = username, ["AP"] = password, ["UR"] = "", ["UX"] = "", ["VH"] = "F", ["TQ"] = "0", ["UO"] = "0",
             ["SP"] = "RXPG: DISABLED", ["CE"] = "0", ["GB"] = "0", ["GC"] = "0",
+            // The IP, VLAN and code settings of the program's parameter file (Assets/FirmwareParameters).
+            ["IM"] = "0", ["IA"] = Address.ToString(), ["IB"] = "255.0.0.0", ["IG"] = "127.0.0.1", ["IN"] = "127.0.0.1",
+            ["VE"] = "0", ["VI"] = "1", ["VA"] = "0", ["VS"] = "0", ["VR"] = "0", ["AC"] = "1234",
         };
         ResetIpSettings();
         _saved = new Dictionary<string, string>(Settings);

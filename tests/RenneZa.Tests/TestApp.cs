@@ -22,6 +22,8 @@ public class TestApp : App
 
     public override void RegisterServices()
     {
+        // The program's app-data folder (under ApplicationData) is a fresh one for each test run.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("renneza-tests").FullName);
         // Every target the program sends to is on this machine (stand-in tests may have set theirs).
         foreach (var (name, value) in new[]
                  {

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm.ComponentModel;
 using RenneZa.Device.App.Extensions;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.Common;
