@@ -77,6 +77,12 @@ public partial class App : Application
             Services.GetRequiredService<IDiscoveredDeviceSession>().StartDiscovery(DiscoveryScanSeconds);
             return Task.CompletedTask;
         });
+        splash.AddJob(async () =>
+        {
+            // A server that cannot be reached is only warned about (the index stays empty).
+            splash.Message = "Loading the firmware index...";
+            await Services.GetRequiredService<IDeviceFirmwareService>().GetOnlineFirmwareIndex();
+        });
     }
 
     /// <summary>
@@ -138,6 +144,7 @@ public partial class App : Application
         services.AddSingleton<IDeviceAudioService, DeviceAudioService>();
         services.AddSingleton<IDeviceConnectionCoordinator, DeviceConnectionCoordinator>();
         services.AddSingleton<IDeviceCredentialService, DeviceCredentialService>();
+        services.AddSingleton<IDeviceFirmwareService, DeviceFirmwareService>();
         services.AddSingleton<IDeviceParameterListService, DeviceParameterListService>();
         services.AddSingleton<IDeviceParameterService, DeviceParameterService>();
         services.AddSingleton<IDeviceWatchService, DeviceWatchService>();

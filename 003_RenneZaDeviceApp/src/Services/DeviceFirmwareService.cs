@@ -84,17 +84,17 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                     FileName = filename,
                     Version = fileInformation[2],
                     Name = fileInformation[1],
-                    Type = FirmwareType.Unit
+                    Type = FirmwareType.PIC
                 });
 
-            // A two-part "MK64-version" file is listed as the Mp3 entry with the fixed name MK64.
+            // A two-part "MK64-version" file is listed as the MK64 (IP image) entry with the fixed name MK64.
             if (fileInformation.Length == 2 && fileInformation[0] == "MK64")
                 firmwareInformations.Add(new FirmwareUpgradeInformation()
                 {
                     FileName = filename,
                     Version = fileInformation[1],
                     Name = "MK64",
-                    Type = FirmwareType.Mp3
+                    Type = FirmwareType.MK64
                 });
         }
 
@@ -132,12 +132,12 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                 return await File.ReadAllBytesAsync(firmwarePath);
             }
             
-            // Local and online entries are merged, and the first match after sorting by Version is
-            // downloaded. If no entry matches, First throws. If the online index was never loaded,
-            // only local entries are searched.
+            // Local and online entries are merged, and the entry of the requested version is
+            // downloaded; a local one would be the file read above. If no entry matches, First
+            // throws. If the online index was never loaded, only local entries are searched.
             var fileBytes = await FirmwareQuery.GetFileAsync((await GetOfflineFirmwareIndex()).FirmwareInformations
                 .Concat(OnlineFirmwareIndex?.FirmwareInformations.GetOrEmpty() ?? [])
-                .OrderByDescending(x => x.Version).Where(x => x.Name == firmwareUpgradeModel.DeviceModel.FirmwareName).First().FileName);
+                .Where(x => x.Version == firmwareUpgradeModel.FirmwareUpgradeModel.NewVersion).Where(x => x.Name == firmwareUpgradeModel.DeviceModel.FirmwareName).First().FileName);
 
             // The download is cached under "PIC-name-version", the same pattern
             // GetOfflineFirmwareIndex parses, so later upgrades read it from disk.
@@ -165,10 +165,11 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                 return await File.ReadAllBytesAsync(firmwarePath);
             }
             
-            // Any Mp3-type entry qualifies, whatever the device. First throws if none exists.
+            // Any MK64 (IP image) entry of the requested version qualifies, whatever the device.
+            // First throws if none exists.
             var fileBytes = await FirmwareQuery.GetFileAsync((await GetOfflineFirmwareIndex()).FirmwareInformations
                 .Concat(OnlineFirmwareIndex?.FirmwareInformations.GetOrEmpty() ?? [])
-                .OrderByDescending(x => x.Version).Where(x => x.Type == FirmwareType.Mp3).First().FileName);
+                .Where(x => x.Version == firmwareUpgradeModel.MiddlewareUpgradeModel.NewVersion).Where(x => x.Type == FirmwareType.MK64).First().FileName);
 
             await File.WriteAllBytesAsync(firmwarePath, fileBytes);
 
@@ -243,7 +244,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                         if (!customFirmwareName.StartsWith(':'))
                             throw new Exception("Product Type Mismatch, please use correct firmware only");
                     }
-                    else if (!devices.All(x => x.DeviceModel.ProductCode is <= 1 and not null))
+                    else if (!devices.All(x => x.DeviceModel.ProductCode is not null and <= 1))
                     {
                         throw new Exception(
                             "The device does not support this firmware, SR-IP and PB-3-IP do not support Multicast Receive (PG firmware) contact Northwind Technical Support");
@@ -277,7 +278,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                             "Unit Firmware" +
                             (devices.Count > 1 ? "s" : string.Empty);
 
-        return CreateAggregateProgressSession(progressSessions, calculateMessageFunc: (tuple) =>
+        return CreateAggregateProgressSession(progressSessions, messageUpdateFormat: (tuple) =>
         {
             var (current, total) = tuple;
             // Example: 3 of 8 tasks done gives 37.5%, rounded to two places with midpoint values
@@ -365,7 +366,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                 // chosen value. No reboot command is sent; only the resulting status is applied.
                 deviceModel.DeviceModel.ConnectAfterReboot = reconnectAfterReboot;
                 var deviceViewModel = deviceModel.DeviceModel;
-                deviceViewModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, sendCommand: false);
+                deviceViewModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, takeLock: false, sendCommand: false);
                 ReleaseLockIfTaken(deviceModel);
             });
         }
@@ -388,9 +389,9 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
     {
         // The remote paths upload nothing from this app and take no device lock. The device
         // fetches the firmware from the given server itself.
-        if (source is IpFirmwareSource.VikingOfficial or IpFirmwareSource.CustomUpgradeServer)
+        if (source is IpFirmwareSource.ZenvizoUpgradeServer or IpFirmwareSource.CustomUpgradeServer)
         {
-            if (source == IpFirmwareSource.VikingOfficial)
+            if (source == IpFirmwareSource.ZenvizoUpgradeServer)
             {
                 customServerUrl = "upgrades.example";
                 // The fixed official host and port override any custom values passed in.
@@ -410,7 +411,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                                      "device" +
                                      (devices.Count > 1 ? "s" : string.Empty);
 
-            return CreateAggregateProgressSession(remoteTriggerTasks, calculateMessageFunc: (tuple) =>
+            return CreateAggregateProgressSession(remoteTriggerTasks, messageUpdateFormat: (tuple) =>
             {
                 var (current, total) = tuple;
                 var progress = (decimal)current * 100.0m / total;
@@ -452,7 +453,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                                  "IP Firmware" +
                                  (devices.Count > 1 ? "s" : string.Empty);
 
-        return CreateAggregateProgressSession(uploadProgressSessions, calculateMessageFunc: (tuple) =>
+        return CreateAggregateProgressSession(uploadProgressSessions, messageUpdateFormat: (tuple) =>
         {
             var (current, total) = tuple;
             var progress = (decimal)current * 100.0m / total;
@@ -565,8 +566,9 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
 
         ProgressTask GetEndMiddlewareUpgradeTask(MK64Device device)
         {
-            // systemReset is false, so the finalize task below only records the reboot status.
-            return new ProgressTask(() => _firmwareUpgradeService.EndMiddlewareUpgrade(device, systemReset: false), 
+            // reboot is false, so the link stays open; the finalize task below closes it and
+            // records the reboot status.
+            return new ProgressTask(() => _firmwareUpgradeService.EndMiddlewareUpgrade(device, reboot: false), 
                 "Ending IP firmware upgrade");
         }
 
@@ -576,7 +578,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
             {
                 deviceModel.DeviceModel.ConnectAfterReboot = reconnectAfterReboot;
                 var deviceViewModel = deviceModel.DeviceModel;
-                deviceViewModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, sendCommand: false).ConfigureAwait(false);
+                deviceViewModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, takeLock: false, sendCommand: false).ConfigureAwait(false);
                 ReleaseLockIfTaken(deviceModel);
             });
         }
@@ -590,7 +592,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
 
         var messagePrefix = $"Exiting bootloader mode{(devices.Count > 1 ? "s" : string.Empty)}";
 
-        return CreateAggregateProgressSession(progressSessions, calculateMessageFunc: (tuple) =>
+        return CreateAggregateProgressSession(progressSessions, messageUpdateFormat: (tuple) =>
         {
             var (current, total) = tuple;
             var progress = (decimal)current * 100.0m / total;
@@ -619,7 +621,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
         // A fixed 2 second pause separates the end command from the disconnect.
         stream.Tasks.Add(new ProgressTask(() => Task.Delay(2000)));
         
-        stream.Tasks.Add(new ProgressTask(() => _deviceCommunicationService.Disconnect(deviceModel.DeviceModel, updateDeviceViewModelStatus: true)));
+        stream.Tasks.Add(new ProgressTask(() => _deviceCommunicationService.Disconnect(deviceModel.DeviceModel, clearFlags: true)));
         
         stream.Tasks.Add(new ProgressTask(() =>
         {

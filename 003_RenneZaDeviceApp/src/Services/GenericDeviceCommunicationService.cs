@@ -557,9 +557,10 @@ namespace RenneZa.Device.App.Services
         /// <summary>
         /// Suppression is set before the reboot so that the expected drop is not reported. The
         /// reboot message is sent only after the MK64 call returns. If that call throws, no message
-        /// goes out.
+        /// goes out. With sendCommand false the unit restarts on its own (after a firmware upgrade):
+        /// no reboot command is sent, the link is closed and the status is Rebooting.
         /// </summary>
-        public async Task<DeviceStatus> RebootDevice(DeviceModel deviceModel, bool takeLock = true)
+        public async Task<DeviceStatus> RebootDevice(DeviceModel deviceModel, bool takeLock = true, bool sendCommand = true)
         {
             var device = (ISupportedDevice)deviceModel.Device;
             try
@@ -569,7 +570,9 @@ namespace RenneZa.Device.App.Services
                 DeviceStatus deviceStatus;
                 if (device is MK64Device mk64Device)
                 {
-                    deviceStatus = await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    if (!sendCommand) await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                        .Disconnect(mk64Device, false).ConfigureAwait(false);
+                    deviceStatus = !sendCommand ? DeviceStatus.Rebooting : await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
                         .RebootDevice(mk64Device).ConfigureAwait(false);
                 }
                 else

@@ -77,9 +77,9 @@ public interface IGenericDeviceCommunicationService
     public Task RebootPIC(DeviceModel device);
     /// <summary>
     /// Pass takeLock false only when the caller already holds the device lock, or the call can wait
-    /// on itself.
+    /// on itself. sendCommand false sends no reboot command, for a unit that restarts on its own.
     /// </summary>
-    Task<DeviceStatus> RebootDevice(DeviceModel device, bool takeLock = true);
+    Task<DeviceStatus> RebootDevice(DeviceModel device, bool takeLock = true, bool sendCommand = true);
     Task<IPParameters> GetIPParameters(ISupportedDevice device);
 
     /// <summary>
