@@ -27,12 +27,12 @@ public partial class Mk64LinkTests
     }
 
     /// <summary>A unit firmware: some code and the identity table naming it.</summary>
-    private static byte[] UnitFirmware(string identity) => Hex(identity,
+    internal static byte[] UnitFirmware(string identity) => Hex(identity,
         (0x0800, Enumerable.Range(0, 100).Select(i => (byte)i).ToArray()),
         (StandInDevice.IdentityTableAddress, Encoding.ASCII.GetBytes(identity).SelectMany(c => new[] { c, (byte)0x34 }).ToArray()));
 
     /// <summary>An .MBARX zip holding the IP image "name".</summary>
-    private static byte[] Mbarx(string name, string version)
+    internal static byte[] Mbarx(string name, string version)
     {
         using var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))

@@ -26,7 +26,7 @@ public class TestApp : App
         foreach (var (name, value) in new[]
                  {
                      ("RENNEZA_MDNS_ENDPOINT", "127.0.0.1:15353"), ("RENNEZA_UDP_DISCOVERY_ENDPOINT", "127.0.0.1:30303"),
-                     ("RENNEZA_FIRMWARE_SERVER", "http://127.0.0.1:55599/")
+                     ("RENNEZA_FIRMWARE_SERVER", FirmwareServerFixture.Server)
                  })
         {
             if (Environment.GetEnvironmentVariable(name) is null)
