@@ -1,6 +1,7 @@
 using AsyncImageLoader;
 using AsyncImageLoader.Loaders;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
@@ -180,22 +181,17 @@ public partial class App : Application
 
         services.AddTransient<ProgressBarModel>();
         services.AddTransient<AggregateProgressBarModel>();
-        services.AddTransient<ProgressBarViewModel>();
-        services.AddTransient<ProgressBarListViewModel>();
-        services.AddTransient<CollapsibleProgressViewModel>();
-        services.AddTransient<ProgressBarView>();
-        services.AddTransient<ProgressBarListView>();
-        services.AddTransient<CollapsibleProgressView>();
-
         services.AddTransient<SplashScreenViewModel>();
-        services.AddTransient<ChangeMasterPasswordWindow>();
-        services.AddTransient<ChangeMasterPasswordViewModel>();
-        services.AddTransient<CreateMasterPasswordWindow>();
-        services.AddTransient<CreateMasterPasswordViewModel>();
-        services.AddTransient<CredentialManagementLoginWindow>();
-        services.AddTransient<CredentialManagementLoginViewModel>();
-        services.AddTransient<MainWindow>();
-        services.AddTransient<MainWindowViewModel>();
+
+        // Every window, view and view model of the program: a new one each time, since a closed
+        // window cannot be shown again (the ViewLocator resolves views from here too).
+        foreach (var type in new[] { typeof(App).Assembly, typeof(ViewModelBase).Assembly }
+                     .SelectMany(x => x.GetTypes())
+                     .Where(x => x is { IsAbstract: false, IsGenericTypeDefinition: false, IsPublic: true }
+                                 && (typeof(Control).IsAssignableFrom(x) || typeof(ViewModelBase).IsAssignableFrom(x))))
+        {
+            services.AddTransient(type);
+        }
 
         return services.BuildServiceProvider();
     }

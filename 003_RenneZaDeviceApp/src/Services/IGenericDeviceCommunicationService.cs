@@ -11,6 +11,7 @@ public interface IGenericDeviceCommunicationService
 {
     // Methods shared between all device types
     bool IsDeviceSupported(IDevice device);
+    ISupportedDevice GetSupportedDevice(IDevice device);
     /// <summary>
     /// Only pass devices for which IsDeviceSupported returned true.
     /// </summary>
