@@ -226,6 +226,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
                     MACAddress = macString,
                     UnformattedMACAddress = unformattedMac,
                     IPAddress = device.IPAddress,
+                    Port = device.Services.Values.FirstOrDefault(x => x.Port > 0)?.Port,
                     Status = DeviceStatus.Discovered
                 }
             };
@@ -317,6 +318,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
                     MACAddress = mac,
                     UnformattedMACAddress = unformattedMac,
                     IPAddress = device.IPAddress,
+                    Port = device.Services.Values.FirstOrDefault(x => x.Port > 0)?.Port,
                     Status = DeviceStatus.Discovered
                 }
             };

@@ -12,6 +12,7 @@ namespace Zeroconf;
 
 public interface IService
 {
+    int Port { get; }
     IReadOnlyList<IReadOnlyDictionary<string, string>> Properties { get; }
 }
 
@@ -197,6 +198,7 @@ public static class ZeroconfResolver
 
         var instances = new List<string>();
         var targets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var ports = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var texts = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
         var addresses = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < records; i++)
@@ -214,6 +216,7 @@ public static class ZeroconfResolver
                     instances.Add(ReadName(packet, ref at));
                     break;
                 case TypeSrv:
+                    ports[name] = packet[data + 4] << 8 | packet[data + 5];
                     var targetAt = data + 6;
                     targets[name] = ReadName(packet, ref targetAt);
                     break;
@@ -247,7 +250,7 @@ public static class ZeroconfResolver
         };
         foreach (var name in instances)
         {
-            host.Services[name] = new Service(texts.TryGetValue(name, out var txt) ? [txt] : []);
+            host.Services[name] = new Service(ports.GetValueOrDefault(name), texts.TryGetValue(name, out var txt) ? [txt] : []);
         }
         return host;
     }
@@ -282,5 +285,5 @@ public static class ZeroconfResolver
         IReadOnlyDictionary<string, IService> IZeroconfHost.Services => Services;
     }
 
-    private sealed record Service(IReadOnlyList<IReadOnlyDictionary<string, string>> Properties) : IService;
+    private sealed record Service(int Port, IReadOnlyList<IReadOnlyDictionary<string, string>> Properties) : IService;
 }

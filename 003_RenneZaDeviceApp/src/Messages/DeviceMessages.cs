@@ -23,3 +23,6 @@ public class ParameterOptionChangedMessage((string NotifyOnChanged, bool IsSelec
 /// <summary>A call priority was set; linked priorities (listening on Value.Item2) follow it.</summary>
 public class MatchingPriorityOverrideMessage(ViewModels.PriorityOptionParameterViewModel source, string notifyOnChanged)
     : ValueChangedMessage<(ViewModels.PriorityOptionParameterViewModel, string)>((source, notifyOnChanged));
+
+/// <summary>The device with this MAC address is back after a reboot.</summary>
+public class MacRebootedMessage(string macAddress) : ValueChangedMessage<string>(macAddress);

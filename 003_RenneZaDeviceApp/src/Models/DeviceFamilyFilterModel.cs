@@ -1,6 +1,7 @@
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RenneZa.Device.App.Enums;
+using RenneZa.Device.Common;
 
 namespace RenneZa.Device.App.Models
 {
@@ -30,6 +31,23 @@ namespace RenneZa.Device.App.Models
         /// Gets the tooltip for this family.
         /// </summary>
         public string Tooltip => GetTooltip(DeviceFamily);
+
+        public string Name => DisplayName;
+
+        /// <summary>
+        /// Whether devices of this family are listed.
+        /// </summary>
+        [ObservableProperty]
+        private bool _isSelected = true;
+
+        /// <summary>
+        /// The families the devices report (DiscoveredDevice.Family) that belong to this filter.
+        /// </summary>
+        public IEnumerable<DeviceFamily> DeviceFamilies => DeviceFamily switch
+        {
+            DeviceFamilyType.MK64 => [Common.DeviceFamily.VIK01, Common.DeviceFamily.VIK02, Common.DeviceFamily.PIP],
+            _ => []
+        };
 
         /// <summary>
         /// Gets the simple one-line description.

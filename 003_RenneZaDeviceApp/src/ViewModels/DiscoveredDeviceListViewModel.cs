@@ -39,7 +39,7 @@ public partial class DiscoveredDeviceListViewModel : BaseDeviceListViewModel, IR
         ReplaceBaseList(_deviceCacheSession.DiscoveredDeviceSession.UnconnectedDevices);
     }
 
-    public static AvaloniaList<DeviceFamilyFilterModel> DeviceFamilies { get; set; }
+    public static AvaloniaList<DeviceFamilyFilterModel> DeviceFamilies { get; set; } = [new(Enums.DeviceFamilyType.MK64)];
 
     public ICommand ToggleDeviceFamilyCommand => CreateCommand<DeviceFamilyFilterModel>(x => x.IsSelected = !x.IsSelected);
 
@@ -141,7 +141,7 @@ public partial class DiscoveredDeviceListViewModel : BaseDeviceListViewModel, IR
 
     public void Receive(MacRebootedMessage message)
     {
-        foreach (var t in ConnectedDevices.Where(x => x.MacAddress == message.Value))
+        foreach (var t in FullBaseList.Where(x => x.MacAddress == message.Value))
         {
             t.DeviceStatus = DeviceStatus.NotFound;
         }

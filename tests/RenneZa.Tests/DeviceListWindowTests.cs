@@ -1,0 +1,126 @@
+using System.Net;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using DeviceStandIn;
+using RenneZa.Device.App.Dto;
+using RenneZa.Device.App.Models;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.App.ViewModels;
+using RenneZa.Device.App.Views;
+using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
+
+namespace RenneZa.Tests;
+
+internal static class Ui
+{
+    /// <summary>Lets the UI thread run until the condition holds (or about ten seconds pass).</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 400 && !condition(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+    }
+
+    public static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
+
+    public static IReadOnlyList<Window> Windows => ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows;
+
+    /// <summary>Disconnects the devices and takes them off the connected list.</summary>
+    public static async Task DisconnectAll(IEnumerable<DeviceModel> devices)
+    {
+        foreach (var device in devices.ToList())
+        {
+            await Get<IGenericDeviceCommunicationService>().Disconnect(device);
+            Get<IDeviceCacheSession>().ConnectedDeviceSession.ConnectedDevices.Remove(device);
+        }
+    }
+}
+
+[Collection(nameof(StandInUnits))]
+public class DiscoveredDeviceListTests(StandInUnits units)
+{
+    [AvaloniaFact]
+    public async Task TheDiscoveredWindowConnectsTheSelectedDevicesWithTheirSavedCredentials()
+    {
+        await Ui.Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
+        {
+            Credentials = new() { ["18:E8:0F:5A:00:02"] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
+        });
+        Ui.Get<IDiscoveredDeviceSession>().StartDiscovery(1);
+        var viewModel = Ui.Get<DiscoveredDeviceListViewModel>();
+        await viewModel.LoadAsync();
+        var macs = units.Host.Devices.Select(x => string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))).ToList();
+        await Ui.Until(() => macs.All(m => viewModel.FilteredBaseList.Any(x => x.MacAddress == m)));
+
+        viewModel.SelectedFilteredBaseList.AddRange(viewModel.FilteredBaseList.Where(x => macs.Contains(x.MacAddress!)));
+        await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
+
+        var connected = viewModel.ConnectedDevices.Where(x => macs.Contains(x.MacAddress!)).ToList();
+        Assert.Equal([DeviceStatus.Connected, DeviceStatus.Connected], connected.Select(x => x.DeviceStatus));
+        Assert.DoesNotContain(viewModel.FilteredBaseList, x => macs.Contains(x.MacAddress!));
+        await Ui.DisconnectAll(connected);
+    }
+}
+
+public sealed class ManualEntryUnits : IDisposable
+{
+    /// <summary>Two units on the device port, both with the factory credentials, as a site that was never set up.</summary>
+    public StandInHost Host { get; } = new(2, IPAddress.Parse("127.0.9.2"), Mk64CommunicationService.DevicePort, new IPEndPoint(IPAddress.Loopback, 0));
+
+    public ManualEntryUnits()
+    {
+        Host.Devices[1].Initialize("user", "password");
+        Host.Devices[1].SecurityCode = "845464";
+    }
+
+    public void Dispose() => Host.Dispose();
+}
+
+public class ManualDeviceEntryListTests : IClassFixture<ManualEntryUnits>
+{
+    [AvaloniaFact]
+    public async Task ARangeAddedInTheManualWindowIsStoredAndItsDevicesConnect()
+    {
+        var parent = new Window();
+        parent.Show();
+        var viewModel = Ui.Get<ManualDeviceEntryListViewModel>();
+        await viewModel.LoadAsync();
+
+        viewModel.CreateNewManualEntryCommand.Execute(null);
+        await Ui.Until(() => Ui.Windows.OfType<ManualDeviceEntryAddDeviceWindow>().Any());
+        var add = (ManualDeviceEntryAddDeviceViewModel)Ui.Windows.OfType<ManualDeviceEntryAddDeviceWindow>().Single().DataContext!;
+        add.IpText = "127.0.9.2-3";
+        add.AddIpAddressCommand.Execute(null);
+        await Ui.Until(() => viewModel.FullBaseList.Count(x => x.IpAddress!.StartsWith("127.0.9.")) == 2);
+
+        Assert.Equal(2, Ui.Get<IManualDeviceEntryService>().DiscoverFiles("Global").Count());
+        viewModel.SelectedFilteredBaseList.AddRange(viewModel.FullBaseList.Where(x => x.IpAddress!.StartsWith("127.0.9.")));
+        await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
+
+        var connected = viewModel.ConnectedDevices.Where(x => x.IpAddress!.StartsWith("127.0.9.")).ToList();
+        Assert.Equal(["Stand-in 1", "Stand-in 2"], connected.Select(x => x.DisplayName).Order());
+        Assert.All(connected, x => Assert.IsType<MK64Device>(x.Device));
+        await Ui.DisconnectAll(connected);
+        parent.Close();
+    }
+
+    [AvaloniaFact]
+    public void AnEmptyOrMalformedAddressIsRefused()
+    {
+        var add = Ui.Get<ManualDeviceEntryAddDeviceViewModel>();
+
+        add.IpText = "127.0.0.256";
+        Assert.Equal(["Must be a valid ip address or ip range."], add.GetErrors(nameof(add.IpText)).Cast<string>());
+        add.IpText = "";
+        Assert.True(add.HasErrors);
+        add.IpText = "127.0.9.2";
+        Assert.False(add.HasErrors);
+    }
+}
