@@ -24,7 +24,9 @@ public static class WindowExtensions
     public enum OpenType
     {
         Dialog,
-        Window
+        Window,
+        /// <summary>A dialog whose size is fixed.</summary>
+        DisallowResize
     }
 
     public static async Task ShowWithActiveWindow(this Window window, OpenType openType = OpenType.Dialog)
@@ -109,10 +111,12 @@ public static class WindowExtensions
             viewModel.Hide = () => { window?.Hide(); };
             Ioc.Default.GetRequiredService<INotificationService>().RegisterWindow(window);
 
-            if (openType == OpenType.Dialog)
+            if (openType is OpenType.Dialog or OpenType.DisallowResize)
             {
                 window.RegisterAndLoad();
                 window.CanMinimize = false;
+                if (openType == OpenType.DisallowResize)
+                    window.CanResize = false;
                 await window.ShowDialog(parentWindow);
             }
             else if (openType == OpenType.Window)

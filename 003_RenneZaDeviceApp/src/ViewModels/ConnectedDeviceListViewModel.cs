@@ -26,7 +26,6 @@ using RenneZa.Device.App.Helpers;
 using RenneZa.Device.App.Messages;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
-using RenneZa.Device.App.Services.Products;
 using RenneZa.Device.App.Views;
 using RenneZa.Device.Common;
 using RenneZa.Device.MK64;
@@ -227,9 +226,9 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             {
                 List<string> messages = [];
 
-                if (Version.TryParse(firmwareUpgradeInformation?.Version?.Replace("R", "")?.Replace("V", ""), out Version? firmwareUpgradeInformationVersion))
+                if (System.Version.TryParse(firmwareUpgradeInformation?.Version?.Replace("R", "")?.Replace("V", ""), out System.Version? firmwareUpgradeInformationVersion))
                 {
-                    if (Version.TryParse(device.FirmwareVersion?.Replace("R", "")?.Replace("V", ""), out Version? deviceFirmwareVersion) && firmwareUpgradeInformationVersion > deviceFirmwareVersion)
+                    if (System.Version.TryParse(device.FirmwareVersion?.Replace("R", "")?.Replace("V", ""), out System.Version? deviceFirmwareVersion) && firmwareUpgradeInformationVersion > deviceFirmwareVersion)
                     {
                         device.IsSoftwareOutdated = true;
                         messages.Add($"New Firmware Version: {firmwareUpgradeInformation?.Version}");
@@ -239,9 +238,9 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
 
                 // This check sits inside the per-entry loop, so it only runs for devices whose
                 // firmware name has at least one index entry.
-                if (Version.TryParse(ipFirmwareVersion, out Version? ipFirmwareUpgradeInformationVersion))
+                if (System.Version.TryParse(ipFirmwareVersion, out System.Version? ipFirmwareUpgradeInformationVersion))
                 {
-                    if (Version.TryParse(device.MiddlewareVersion?.Replace("R", "")?.Replace("V", ""), out Version? deviceIpFirmwareVersion)
+                    if (System.Version.TryParse(device.MiddlewareVersion?.Replace("R", "")?.Replace("V", ""), out System.Version? deviceIpFirmwareVersion)
                         && ipFirmwareUpgradeInformationVersion > deviceIpFirmwareVersion)
                     {
                         device.IsSoftwareOutdated = true;
@@ -426,7 +425,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         }
 
         NewSettingsWindow window = Ioc.Default.GetRequiredService<NewSettingsWindow>();
-        await window.ShowWithActiveWindow<NewSettingsViewModel>(async viewModel =>
+        await window.ShowWithActiveWindow<NewSettingsViewModel>(setupViewModelAsync: async viewModel =>
         {
             await viewModel.SetupAsync(new ObservableCollection<DeviceModel>(devices), groupedFirmwareParametersList.ToObservableCollection());
         });
@@ -792,7 +791,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         });
     }
 
-    public ICommand ActivateAlarmCommand => CreateCommand(() => SetAlarmMute(AlarmMuteStatus.Activate));
+    public ICommand ActivateAlarmCommand => CreateCommand(() => SetAlarmMute(AlarmMuteStatus.Unmute));
 
     public ICommand TemporaryMuteAlarmCommand => CreateCommand(() => SetAlarmMute(AlarmMuteStatus.TemporaryMute));
 
@@ -1076,7 +1075,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         await Ioc.Default.GetRequiredService<EventLogWindow>().ShowWithActiveWindow<EventLogViewModel>(viewModel =>
         {
             viewModel.Device = selectedDevice;
-        }, WindowExtensions.OpenType.DisallowResize);
+        }, openType: WindowExtensions.OpenType.DisallowResize);
     }
 
     #endregion
