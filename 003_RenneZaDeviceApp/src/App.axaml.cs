@@ -159,6 +159,7 @@ public partial class App : Application
         services.AddSingleton<IGenericDeviceCommunicationService, GenericDeviceCommunicationService>();
         services.AddSingleton<IHelpMarkdownService, HelpMarkdownService>();
         services.AddSingleton<IKeyCredentialService, KeyCredentialService>();
+        services.AddSingleton<IKeyListenerService, KeyListenerService>();
         services.AddSingleton<ILogService, LogService>();
         services.AddSingleton<IManualDeviceEntryService, ManualDeviceEntryService>();
         services.AddSingleton<IMasterPasswordService, MasterPasswordService>();

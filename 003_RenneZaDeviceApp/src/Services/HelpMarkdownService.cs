@@ -11,6 +11,11 @@ public interface IHelpMarkdownService : IBaseAssetService
     /// <param name="fileName">The name of the file containing the help markdown.</param>
     /// <returns>The help markdown.</returns>
     Task<string> GetHelpMarkdown(string fileName);
+
+    /// <summary>
+    /// The names of the help files, e.g. "application_files.md".
+    /// </summary>
+    List<string> GetHelpFiles();
 }
 
 /// <summary>
@@ -36,4 +41,7 @@ public class HelpMarkdownService : BaseAssetService, IHelpMarkdownService
 
         return await AsyncReadText(assetUri);
     }
+
+    public List<string> GetHelpFiles() =>
+        GetAssetUris(GetAssetPath()).Select(x => Path.GetFileName(x.AbsolutePath)).Order().ToList();
 }

@@ -2,21 +2,64 @@ using System.IO.Compression;
 using System.Windows.Input;
 using Avalonia.Controls.Documents;
 using CommunityToolkit.Mvvm.Input;
-using RenneZa.WPF.Utilities;
-using RenneZa.Core.UI.Utilties;
+using RenneZa.Core.App.Helpers;
+using RenneZa.Core.App.ViewModels;
 using Velopack;
 using RenneZa.Device.App.Models;
-using RenneZa.Device.SystemSettings;
+using RenneZa.Device.App.Services;
 using System.Collections.ObjectModel;
 using Control = Avalonia.Controls.Control;
-using Velopack.Sources;
-using RenneZa.WPF.Dialogs;
 using Window = Avalonia.Controls.Window;
 
 namespace RenneZa.Device.App.ViewModels;
 
-public class AboutViewModel : BaseActionViewModel
+/// <summary>
+/// The About page: the program's name and version, the products it supports, the EULA and the
+/// licences of the components it ships.
+/// </summary>
+public class AboutViewModel(IAppDetailService appDetailService, IProductService productService,
+    IEulaAssetService eulaAssetService) : ViewModelBase
 {
+    public override async Task LoadAsync()
+    {
+        AppName = appDetailService.GetAppName();
+        AppVersion = appDetailService.GetAppVersion();
+        CopyRightDescription = $"© {appDetailService.CopyRightStartYear()}-{appDetailService.CopyRightEndYear()} {AppName}";
+        var products = (await productService.GetSupportedProductFamilies())
+            .SelectMany(x => x.Products ?? []).OrderBy(x => x.Name).ToList();
+        SupportedProducts = new ObservableCollection<Product>(products);
+        // A series is a firmware family; its first product stands for it (FirmwareName).
+        SupportedSeries = new ObservableCollection<Product>(products.DistinctBy(x => x.FirmwareName).OrderBy(x => x.FirmwareName));
+        EulaText = await eulaAssetService.GetEulaText();
+        LicensesText = await eulaAssetService.GetLicensesText();
+        await base.LoadAsync();
+    }
+
+    #region EulaText
+    /// <summary>
+    /// The EULA, with the running version filled in.
+    /// </summary>
+    public string? EulaText { get => _EulaText; set => SetProperty(ref _EulaText, value); }
+    string? _EulaText;
+    #endregion
+
+    #region LicensesText
+    /// <summary>
+    /// The licences of the third-party components.
+    /// </summary>
+    public string? LicensesText { get => _LicensesText; set => SetProperty(ref _LicensesText, value); }
+    string? _LicensesText;
+    #endregion
+
+    /// <summary>
+    /// Opens the link with the system's launcher; a launcher that cannot open it is an error.
+    /// </summary>
+    private static async Task OpenLink(Uri uri)
+    {
+        if (!await TopLevelHelper.GetTopLevel().Launcher.LaunchUriAsync(uri))
+            throw new Exception($"No program opened {uri}");
+    }
+
     #region ShowIcon
 
     public bool ShowIcon
@@ -110,15 +153,13 @@ public class AboutViewModel : BaseActionViewModel
     {
         try
         {
-            // Both Model and EditorWindow are dereferenced with "!"; if either is null, the
-            // exception is caught below and turned into the fallback message.
-            await Model!.EditorWindow!.OpenLink(new Uri("https://support.example/release-notes"));
+            // A failure to open is caught below and turned into the fallback message.
+            await OpenLink(new Uri("https://support.example/release-notes"));
         }
         catch (Exception ex)
         {
-            // Any failure, including a null model or window, shows this message instead of being
-            // rethrown. The message text contains a <br/>.
-            await DialogUtils.ShowMessage($"The release notes failed to open.<br/>Use the link below right-click to \"Open Link in Browser\" instead.");
+            // Any failure shows this message instead of being rethrown.
+            NotifyError("Release notes", $"The release notes failed to open.\nUse the link below right-click to \"Open Link in Browser\" instead.");
         }
     }
     #endregion
@@ -138,11 +179,11 @@ public class AboutViewModel : BaseActionViewModel
         try
         {
             // The same pattern as the release notes is used, with the EULA link.
-            await Model!.EditorWindow!.OpenLink(new Uri("https://support.example/eula"));
+            await OpenLink(new Uri("https://support.example/eula"));
         }
         catch (Exception ex)
         {
-            await DialogUtils.ShowMessage($"The EULA failed to open.<br/>Use the link below right-click to \"Open Link in Browser\" instead.");
+            NotifyError("EULA", $"The EULA failed to open.\nUse the link below right-click to \"Open Link in Browser\" instead.");
         }
     }
     #endregion

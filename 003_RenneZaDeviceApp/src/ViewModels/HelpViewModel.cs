@@ -39,7 +39,7 @@ public partial class HelpViewModel : ViewModelBase
    /// The zoom session associated with this view.
    /// </summary>
    [ObservableProperty]
-   private ZoomSession _zoomSession;
+   private ZoomSession _zoomSession = new();
    
    /// <summary>
    /// Constructor for an HelpViewModel.
