@@ -26,7 +26,7 @@ public partial class DeviceDebugViewModel : FilterableListViewModel<LogModel>, I
     /// The bytes an external flash read returns; Write Flash writes as many.
     /// </summary>
     private const int FlashBlockSize = 64;
-    private const int FlashRowSize = 16;
+    private const int FlashRowSize = 8;
 
     private readonly IConnectedDeviceSession _connectedDeviceSession;
     private readonly IGenericDeviceCommunicationService _communication;
@@ -89,7 +89,7 @@ public partial class DeviceDebugViewModel : FilterableListViewModel<LogModel>, I
     [ObservableProperty] private bool _isFlashHex = true;
 
     /// <summary>
-    /// The flash block last read or pasted, 16 bytes a row, as hex or as text.
+    /// The flash block last read or pasted, 8 bytes a row, as hex or as text.
     /// </summary>
     public ObservableCollection<string> FlashData { get; } = new();
 
