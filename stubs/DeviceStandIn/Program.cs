@@ -2,7 +2,8 @@
 // 127.0.0.3, ... at the MK64 port, and answers mDNS browse queries on RENNEZA_MDNS_ENDPOINT (127.0.0.1:15353
 // by default). With a folder as second argument it also serves the firmware files there as the firmware server
 // (FirmwareServer) on RENNEZA_FIRMWARE_SERVER (http://127.0.0.1:55599/ by default), a loopback address.
-// A line "ga <unit> <code>" sends the announcement GA[code] from that unit; Ctrl+C ends it.
+// A line "ga <unit> <code>" sends the announcement GA[code] from that unit, "card <unit> <facility> <number>" holds a
+// card to its reader; Ctrl+C ends it.
 using System.Net;
 using DeviceStandIn;
 using RenneZa.Device.MK64;
@@ -27,6 +28,11 @@ while (Console.ReadLine() is { } line)
     if (parts.Length == 3 && parts[0] == "ga" && int.TryParse(parts[1], out var unit) && unit >= 1 && unit <= count)
     {
         host.Devices[unit - 1].Announce(parts[2]);
+    }
+    else if (parts.Length == 4 && parts[0] == "card" && int.TryParse(parts[1], out unit) && unit >= 1 && unit <= count
+             && byte.TryParse(parts[2], out var facility) && ushort.TryParse(parts[3], out var number))
+    {
+        host.Devices[unit - 1].PresentCard(facility, number);
     }
 }
 await Task.Delay(Timeout.Infinite);

@@ -2,7 +2,8 @@
 // answers as the unit's middleware and PIC do, from its own state: the log in, identity and ASD text
 // commands ("XX" / "XX=value" answered "XX[value]" or "ER[..]"), the PIC frames ("TS <LEN> <CMD><SEC><payload><CHK>",
 // LEN, checksum and security bytes checked, answered "ND[S <LEN> <code><data>]"), the EE, RAM and external
-// flash, the test cells that turn a written 0x55 into a result, four BLE bonds, announcements ("GA[..]"),
+// flash, the test cells that turn a written 0x55 into a result, the unit reset (EE 0xFF <- 0), the last card
+// read (RAM 0x3A3-0x3A5), the audio image (from flash address 0), four BLE bonds, announcements ("GA[..]"),
 // reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). The protocol
 // values are those of RenneZa.Device.MK64.
 using System.Net;
@@ -34,6 +35,7 @@ public sealed partial class StandInDevice
     /// <summary>The running ASD settings (the credentials are AU and AP); ME=1 saves them, a reboot restores the saved ones.</summary>
     public Dictionary<string, string> Settings { get; private set; } = new();
     public Bond?[] Bonds { get; } = new Bond?[4];
+    /// <summary>Whether the audio image has been written (from flash address 0) since the audio was last erased.</summary>
     public bool IsAudioLoaded { get; private set; } = true;
 
     public sealed record Bond(byte[] Mac, ushort Voltage, DateTime CheckIn);
@@ -41,6 +43,7 @@ public sealed partial class StandInDevice
     private readonly object _sync = new();
     private readonly List<Session> _sessions = new();
     private Dictionary<string, string> _saved = new();
+    private byte[] _factoryEE = new byte[256];
     private Session? _owner;
     private TcpListener? _listener;
     private DateTime? _pairingUntil;
@@ -60,8 +63,20 @@ public sealed partial class StandInDevice
         };
         ResetIpSettings();
         _saved = new Dictionary<string, string>(Settings);
+        _factoryEE = EE.ToArray();
         ResetRam();
         WriteIdentityTable();
+    }
+
+    /// <summary>A card held to the reader: the PIC keeps the last one read in RAM (facility 0x3A3, number 0x3A4 high, 0x3A5 low).</summary>
+    public void PresentCard(byte facility, ushort number)
+    {
+        lock (_sync)
+        {
+            RAM[0x3A3] = facility;
+            RAM[0x3A4] = (byte)(number >> 8);
+            RAM[0x3A5] = (byte)number;
+        }
     }
 
     public void Start(int port = Mk64CommunicationService.DevicePort)
@@ -305,9 +320,13 @@ public sealed partial class StandInDevice
             PICCommands.IntEEDataRead => Data(PICCommandResponses.IntEEData, EE[payload[0]]),
             PICCommands.IntEEDataWrite => Ok(() => WriteEE(payload[0], payload[1])),
             PICCommands.ExtFlashDataRead => Data(PICCommandResponses.ExtEEData, Flash.AsSpan(FlashAddress(payload), 64).ToArray()),
-            PICCommands.ExtFlashDataWrite => Ok(() => payload.AsSpan(3, 64).CopyTo(Flash.AsSpan(FlashAddress(payload)))),
+            PICCommands.ExtFlashDataWrite => Ok(() => WriteFlash(payload)),
             PICCommands.ExtFlashEraseMsg when IsPattern(payload, 0x33, 0xCC) => Ok(() => IsAudioLoaded = false),
-            PICCommands.FlashInit when IsPattern(payload, 0x99, 0x66) => Ok(() => Array.Clear(Flash)),
+            PICCommands.FlashInit when IsPattern(payload, 0x99, 0x66) => Ok(() =>
+            {
+                Array.Clear(Flash);
+                IsAudioLoaded = false;
+            }),
             PICCommands.NonceCommand => NonceCommand(session, payload),
             PICCommands.BLEPassthrough => Ble(session, payload),
             PICCommands.FirmwareUpdateStart when IsPattern(payload, 0x55, 0xAA) => Ok(() => IsInBootloader = true),
@@ -328,6 +347,13 @@ public sealed partial class StandInDevice
 
     private static int FlashAddress(byte[] payload) => payload[0] | payload[1] << 8 | payload[2] << 16;
 
+    /// <summary>A 64-byte block; one at address 0 is the start of an audio image.</summary>
+    private void WriteFlash(byte[] payload)
+    {
+        payload.AsSpan(3, 64).CopyTo(Flash.AsSpan(FlashAddress(payload)));
+        if (FlashAddress(payload) == 0) IsAudioLoaded = true;
+    }
+
     private static bool IsPattern(byte[] payload, byte even, byte odd) =>
         payload.Length == 64 && payload.Select((b, i) => b == (i % 2 == 0 ? even : odd)).All(x => x);
 
@@ -344,6 +370,7 @@ public sealed partial class StandInDevice
     {
         EE[address] = value;
         if (address == 0xCC && value == 0) ResetRam();
+        if (address == 0xFF && value == 0) ResetUnit();
         if (value != 0x55) return;
         var result = address switch
         {
@@ -354,6 +381,14 @@ public sealed partial class StandInDevice
         };
         if (result == null) return;
         _ = CompleteTestAsync(address, result.Value);
+    }
+
+    /// <summary>Unit reset: the EE settings the unit left the factory with and the default security code; the PIC restarts.</summary>
+    private void ResetUnit()
+    {
+        _factoryEE.CopyTo(EE, 0);
+        SecurityCode = "845464";
+        ResetRam();
     }
 
     /// <summary>The result replaces the 0x55; a relay that works also shows as activated in RAM 272 for 2 s.</summary>

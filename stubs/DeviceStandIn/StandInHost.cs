@@ -29,7 +29,8 @@ public sealed class StandInHost : IDisposable
             {
                 Name = $"Stand-in {n}",
                 Family = n % 2 == 1 ? "VIK02" : "VIK01",
-                FirmwareName = n % 2 == 1 ? "K17IP" : "E16IP",
+                // Unit 3 is an emergency paging unit, one that plays audio.
+                FirmwareName = n == 3 ? "E16PG" : n % 2 == 1 ? "K17IP" : "E16IP",
                 ProductCode = (byte)(n % 2),
                 Mac = $"18e80f5a{n:x4}",
                 Address = new IPAddress(new[] { first[0], first[1], first[2], (byte)(first[3] + n - 1) }),
