@@ -83,6 +83,8 @@ public class DeviceAudioService(IGenericDeviceCommunicationService deviceCommuni
             var result = await deviceCommunicationService.ClearAudioFlash((ISupportedDevice)model.DeviceModel.Device);
             if (result != DeviceInteractionStatus.Success)
                 throw new IOException($"{model.DeviceModel.DisplayName}: audio flash was not erased");
+            await deviceCommunicationService.SetAsciiParameter((ISupportedDevice)model.DeviceModel.Device, AudioFileNameParameter, string.Empty);
+            model.AudioFileName = string.Empty;
             model.Result = "Erased";
         }, $"Erasing {model.DeviceModel.DisplayName}")).ToList(), "Clear Audio");
 

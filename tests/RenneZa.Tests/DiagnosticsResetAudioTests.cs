@@ -1,0 +1,141 @@
+using System.Net;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using DeviceStandIn;
+using RenneZa.Device.App.Models;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.App.ViewModels;
+using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
+
+namespace RenneZa.Tests;
+
+/// <summary>
+/// Three stand-in units of their own (127.0.15.x): a K17IP with a microphone and a card reader, an
+/// E16IP without a microphone, and an E16PG that plays audio.
+/// </summary>
+public sealed class DiagnosticUnits : IDisposable
+{
+    public StandInHost Host { get; } = new(3, IPAddress.Parse("127.0.15.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+    public void Dispose() => Host.Dispose();
+}
+
+public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<DiagnosticUnits>
+{
+    private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
+
+    /// <summary>The unit connected with the credentials and security code it has now.</summary>
+    private async Task<DeviceModel> Connected(int index)
+    {
+        var standIn = units.Host.Devices[index];
+        var device = (MK64Device)Get<IGenericDeviceCommunicationService>().GetSupportedDevice(new DiscoveredDevice
+        {
+            DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
+            MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
+        });
+        (device.Username, device.Password, device.SecurityCode) = (standIn.Settings["AU"], standIn.Settings["AP"], standIn.SecurityCode);
+        var model = new DeviceModel(device);
+        for (var attempt = 0; ; attempt++)
+        {
+            var status = await Get<IGenericDeviceCommunicationService>().Connect(model);
+            if (status == DeviceStatus.Connected) break;
+            Assert.True(attempt < 40, status.ToString());
+            await Task.Delay(250);
+        }
+        await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
+        return model;
+    }
+
+    private static async Task Disconnect(params DeviceModel[] models)
+    {
+        foreach (var model in models) await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+    }
+
+    [AvaloniaFact]
+    public async Task MicAndSpeakerTestPassesOnAUnitWithAMicrophoneAndFailsOnOneWithout()
+    {
+        DeviceModel withMic = await Connected(0), withoutMic = await Connected(1);
+        var viewModel = Get<DiagnosticDeviceListViewModel>();
+        viewModel.FullBaseList.AddRange([new DiagnosticDeviceModel(withMic), new DiagnosticDeviceModel(withoutMic)]);
+
+        await viewModel.TestMicsAndSpeakersCommand.ExecuteAsync(null);
+
+        Assert.Equal(["Passed", "Error"], viewModel.FullBaseList.Select(x => x.MicSpeakerResult));
+        await Disconnect(withMic, withoutMic);
+    }
+
+    [AvaloniaFact]
+    public async Task RelayTestReportsTheRelayOfItsModeActivated()
+    {
+        units.Host.Devices[0].EE[0x2A] = 1;
+        var model = await Connected(0);
+        var viewModel = Get<DiagnosticDeviceListViewModel>();
+        viewModel.FullBaseList.Add(new DiagnosticDeviceModel(model));
+        await viewModel.LoadAsync();
+
+        await viewModel.TestRelay1Command.ExecuteAsync(null);
+
+        var row = viewModel.FullBaseList[0];
+        Assert.Equal(("Door Strike", "Activated"), (row.RelayModel1!.RelayMode, row.RelayModel1.LastReadRelayStatus));
+        Assert.NotNull(row.RelayModel2);
+        await Disconnect(model);
+    }
+
+    [AvaloniaFact]
+    public async Task LastCardReadShowsTheCardTheUnitHolds()
+    {
+        units.Host.Devices[0].PresentCard(12, 34567);
+        var model = await Connected(0);
+        var viewModel = Get<DiagnosticDeviceListViewModel>();
+        viewModel.FullBaseList.Add(new DiagnosticDeviceModel(model));
+
+        await viewModel.ReadLastCardInformationCommand.ExecuteAsync(null);
+
+        Assert.Equal(("34567", "12"), (viewModel.FullBaseList[0].CardReaderCardNumber, viewModel.FullBaseList[0].CardReaderFacilityCode));
+        await Disconnect(model);
+    }
+
+    [AvaloniaFact]
+    public async Task FactoryResetReturnsAChangedSettingAndTheSecurityCodeToTheirDefaults()
+    {
+        var standIn = units.Host.Devices[1];
+        standIn.EE[0x2A] = 2;
+        var model = await Connected(1);
+        var viewModel = Get<FactoryResetViewModel>();
+        viewModel.FullBaseList.Add(new FactoryResetDeviceModel { DeviceModel = model });
+
+        await viewModel.FactoryResetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("Factory reset complete", viewModel.FullBaseList[0].Step);
+        Assert.Equal("845464", standIn.SecurityCode);
+        var again = await Connected(1);
+        var relayMode = ((ISupportedDevice)again.Device).Parameters.First(x => x.FullyQualifiedName == "Device.Settings.Relay.Mode");
+        Assert.Equal(0, await Get<IGenericDeviceCommunicationService>().GetBinaryParameter((ISupportedDevice)again.Device, relayMode.Parameters[0], forceRefresh: true));
+        await Disconnect(again);
+    }
+
+    [AvaloniaFact]
+    public async Task AnUploadedAudioFilePlaysAndAfterClearingThereIsNoFileToPlay()
+    {
+        var model = await Connected(2);
+        var viewModel = Get<DeviceAudioManagementViewModel>();
+        viewModel.FullBaseList.Add(new AudioDeviceModel(model));
+        var row = viewModel.FullBaseList[0];
+
+        await viewModel.ClearAudioCommand.ExecuteAsync(null);
+        await viewModel.PlayAudioCommand.ExecuteAsync(null);
+        Assert.Equal(("NoFileUploaded", ""), (row.Result, row.AudioFileName));
+
+        var upload = await Get<IDeviceAudioService>().GetAudioUploadSession([row], "chime.wav", Enumerable.Range(0, 150).Select(i => (byte)i).ToArray());
+        await Get<RenneZa.Core.App.Services.IProgressBarService>().WhenAllAsync(upload, CancellationToken.None);
+        row.AudioFileName = null;
+        await viewModel.LoadAsync();
+        await viewModel.PlayAudioCommand.ExecuteAsync(null);
+
+        Assert.Equal(("Completed", "chime.wav"), (row.Result, row.AudioFileName));
+        Assert.Equal(149, units.Host.Devices[2].Flash[149]);
+        await Disconnect(model);
+    }
+}
