@@ -79,7 +79,7 @@ namespace RenneZa.Device.App.ViewModels
          RemainingSeconds = 0;
       }
 
-      public System.Windows.Input.ICommand BeginPairingCommand => CreateCommand(BeginPairing, enabled: true);
+      public System.Windows.Input.ICommand BeginPairingCommand => CreateCommand(BeginPairing, acquireLock: false);
       private async Task BeginPairing()
       {
          if (Device?.Device is not ISupportedDevice supportedDevice || Device is null)

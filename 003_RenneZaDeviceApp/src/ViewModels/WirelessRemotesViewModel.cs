@@ -22,7 +22,6 @@ using RenneZa.Core.App.Extensions;
 using RenneZa.Core.App.Helpers;
 using RenneZa.Core.App.Models;
 using RenneZa.Core.App.ViewModels;
-using RenneZa.Device.App.Handlers;
 using RenneZa.Device.App.Messages;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
@@ -37,7 +36,9 @@ public partial class WirelessRemotesViewModel : BaseListViewModel<PairedRemoteMo
 {
     private readonly IWirelessRemoteService _wirelessRemoteService;
     private readonly IGenericDeviceCommunicationService _deviceCommunicationService;
-    [ObservableProperty] private DeviceModel? _device;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Title))]
+    private DeviceModel? _device;
     [ObservableProperty] private SizeToContent _sizeToContent;
 
     public WirelessRemotesViewModel(IWirelessRemoteService wirelessRemoteService, IGenericDeviceCommunicationService deviceCommunicationService)
