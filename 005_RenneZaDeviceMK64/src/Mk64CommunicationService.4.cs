@@ -535,7 +535,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             MemoryType = "FlashRAM"
         };
 
-        return await GetAsciiParameterAsByteArray(device, parameter, false, false);
+        return await GetAsciiParameterAsByteArray(device, parameter, true, false);
     }
 
     public async Task<int> GetEventLogReadPosition(MK64Device device)

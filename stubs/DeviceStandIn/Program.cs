@@ -2,7 +2,8 @@
 // 127.0.0.3, ... at the MK64 port, and answers mDNS browse queries on RENNEZA_MDNS_ENDPOINT (127.0.0.1:15353
 // by default). With a folder as second argument it also serves the firmware files there as the firmware server
 // (FirmwareServer) on RENNEZA_FIRMWARE_SERVER (http://127.0.0.1:55599/ by default), a loopback address.
-// A line "ga <unit> <code>" sends the announcement GA[code] from that unit; Ctrl+C ends it.
+// A line "ga <unit> <code>" sends the announcement GA[code] from that unit, "code <unit> <digits>" types a code at
+// its keypad and "call <unit> <speed dial>" makes a call of 20 s (both go to its event log); Ctrl+C ends it.
 using System.Net;
 using DeviceStandIn;
 using RenneZa.Device.MK64;
@@ -27,6 +28,16 @@ while (Console.ReadLine() is { } line)
     if (parts.Length == 3 && parts[0] == "ga" && int.TryParse(parts[1], out var unit) && unit >= 1 && unit <= count)
     {
         host.Devices[unit - 1].Announce(parts[2]);
+    }
+    else if (parts.Length == 3 && parts[0] == "code" && int.TryParse(parts[1], out unit) && unit >= 1 && unit <= count)
+    {
+        host.Devices[unit - 1].EnterCode(parts[2], DateTime.Now);
+    }
+    else if (parts.Length == 3 && parts[0] == "call" && int.TryParse(parts[1], out unit) && unit >= 1 && unit <= count
+             && byte.TryParse(parts[2], out var speedDial))
+    {
+        host.Devices[unit - 1].Call(speedDial, true, DateTime.Now);
+        host.Devices[unit - 1].Call(speedDial, false, DateTime.Now.AddSeconds(20));
     }
 }
 await Task.Delay(Timeout.Infinite);

@@ -2,7 +2,8 @@
 // answers as the unit's middleware and PIC do, from its own state: the log in, identity and ASD text
 // commands ("XX" / "XX=value" answered "XX[value]" or "ER[..]"), the PIC frames ("TS <LEN> <CMD><SEC><payload><CHK>",
 // LEN, checksum and security bytes checked, answered "ND[S <LEN> <code><data>]"), the EE, RAM and external
-// flash, the test cells that turn a written 0x55 into a result, four BLE bonds, announcements ("GA[..]"),
+// flash, the test cells that turn a written 0x55 into a result, four BLE bonds (pairing status "Done" when it is
+// not open), the event log (StandInDevice.EventLog.cs), announcements ("GA[..]"),
 // reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). The protocol
 // values are those of RenneZa.Device.MK64.
 using System.Net;
@@ -398,15 +399,18 @@ public sealed partial class StandInDevice
         {
             case BLECommand.StartPairing when data.Length == 2 && (data[0] << 8 | data[1]) is >= 10 and <= 180:
                 _pairingUntil = DateTime.Now.AddSeconds(data[0] << 8 | data[1]);
+                // A remote in reach bonds at once into the first free slot, which ends pairing; with all four
+                // slots taken pairing stays open until its time is up.
                 var free = Array.IndexOf(Bonds, null);
                 if (free >= 0) Bonds[free] = new Bond(Convert.FromHexString(Mac)[3..].Concat(new byte[] { 0xB0, (byte)free, 0x01 }).ToArray(), 907, DateTime.Now);
+                if (free >= 0) _pairingUntil = null;
                 return BleReply(BLEGenericResponse.Ok);
             case BLECommand.StopPairing:
                 _pairingUntil = null;
                 return BleReply(BLEGenericResponse.Ok);
             case BLECommand.GetPairingStatus:
                 // The status text follows the reply as a line of its own.
-                var status = _pairingUntil > DateTime.Now ? $"PAIRING {(_pairingUntil - DateTime.Now).Value.Seconds} s" : "NOT PAIRING";
+                var status = _pairingUntil > DateTime.Now ? $"Pairing {(_pairingUntil - DateTime.Now).Value.Seconds} s" : "Done";
                 _ = Task.Delay(100).ContinueWith(_ => session.Send(Text(status + "\n")));
                 return BleReply(BLEGenericResponse.Ok);
             case BLECommand.Reset or BLECommand.RemoveAllBonds when confirmed:
