@@ -3,7 +3,8 @@
 // by default). With a folder as second argument it also serves the firmware files there as the firmware server
 // (FirmwareServer) on RENNEZA_FIRMWARE_SERVER (http://127.0.0.1:55599/ by default), a loopback address.
 // A line "ga <unit> <code>" sends the announcement GA[code] from that unit, "card <unit> <facility> <number>" holds a
-// card to its reader; Ctrl+C ends it.
+// card to its reader, "code <unit> <digits>" types a code at its keypad and "call <unit> <speed dial>" makes a call of
+// 20 s (both go to its event log); Ctrl+C ends it.
 using System.Net;
 using DeviceStandIn;
 using RenneZa.Device.MK64;
@@ -33,6 +34,16 @@ while (Console.ReadLine() is { } line)
              && byte.TryParse(parts[2], out var facility) && ushort.TryParse(parts[3], out var number))
     {
         host.Devices[unit - 1].PresentCard(facility, number);
+    }
+    else if (parts.Length == 3 && parts[0] == "code" && int.TryParse(parts[1], out unit) && unit >= 1 && unit <= count)
+    {
+        host.Devices[unit - 1].EnterCode(parts[2], DateTime.Now);
+    }
+    else if (parts.Length == 3 && parts[0] == "call" && int.TryParse(parts[1], out unit) && unit >= 1 && unit <= count
+             && byte.TryParse(parts[2], out var speedDial))
+    {
+        host.Devices[unit - 1].Call(speedDial, true, DateTime.Now);
+        host.Devices[unit - 1].Call(speedDial, false, DateTime.Now.AddSeconds(20));
     }
 }
 await Task.Delay(Timeout.Infinite);
