@@ -202,9 +202,9 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         }
 
         List<FirmwareIndex> firmwareIndexes = await _deviceFirmwareService.GetAllFirmwareIndexes();
-        // The IP firmware version is taken from the first Compressed entry across all indexes.
+        // The IP firmware version is taken from the first MK64 (IP image) entry across all indexes.
         // That single version is compared against every device's MiddlewareVersion.
-        FirmwareUpgradeInformation? ipFirmware = firmwareIndexes.SelectMany(x => x?.FirmwareInformations.GetOrEmpty()).FirstOrDefault(x => x.Type == FirmwareType.Compressed);
+        FirmwareUpgradeInformation? ipFirmware = firmwareIndexes.SelectMany(x => (x?.FirmwareInformations).GetOrEmpty()).FirstOrDefault(x => x.Type == FirmwareType.MK64);
         // R and V are stripped everywhere in the string so Version.TryParse can read it. For
         // example "V1.10" becomes "1.10", which compares as newer than "1.9"; a plain string
         // comparison would say the opposite.
