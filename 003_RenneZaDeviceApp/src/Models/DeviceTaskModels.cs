@@ -50,4 +50,6 @@ public partial class FirmwareUpgradeModel : ObservableObject
     [ObservableProperty] private string? _newVersion;
     [ObservableProperty] private bool _isCurrentlyUpgrading;
     public MK64.FirmwareType FirmwareType { get; init; } = MK64.FirmwareType.PIC;
+    /// <summary>The versions the firmware indexes offer this device, newest first.</summary>
+    public Avalonia.Collections.AvaloniaList<string> AvailableVersions { get; } = [];
 }

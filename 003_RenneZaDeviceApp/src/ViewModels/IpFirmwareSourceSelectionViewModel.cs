@@ -24,7 +24,7 @@ public partial class IpFirmwareSourceSelectionViewModel : ViewModelBase
    /// </summary>
    [ObservableProperty] 
    [NotifyPropertyChangedFor(nameof(IsVikingServerSelected), nameof(IsDownloadFromVikingSelected), nameof(IsLocalFileSelected), nameof(IsCustomServerSelected), nameof(CanContinue))]
-   private IpFirmwareSource _selectedSource = IpFirmwareSource.DownloadFromViking;
+   private IpFirmwareSource _selectedSource = IpFirmwareSource.DownloadFromZenvizo;
 
    /// <summary>
    /// File path for a local IP firmware file.
@@ -34,11 +34,11 @@ public partial class IpFirmwareSourceSelectionViewModel : ViewModelBase
    private string? _localFilePath;
 
    /// <summary>
-   /// Server URL for the custom upgrade server.
+   /// Server URL for the custom upgrade server; RENNEZA_CUSTOM_UPGRADE_SERVER replaces the default.
    /// </summary>
    [ObservableProperty] 
    [NotifyPropertyChangedFor(nameof(CanContinue))]
-   private string? _customServerUrl = "192.168.40.65";
+   private string? _customServerUrl = Environment.GetEnvironmentVariable("RENNEZA_CUSTOM_UPGRADE_SERVER") ?? "192.168.40.65";
 
    /// <summary>
    /// Port for the custom upgrade server, defaulting to 55599.
@@ -76,14 +76,14 @@ public partial class IpFirmwareSourceSelectionViewModel : ViewModelBase
    /// </summary>
    public bool IsVikingServerSelected
    {
-      get => SelectedSource == IpFirmwareSource.VikingUpgradeServer;
+      get => SelectedSource == IpFirmwareSource.ZenvizoUpgradeServer;
       set
       {
          // A false assignment is ignored: radio buttons clear the old option as the new one is
          // set, and acting on false would undo that choice.
          if (value)
          {
-            SelectedSource = IpFirmwareSource.VikingUpgradeServer;
+            SelectedSource = IpFirmwareSource.ZenvizoUpgradeServer;
          }
       }
    }
@@ -93,12 +93,12 @@ public partial class IpFirmwareSourceSelectionViewModel : ViewModelBase
    /// </summary>
    public bool IsDownloadFromVikingSelected
    {
-      get => SelectedSource == IpFirmwareSource.DownloadFromViking;
+      get => SelectedSource == IpFirmwareSource.DownloadFromZenvizo;
       set
       {
          if (value)
          {
-            SelectedSource = IpFirmwareSource.DownloadFromViking;
+            SelectedSource = IpFirmwareSource.DownloadFromZenvizo;
          }
       }
    }
