@@ -14,7 +14,7 @@ namespace RenneZa.Tests;
 /// <summary>Three stand-in units of their own (127.0.14.x): K17IP, E16IP, K17IP.</summary>
 public sealed class FirmwareWindowUnits : IDisposable
 {
-    public StandInHost Host { get; } = new(3, IPAddress.Parse("127.0.14.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+    public StandInHost Host { get; } = new(5, IPAddress.Parse("127.0.14.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
     public void Dispose() => Host.Dispose();
 }
 
@@ -64,7 +64,7 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
     [AvaloniaFact]
     public async Task TwoUnitsTakeTheirChosenVersionsFromTheServerIndex()
     {
-        var (first, third) = (await Row(1), await Row(3));
+        var (first, third) = (await Row(1), await Row(5));
         var window = Window(first, third);
         await window.LoadAsync();
         Assert.Equal(["2.20", "2.15", "2.9"], third.FirmwareUpgradeModel.AvailableVersions);
@@ -121,10 +121,10 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
     [AvaloniaFact]
     public async Task AUnitLeftInBootloaderModeIsBroughtBackWithItsFirmware()
     {
-        var row = await Row(3);
+        var row = await Row(5);
         var firmware = (row.DeviceModel.FirmwareName, row.DeviceModel.FirmwareVersion);
         Assert.True(await Get<IMK64FirmwareUpgradeService>().BeginFirmwareUpgrade((MK64Device)row.DeviceModel.Device));
-        Assert.True(units.Host.Devices[2].IsInBootloader);
+        Assert.True(units.Host.Devices[4].IsInBootloader);
 
         await Window(row).ExitBootloaderMode();
 
