@@ -3,8 +3,10 @@
 // commands ("XX" / "XX=value" answered "XX[value]" or "ER[..]"), the PIC frames ("TS <LEN> <CMD><SEC><payload><CHK>",
 // LEN, checksum and security bytes checked, answered "ND[S <LEN> <code><data>]"), the EE, RAM and external
 // flash, the test cells that turn a written 0x55 into a result, four BLE bonds, announcements ("GA[..]"),
-// reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). The protocol
-// values are those of RenneZa.Device.MK64.
+// reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). At each start it
+// takes the saved IP settings (a static loopback address becomes the one it listens on; DHCP gives it its own
+// address), reports them as the last known ones (WA, WB, WC, WE) and takes the saved security code (SC). The
+// protocol values are those of RenneZa.Device.MK64.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -22,7 +24,10 @@ public sealed partial class StandInDevice
     public string FirmwareVersion { get; set; } = "1.52";
     public string MiddlewareVersion { get; set; } = "6.2.1";
     public required byte ProductCode { get; init; }
+    /// <summary>The unit's own address, which it has under DHCP.</summary>
     public required IPAddress Address { get; init; }
+    /// <summary>The address it listens on: the static one of its IP settings when that is a loopback address.</summary>
+    public IPAddress CurrentAddress { get; private set; } = IPAddress.None;
     public int Port { get; private set; }
     public required string SecurityCode { get; set; }
     public bool HasMicrophone { get; init; } = true;
@@ -54,11 +59,11 @@ public sealed partial class StandInDevice
         {
             ["AU"] = username, ["AP"] = password, ["UR"] = "", ["UX"] = "", ["VH"] = "F", ["TQ"] = "0", ["UO"] = "0",
             ["SP"] = "RXPG: DISABLED", ["CE"] = "0", ["GB"] = "0", ["GC"] = "0",
-            // The IP, VLAN and code settings of the program's parameter file (Assets/FirmwareParameters).
-            ["IM"] = "0", ["IA"] = Address.ToString(), ["IB"] = "255.0.0.0", ["IG"] = "127.0.0.1", ["IN"] = "127.0.0.1",
-            ["VE"] = "0", ["VI"] = "1", ["VA"] = "0", ["VS"] = "0", ["VR"] = "0", ["AC"] = "1234",
+            // The code settings of the program's parameter file (Assets/FirmwareParameters).
+            ["AC"] = "1234", ["SC"] = SecurityCode,
         };
         ResetIpSettings();
+        ApplySettings();
         _saved = new Dictionary<string, string>(Settings);
         ResetRam();
         WriteIdentityTable();
@@ -66,7 +71,7 @@ public sealed partial class StandInDevice
 
     public void Start(int port = Mk64CommunicationService.DevicePort)
     {
-        _listener = new TcpListener(Address, port);
+        _listener = new TcpListener(CurrentAddress, port);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _ = AcceptAsync(_listener);
@@ -96,16 +101,36 @@ public sealed partial class StandInDevice
         {
             Settings = new Dictionary<string, string>(_saved);
             ResetRam();
+            ApplySettings();
         }
         Start(Port);
     }
 
+    /// <summary>The factory IP and VLAN settings (of the program's parameter file): IP mode DHCP ("1"; "0" is static).</summary>
     private void ResetIpSettings()
     {
-        Settings["WA"] = Address.ToString();
-        Settings["WB"] = "255.0.0.0";
-        Settings["WC"] = "127.0.0.1";
-        Settings["WE"] = "127.0.0.1";
+        foreach (var (command, value) in new Dictionary<string, string>
+                 {
+                     ["IM"] = "1", ["IA"] = Address.ToString(), ["IB"] = "255.0.0.0", ["IG"] = "127.0.0.1", ["IN"] = "127.0.0.1",
+                     ["VE"] = "0", ["VI"] = "1", ["VA"] = "0", ["VS"] = "0", ["VR"] = "0",
+                 })
+            Settings[command] = value;
+    }
+
+    /// <summary>
+    /// What a start takes from the settings: a static loopback address (IM "0", IA) becomes the address it
+    /// listens on, with IB, IG and IN; otherwise (DHCP) it has its own address. The last known settings report
+    /// them. SC is the security code from now on.
+    /// </summary>
+    private void ApplySettings()
+    {
+        var isStatic = Settings["IM"] == "0" && IPAddress.TryParse(Settings["IA"], out var staticAddress) && IPAddress.IsLoopback(staticAddress);
+        CurrentAddress = isStatic ? IPAddress.Parse(Settings["IA"]) : Address;
+        Settings["WA"] = CurrentAddress.ToString();
+        Settings["WB"] = isStatic ? Settings["IB"] : "255.0.0.0";
+        Settings["WC"] = isStatic ? Settings["IG"] : "127.0.0.1";
+        Settings["WE"] = isStatic ? Settings["IN"] : "127.0.0.1";
+        SecurityCode = Settings["SC"];
     }
 
     /// <summary>RAM starts cleared, with the NTP base time (989-994) from the clock.</summary>

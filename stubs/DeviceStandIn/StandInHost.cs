@@ -91,7 +91,7 @@ public sealed class StandInHost : IDisposable
         Record(packet, ServiceType.Split('.'), 12, Name(instance));
         Record(packet, instance, 33, new byte[] { 0, 0, 0, 0, (byte)(device.Port >> 8), (byte)device.Port }.Concat(Name(target)).ToArray());
         Record(packet, instance, 16, Text($"mac={device.Mac}").Concat(Text($"model={device.FirmwareName}")).ToArray());
-        Record(packet, target, 1, device.Address.GetAddressBytes());
+        Record(packet, target, 1, device.CurrentAddress.GetAddressBytes());
         return packet.ToArray();
     }
 
