@@ -158,6 +158,7 @@ public partial class App : Application
         services.AddSingleton<IFactoryResetService, FactoryResetService>();
         services.AddSingleton<IGenericDeviceCommunicationService, GenericDeviceCommunicationService>();
         services.AddSingleton<IHelpMarkdownService, HelpMarkdownService>();
+        services.AddSingleton<IIPWriteService, IPWriteService>();
         services.AddSingleton<IKeyCredentialService, KeyCredentialService>();
         services.AddSingleton<ILogService, LogService>();
         services.AddSingleton<IManualDeviceEntryService, ManualDeviceEntryService>();

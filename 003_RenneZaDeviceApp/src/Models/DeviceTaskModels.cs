@@ -26,13 +26,14 @@ public partial class FactoryResetDeviceModel : ObservableObject
 }
 
 /// <summary>
-/// A device whose credentials are being changed, and which of them it has.
+/// A device whose credentials are being changed, which of them it has, and the password chosen for it.
 /// </summary>
-public class DeviceChangeCredentialModel
+public partial class DeviceChangeCredentialModel : ObservableObject
 {
     public DeviceModel DeviceModel { get; set; } = null!;
     public bool SupportsUsernameAndPassword { get; set; } = true;
     public bool SupportsSecurityCode { get; set; } = true;
+    [ObservableProperty] private string? _password;
 }
 
 /// <summary>

@@ -3,6 +3,7 @@ using RenneZa.Core.App.Services;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.ViewModels;
 using RenneZa.Device.Common;
+using Version = System.Version;
 
 namespace RenneZa.Device.App.Services;
 
