@@ -150,13 +150,15 @@ public partial class MultiDeviceEditIPAddressViewModel : ViewModelBase
 
     /// <summary>
     /// Writes each device's settings (it then restarts with them); nothing is written while a
-    /// device's settings are wrong (every row is checked, so all wrong fields are marked).
+    /// device's settings are wrong (every row is checked and named with its errors).
     /// </summary>
     private async Task WriteIPSettings()
     {
-        if (DevicesViewModels.Count(x => !x.IPSettingsViewModel.Validate()) > 0)
+        var wrongRows = DevicesViewModels.Where(x => !x.IPSettingsViewModel.Validate()).ToList();
+        if (wrongRows.Count > 0)
         {
-            NotifyWarning("IP Settings", "Correct the marked settings first.");
+            NotifyWarning("IP Settings", string.Join("\n", wrongRows.Select(x => $"{x.DeviceModel.DisplayName}: " + string.Join(" ",
+                x.IPSettingsViewModel.GetErrorPropertyNames().SelectMany(name => x.IPSettingsViewModel.GetErrors(name).Cast<string>())))));
             return;
         }
 
