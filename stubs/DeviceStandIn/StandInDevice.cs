@@ -5,8 +5,10 @@
 // flash, the test cells that turn a written 0x55 into a result, the unit reset (EE 0xFF <- 0), the last card
 // read (RAM 0x3A3-0x3A5), the audio image (from flash address 0), four BLE bonds (pairing status "Done" when it is
 // not open), the event log (StandInDevice.EventLog.cs), announcements ("GA[..]"),
-// reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). The protocol
-// values are those of RenneZa.Device.MK64.
+// reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). At each start it
+// takes the saved IP settings (a static loopback address becomes the one it listens on; DHCP gives it its own
+// address), reports them as the last known ones (WA, WB, WC, WE) and takes the saved security code (SC). The
+// protocol values are those of RenneZa.Device.MK64.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -24,7 +26,10 @@ public sealed partial class StandInDevice
     public string FirmwareVersion { get; set; } = "1.52";
     public string MiddlewareVersion { get; set; } = "6.2.1";
     public required byte ProductCode { get; init; }
+    /// <summary>The unit's own address, which it has under DHCP.</summary>
     public required IPAddress Address { get; init; }
+    /// <summary>The address it listens on: the static one of its IP settings when that is a loopback address.</summary>
+    public IPAddress CurrentAddress { get; private set; } = IPAddress.None;
     public int Port { get; private set; }
     public required string SecurityCode { get; set; }
     public bool HasMicrophone { get; init; } = true;
@@ -58,11 +63,11 @@ public sealed partial class StandInDevice
         {
             ["AU"] = username, ["AP"] = password, ["UR"] = "", ["UX"] = "", ["VH"] = "F", ["TQ"] = "0", ["UO"] = "0",
             ["SP"] = "RXPG: DISABLED", ["CE"] = "0", ["GB"] = "0", ["GC"] = "0",
-            // The IP, VLAN and code settings of the program's parameter file (Assets/FirmwareParameters).
-            ["IM"] = "0", ["IA"] = Address.ToString(), ["IB"] = "255.0.0.0", ["IG"] = "127.0.0.1", ["IN"] = "127.0.0.1",
-            ["VE"] = "0", ["VI"] = "1", ["VA"] = "0", ["VS"] = "0", ["VR"] = "0", ["AC"] = "1234",
+            // The code settings of the program's parameter file (Assets/FirmwareParameters).
+            ["AC"] = "1234", ["SC"] = SecurityCode,
         };
         ResetIpSettings();
+        ApplySettings();
         _saved = new Dictionary<string, string>(Settings);
         _factoryEE = EE.ToArray();
         ResetRam();
@@ -82,7 +87,7 @@ public sealed partial class StandInDevice
 
     public void Start(int port = Mk64CommunicationService.DevicePort)
     {
-        _listener = new TcpListener(Address, port);
+        _listener = new TcpListener(CurrentAddress, port);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _ = AcceptAsync(_listener);
@@ -112,16 +117,36 @@ public sealed partial class StandInDevice
         {
             Settings = new Dictionary<string, string>(_saved);
             ResetRam();
+            ApplySettings();
         }
         Start(Port);
     }
 
+    /// <summary>The factory IP and VLAN settings (of the program's parameter file): IP mode DHCP ("1"; "0" is static).</summary>
     private void ResetIpSettings()
     {
-        Settings["WA"] = Address.ToString();
-        Settings["WB"] = "255.0.0.0";
-        Settings["WC"] = "127.0.0.1";
-        Settings["WE"] = "127.0.0.1";
+        foreach (var (command, value) in new Dictionary<string, string>
+                 {
+                     ["IM"] = "1", ["IA"] = Address.ToString(), ["IB"] = "255.0.0.0", ["IG"] = "127.0.0.1", ["IN"] = "127.0.0.1",
+                     ["VE"] = "0", ["VI"] = "1", ["VA"] = "0", ["VS"] = "0", ["VR"] = "0",
+                 })
+            Settings[command] = value;
+    }
+
+    /// <summary>
+    /// What a start takes from the settings: a static loopback address (IM "0", IA) becomes the address it
+    /// listens on, with IB, IG and IN; otherwise (DHCP) it has its own address. The last known settings report
+    /// them. SC is the security code from now on.
+    /// </summary>
+    private void ApplySettings()
+    {
+        var isStatic = Settings["IM"] == "0" && IPAddress.TryParse(Settings["IA"], out var staticAddress) && IPAddress.IsLoopback(staticAddress);
+        CurrentAddress = isStatic ? IPAddress.Parse(Settings["IA"]) : Address;
+        Settings["WA"] = CurrentAddress.ToString();
+        Settings["WB"] = isStatic ? Settings["IB"] : "255.0.0.0";
+        Settings["WC"] = isStatic ? Settings["IG"] : "127.0.0.1";
+        Settings["WE"] = isStatic ? Settings["IN"] : "127.0.0.1";
+        SecurityCode = Settings["SC"];
     }
 
     /// <summary>RAM starts cleared, with the NTP base time (989-994) from the clock.</summary>
@@ -388,7 +413,7 @@ public sealed partial class StandInDevice
     private void ResetUnit()
     {
         _factoryEE.CopyTo(EE, 0);
-        SecurityCode = "845464";
+        Settings["SC"] = _saved["SC"] = SecurityCode = "845464";
         ResetRam();
     }
 
