@@ -58,6 +58,8 @@ public sealed partial class StandInDevice
             ["IM"] = "0", ["IA"] = Address.ToString(), ["IB"] = "255.0.0.0", ["IG"] = "127.0.0.1", ["IN"] = "127.0.0.1",
             ["VE"] = "0", ["VI"] = "1", ["VA"] = "0", ["VS"] = "0", ["VR"] = "0", ["AC"] = "1234",
         };
+        // The time zone settings of the parameter file: UTC, no DST, DST from the 2nd Sunday of March to the 1st of November.
+        new byte[] { 12, 0, 2, 1 }.CopyTo(EE, 0x2D);
         ResetIpSettings();
         _saved = new Dictionary<string, string>(Settings);
         ResetRam();

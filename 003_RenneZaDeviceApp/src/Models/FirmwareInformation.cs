@@ -1,5 +1,7 @@
 using System.Text.Json.Serialization;
 using RenneZa.Device.App.Extensions;
+using RenneZa.Device.App.Helpers;
+using RenneZa.Device.App.ViewModels;
 using RenneZa.Device.Common;
 
 namespace RenneZa.Device.App.Models;
@@ -66,4 +68,10 @@ public class GroupedFirmwareParameters
     public string? Category { get; set; }
     public List<IAppParameter> FirmwareParameters { get; set; } = [];
     public int? Priority { get; set; }
+
+    /// <summary>
+    /// The editors of the parameters, made on first use.
+    /// </summary>
+    [JsonIgnore] public List<BaseParameterViewModel> ParameterViewModels => _parameterViewModels ??= FirmwareParameters.Select(ParameterHelper.ConvertToViewModel).ToList();
+    private List<BaseParameterViewModel>? _parameterViewModels;
 }

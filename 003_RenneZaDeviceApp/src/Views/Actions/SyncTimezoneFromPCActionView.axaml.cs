@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace RenneZa.Device.App.Views.Actions;
+
+public partial class SyncTimezoneFromPCActionView : UserControl
+{
+    public SyncTimezoneFromPCActionView()
+    {
+        InitializeComponent();
+    }
+}
