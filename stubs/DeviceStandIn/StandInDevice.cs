@@ -66,6 +66,8 @@ public sealed partial class StandInDevice
             // The code settings of the program's parameter file (Assets/FirmwareParameters).
             ["AC"] = "1234", ["SC"] = SecurityCode,
         };
+        // The time zone settings of the parameter file: UTC, no DST, DST from the 2nd Sunday of March to the 1st of November.
+        new byte[] { 12, 0, 2, 1 }.CopyTo(EE, 0x2D);
         ResetIpSettings();
         ApplySettings();
         _saved = new Dictionary<string, string>(Settings);

@@ -76,8 +76,8 @@ public sealed class ManualEntryUnits : IDisposable
 
     public ManualEntryUnits()
     {
-        Host.Devices[1].Initialize("user", "password");
         Host.Devices[1].SecurityCode = "845464";
+        Host.Devices[1].Initialize("user", "password");
     }
 
     public void Dispose() => Host.Dispose();
