@@ -13,4 +13,12 @@ public interface IUpdateService
     /// The versions the feed offers, newest first.
     /// </summary>
     Task<List<VelopackAsset>> GetAvailableVersionsAsync();
+    /// <summary>
+    /// Downloads the release the update info names; progress runs 0 to 100.
+    /// </summary>
+    Task DownloadUpdatesAsync(UpdateInfo updateInfo, Action<int> progress, CancellationToken cancellationToken);
+    /// <summary>
+    /// Installs a downloaded release and restarts the program.
+    /// </summary>
+    void ApplyUpdatesAndRestart(VelopackAsset asset);
 }

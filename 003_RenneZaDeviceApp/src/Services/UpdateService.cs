@@ -26,7 +26,14 @@ public class UpdateService : IUpdateService
         if (string.IsNullOrEmpty(_feed))
             return [];
 
-        var feed = await new SimpleWebSource(_feed).GetReleaseFeed(new Velopack.Logging.NullVelopackLogger(), null, null!);
+        // A feed in a local folder is read as files, like the update manager reads it.
+        IUpdateSource source = Directory.Exists(_feed) ? new SimpleFileSource(new DirectoryInfo(_feed)) : new SimpleWebSource(_feed);
+        var feed = await source.GetReleaseFeed(new Velopack.Logging.NullVelopackLogger(), null, null!);
         return feed.Assets.Where(x => x.Type == VelopackAssetType.Full).OrderByDescending(x => x.Version).ToList();
     }
+
+    public Task DownloadUpdatesAsync(UpdateInfo updateInfo, Action<int> progress, CancellationToken cancellationToken) =>
+        _updateManager!.DownloadUpdatesAsync(updateInfo, progress, cancellationToken);
+
+    public void ApplyUpdatesAndRestart(VelopackAsset asset) => _updateManager!.ApplyUpdatesAndRestart(asset);
 }

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Avalonia.Collections;
+using Avalonia.Controls;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using RenneZa.Core.App.Extensions;
@@ -101,6 +102,47 @@ public abstract partial class BaseDeviceListViewModel : BaseListViewModel<Device
         SelectedTag = null;
         if (SelectedProject is not null)
             Tags.AddRange(await _tagService.GetTags(SelectedProject));
+        AddTagMenuItems.Clear();
+        RemoveTagMenuItems.Clear();
+        foreach (var tag in Tags)
+        {
+            AddTagMenuItems.Add(new MenuItem { Header = tag.Name, Command = CreateCommand(() => AddTag(tag), nameof(AddTag)) });
+            RemoveTagMenuItems.Add(new MenuItem { Header = tag.Name, Command = CreateCommand(() => RemoveTag(tag), nameof(RemoveTag)) });
+        }
+    }
+
+    /// <summary>
+    /// The Add Tag and Remove Tag menus: one entry per tag of the project, for the selected devices.
+    /// </summary>
+    public AvaloniaList<MenuItem> AddTagMenuItems { get; } = [];
+    public AvaloniaList<MenuItem> RemoveTagMenuItems { get; } = [];
+
+    public void AddTag(TagModel tag)
+    {
+        foreach (var device in SelectedFilteredBaseList)
+        {
+            device.Tags ??= [];
+            if (device.Tags.All(x => x.Id != tag.Id))
+                device.Tags.Add(tag);
+        }
+        ResetFilteredBaseList();
+    }
+
+    public void RemoveTag(TagModel tag)
+    {
+        foreach (var device in SelectedFilteredBaseList)
+            device.Tags?.RemoveAll(device.Tags.Where(x => x.Id == tag.Id).ToList());
+        ResetFilteredBaseList();
+    }
+
+    /// <summary>
+    /// Shown again (the tags page may have changed the tags), the page reads its project's tags again.
+    /// </summary>
+    public override void Register()
+    {
+        base.Register();
+        if (Loaded)
+            InitializeTagAsync().FireAndForget();
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.DependencyInjection;
 using RenneZa.Core.App.ViewModels;
 
 namespace RenneZa.Device.App.ViewModels;
@@ -8,4 +9,7 @@ namespace RenneZa.Device.App.ViewModels;
 public class MainWindowViewModel : ViewModelBase
 {
     public string Title => "RenneZa Device App";
+
+    public TagListViewModel TagList { get; } = Ioc.Default.GetRequiredService<TagListViewModel>();
+    public SettingsViewModel Settings { get; } = Ioc.Default.GetRequiredService<SettingsViewModel>();
 }

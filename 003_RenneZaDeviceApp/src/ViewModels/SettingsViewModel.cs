@@ -109,7 +109,8 @@ public partial class SettingsViewModel : ViewModelBase
         _keyCredentialService = keyCredentialService;
         _updateService = updateService;
         
-        IsLicensed = LicenseSession.IsLicensed;
+        // The field, not the property: the property's change handler would revert the value.
+        _isLicensed = LicenseSession.IsLicensed;
     }
 
     public override async Task LoadAsync()
@@ -122,7 +123,8 @@ public partial class SettingsViewModel : ViewModelBase
         try
         {
             var projects = await projectsTask;
-            Projects.AddRange(projects);
+            // Projects other than Global need a licence.
+            Projects.AddRange(LicenseSession.IsLicensed ? projects : [_projectService.GlobalProject]);
         }
         catch (Exception e)
         {
@@ -259,7 +261,7 @@ public partial class SettingsViewModel : ViewModelBase
             
             // Create an UpdateInfo from the selected asset
             var updateInfo = new Velopack.UpdateInfo(
-                targetFullRelease: SelectedVersion.Asset,
+                targetRelease: SelectedVersion.Asset,
                 isDowngrade: isDowngrade
             );
             

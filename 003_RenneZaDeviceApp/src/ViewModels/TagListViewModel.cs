@@ -95,6 +95,8 @@ public partial class TagListViewModel : BaseListViewModel<TagModel>, IRecipient<
             var initialSelectedProject = SelectedProject;
 
             var projects = await _projectService.GetAllProjects();
+            Projects.Clear();
+            Projects.Add(_projectService.GlobalProject);
             projects.ForEach(x => Projects.Add(x));
             // Cleared before the delay so that setting it again afterwards raises a change even
             // when the same project is chosen.
@@ -221,6 +223,12 @@ public partial class TagListViewModel : BaseListViewModel<TagModel>, IRecipient<
             NotifyError("Tag delete error", "Failed to delete tag - " + e.Message);
         }
     }
+
+    /// <summary>
+    /// The page leaves the main window's view on every change of tab, and its list is its own, so it
+    /// keeps following the list (the base stops at unload).
+    /// </summary>
+    public override Task UnloadAsync() => Task.CompletedTask;
 
     protected override async Task ListMovePostProcessing()
     {
