@@ -1,0 +1,279 @@
+using System.Net;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Input;
+using DeviceStandIn;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using RenneZa.Core.App.Services;
+using RenneZa.Device.App;
+using RenneZa.Device.App.Dto;
+using RenneZa.Device.App.Models;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.App.ViewModels;
+using RenneZa.Device.App.Views;
+using RenneZa.Device.Common;
+
+namespace RenneZa.Tests;
+
+/// <summary>
+/// Two stand-in units of this file's own (127.0.19.x).
+/// </summary>
+public sealed class TagAndSettingsUnits : IDisposable
+{
+    public StandInHost Host { get; } = new(2, IPAddress.Parse("127.0.19.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+    public void Dispose() => Host.Dispose();
+}
+
+/// <summary>
+/// A device page as the connected and offline pages are, on the base they share.
+/// </summary>
+public class DeviceListPage(ITagService a, IDeviceCacheSession b, IGenericDeviceCommunicationService c, IProjectService d,
+    ICurrentProjectSession e, ILicenseSession f, IDeviceCredentialService g, IKeyCredentialService h, IUpdateSession i,
+    IDeviceConnectionCoordinator j, IDebugService k) : BaseDeviceListViewModel(a, b, c, d, e, f, g, h, i, j, k);
+
+public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<TagAndSettingsUnits>
+{
+    private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 400 && !condition(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(condition());
+    }
+
+    private static IEnumerable<Window> Windows => ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows;
+
+    /// <summary>The dialog a command opened, once its view model is set.</summary>
+    private static async Task<T> Dialog<T>() where T : Window
+    {
+        await Until(() => Windows.OfType<T>().Any(x => x.IsVisible && x.DataContext is not null));
+        return Windows.OfType<T>().First(x => x.IsVisible);
+    }
+
+    private static async Task<(MainWindow Window, MainWindowViewModel Pages)> OpenMainWindow()
+    {
+        var window = App.CreateMainWindow();
+        window.Show();
+        var pages = (MainWindowViewModel)window.DataContext!;
+        await Until(() => pages.TagList.Loaded);
+        return (window, pages);
+    }
+
+    private static Task Run(System.Windows.Input.ICommand command) => ((IAsyncRelayCommand)command).ExecuteAsync(null);
+
+    private static List<JObject> SavedTags() => Directory
+        .GetFiles(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Tags", "Global"), "*.json")
+        .Select(x => JObject.Parse(File.ReadAllText(x))).ToList();
+
+    [AvaloniaFact]
+    public async Task TagsPageCreatesRenamesMovesAndDeletesTagsInTheProjectsFolder()
+    {
+        var (window, pages) = await OpenMainWindow();
+        var page = pages.TagList;
+        // The page is left and shown again before it is used.
+        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+        tabs.SelectedIndex = 1;
+        await Until(() => pages.Settings.Loaded);
+        tabs.SelectedIndex = 0;
+        await Until(() => window.GetVisualDescendants().OfType<DataGrid>().Any());
+        var grid = window.GetVisualDescendants().OfType<DataGrid>().First();
+
+        foreach (var name in new[] { "Entrance", "Lobby" })
+        {
+            var creating = Run(page.CreateTagCommand);
+            ((TagViewModel)(await Dialog<TagWindow>()).DataContext!).Name = name;
+            await Run(((TagViewModel)(await Dialog<TagWindow>()).DataContext!).SaveCommand);
+            await creating;
+            await Until(() => page.FilteredBaseList.Any(x => x.Name == name));
+        }
+        // A new tag goes first.
+        Assert.Equal(["Lobby", "Entrance"], page.FilteredBaseList.Select(x => x.Name).Where(x => x is "Lobby" or "Entrance"));
+
+        grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Entrance");
+        await Until(() => page.SelectedFilteredBaseList.Count == 1);
+        var editing = Run(page.EditTagCommand);
+        var edit = (TagViewModel)(await Dialog<TagWindow>()).DataContext!;
+        edit.Name = "Main gate";
+        await Run(edit.SaveCommand);
+        await editing;
+        await Until(() => page.FilteredBaseList.Any(x => x.Name == "Main gate"));
+
+        grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Main gate");
+        await Until(() => page.SelectedFilteredBaseList.SingleOrDefault()?.Name == "Main gate");
+        await Run(page.MoveToTopCommand);
+        Assert.Equal("Main gate", page.FilteredBaseList[0].Name);
+
+        grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Lobby");
+        await Until(() => page.SelectedFilteredBaseList.SingleOrDefault()?.Name == "Lobby");
+        var deleting = Run(page.DeleteTagsCommand);
+        await Until(() => Windows.Any(w => w.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string is "Ok" or "OK")));
+        var ok = Windows.SelectMany(w => w.GetVisualDescendants().OfType<Button>()).First(b => b.Content as string is "Ok" or "OK");
+        ok.Command!.Execute(ok.CommandParameter);
+        await deleting;
+
+        var saved = SavedTags();
+        Assert.DoesNotContain(saved, x => (string?)x["Name"] is "Lobby" or "Entrance");
+        Assert.Equal(0, (int)saved.Single(x => (string?)x["Name"] == "Main gate")["Sequence"]!);
+        // Unlicensed, the page's project choice stays at Global.
+        var projects = window.GetVisualDescendants().OfType<ComboBox>().First();
+        Assert.False(projects.IsEnabled);
+        Assert.Same(Get<IProjectService>().GlobalProject, page.SelectedProject);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ATagAddedToADeviceShowsInItsRowAndFiltersTheListOnlyWithALicence()
+    {
+        var page = ActivatorUtilities.CreateInstance<DeviceListPage>(Ioc.Default);
+        await page.LoadAsync();
+        page.Loaded = true;
+        // Saved while the page was not shown (on the tags page).
+        var tag = new TagModel { Name = "Car park" };
+        var tags = Get<ITagService>();
+        await tags.WriteSequencedTags([.. await tags.GetTags(Get<IProjectService>().GlobalProject), tag], Get<IProjectService>().GlobalProject);
+        page.Register();
+        await Until(() => page.AddTagMenuItems.Any(x => x.Header as string == "Car park"));
+        page.UnRegister();
+        var (tagged, other) = (new DeviceModel(new DiscoveredDevice { IPAddress = "127.0.19.50" }), new DeviceModel(new DiscoveredDevice { IPAddress = "127.0.19.51" }));
+        page.FullBaseList.AddRange([tagged, other]);
+
+        page.SelectedFilteredBaseList.Add(tagged);
+        page.AddTagMenuItems.Single(x => x.Header as string == "Car park").Command!.Execute(null);
+
+        Assert.Equal(["Car park"], tagged.Tags.Select(x => x.Name));
+        page.SelectedTag = page.Tags.Single(x => x.Id == tag.Id);
+        Assert.Equal(2, page.FilteredBaseList.Count);
+        var licence = Get<ILicenseSession>();
+        try
+        {
+            licence.IsLicensed = true;
+            page.SelectedTag = null;
+            page.SelectedTag = page.Tags.Single(x => x.Id == tag.Id);
+            Assert.Equal([tagged], page.FilteredBaseList);
+            page.RemoveTagMenuItems.Single(x => x.Header as string == "Car park").Command!.Execute(null);
+            Assert.Empty(page.FilteredBaseList);
+        }
+        finally
+        {
+            licence.IsLicensed = false;
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TheChosenThemeIsSavedWhenTheSettingsPageIsLeftAndAppliedAtTheNextStart()
+    {
+        var (window, pages) = await OpenMainWindow();
+        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+        tabs.SelectedIndex = 1;
+        await Until(() => pages.Settings.Loaded);
+
+        pages.Settings.SystemThemeModels.Single(x => x.Name == "Dark").IsChecked = true;
+        tabs.SelectedIndex = 0;
+        await Until(() => File.ReadAllText(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Settings", "settings.json")).Contains("\"SelectedTheme\":\"Dark\""));
+        window.Close();
+
+        Application.Current!.RequestedThemeVariant = ThemeVariant.Light;
+        var splash = new SplashScreenViewModel();
+        typeof(App).GetMethod("AddStartupJobs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(Application.Current, [splash]);
+        // The start-up job that reads the settings (the second: after the licence session).
+        var job = ((System.Collections.IList)typeof(SplashScreenViewModel)
+            .GetField("_jobs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(splash)!)[1]!;
+        await ((Func<Task>)job.GetType().GetProperty("Task")!.GetValue(job)!)();
+        Assert.Equal(ThemeVariant.Dark, Application.Current.RequestedThemeVariant);
+        Application.Current.RequestedThemeVariant = ThemeVariant.Default;
+    }
+
+    [AvaloniaFact]
+    public async Task ChangedMasterPasswordRefusesAShortOneAndUnlocksTheSavedLoginAfterwards()
+    {
+        var unit = units.Host.Devices[1];
+        var mac = string.Join(":", unit.Mac.ToUpperInvariant().ChunkSplitString(2));
+        await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
+        {
+            Credentials = new() { [mac] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
+        });
+        var keys = Get<IKeyCredentialService>();
+        Assert.True(await keys.EnableEncryptionAsync("first-master"));
+        var (window, pages) = await OpenMainWindow();
+
+        var changing = Run(pages.Settings.ChangeMasterPasswordCommand);
+        var change = (ChangeMasterPasswordViewModel)(await Dialog<ChangeMasterPasswordWindow>()).DataContext!;
+        change.CurrentPassword = "first-master";
+        change.NewPassword = "short";
+        Assert.Equal(["Password must be at least 8 characters"], change.GetErrors(nameof(change.NewPassword)).Cast<string>());
+        Assert.False(change.CanSubmitPassword);
+        change.NewPassword = change.ConfirmedPassword = "second-master";
+        await Run(change.SubmitCommand);
+        await changing;
+        Assert.True(change.IsComplete);
+
+        // A later run: the master password is asked for at the first log in.
+        keys.DerivedKey = null;
+        var page = ActivatorUtilities.CreateInstance<DeviceListPage>(Ioc.Default);
+        var device = new DeviceModel(new DiscoveredDevice
+        {
+            DisplayName = unit.Name, Family = unit.Family, IPAddress = unit.Address.ToString(), Port = unit.Port, MACAddress = mac
+        });
+        var connecting = page.Connect([device]);
+        var login = (CredentialManagementLoginViewModel)(await Dialog<CredentialManagementLoginWindow>()).DataContext!;
+        login.Password = "second-master";
+        login.LoginCommand.Execute(null);
+        await connecting.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(DeviceStatus.Connected, device.DeviceStatus);
+        Assert.Contains(device, page.ConnectedDevices);
+        await Get<IGenericDeviceCommunicationService>().Disconnect(device);
+        page.ConnectedDevices.Remove(device);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task UnlicensedTheSettingsPageOffersOnlyTheGlobalProject()
+    {
+        var project = new ProjectModel { Id = Guid.NewGuid(), Name = "Site B" };
+        await Get<IProjectService>().WriteSequencedProjects([project]);
+        var settings = await Get<IApplicationSettingsService>().GetApplicationSettings();
+        settings.SelectedProjectId = project.Id.ToString();
+        await Get<IApplicationSettingsService>().SaveApplicationSettings(settings);
+
+        var page = Get<SettingsViewModel>();
+        await page.LoadAsync();
+
+        Assert.Equal([Get<IProjectService>().GlobalProject], page.Projects);
+        Assert.Same(Get<IProjectService>().GlobalProject, page.SelectedProject);
+        Assert.Equal("Not Licensed", page.LicenseName);
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateServiceListsTheVersionsOfALocalFeedNewestFirst()
+    {
+        var feed = Directory.CreateTempSubdirectory("renneza-feed").FullName;
+        var assets = string.Join(",", new[] { ("1.2.0", "Full"), ("1.10.0", "Full"), ("1.10.0", "Delta"), ("1.9.0", "Full") }
+            .Select(x => $$"""{"PackageId":"RenneZa","Version":"{{x.Item1}}","Type":"{{x.Item2}}","FileName":"RenneZa-{{x.Item1}}-{{x.Item2.ToLowerInvariant()}}.nupkg","SHA1":"00","SHA256":"00","Size":1}"""));
+        File.WriteAllText(Path.Combine(feed, "releases.linux.json"), $$"""{"Assets":[{{assets}}]}""");
+        Environment.SetEnvironmentVariable("RENNEZA_UPDATE_FEED", feed);
+        // What the program does first (Program.Main).
+        Velopack.VelopackApp.Build().Run();
+        try
+        {
+            var versions = await new UpdateService().GetAvailableVersionsAsync();
+            Assert.Equal(["1.10.0", "1.9.0", "1.2.0"], versions.Select(x => x.Version.ToString()));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RENNEZA_UPDATE_FEED", null);
+        }
+    }
+}
