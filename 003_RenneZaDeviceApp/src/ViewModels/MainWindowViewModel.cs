@@ -10,5 +10,7 @@ public class MainWindowViewModel : ViewModelBase
 {
     public string Title => "RenneZa Device App";
 
+    public TagListViewModel TagList { get; } = Ioc.Default.GetRequiredService<TagListViewModel>();
+    public SettingsViewModel Settings { get; } = Ioc.Default.GetRequiredService<SettingsViewModel>();
     public AboutViewModel AboutViewModel { get; } = Ioc.Default.GetRequiredService<AboutViewModel>();
 }
