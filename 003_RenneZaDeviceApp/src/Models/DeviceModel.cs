@@ -84,6 +84,20 @@ public partial class DeviceModel : ObservableObject
     /// </summary>
     public bool IsCardReaderSupported => FirmwareName == ProductTypes.PK17IP;
 
+    /// <summary>
+    /// Entry codes, phone numbers and the event log are kept by the same access-control unit.
+    /// </summary>
+    public bool SupportsEntryCodeDatabase => FirmwareName == ProductTypes.PK17IP;
+
+    public bool SupportsPhoneNumberDatabase => FirmwareName == ProductTypes.PK17IP;
+
+    public bool SupportsEventLog => FirmwareName == ProductTypes.PK17IP;
+
+    /// <summary>
+    /// Every MK64 unit pairs wireless remotes.
+    /// </summary>
+    public bool SupportsWirelessRemotes => Device is MK64Device;
+
 
     #region Tags
 

@@ -138,7 +138,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
                     // alongside the others. It is awaited through Task.WhenAll.
                     tasks.Add(new Func<Task>(async () =>
                     {
-                        await _offlineDeviceService.WriteToFile(dto, fileName: $"{dto.Id}.json", directory: directory);
+                        await _offlineDeviceService.WriteToFile(dto, fileName: $"{dto.Id}.json", subDirectory: directory);
                         deviceModel.OfflineDeviceStatus = OfflineDeviceStatus.NotSynced;
                     })());
                     continue;
@@ -174,7 +174,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
                     dto.ProductCode = deviceModel.ProductCode;
                     dto.LastConnectedIPAddress = deviceModel.IpAddress;
                     string directory = _offlineDeviceService.GetProjectSubDirectory(dto.ProjectModel);
-                    tasks.Add(_offlineDeviceService.WriteToFile(dto, fileName: $"{dto.Id}.json", directory: directory));
+                    tasks.Add(_offlineDeviceService.WriteToFile(dto, fileName: $"{dto.Id}.json", subDirectory: directory));
                 }
             }
 
@@ -610,7 +610,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
                 {
                     offlineDeviceDto.OfflineDeviceChanges = null;
                     string directory = _offlineDeviceService.GetProjectSubDirectory(offlineDeviceDto.ProjectModel);
-                    await _offlineDeviceService.WriteToFile(offlineDeviceDto, fileName: $"{offlineDeviceDto.Id}.json", directory: directory);
+                    await _offlineDeviceService.WriteToFile(offlineDeviceDto, fileName: $"{offlineDeviceDto.Id}.json", subDirectory: directory);
                 }
             }
 
@@ -692,7 +692,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             .Merge()
             .Buffer(TimeSpan.FromMilliseconds(100), 50)
             .Where(x => x.Count > 0)
-            .ObserveOn(AvaloniaScheduler.Instance)
+            .ObserveOn(new AvaloniaSynchronizationContext())
             .Subscribe(batch => { ConnectedDevices.RemoveAll(batch); });
 
         await Task.WhenAll(tasks);
@@ -807,7 +807,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
 
         await Task.WhenAll(SelectedFilteredBaseList.Select(async device =>
         {
-            await _deviceCommunicationService.SetAlarmStatus(device.Device, status);
+            await _deviceCommunicationService.SetAlarmStatus((ISupportedDevice)device.Device, status);
             // The local status is set only after the device call returns without throwing.
             device.AlarmMuteStatus = status;
         }));
@@ -934,7 +934,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
 
         List<Task<bool>> tasks = supportedDevices.Select(async device =>
         {
-            ISupportedDevice? supportedDevice = device.DeviceModel.Device;
+            ISupportedDevice? supportedDevice = (ISupportedDevice)device.DeviceModel.Device;
             // Relay mode parameters are found by substring. The first match in parameter order is
             // treated as relay 1 and the second as relay 2. Later matches set neither flag but
             // still count.
