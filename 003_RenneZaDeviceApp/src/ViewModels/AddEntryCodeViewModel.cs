@@ -18,6 +18,14 @@ namespace RenneZa.Device.App.ViewModels;
 /// </summary>
 public partial class AddEntryCodeViewModel : ViewModelBase
 {
+    public AddEntryCodeViewModel()
+    {
+        foreach (var day in Days)
+        {
+            day.PropertyChanged += (_, _) => ValidateErrors();
+        }
+    }
+
     #region Methods
     /// <summary>
     /// char.IsDigit also accepts non-Latin digits, but those sit above 255 and are dropped, so only
@@ -55,8 +63,8 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         // Check we have error relevant change.
         switch (e.PropertyName)
         {
-            // A property that feeds ValidateErrors but isn't listed here won't refresh the errors
-            // when it changes.
+            // A property that feeds ValidateErrors must be listed here (the days refresh the
+            // errors through the handler set in the constructor).
             case nameof(RelayFunction):
             case nameof(EntryType):
             case nameof(IsOneTime):
@@ -88,7 +96,7 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         ClearErrors(nameof(Days));
 
         // If keyless code is empty and we want responses for it, show error.
-        if (string.IsNullOrEmpty(KeylessCode) && (EntryType?.Model is EntryCodeEntryType.Keyless or EntryCodeEntryType.KeylessOrCard))
+        if (string.IsNullOrEmpty(KeylessCode) && (EntryType?.Model is EntryCodeEntryType.KeyOnly or EntryCodeEntryType.CardAndKey))
         {
             // EntryType is non-null here because the pattern matched; a missing Description
             // attribute just leaves the prefix empty.
@@ -96,28 +104,28 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         }
 
         // Otherwise if we have value, make sure appropriate entry type selected.
-        else if (!string.IsNullOrEmpty(KeylessCode) && EntryType?.Model is null or EntryCodeEntryType.Disabled or EntryCodeEntryType.Card)
+        else if (!string.IsNullOrEmpty(KeylessCode) && EntryType?.Model is null or EntryCodeEntryType.None or EntryCodeEntryType.CardOnly)
         {
             // A null EntryType counts the same as Disabled.
             AddError(nameof(KeylessCode), "Keyless Code entered without Keyless Entry Type selected");
         }
 
         // If card number is empty and entry type cares about it, show error.
-        if (CardNumber == "0" && EntryType?.Model is EntryCodeEntryType.Card or EntryCodeEntryType.KeylessOrCard)
+        if (CardNumber == "0" && EntryType?.Model is EntryCodeEntryType.CardOnly or EntryCodeEntryType.CardAndKey)
         {
             // "0" stands for no card, since an empty card number is always turned back into "0".
             AddError(nameof(CardNumber), $"{EntryType.Model.GetAttribute<DescriptionAttribute>()?.Description} Entry Type selected with no Card Number entered");
         }
 
         // Otherwise if we have value, make sure appropriate entry type selected.
-        else if (CardNumber != "0" && EntryType?.Model is null or EntryCodeEntryType.Disabled or EntryCodeEntryType.Keyless)
+        else if (CardNumber != "0" && EntryType?.Model is null or EntryCodeEntryType.None or EntryCodeEntryType.KeyOnly)
         {
             AddError(nameof(CardNumber), "Card Number entered without Card Entry Type selected");
         }
 
         // If entry type set and relay function is not then show error.
-        if (EntryType is not null && EntryType.Model is not EntryCodeEntryType.Disabled &&
-            RelayFunction is not null && RelayFunction.Model is EntryCodeRelayFunction.Disabled)
+        if (EntryType is not null && EntryType.Model is not EntryCodeEntryType.None &&
+            RelayFunction is not null && RelayFunction.Model is EntryCodeRelayFunction.None)
         {
             // Only an explicit Disabled relay function is flagged here; a null one passes this
             // rule.
@@ -125,7 +133,7 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         }
 
         // If relay function is set, but no active day, present error.
-        if (RelayFunction is not null && RelayFunction.Model is not EntryCodeRelayFunction.Disabled)
+        if (RelayFunction is not null && RelayFunction.Model is not EntryCodeRelayFunction.None)
         {
             // If no day is active.
             if (Days.All(x => !x.Enabled))
@@ -136,7 +144,7 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         }
 
         // If relay function is set, but no selected relay, present error.
-        if (RelayFunction is not null && RelayFunction.Model is not EntryCodeRelayFunction.Disabled
+        if (RelayFunction is not null && RelayFunction.Model is not EntryCodeRelayFunction.None
             && !IsRelay1Enabled && !IsRelay2Enabled)
         {
             // This uses the same key and text as the earlier relay check, so both can add the same
@@ -175,11 +183,11 @@ public partial class AddEntryCodeViewModel : ViewModelBase
     /// <returns>Dto instance.</returns>
     public EntryCode ToDto()
         => new(
-            RelayFunction?.Model ?? EntryCodeRelayFunction.Disabled,
+            RelayFunction?.Model ?? EntryCodeRelayFunction.None,
             IsRelay1Enabled,
             IsRelay2Enabled,
             IsOneTime,
-            EntryType?.Model ?? EntryCodeEntryType.Disabled,
+            EntryType?.Model ?? EntryCodeEntryType.None,
             KeylessCode,
             CardNumber,
             FacilityCode,
@@ -221,7 +229,7 @@ public partial class AddEntryCodeViewModel : ViewModelBase
     /// </summary>
     public ObservableCollection<EntryCodeRelayFunctionModel> EntryRelayFunctions { get; } = Enum
         .GetValues<EntryCodeRelayFunction>()
-        .Where(x => x != EntryCodeRelayFunction.Disabled)
+        .Where(x => x != EntryCodeRelayFunction.None)
         .Select(x => new EntryCodeRelayFunctionModel(x))
         .ToObservableCollection();
 
@@ -230,7 +238,7 @@ public partial class AddEntryCodeViewModel : ViewModelBase
     /// </summary>
     public ObservableCollection<EntryCodeEntryTypeModel> EntryTypeOptions { get; } = Enum
         .GetValues<EntryCodeEntryType>()
-        .Where(x => x != EntryCodeEntryType.Disabled)
+        .Where(x => x != EntryCodeEntryType.None)
         .Select(x => new EntryCodeEntryTypeModel(x))
         .ToObservableCollection();
 

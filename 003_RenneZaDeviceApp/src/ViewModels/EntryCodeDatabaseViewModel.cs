@@ -1,24 +1,28 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
-using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Text.Json;
 using System.Threading.Tasks;
-using Avalonia.Collections;
-using Avalonia.Threading;
+using Avalonia.Input.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Microsoft.Extensions.Configuration;
-using RenneZa.Core.App.IO;
-using RenneZa.Core.App.Logging;
-using RenneZa.Core.App.UI;
-using RenneZa.Device.App.Enums;
+using CsvHelper;
+using MsBox.Avalonia;
+using MsBox.Avalonia.Enums;
+using RenneZa.Core.App.Extensions;
+using RenneZa.Core.App.Helpers;
+using RenneZa.Core.App.ViewModels;
+using RenneZa.Device.App.Extensions;
+using RenneZa.Device.App.Messages;
 using RenneZa.Device.App.Models;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.App.Views;
 using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
 
 namespace RenneZa.Device.App.ViewModels
 {
@@ -26,18 +30,27 @@ namespace RenneZa.Device.App.ViewModels
     /// ViewModel for managing entry code database.
     /// </summary>
     public partial class EntryCodeDatabaseViewModel :
-        BaseListViewModel<DeviceEntryCodeModel>
+        BaseListViewModel<EntryCodeModel>
     {
+        /// <summary>
+        /// The unit's reader holds one card, so its number and facility go into one row at a time.
+        /// </summary>
+        private const int MaxReadLastCardInformationCallCount = 1;
+
+        private readonly IEntryCodeCsvService _entryCodeCsvService;
+
+        private readonly IGenericDeviceCommunicationService _deviceCommunicationService;
+
         #region Constructors
 
         /// <summary>
         /// Initializes a new instance of the <see cref="EntryCodeDatabaseViewModel"/> class.
         /// </summary>
-        /// <param name="configuration">Configuration instance.</param>
-        public EntryCodeDatabaseViewModel(IConfiguration configuration)
-            : base(configuration)
+        public EntryCodeDatabaseViewModel(IEntryCodeCsvService entryCodeCsvService,
+            IGenericDeviceCommunicationService deviceCommunicationService)
         {
-            DeviceModel.Configuration = configuration;
+            _entryCodeCsvService = entryCodeCsvService;
+            _deviceCommunicationService = deviceCommunicationService;
             IsMultipleDevices = false;
         }
 
@@ -55,25 +68,25 @@ namespace RenneZa.Device.App.ViewModels
         /// Device model.
         /// </summary>
         [ObservableProperty]
-        private DeviceEntryCodeModel _deviceModel;
+        private DeviceEntryCodeModel _deviceModel = null!;
 
         /// <summary>
         /// Tool tip of the NTP base time.
         /// </summary>
         [ObservableProperty]
-        private string _ntpBaseTimeToolTip;
+        private string? _ntpBaseTimeToolTip;
 
         /// <summary>
         /// Tool tip of the NTP base time button.
         /// </summary>
         [ObservableProperty]
-        private string _ntpBaseTimeButtonToolTip;
+        private string? _ntpBaseTimeButtonToolTip;
 
         /// <summary>
         /// NTP base time text.
         /// </summary>
         [ObservableProperty]
-        private string _ntpBaseTimeText;
+        private string? _ntpBaseTimeText;
 
         /// <summary>
         /// Indicates whether the NTP base time is in error.
@@ -81,45 +94,102 @@ namespace RenneZa.Device.App.ViewModels
         [ObservableProperty]
         private bool _ntpBaseTimeIsError;
 
+        /// <summary>
+        /// A device read is under way.
+        /// </summary>
+        [ObservableProperty]
+        private bool _isLoading;
+
         #endregion
+
+        /// <summary>
+        /// The focused row: the first of the selected rows.
+        /// </summary>
+        public EntryCodeModel? SelectedEntryCode => SelectedFilteredBaseList.FirstOrDefault();
+
+        /// <summary>
+        /// The selected rows.
+        /// </summary>
+        public IList<EntryCodeModel> SelectedItems => SelectedFilteredBaseList;
 
         #region Methods
 
         /// <summary>
-        /// Initializes device creates a device information model from a base device.
+        /// Shows the entry codes of a device as loaded from it.
         /// </summary>
-        public void InitializeDevice(IVik96FamilyDevice? device = null)
+        public void InitializeDevice(DeviceEntryCodeModel device)
         {
-            // Each call replaces DeviceModel and appends it to both lists without removing models
-            // added earlier.
-            DeviceModel = new DeviceEntryCodeModel(device);
-            DeviceModel.IsRelay1Enabled = true;
-            DeviceModel.IsRelay2Enabled = true;
+            // Each call replaces DeviceModel and appends its codes to the list without removing
+            // codes added earlier.
+            DeviceModel = device;
 
-            FullBaseList.Add(DeviceModel);
-            FilteredList.Add(DeviceModel);
+            FullBaseList.AddRange(DeviceModel.EntryCodes);
 
             // Row checks are cleared before the base time is read. A disconnected device leaves
             // the NTP properties at their previous values.
             ClearRows();
-            if (DeviceModel.IsConnected)
+            if (DeviceModel.DeviceModel.DeviceStatus == DeviceStatus.Connected)
             {
-                // ReadNtpBaseTime blocks on the device call, so this returns only after the device
-                // answers or fails.
-                ReadNtpBaseTime();
+                // The read runs on; its result or failure lands in the NTP properties.
+                _ = ReadNtpBaseTime();
             }
         }
 
         /// <summary>
-        /// Performs different actions when <see cref="SelectedEntryCode"/> property value changed.
+        /// Performs different actions when the selected rows change.
         /// </summary>
-        /// <returns>A task to wait for completion.</returns>
-        protected override async Task OnSelectedItemChangedAsync()
+        protected override void OnSelectedCollectionChanged()
         {
-            await base.OnSelectedItemChangedAsync();
+            base.OnSelectedCollectionChanged();
+            OnPropertyChanged(nameof(SelectedEntryCode));
             // Export availability depends on the selection, so it is re-evaluated after each
             // change.
             ExportEntryCodesCommand.NotifyCanExecuteChanged();
+        }
+
+        /// <summary>
+        /// Puts the selected rows on the clipboard as CSV lines, in the columns of the entry code
+        /// files.
+        /// </summary>
+        public void CopySelectedEntryCodes(IList selectedItems)
+        {
+            using var writer = new StringWriter();
+            using (var csv = new CsvWriter(writer, CultureInfo.InvariantCulture))
+            {
+                csv.WriteRecords(selectedItems.OfType<EntryCodeModel>().Select(x => x.ToModel()));
+            }
+
+            TopLevelHelper.GetTopLevel().Clipboard?.SetTextAsync(writer.ToString()).FireAndForget();
+        }
+
+        private void NotifyCommandAvailability()
+        {
+            ImportEntryCodesCommand.NotifyCanExecuteChanged();
+            ExportEntryCodesCommand.NotifyCanExecuteChanged();
+            ReadLastCardInformationCommand.NotifyCanExecuteChanged();
+            RevertChangesCommand.NotifyCanExecuteChanged();
+        }
+
+        private bool CanImportEntryCodes() => !IsLoading;
+
+        private bool CanExportTemplate() => true;
+
+        private bool CanExportEntryCodes() => FullBaseList.Count > 0;
+
+        private bool CanReadLastCardInformation() => !IsLoading && DeviceModel?.DeviceModel.IsCardReaderSupported == true;
+
+        private bool CanRevertChanges() => FullBaseList.Count > 0;
+
+        partial void OnIsLoadingChanged(bool value) => NotifyCommandAvailability();
+
+        /// <summary>
+        /// Asks before the edits are dropped.
+        /// </summary>
+        private async Task<bool> ConfirmRevertChanges()
+        {
+            return await MessageBoxManager.GetMessageBoxStandard("Revert Changes",
+                "Revert every entry code of this device to the values loaded from it?", ButtonEnum.YesNo)
+                .ShowWindowDialogAsync(WindowHelper.GetActiveWindow()) == ButtonResult.Yes;
         }
 
         #endregion
@@ -127,75 +197,62 @@ namespace RenneZa.Device.App.ViewModels
         #region Relay Commands
 
         /// <summary>
-        /// Imports entry codes from a text file.
+        /// Opens the add dialog on the first empty entry code and puts the new code where it says.
         /// </summary>
-        [RelayCommand(CanExecute = nameof(CanImportEntryCodes))]
-        public async Task ImportEntryCodes()
+        [RelayCommand]
+        public async Task AddEntryCode()
         {
-            // SaveFilepath must be set: a missing value gives an empty string, and new Uri throws
-            // on it.
-            var start = new Uri(Directory.GetCurrentDirectory(), UriKind.Absolute);
-            var target = new Uri(Path.GetDirectoryName(Configuration["SaveFilepath"]) ?? string.Empty);
-            var startFolderPath = start.MakeRelativeUri(target).OriginalString;
-
-            // An empty relative URI means both locations are the same, so the current directory is
-            // used instead.
-            if (string.IsNullOrWhiteSpace(startFolderPath))
+            AddEntryCodeViewModel? added = null;
+            await Ioc.Default.GetRequiredService<AddEntryCodeWindow>().ShowWithActiveWindow<AddEntryCodeViewModel>(viewModel =>
             {
-                startFolderPath = start.OriginalString;
-            }
+                viewModel.Index = FullBaseList.FirstOrDefault(x => x.IsEmpty)?.Index ?? 1;
+                // The door-strike relays of the device are the ones a new code opens.
+                viewModel.IsRelay1Enabled = DeviceModel.IsRelay1Enabled;
+                viewModel.IsRelay2Enabled = DeviceModel.IsRelay2Enabled;
+                added = viewModel;
+            });
 
-            var documentFolder = Configuration[@"DocumentFolder"];
-            if (!string.IsNullOrWhiteSpace(documentFolder))
-            {
-                // A stored DocumentFolder wins over the SaveFilepath folder. It is saved as an
-                // absolute path, and Path.Combine returns an absolute second part unchanged.
-                startFolderPath = Path.Combine(Directory.GetCurrentDirectory(), documentFolder);
-            }
-
-            // Open file dialog to import entry codes.
-            var files = await GetFilesFromDirAsync(startFolderPath);
-
-            // A cancelled dialog changes nothing, and the configuration is not saved.
-            if (files.Length == 0)
+            if (added is not { IsCompleted: true })
             {
                 return;
             }
 
-            // The folder is remembered before parsing, so it is kept even if loading fails. Only
-            // the first chosen file is imported.
-            Configuration[@"DocumentFolder"] = Path.GetDirectoryName(files[0]) ?? string.Empty;
-            await SaveConfigurationAsync();
-
-            var extension = Path.GetExtension(files[0]);
-            // Any extension other than .json, in any letter case, goes down the CSV path.
-            if (extension.ToLower() != ".json")
+            var entryCode = FullBaseList.FirstOrDefault(x => x.Index == added.Index);
+            if (entryCode == null)
             {
-                var fulleExportCsvColumns = "RELAYFUNCTION,CARD,KEYLESS,FACILITY,RELAY1,RELAY2,ONETIME,ENTRYTYPE,SUNDAY,MONDAY,TUESDAY,WEDNESDAY,THURSDAY,FRIDAY,SATURDAY,STARTTIME,ENDTIME,TENANTNAME";
-                var exportCsvColumns = "RELAY,CARD,KEYLESS,FACILITY,RELAY1,RELAY2,ONETIME,ENTRYTYPE,SUNDAY,MONDAY,TUESDAY,WEDNESDAY,THURSDAY,FRIDAY,SATURDAY,STARTTIME,ENDTIME,TENANTNAME";
-
-                // MK64 models expect RELAYFUNCTION as the first column; other models expect RELAY.
-                var header = DeviceModel is MK64DeviceEntryCodeModel
-                    ? fulleExportCsvColumns + Environment.NewLine
-                    : exportCsvColumns + Environment.NewLine;
-
-                await using var stream = File.OpenRead(files[0]);
-                using var sr = new StreamReader(stream);
-                // Only the first line is compared, with EndsWith, so text before the column list
-                // still matches. Names must match in case and order. An empty file falls through
-                // to the programmer CSV loader.
-                if ((await sr.ReadLineAsync() ?? string.Empty).EndsWith(header.TrimEnd()))
-                {
-                    await LoadFromAppCsvFileAsync(files[0]);
-                }
-                else
-                {
-                    await LoadFromProgrammerCsvFileAsync(files[0]);
-                }
+                NotifyError("Add Entry Code", $"This device has no entry code {added.Index}.");
+                return;
             }
-            else
+
+            entryCode.CopyFrom(added.ToDto());
+            DeviceModel.HasUnsavedChanges = true;
+            StrongReferenceMessenger.Default.Send(new ScrollEntryCodeIntoViewMessage(entryCode));
+            NotifyCommandAvailability();
+        }
+
+        /// <summary>
+        /// Imports entry codes from a CSV file.
+        /// </summary>
+        [RelayCommand(CanExecute = nameof(CanImportEntryCodes))]
+        public async Task ImportEntryCodes()
+        {
+            // Open file dialog to import entry codes. A cancelled dialog changes nothing.
+            List<EntryCode>? records;
+            try
             {
-                await LoadFromJsonFileAsync(files[0]);
+                records = await _entryCodeCsvService.GetRecordsAsync();
+            }
+            catch (Exception ex)
+            {
+                NotifyError("Import Entry Codes", ex.Message);
+                return;
+            }
+
+            // Only the codes that are set are taken, each into the next empty entry code.
+            var notImported = DeviceModel.Import(records.GetOrEmpty());
+            if (notImported > 0)
+            {
+                NotifyWarning("Import Entry Codes", $"{notImported} entry codes found no empty entry code and were not imported.");
             }
 
             // The model is marked unsaved after any import, even one that loaded no rows.
@@ -209,30 +266,15 @@ namespace RenneZa.Device.App.ViewModels
         [RelayCommand(CanExecute = nameof(CanExportTemplate))]
         public async Task ExportTemplate()
         {
-            var start = new Uri(Directory.GetCurrentDirectory(), UriKind.Absolute);
-            var target = new Uri(Path.GetDirectoryName(Configuration["SaveFilepath"]) ?? string.Empty);
-            var startFolderPath = start.MakeRelativeUri(target).OriginalString;
-
-            if (string.IsNullOrWhiteSpace(startFolderPath))
-            {
-                startFolderPath = start.OriginalString;
-            }
-
-            var documentFolder = Configuration[@"DocumentFolder"];
-            if (!string.IsNullOrWhiteSpace(documentFolder))
-            {
-                startFolderPath = Path.Combine(Directory.GetCurrentDirectory(), documentFolder);
-            }
-
             // Open file dialog to choose the export file.
-            var filepath = await GetSaveFilepathAsync(startFolderPath);
-
-            if (string.IsNullOrWhiteSpace(filepath))
+            try
             {
-                return;
+                await _entryCodeCsvService.ExportTemplateAsync(DeviceModel.DeviceModel.DisplayName + " - Entry Codes Template.csv", true);
             }
-
-            await ExportTemplateAsync(filepath);
+            catch (Exception ex)
+            {
+                NotifyError("Export Template", ex.Message);
+            }
         }
 
         /// <summary>
@@ -241,82 +283,30 @@ namespace RenneZa.Device.App.ViewModels
         [RelayCommand(CanExecute = nameof(CanExportEntryCodes))]
         public async Task ExportEntryCodes()
         {
-            var start = new Uri(Directory.GetCurrentDirectory(), UriKind.Absolute);
-            var target = new Uri(Path.GetDirectoryName(Configuration["SaveFilepath"]) ?? string.Empty);
-            var startFolderPath = start.MakeRelativeUri(target).OriginalString;
-
-            if (string.IsNullOrWhiteSpace(startFolderPath))
-            {
-                startFolderPath = start.OriginalString;
-            }
-
-            var documentFolder = Configuration[@"DocumentFolder"];
-            if (!string.IsNullOrWhiteSpace(documentFolder))
-            {
-                startFolderPath = Path.Combine(Directory.GetCurrentDirectory(), documentFolder);
-            }
+            // Every entry code of the device is exported, the empty ones included.
+            IList<EntryCodeModel> items = DeviceModel.EntryCodes.ToList();
 
             // Open file dialog to choose the export file.
-            var filepath = await GetSaveFilepathAsync(startFolderPath);
-
-            if (string.IsNullOrWhiteSpace(filepath))
+            try
             {
-                return;
+                await _entryCodeCsvService.ExportRecordsAsync(DeviceModel.DeviceModel.DisplayName + " - Entry Codes.csv",
+                    items.Select(x => x.ToModel()).ToList(), true);
             }
-
-            StatusNotificationText = $"Exporting database to {Path.GetFileName(filepath)}. Do not modify any entry codes or attempt to connect to Wice while exporting. Please wait.";
-            StatusNotificationColor = StatusNotificationColor.Warning;
-
-            var cancellationToken = TimeoutTokenSource();
-
-            IList<EntryCodeModel>? items = null;
-            // The snapshot is built on a thread-pool thread while the loop below polls for it. If
-            // the token cancels before the task starts, items stays null and the timeout path
-            // runs.
-            _ = Task.Run(() => items = DeviceModel.EntryCodes.ToList(), cancellationToken);
-
-            // Default time is 3 seconds.
-            var ex = 3 / WaitBusyDelay.TotalSeconds;
-            // The counter drops before each fixed 500 ms wait. With WaitBusyDelay at 0.5 s it
-            // starts at 6, giving 5 waits (about 2.5 s). A zero WaitBusyDelay gives infinity, so
-            // polling then continues until the snapshot arrives.
-            while (items == null)
+            catch (Exception ex)
             {
-                ex--;
-                if (ex <= 0)
-                {
-                    break;
-                }
-
-                await Task.Delay(1000 / 2);
-                if (items != null)
-                {
-                    break;
-                }
+                NotifyError("Export Entry Codes", ex.Message);
             }
-
-            // If timed out.
-            if (items == null)
-            {
-                // On timeout no file is written, and the warning above is replaced.
-                ShowTimedOutMessage();
-                return;
-            }
-
-            await ExportEntryCodesAsync(filepath, items);
-
-            ShowSuccessfulMessage();
         }
 
         /// <summary>
-        /// Reads the most recent entry logged to a last-read card.
+        /// Reads the card last presented to the unit's reader into the checked row.
         /// </summary>
         [RelayCommand(CanExecute = nameof(CanReadLastCardInformation))]
         public async Task ReadLastCardInformation()
         {
-            // Mock devices, devices still connecting, and calls with no focused row return
-            // silently, without a status message.
-            if (SelectedEntryCode == null || DeviceModel.IsConnecting || DeviceModel.IsMockDevice)
+            // Devices that are not connected, and calls with no focused row return silently,
+            // without a status message.
+            if (SelectedEntryCode == null || DeviceModel.DeviceModel.DeviceStatus != DeviceStatus.Connected)
             {
                 return;
             }
@@ -328,117 +318,54 @@ namespace RenneZa.Device.App.ViewModels
 
             // The number of checked rows must be from 1 to MaxReadLastCardInformationCallCount.
             if ((selectedItems.Count == 0) ||
-                (selectedItems.Count > ClientExtensions.MaxReadLastCardInformationCallCount))
+                (selectedItems.Count > MaxReadLastCardInformationCallCount))
             {
                 if (selectedItems.Count == 0)
                 {
-                    StatusNotificationText = "You should select at least one row.";
+                    NotifyWarning("Read Last Card", "You should select at least one row.");
                 }
                 else
                 {
-                    StatusNotificationText = $"You can't select more than {ClientExtensions.MaxReadLastCardInformationCallCount} rows.";
+                    NotifyWarning("Read Last Card", $"You can't select more than {MaxReadLastCardInformationCallCount} rows.");
                 }
 
-                StatusNotificationColor = StatusNotificationColor.Failure;
-
-                // Show message in the status bar.
-                WeakReferenceMessenger.Default.Send(new StatusNotificationChangeMessage());
                 return;
             }
 
             IsLoading = true;
-            // The 2% start is queued at Loaded priority, so the loop may begin from the earlier
-            // value.
-            _ = DispatcherExtension.DispatchAsync(
-                   Dispatcher.UIThread,
-                   () => WaitProgressBarPercentage = 2,
-                   DispatcherPriority.Loaded);
-
-            // This is a fixed animation, not real progress. The counter allows 9 steps of +10
-            // every 100 ms, so starting from 0 the bar reaches 90 after about 0.9 s, before the
-            // device read begins.
-            var ex = 10;
-            var percentage = WaitProgressBarPercentage;
-            while (WaitProgressBarPercentage < 90)
+            try
             {
-                ex--;
-                if (ex <= 0)
+                var cardNumber = await _deviceCommunicationService.GetCardNumber(DeviceModel.DeviceModel);
+                var facilityCode = await _deviceCommunicationService.GetFacilityCode(DeviceModel.DeviceModel);
+
+                // Rows are refreshed with what was read.
+                selectedItems.ForEach(x =>
                 {
-                    break;
-                }
-
-                percentage += 10;
-                await Task.Delay(1000 / 10);
-
-                WaitProgressBarPercentage = percentage;
+                    x.CardNumber = cardNumber.ToString();
+                    x.FacilityCode = facilityCode.ToString();
+                });
+                NotifySuccess("Read Last Card", $"Card {cardNumber}, facility {facilityCode}.");
             }
-
-            var exeFullPath = Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
-            var exeFolder = Path.GetDirectoryName(exeFullPath) ?? string.Empty;
-            var logFilePath = Path.Combine(exeFolder, $"{DateTime.Now.ToString("yyyyMMddHHmmssfff")}.txt");
-            var cancellationToken = TimeoutTokenSource();
-
-            var logger = new TextFileLogger(logFilePath);
-            // The ?? only covers a null Task returned by the call; BaseClient itself must be
-            // non-null by this point.
-            await (DeviceModel.BaseClient!.ReadAllLastCardInformationAsync(
-                selectedItems,
-                logger,
-                cancellationToken) ?? Task.CompletedTask);
-
-            WaitProgressBarPercentage = 100;
-
-            // The reset to 0 is queued on the UI thread after the bar is set to 100.
-            _ = DispatcherExtension.DispatchAsync(
-                Dispatcher.UIThread,
-                () => WaitProgressBarPercentage = 0,
-                DispatcherPriority.Loaded);
-
-            // Rows are refreshed with whatever was read, even when the read timed out.
-            DeviceModel.EntryCodes.UpdateAll(true);
-
-            IsLoading = false;
-
-            // On timeout, the partial results stay applied, and the success message and command
-            // refresh are skipped.
-            if (cancellationToken.IsCancellationRequested)
+            catch (Exception ex)
             {
-                ShowTimedOutMessage();
-                return;
+                NotifyError("Read Last Card", ex.Message);
             }
-
-            ShowSuccessfulMessage();
+            finally
+            {
+                IsLoading = false;
+            }
 
             NotifyCommandAvailability();
-
-            // Show message in the status bar.
-            WeakReferenceMessenger.Default.Send(new StatusNotificationChangeMessage());
         }
 
         /// <summary>
-        /// Shows all the event logs for this entry.
-        /// </summary>
-        [RelayCommand(CanExecute = nameof(CanOpenEventLog))]
-        public void OpenEventLog()
-        {
-            if (SelectedEntryCode == null || SelectedEntryCode.CustomEventLogPairs.Count < 1)
-            {
-                return;
-            }
-        }
-
-        /// <summary>
-        /// Clears selected row entry.
+        /// Clears the checks of the selected rows.
         /// </summary>
         [RelayCommand]
         public void ClearRows()
         {
-            // Cascading is off while unchecking, so each row is cleared on its own. Afterwards it
-            // is set to true, not back to its earlier value. ToList copies SelectedItems before
-            // the rows change.
-            AutoGroupCascadingRelayCheckboxes = false;
+            // ToList copies SelectedItems before the rows change.
             SelectedItems.ToList().ForEach(i => i.IsChecked = false);
-            AutoGroupCascadingRelayCheckboxes = true;
             NotifyCommandAvailability();
         }
 
@@ -455,11 +382,9 @@ namespace RenneZa.Device.App.ViewModels
             }
 
             // This runs only after the user confirms; declining leaves all edits in place.
-            DeviceModel.EntryCodes.RevertChanges();
+            DeviceModel.EntryCodes.ForEach(x => x.RevertChanges());
+            DeviceModel.HasUnsavedChanges = false;
             NotifyCommandAvailability();
-
-            // Show message in the status bar.
-            WeakReferenceMessenger.Default.Send(new StatusNotificationChangeMessage());
         }
         #endregion
 
@@ -469,45 +394,32 @@ namespace RenneZa.Device.App.ViewModels
         /// Checks and reads NTP base start time and all related properties.
         /// </summary>
         [RelayCommand]
-        private void ReadNtpBaseTime()
+        private async Task ReadNtpBaseTime()
         {
             try
             {
-                // The async read is blocked on and no token is passed. A null BaseClient gives
-                // null here, which is shown as base date 0001-01-01.
-                var ntpBaseDate = DeviceModel.BaseClient?.ReadNtpBaseDateAsync().GetAwaiter().GetResult();
-                var ntpBaseDateFormatted = DateTime.MinValue.ToString("yyyy-MM-dd");
-                if (ntpBaseDate is DateTimeOffset offset)
-                {
-                    ntpBaseDateFormatted = offset.Date.ToString("yyyy-MM-dd");
-                }
+                var ntpBase = await _deviceCommunicationService.GetNtpBaseTime(DeviceModel.DeviceModel);
 
-                // A base date at or after the current UTC instant counts as set. A past or missing
-                // date produces the prompt to set it.
-                var ntpBase = ntpBaseDate is DateTimeOffset date1 && date1 >= DateTimeOffset.UtcNow
-                    ? $"Current base time set. (Year:{ntpBaseDateFormatted}, Second:#xxxxxx)"
-                    : "Sets base date to connected device current date and clears derived timestamps from saved entry times.";
-
-                // The branch is chosen by the message prefix, so rewording "Current" above changes
-                // which branch runs.
-                if (ntpBase.StartsWith("Current"))
+                // A base time read with no NTP or time zone error counts as set. Otherwise the
+                // prompt to set it is shown.
+                if (!ntpBase.IsError)
                 {
-                    NtpBaseTimeText = ntpBase;
-                    NtpBaseTimeToolTip = ntpBase;
+                    NtpBaseTimeText = ntpBase.DisplayText;
+                    NtpBaseTimeToolTip = ntpBase.ToolTip;
                     NtpBaseTimeButtonToolTip = "Updates connected device date to today's local date; weekly entries are unaffected.";
                     NtpBaseTimeIsError = false;
                 }
                 else
                 {
-                    NtpBaseTimeText = ntpBase;
-                    NtpBaseTimeToolTip = ntpBase;
-                    NtpBaseTimeButtonToolTip = $"{ntpBase} Current base date is {ntpBaseDateFormatted}.";
+                    NtpBaseTimeText = ntpBase.DisplayText;
+                    NtpBaseTimeToolTip = ntpBase.ToolTip;
+                    NtpBaseTimeButtonToolTip = $"Sets base date to connected device current date and clears derived timestamps from saved entry times. Current base time is {ntpBase.DisplayText}.";
                     NtpBaseTimeIsError = true;
                 }
             }
             catch (OperationCanceledException)
             {
-                // A cancelled read is not flagged as an error, unlike a past base date.
+                // A cancelled read is not flagged as an error, unlike a missing base time.
                 NtpBaseTimeText = "No current base time.";
                 NtpBaseTimeToolTip = "No current base time.";
                 NtpBaseTimeButtonToolTip = "Sets base date to connected device current date and clears derived timestamps from saved entry times.";

@@ -1,18 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.ComponentModel;
 using System.Linq;
-using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
-using Avalonia.Collections;
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.Configuration;
-using RenneZa.Core.App.UI;
-using RenneZa.Device.App.Enums;
+using RenneZa.Core.App.Models;
+using RenneZa.Core.App.ViewModels;
+using RenneZa.Device.App.Extensions;
 using RenneZa.Device.App.Models;
-using RenneZa.Device.Common;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.MK64;
 
 namespace RenneZa.Device.App.ViewModels
 {
@@ -22,15 +22,24 @@ namespace RenneZa.Device.App.ViewModels
     public partial class EntryCodeListDatabaseViewModel :
         BaseListViewModel<DeviceEntryCodeModel>
     {
+        private readonly IEntryCodeService _entryCodeService;
+
+        private readonly IEntryCodeCsvService _entryCodeCsvService;
+
+        /// <summary>
+        /// One view model per device, so a device shown again keeps its selection.
+        /// </summary>
+        private readonly Dictionary<DeviceEntryCodeModel, EntryCodeDatabaseViewModel> _deviceViewModels = new();
+
         #region Constructors
 
         /// <summary>
         /// Initializes a new instance of the <see cref="EntryCodeListDatabaseViewModel"/> class.
         /// </summary>
-        /// <param name="configuration">Configuration instance.</param>
-        public EntryCodeListDatabaseViewModel(IConfiguration configuration)
-            : base(configuration)
+        public EntryCodeListDatabaseViewModel(IEntryCodeService entryCodeService, IEntryCodeCsvService entryCodeCsvService)
         {
+            _entryCodeService = entryCodeService;
+            _entryCodeCsvService = entryCodeCsvService;
             // IsMultipleDevices is get-only and set only here, so it is always true in this view.
             IsMultipleDevices = true;
         }
@@ -60,83 +69,107 @@ namespace RenneZa.Device.App.ViewModels
         /// Selected device.
         /// </summary>
         [ObservableProperty]
-        private DeviceEntryCodeModel _selectedDevice = null!;
+        private DeviceEntryCodeModel? _selectedDevice;
+
+        /// <summary>
+        /// The entry codes of the selected device.
+        /// </summary>
+        [ObservableProperty]
+        private EntryCodeDatabaseViewModel? _selectedDeviceViewModel;
+
+        /// <summary>
+        /// The last write to the devices.
+        /// </summary>
+        [ObservableProperty]
+        private AggregateProgressBarModel? _writeProgress;
         #endregion
+
+        /// <summary>
+        /// The focused row of the selected device.
+        /// </summary>
+        public EntryCodeModel? SelectedEntryCode => SelectedDeviceViewModel?.SelectedEntryCode;
+
+        /// <summary>
+        /// The selected rows of the selected device.
+        /// </summary>
+        public IList<EntryCodeModel> SelectedItems => SelectedDeviceViewModel?.SelectedItems ?? [];
+
+        public override Task LoadAsync()
+        {
+            foreach (var model in FullBaseList)
+            {
+                model.PropertyChanged += DeviceOnPropertyChanged;
+            }
+
+            SelectedDevice = FullBaseList.FirstOrDefault();
+            return base.LoadAsync();
+        }
+
+        private void DeviceOnPropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(DeviceEntryCodeModel.IsChecked))
+            {
+                IsAnyDeviceChecked = FullBaseList.Any(x => x.IsChecked);
+            }
+        }
+
+        partial void OnIsAllCheckedChanged(bool value) => FullBaseList.ForEach(x => x.IsChecked = value);
+
+        partial void OnSelectedDeviceChanged(DeviceEntryCodeModel? value)
+        {
+            if (value != null && !_deviceViewModels.ContainsKey(value))
+            {
+                var viewModel = Ioc.Default.GetRequiredService<EntryCodeDatabaseViewModel>();
+                viewModel.InitializeDevice(value);
+                _deviceViewModels[value] = viewModel;
+            }
+
+            SelectedDeviceViewModel = value == null ? null : _deviceViewModels[value];
+        }
+
+        private void NotifyCommandAvailability()
+        {
+            ImportEntryCodesCommand.NotifyCanExecuteChanged();
+            ExportEntryCodesCommand.NotifyCanExecuteChanged();
+        }
+
+        private bool CanImportEntryCodes() => FullBaseList.Count > 0;
+
+        private bool CanExportTemplate() => true;
+
+        private bool CanExportEntryCodes() => SelectedDevice != null;
 
         #region Relay Commands
 
         /// <summary>
-        /// Imports entry codes from a text file.
+        /// Imports entry codes from a CSV file into every device.
         /// </summary>
         [RelayCommand(CanExecute = nameof(CanImportEntryCodes))]
         public async Task ImportEntryCodes()
         {
-            // SaveFilepath must be set: a missing value makes new Uri throw. A non-empty
-            // DocumentFolder replaces this start folder.
-            var start = new Uri(Directory.GetCurrentDirectory(), UriKind.Absolute);
-            var target = new Uri(Path.GetDirectoryName(Configuration["SaveFilepath"]) ?? string.Empty);
-            var startFolderPath = start.MakeRelativeUri(target).OriginalString;
-
-            if (string.IsNullOrWhiteSpace(startFolderPath))
+            // Open file dialog to import entry codes. A cancelled dialog leaves the lists
+            // unchanged.
+            List<EntryCode>? records;
+            try
             {
-                startFolderPath = start.OriginalString;
+                records = await _entryCodeCsvService.GetRecordsAsync();
             }
-
-            var documentFolder = Configuration[@"DocumentFolder"];
-            if (!string.IsNullOrWhiteSpace(documentFolder))
+            catch (Exception ex)
             {
-                startFolderPath = Path.Combine(Directory.GetCurrentDirectory(), documentFolder);
-            }
-
-            // Open file dialog to import entry codes.
-            var files = await GetFilesFromDirAsync(startFolderPath);
-
-            // A cancelled dialog leaves the configuration and lists unchanged.
-            if (files.Length == 0)
-            {
+                NotifyError("Import Entry Codes", ex.Message);
                 return;
             }
 
-            // The folder of the first file is saved before parsing; only that first file is
-            // imported.
-            Configuration[@"DocumentFolder"] = Path.GetDirectoryName(files[0]) ?? string.Empty;
-            await SaveConfigurationAsync();
-
-            var extension = Path.GetExtension(files[0]);
-            if (extension.ToLower() != ".json")
-            {
-                var fulleExportCsvColumns = "RELAYFUNCTION,CARD,KEYLESS,FACILITY,RELAY1,RELAY2,ONETIME,ENTRYTYPE,SUNDAY,MONDAY,TUESDAY,WEDNESDAY,THURSDAY,FRIDAY,SATURDAY,STARTTIME,ENDTIME,TENANTNAME";
-                var exportCsvColumns = "RELAY,CARD,KEYLESS,FACILITY,RELAY1,RELAY2,ONETIME,ENTRYTYPE,SUNDAY,MONDAY,TUESDAY,WEDNESDAY,THURSDAY,FRIDAY,SATURDAY,STARTTIME,ENDTIME,TENANTNAME";
-
-                // The header follows SelectedDevice. When it is null or not MK64, the RELAY header
-                // is expected.
-                var header = SelectedDevice is MK64DeviceEntryCodeModel
-                    ? fulleExportCsvColumns + Environment.NewLine
-                    : exportCsvColumns + Environment.NewLine;
-
-                await using var stream = File.OpenRead(files[0]);
-                using var sr = new StreamReader(stream);
-                // Only the first line is compared, with EndsWith; names must match in case and
-                // order. An empty file goes to the programmer loader.
-                if ((await sr.ReadLineAsync() ?? string.Empty).EndsWith(header.TrimEnd()))
-                {
-                    await LoadFromAppCsvFileAsync(files[0]);
-                }
-                else
-                {
-                    // This call differs from the single-device view only by the extra true
-                    // argument.
-                    await LoadFromProgrammerCsvFileAsync(files[0], true);
-                }
-            }
-            else
-            {
-                await LoadFromJsonFileAsync(files[0]);
-            }
-
-            // Every model in the full list is marked unsaved, not just the selected device.
+            // Every model in the full list takes the codes and is marked unsaved, not just the
+            // selected device.
             foreach (var model in FullBaseList)
             {
+                var notImported = model.Import(records.GetOrEmpty());
+                if (notImported > 0)
+                {
+                    NotifyWarning("Import Entry Codes", $"{model.DeviceModel.DisplayName}: {notImported} entry codes found no empty entry code and were not imported.");
+                }
+
                 model.HasUnsavedChanges = true;
             }
 
@@ -149,30 +182,15 @@ namespace RenneZa.Device.App.ViewModels
         [RelayCommand(CanExecute = nameof(CanExportTemplate))]
         public async Task ExportTemplate()
         {
-            var start = new Uri(Directory.GetCurrentDirectory(), UriKind.Absolute);
-            var target = new Uri(Path.GetDirectoryName(Configuration["SaveFilepath"]) ?? string.Empty);
-            var startFolderPath = start.MakeRelativeUri(target).OriginalString;
-
-            if (string.IsNullOrWhiteSpace(startFolderPath))
-            {
-                startFolderPath = start.OriginalString;
-            }
-
-            var documentFolder = Configuration[@"DocumentFolder"];
-            if (!string.IsNullOrWhiteSpace(documentFolder))
-            {
-                startFolderPath = Path.Combine(Directory.GetCurrentDirectory(), documentFolder);
-            }
-
             // Open file dialog to choose the export file.
-            var filepath = await GetSaveFilepathAsync(startFolderPath);
-
-            if (string.IsNullOrWhiteSpace(filepath))
+            try
             {
-                return;
+                await _entryCodeCsvService.ExportTemplateAsync("Entry Codes Template.csv", true);
             }
-
-            await ExportTemplateAsync(filepath);
+            catch (Exception ex)
+            {
+                NotifyError("Export Template", ex.Message);
+            }
         }
 
         /// <summary>
@@ -194,6 +212,20 @@ namespace RenneZa.Device.App.ViewModels
                 entryCodeModel.IsMultipleDevices = true;
                 entryCodeModel.IsChecked = true;
             }
+
+            // The checked devices other than the one shown take the selected rows, each into
+            // their next empty entry code.
+            var codes = SelectedItems.Select(x => x.ToModel()).ToList();
+            foreach (var model in FullBaseList.Where(x => x.IsChecked && x != SelectedDevice))
+            {
+                var notAdded = model.Import(codes);
+                if (notAdded > 0)
+                {
+                    NotifyWarning("Add Entry Codes", $"{model.DeviceModel.DisplayName}: {notAdded} entry codes found no empty entry code.");
+                }
+
+                model.HasUnsavedChanges = true;
+            }
         }
 
         /// <summary>
@@ -202,71 +234,60 @@ namespace RenneZa.Device.App.ViewModels
         [RelayCommand(CanExecute = nameof(CanExportEntryCodes))]
         public async Task ExportEntryCodes()
         {
-            var start = new Uri(Directory.GetCurrentDirectory(), UriKind.Absolute);
-            var target = new Uri(Path.GetDirectoryName(Configuration["SaveFilepath"]) ?? string.Empty);
-            var startFolderPath = start.MakeRelativeUri(target).OriginalString;
-
-            if (string.IsNullOrWhiteSpace(startFolderPath))
-            {
-                startFolderPath = start.OriginalString;
-            }
-
-            var documentFolder = Configuration[@"DocumentFolder"];
-            if (!string.IsNullOrWhiteSpace(documentFolder))
-            {
-                startFolderPath = Path.Combine(Directory.GetCurrentDirectory(), documentFolder);
-            }
-
-            // Open file dialog to choose the export file.
-            var filepath = await GetSaveFilepathAsync(startFolderPath);
-
-            if (string.IsNullOrWhiteSpace(filepath))
+            if (SelectedDevice == null)
             {
                 return;
             }
 
-            StatusNotificationText = $"Exporting database to {Path.GetFileName(filepath)}. Do not modify any entry codes or attempt to connect to Wice while exporting. Please wait.";
-            StatusNotificationColor = StatusNotificationColor.Warning;
-
-            var cancellationToken = TimeoutTokenSource();
-
-            IList<EntryCodeModel>? items = null;
             // Only checked rows of SelectedDevice are exported; if none are checked, an empty list
             // is still passed on.
-            _ = Task.Run(() => items = SelectedDevice.EntryCodes
+            IList<EntryCodeModel> items = SelectedDevice.EntryCodes
                 .Where(i => i.IsChecked)
-                .ToList(), cancellationToken);
+                .ToList();
 
-            // Default time is 3 seconds.
-            var ex = 3 / WaitBusyDelay.TotalSeconds;
-            // The counter starts at 3 / WaitBusyDelay seconds and drops before each fixed 500 ms
-            // wait. With a 0.5 s delay that gives 5 waits, about 2.5 s.
-            while (items == null)
+            // Open file dialog to choose the export file.
+            try
             {
-                ex--;
-                if (ex <= 0)
-                {
-                    break;
-                }
-
-                await Task.Delay(1000 / 2);
-                if (items != null)
-                {
-                    break;
-                }
+                await _entryCodeCsvService.ExportRecordsAsync(SelectedDevice.DeviceModel.DisplayName + " - Entry Codes.csv",
+                    items.Select(x => x.ToModel()).ToList(), true);
             }
-
-            // If timed out.
-            if (items == null)
+            catch (Exception ex)
             {
-                // On timeout no file is written, and the exporting warning is replaced.
-                ShowTimedOutMessage();
+                NotifyError("Export Entry Codes", ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Writes the changed entry codes of every device to it.
+        /// </summary>
+        [RelayCommand]
+        public async Task WriteEntryCodes()
+        {
+            var devices = FullBaseList.ToList();
+            try
+            {
+                WriteProgress = await _entryCodeService.UpdateDevicesEntryCodes(devices);
+                await ProgressBarService.WhenAllAsync(WriteProgress, CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                NotifyError("Write Entry Codes", ex.Message);
                 return;
             }
 
-            await ExportEntryCodesAsync(filepath, items);
+            // Once every write went through, the devices hold their codes as they stand; a failed
+            // device has been reported by the service and keeps its edits for another write.
+            if (!WriteProgress.IsComplete)
+            {
+                return;
+            }
 
-            ShowSuccessfulMessage();
+            devices.ForEach(device =>
+            {
+                device.EntryCodes.ForEach(x => x.AcceptChanges());
+                device.HasUnsavedChanges = false;
+            });
+            NotifySuccess("Write Entry Codes", "The entry codes were written to the devices.");
         }
         #endregion
     }

@@ -1,0 +1,227 @@
+using System.Net;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using DeviceStandIn;
+using RenneZa.Device.App.Models;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.App.ViewModels;
+using RenneZa.Device.App.Views;
+using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
+
+namespace RenneZa.Tests;
+
+/// <summary>
+/// Three stand-in units of their own (127.0.16.x); units 1 and 3 are K17IP, the ones with entry codes,
+/// and both take the factory credentials the program logs in with.
+/// </summary>
+public sealed class EntryCodeUnits : IDisposable
+{
+    public EntryCodeUnits()
+    {
+        Host.Devices[2].Initialize("user", "password");
+        Host.Devices[2].SecurityCode = "845464";
+    }
+
+    public StandInHost Host { get; } = new(3, IPAddress.Parse("127.0.16.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+    public void Dispose() => Host.Dispose();
+}
+
+public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits>
+{
+    private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
+
+    /// <summary>Momentary on relay 1, key only, keyless 1204, Monday to Friday 08:00-17:00, as §3.11 lays it out.</summary>
+    private static readonly byte[] WeekdayCode = [0x89, 0x12, 0xA4, 0x00, 0, 0, 0, 0x3E, 0xE0, 0x01, 0xFC, 0x03, 0];
+
+    private StandInDevice StandIn(int index) => units.Host.Devices[index];
+
+    /// <summary>Connects the stand-in unit (the last test's link let go first), its flash holding only the given codes.</summary>
+    private async Task<DeviceEntryCodeModel> ConnectAsync(int index, params byte[][] codes)
+    {
+        var standIn = StandIn(index);
+        Array.Clear(standIn.Flash);
+        for (var i = 0; i < codes.Length; i++) codes[i].CopyTo(standIn.Flash, i * 13);
+        var model = new DeviceModel(new DiscoveredDevice
+        {
+            DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
+            MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
+        });
+        for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(model) is var status && status != DeviceStatus.Connected; attempt++)
+        {
+            Assert.True(attempt < 20, $"the unit did not take the link: {status}");
+            await Task.Delay(250);
+        }
+        return new DeviceEntryCodeModel { DeviceModel = model, IsRelay1Enabled = true };
+    }
+
+    private static async Task DisconnectAsync(params DeviceEntryCodeModel[] devices)
+    {
+        foreach (var device in devices) await Get<IGenericDeviceCommunicationService>().Disconnect(device.DeviceModel);
+    }
+
+    /// <summary>Loads the devices through the load window's view model, then gives the list window's view model.</summary>
+    private static async Task<EntryCodeListDatabaseViewModel> LoadAsync(params DeviceEntryCodeModel[] devices)
+    {
+        var load = Get<DeviceLoadListEntryCodeViewModel>();
+        load.SetupSession(devices.ToList());
+        await load.LoadAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.True(load.Loaded);
+        var list = Get<EntryCodeListDatabaseViewModel>();
+        list.FullBaseList.AddRange(devices);
+        await list.LoadAsync();
+        return list;
+    }
+
+    /// <summary>The codes as the unit's flash holds them now.</summary>
+    private List<EntryCode> Flash(int index) =>
+        Get<Mk64CommunicationService>().ConvertFlashBlocksToEntryCodes([StandIn(index).Flash[..13000]]);
+
+    private static Window Host()
+    {
+        var window = new Window();
+        PickedFiles.Use(window);
+        window.Show();
+        return window;
+    }
+
+    private static async Task<T> Shown<T>(Func<T, bool>? which = null) where T : Window
+    {
+        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        for (var i = 0; i < 200; i++)
+        {
+            if (desktop.Windows.OfType<T>().FirstOrDefault(x => x.IsVisible && which?.Invoke(x) != false) is { } window) return window;
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        throw new TimeoutException(typeof(T).Name);
+    }
+
+    /// <summary>Adds a code through the add window of the device's view: the dialog's view model filled in, then its Add.</summary>
+    private static async Task<EntryCode> AddAsync(EntryCodeDatabaseViewModel codes, Action<AddEntryCodeViewModel> fill)
+    {
+        var adding = codes.AddEntryCodeCommand.ExecuteAsync(null);
+        var dialog = (AddEntryCodeViewModel)(await Shown<AddEntryCodeWindow>()).DataContext!;
+        fill(dialog);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(dialog.HasErrors);
+        dialog.AddEntryCodeCommand.Execute(null);
+        await adding;
+        return dialog.ToDto();
+    }
+
+    [AvaloniaFact]
+    public async Task TheCodesOfTwoDevicesLoadAsTheirFlashHoldsThem()
+    {
+        var (first, second) = (await ConnectAsync(0), await ConnectAsync(2, WeekdayCode));
+        try
+        {
+            var list = await LoadAsync(first, second);
+
+            Assert.Equal([1000, 1000], list.FullBaseList.Select(x => x.EntryCodes.Count));
+            Assert.All(first.EntryCodes, x => Assert.True(x.IsEmpty));
+            Assert.Equal(new EntryCode(EntryCodeRelayFunction.Momentary, true, false, false, EntryCodeEntryType.KeyOnly, "1204", "0", "0",
+                false, true, true, true, true, true, false, TimeSpan.FromHours(8), TimeSpan.FromHours(17), ""), second.EntryCodes[0].ToModel());
+        }
+        finally { await DisconnectAsync(first, second); }
+    }
+
+    [AvaloniaFact]
+    public async Task AddedKeylessAndCardCodesAreWrittenAndReadBackFromFlash()
+    {
+        var host = Host();
+        var device = await ConnectAsync(0, WeekdayCode);
+        try
+        {
+            var list = await LoadAsync(device);
+            var codes = list.SelectedDeviceViewModel!;
+
+            var keyless = await AddAsync(codes, x =>
+            {
+                x.EntryType = x.EntryTypeOptions.Single(o => o.Model == EntryCodeEntryType.KeyOnly);
+                x.RelayFunction = x.EntryRelayFunctions.Single(o => o.Model == EntryCodeRelayFunction.Latch);
+                x.KeylessCode = "907150";
+                x.Days[2].Enabled = x.Days[4].Enabled = true;
+                (x.StartTime, x.EndTime) = (new TimeSpan(6, 30, 0), new TimeSpan(21, 45, 0));
+            });
+            var card = await AddAsync(codes, x =>
+            {
+                x.EntryType = x.EntryTypeOptions.Single(o => o.Model == EntryCodeEntryType.CardOnly);
+                x.RelayFunction = x.EntryRelayFunctions.Single(o => o.Model == EntryCodeRelayFunction.Momentary);
+                (x.CardNumber, x.FacilityCode, x.IsRelay2Enabled, x.IsOneTime) = ("40001", "18", true, true);
+                x.Days[0].Enabled = true;
+                (x.StartTime, x.EndTime) = (new TimeSpan(0, 1, 0), new TimeSpan(23, 59, 0));
+            });
+            await list.WriteEntryCodesCommand.ExecuteAsync(null);
+
+            Assert.True(list.WriteProgress!.IsComplete, list.WriteProgress.ErrorMessage);
+            // Codes 2 and 3 (the first empty ones); the tenant name is kept offline only.
+            Assert.Equal([WeekdayCode, [0x8C, 0x9A, 0x71, 0x5A, 0, 0, 0, 0x14, 0x86, 0x01, 0x19, 0x05, 0]],
+                [StandIn(0).Flash[..13], StandIn(0).Flash[13..26]]);
+            Assert.Equal([keyless, card], Flash(0).Skip(1).Take(2).Select(x => x with { TenantName = "" }));
+            Assert.False(codes.FullBaseList[1].IsAnyMemoryChanges);
+        }
+        finally { await DisconnectAsync(device); host.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task CodesExportedFromOneDeviceImportIntoTheOther()
+    {
+        var host = Host();
+        var card = new byte[] { 0x49, 0, 0, 0, 0x12, 0x34, 0x05, 0x7F, 0, 0, 0xA0, 0x05, 0 };
+        var (first, second) = (await ConnectAsync(0, WeekdayCode, card), await ConnectAsync(2));
+        PickedFiles.Save = PickedFiles.Open = Path.Combine(Directory.CreateTempSubdirectory().FullName, "codes.csv");
+        try
+        {
+            var list = await LoadAsync(first, second);
+            await list.SelectedDeviceViewModel!.ExportEntryCodesCommand.ExecuteAsync(null);
+            list.SelectedDevice = second;
+            await list.SelectedDeviceViewModel!.ImportEntryCodesCommand.ExecuteAsync(null);
+            await list.WriteEntryCodesCommand.ExecuteAsync(null);
+
+            Assert.Equal(1001, File.ReadLines(PickedFiles.Open).Count());
+            Assert.Equal(StandIn(0).Flash[..26], StandIn(2).Flash[..26]);
+            Assert.All(Flash(2).Skip(2), x => Assert.True(x.IsEmpty()));
+        }
+        finally { await DisconnectAsync(first, second); host.Close(); }
+    }
+
+    [AvaloniaFact]
+    public void LettersInTheKeylessDigitsAreRefusedWithTheCodesMessage()
+    {
+        var dialog = Get<AddEntryCodeViewModel>();
+        dialog.EntryType = dialog.EntryTypeOptions.Single(o => o.Model == EntryCodeEntryType.KeyOnly);
+
+        dialog.KeylessCode = "abc";
+
+        Assert.Equal("", dialog.KeylessCode);
+        Assert.Equal(["Key Only Entry Type selected with no Keyless Code entered"], dialog.GetErrors(nameof(dialog.KeylessCode)).Cast<string>());
+    }
+
+    [AvaloniaFact]
+    public async Task RevertRestoresTheLoadedCodes()
+    {
+        var host = Host();
+        var device = await ConnectAsync(0, WeekdayCode);
+        try
+        {
+            var codes = (await LoadAsync(device)).SelectedDeviceViewModel!;
+            var loaded = device.EntryCodes.Select(x => x.ToModel()).ToList();
+            device.EntryCodes[0].ScheduleDays[0].Enabled = true;
+            device.EntryCodes[1].CopyFrom(loaded[0] with { KeylessCode = "55", TenantName = "Flat 2" });
+
+            var reverting = codes.RevertChangesCommand.ExecuteAsync(null);
+            var yes = (await Shown<Window>(w => w != host)).GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "Yes");
+            yes.Command!.Execute(yes.CommandParameter);
+            await reverting;
+
+            Assert.Equal(loaded, device.EntryCodes.Select(x => x.ToModel()));
+        }
+        finally { await DisconnectAsync(device); host.Close(); }
+    }
+}
