@@ -101,9 +101,13 @@ namespace RenneZa.Device.App.ViewModels
                 model.PropertyChanged += DeviceOnPropertyChanged;
             }
 
-            SelectedDevice = FullBaseList.FirstOrDefault();
             return base.LoadAsync();
         }
+
+        /// <summary>
+        /// The first device is shown until another is selected.
+        /// </summary>
+        protected override void OnFullCollectionChanged() => SelectedDevice ??= FullBaseList.FirstOrDefault();
 
         private void DeviceOnPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
@@ -125,6 +129,7 @@ namespace RenneZa.Device.App.ViewModels
             }
 
             SelectedDeviceViewModel = value == null ? null : _deviceViewModels[value];
+            NotifyCommandAvailability();
         }
 
         private void NotifyCommandAvailability()

@@ -26,7 +26,8 @@ public partial class EntryCodeDatabaseView : UserControl, IRecipient<ScrollEntry
     public EntryCodeDatabaseView()
     {
         InitializeComponent();
-        DataGrid.Columns.Add(new DataGridTemplateColumn
+        // After the check, number and tenant columns.
+        DataGrid.Columns.Insert(3, new DataGridTemplateColumn
         {
             Header = "Schedule",
             CellTemplate = new FuncDataTemplate<EntryCodeModel>((_, _) => BuildScheduleButton()),
