@@ -82,7 +82,7 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
     private List<EntryCode> Flash(int index) =>
         Get<Mk64CommunicationService>().ConvertFlashBlocksToEntryCodes([StandIn(index).Flash[..13000]]);
 
-    private static Window Host()
+    internal static Window Host()
     {
         var window = new Window();
         PickedFiles.Use(window);
@@ -90,7 +90,7 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
         return window;
     }
 
-    private static async Task<T> Shown<T>(Func<T, bool>? which = null) where T : Window
+    internal static async Task<T> Shown<T>(Func<T, bool>? which = null) where T : Window
     {
         var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
         for (var i = 0; i < 200; i++)
@@ -189,6 +189,25 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
             Assert.All(Flash(2).Skip(2), x => Assert.True(x.IsEmpty()));
         }
         finally { await DisconnectAsync(first, second); host.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task SelectedCodesAreAddedToTheCheckedDevices()
+    {
+        var (first, second) = (await ConnectAsync(0, WeekdayCode), await ConnectAsync(2, WeekdayCode));
+        try
+        {
+            var list = await LoadAsync(first, second);
+            list.SelectedDeviceViewModel!.SelectedFilteredBaseList.Add(first.EntryCodes[0]);
+            second.IsChecked = true;
+
+            list.AddToSelectedDevicesCommand.Execute(null);
+
+            // The next empty entry code of the checked device takes it.
+            Assert.Equal(first.EntryCodes[0].ToModel(), second.EntryCodes[1].ToModel());
+            Assert.True(second.EntryCodes.Skip(2).All(x => x.IsEmpty) && second.HasUnsavedChanges);
+        }
+        finally { await DisconnectAsync(first, second); }
     }
 
     [AvaloniaFact]
