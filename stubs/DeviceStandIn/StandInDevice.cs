@@ -21,7 +21,7 @@ public sealed partial class StandInDevice
     public required string FirmwareName { get; set; }
     public string FirmwareVersion { get; set; } = "1.52";
     public string MiddlewareVersion { get; set; } = "6.2.1";
-    public required byte ProductCode { get; init; }
+    public required byte ProductCode { get; set; }
     public required IPAddress Address { get; init; }
     public int Port { get; private set; }
     public required string SecurityCode { get; set; }
@@ -30,7 +30,8 @@ public sealed partial class StandInDevice
 
     public byte[] EE { get; } = new byte[256];
     public byte[] RAM { get; } = new byte[2048];
-    public byte[] Flash { get; } = new byte[128 * 1024];
+    /// <summary>External flash; its speed-dial table (1000 bytes at 16384) leaves the factory empty, every code 0xFF (no entry).</summary>
+    public byte[] Flash { get; } = NewFlash();
     /// <summary>The running ASD settings (the credentials are AU and AP); ME=1 saves them, a reboot restores the saved ones.</summary>
     public Dictionary<string, string> Settings { get; private set; } = new();
     public Bond?[] Bonds { get; } = new Bond?[4];
@@ -98,6 +99,13 @@ public sealed partial class StandInDevice
             ResetRam();
         }
         Start(Port);
+    }
+
+    private static byte[] NewFlash()
+    {
+        var flash = new byte[128 * 1024];
+        Array.Fill(flash, (byte)0xFF, 16384, 1000);
+        return flash;
     }
 
     private void ResetIpSettings()

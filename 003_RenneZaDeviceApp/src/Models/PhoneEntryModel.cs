@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RenneZa.Core.App.ViewModels;
+using RenneZa.Device.App.Dto;
 
 namespace RenneZa.Device.App.Models;
 
@@ -35,6 +36,12 @@ public partial class PhoneEntryModel : ViewModelBase
     public bool IsMemoryChanged => PrimaryPhoneNumber != OriginalPrimaryPhoneNumber
                                    || RollOverPhoneNumber != OriginalRollOverPhoneNumber
                                    || SpeedDial != OriginalSpeedDial;
+
+    /// <summary>
+    /// Nothing is set in the row: no numbers, speed dial or tenant name.
+    /// </summary>
+    public bool IsEmptyRow => string.IsNullOrEmpty(PrimaryPhoneNumber) && string.IsNullOrEmpty(RollOverPhoneNumber)
+                              && string.IsNullOrEmpty(SpeedDial) && string.IsNullOrEmpty(TenantName);
 
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {
@@ -72,6 +79,24 @@ public partial class PhoneEntryModel : ViewModelBase
         RollOverPhoneNumber = string.Empty;
         SpeedDial = string.Empty;
         TenantName = string.Empty;
+    }
+
+    /// <summary>
+    /// Takes an imported or added entry, its dial code as the speed dial.
+    /// </summary>
+    public void Import(PhoneEntryDto dto)
+    {
+        PrimaryPhoneNumber = dto.PrimaryPhoneNumber ?? string.Empty;
+        RollOverPhoneNumber = dto.RolloverPhoneNumber ?? string.Empty;
+        SpeedDial = dto.DialCode ?? string.Empty;
+        TenantName = dto.TenantName ?? string.Empty;
+    }
+
+    public void Import(PhoneEntryWithoutDialCodeDto dto)
+    {
+        PrimaryPhoneNumber = dto.PrimaryPhoneNumber ?? string.Empty;
+        RollOverPhoneNumber = dto.RolloverPhoneNumber ?? string.Empty;
+        TenantName = dto.TenantName ?? string.Empty;
     }
 
     /// <summary>

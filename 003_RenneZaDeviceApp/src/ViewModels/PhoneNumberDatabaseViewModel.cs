@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Avalonia.Collections;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.DependencyInjection;
@@ -34,6 +35,19 @@ namespace RenneZa.Device.App.ViewModels
 
         [ObservableProperty]
         private bool _isMultipleDevices;
+
+        /// <summary>
+        /// The devices this phone book can be copied to (the other devices of the list).
+        /// </summary>
+        public AvaloniaList<DevicePhoneEntryModel> AvailableTargetDevices { get; } = new();
+
+        /// <summary>
+        /// The devices that have taken this phone book.
+        /// </summary>
+        public AvaloniaList<DevicePhoneEntryModel> TargetDevices { get; } = new();
+
+        [ObservableProperty]
+        private DevicePhoneEntryModel? _selectedTargetDevice;
 
         private readonly IPhoneNumberService _phoneNumberService;
 
@@ -110,7 +124,7 @@ namespace RenneZa.Device.App.ViewModels
                                         ContentTitle = "In Use",
                                         ContentMessage =
                                             "Speed Dial already used (index " + matching.Index + ") \n\n Use \"" + matching.SpeedDial + "\" here instead?",
-                                        WindowIcon = this.ZalbeBex,
+                                        WindowIcon = this.VikingLogo,
                                         ButtonDefinitions = ButtonEnum.YesNo,
                                         WindowStartupLocation = WindowStartupLocation.CenterOwner,
                                     });
@@ -275,26 +289,72 @@ namespace RenneZa.Device.App.ViewModels
             }
         }
 
-        public ICommand AddTargetDeviceCommand => this.CreateCommand(() => { }, "AddTargetDeviceCommand");
+        public ICommand AddTargetDeviceCommand => this.CreateCommand(this.AddTargetDevice, "AddTargetDeviceCommand");
 
-        public ICommand RemoveTargetDeviceCommand => this.CreateCommand(() => { }, "RemoveTargetDeviceCommand");
-
-        public ICommand OpenEventLogCommand => this.CreateCommand(this.OpenEventLog, "OpenEventLogCommand");
-
-        private async Task OpenEventLog()
+        /// <summary>
+        /// The chosen device becomes a target of this phone book: its entries take this book's,
+        /// row by row (a device with fewer rows takes as many as it has), to be written with it.
+        /// </summary>
+        private void AddTargetDevice()
         {
-            // Does nothing when no device is attached, since the event log window needs a device
-            // to show.
-            if (this.DeviceModel?.DeviceModel == null)
+            var target = this.SelectedTargetDevice;
+            if (target == null || target == this.DeviceModel || this.TargetDevices.Contains(target))
             {
                 return;
             }
 
-            var window = Ioc.Default.GetRequiredService<EventLogWindow>();
-            await window.ShowWithActiveWindow<EventLogViewModel>(vm =>
+            this.TargetDevices.Add(target);
+            target.PhoneEntries.Zip(this.DeviceModel.PhoneEntries).ForEach(tuple => tuple.First.Import(new PhoneEntryDto
             {
-                vm.Device = this.DeviceModel.DeviceModel;
+                DialCode = tuple.Second.SpeedDial,
+                PrimaryPhoneNumber = tuple.Second.PrimaryPhoneNumber,
+                RolloverPhoneNumber = tuple.Second.RollOverPhoneNumber,
+                TenantName = tuple.Second.TenantName,
+            }));
+        }
+
+        public ICommand RemoveTargetDeviceCommand => this.CreateCommand(this.RemoveTargetDevice, "RemoveTargetDeviceCommand");
+
+        /// <summary>
+        /// The chosen device is no longer a target; its own entries come back as read.
+        /// </summary>
+        private void RemoveTargetDevice()
+        {
+            var target = this.SelectedTargetDevice;
+            if (target == null || !this.TargetDevices.Remove(target))
+            {
+                return;
+            }
+
+            target.PhoneEntries.ForEach(x => x.CopyFromModel());
+        }
+
+        public ICommand AddPhoneNumberCommand => this.CreateCommand(this.AddPhoneNumber, "AddPhoneNumberCommand");
+
+        /// <summary>
+        /// A new entry from the add dialog goes into the first empty row.
+        /// </summary>
+        private async Task AddPhoneNumber()
+        {
+            var emptyRow = this.FullBaseList.FirstOrDefault(x => x.IsEmptyRow);
+            if (emptyRow == null)
+            {
+                base.NotifyWarning("Add Phone Number", "There is no empty phone entry left on this device.");
+                return;
+            }
+
+            AddPhoneNumberViewModel? added = null;
+            await Ioc.Default.GetRequiredService<AddPhoneNumberWindow>().ShowWithActiveWindow<AddPhoneNumberViewModel>(vm =>
+            {
+                vm.HasDialCodes = this.SupportsCustomDialCodes;
+                vm.DialCodesInUse = this.FullBaseList.Select(x => x.SpeedDial).Where(x => !string.IsNullOrEmpty(x)).ToHashSet();
+                added = vm;
             });
+
+            if (added is { IsCompleted: true })
+            {
+                emptyRow.Import(added.ToDto());
+            }
         }
 
         private async Task<bool> ConfirmTrimmedImport(List<object> objects)
