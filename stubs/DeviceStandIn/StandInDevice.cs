@@ -25,7 +25,7 @@ public sealed partial class StandInDevice
     public required string FirmwareName { get; set; }
     public string FirmwareVersion { get; set; } = "1.52";
     public string MiddlewareVersion { get; set; } = "6.2.1";
-    public required byte ProductCode { get; init; }
+    public required byte ProductCode { get; set; }
     /// <summary>The unit's own address, which it has under DHCP.</summary>
     public required IPAddress Address { get; init; }
     /// <summary>The address it listens on: the static one of its IP settings when that is a loopback address.</summary>
@@ -37,7 +37,8 @@ public sealed partial class StandInDevice
 
     public byte[] EE { get; } = new byte[256];
     public byte[] RAM { get; } = new byte[2048];
-    public byte[] Flash { get; } = new byte[128 * 1024];
+    /// <summary>External flash; its speed-dial table (1000 bytes at 16384) leaves the factory empty, every code 0xFF (no entry).</summary>
+    public byte[] Flash { get; } = NewFlash();
     /// <summary>The running ASD settings (the credentials are AU and AP); ME=1 saves them, a reboot restores the saved ones.</summary>
     public Dictionary<string, string> Settings { get; private set; } = new();
     public Bond?[] Bonds { get; } = new Bond?[4];
@@ -122,6 +123,13 @@ public sealed partial class StandInDevice
             ApplySettings();
         }
         Start(Port);
+    }
+
+    private static byte[] NewFlash()
+    {
+        var flash = new byte[128 * 1024];
+        Array.Fill(flash, (byte)0xFF, 16384, 1000);
+        return flash;
     }
 
     /// <summary>The factory IP and VLAN settings (of the program's parameter file): IP mode DHCP ("1"; "0" is static).</summary>
