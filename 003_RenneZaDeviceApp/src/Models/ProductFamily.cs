@@ -19,4 +19,8 @@ public class Product
     /// Null matches any product code of the family.
     /// </summary>
     public byte? ProductCode { get; set; }
+    /// <summary>
+    /// Offered in the offline product choice; a product file may hide it.
+    /// </summary>
+    public bool IsVisible { get; set; } = true;
 }
