@@ -20,6 +20,151 @@ using RenneZa.Device.Common;
 namespace RenneZa.Tests;
 
 /// <summary>
+/// One stand-in unit of this file's own (127.0.12.2: K17IP, 18:E8:0F:5A:00:01, factory log in).
+/// </summary>
+public sealed class OfflineStandInUnit : IDisposable
+{
+    public StandInHost Host { get; } = new(1, IPAddress.Parse("127.0.12.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+    public void Dispose() => Host.Dispose();
+}
+
+/// <summary>
+/// The offline devices page and its windows, and the restore of the changes kept offline as
+/// ConnectedDeviceListViewModel.MigrateOfflineChanges runs it.
+/// </summary>
+public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<OfflineStandInUnit>
+{
+    private const string Volume = "Device.Settings.Speaker.Volume";
+
+    private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 600 && !condition(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(condition());
+    }
+
+    private static IEnumerable<Window> Windows => ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows;
+
+    /// <summary>The view model of the dialog a command opened, once it has loaded.</summary>
+    private static async Task<T> Dialog<T>() where T : RenneZa.Core.App.ViewModels.ViewModelBase
+    {
+        await Until(() => Windows.Any(x => x.IsVisible && x.DataContext is T { Loaded: true }));
+        return Windows.Select(x => x.DataContext).OfType<T>().First(x => x.Loaded);
+    }
+
+    private static Task Run(System.Windows.Input.ICommand command) => ((IAsyncRelayCommand)command).ExecuteAsync(null);
+
+    private static string Folder => Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices", "Global");
+
+    private static OfflineDeviceDto? Record(Guid? id) =>
+        Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(Path.Combine(Folder, $"{id}.json")));
+
+    [AvaloniaFact]
+    public async Task TheOfflinePageCreatesADeviceKeepsAChangedSettingForItAndDeletesIt()
+    {
+        var window = App.CreateMainWindow();
+        window.Show();
+        var page = ((MainWindowViewModel)window.DataContext!).OfflineDeviceList;
+        // The page is shown, left and shown again before it is used.
+        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+        tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(x => x.Header as string == "Offline Devices");
+        await Until(() => page.Loaded);
+        tabs.SelectedIndex = 0;
+        Dispatcher.UIThread.RunJobs();
+        tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(x => x.Header as string == "Offline Devices");
+        await Until(() => window.GetVisualDescendants().OfType<OfflineDeviceListView>().SelectMany(x => x.GetVisualDescendants()).OfType<DataGrid>().Any());
+        var grid = window.GetVisualDescendants().OfType<OfflineDeviceListView>().Single().GetVisualDescendants().OfType<DataGrid>().Single();
+
+        var creating = Run(page.CreateOfflineDeviceCommand);
+        var create = await Dialog<OfflineDeviceViewModel>();
+        create.Name = "Back gate";
+        create.MacAddress = "18-e8-0f-5a-00-01";
+        create.SelectedProduct = create.Products.Single(x => x.FirmwareName == "K17IP");
+        await Run(create.SaveCommand);
+        await creating;
+        await Until(() => page.FilteredBaseList.Any(x => x.DisplayName == "Back gate"));
+        var device = page.FilteredBaseList.Single(x => x.DisplayName == "Back gate");
+        Assert.Equal(("18:E8:0F:5A:00:01", "K17IP", "K17IP Keypad Entry Phone"), (Record(device.Id)!.MacAddress, Record(device.Id)!.FirmwareName, device.ProductName));
+
+        grid.SelectedItem = device;
+        await Until(() => page.SelectedFilteredBaseList.SingleOrDefault() == device);
+        var configuring = Run(page.ConfigureDevicesCommand);
+        var configuration = await Dialog<OfflineConfigurationViewModel>();
+        var volume = configuration.ConfigurationViewModel.GroupedFirmwareParameters.SelectMany(x => x.ParameterViewModels)
+            .OfType<IntParameterViewModel>().Single(x => x.Parameter.FullyQualifiedName == Volume);
+        volume.ValueDisplay = "7";
+        await Run(configuration.SaveCommand);
+        await configuring;
+        Assert.Equal([(Volume, "7")], Record(device.Id)!.OfflineDeviceChanges.Select(x => (x.FullyQualifiedName, x.Value)));
+
+        var deleting = Run(page.DeleteDevicesCommand);
+        await Until(() => Windows.Any(w => w.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Yes")));
+        var yes = Windows.SelectMany(w => w.GetVisualDescendants().OfType<Button>()).First(b => b.Content as string == "Yes");
+        yes.Command!.Execute(yes.CommandParameter);
+        await deleting;
+        Assert.False(File.Exists(Path.Combine(Folder, $"{device.Id}.json")));
+        Assert.DoesNotContain(device, page.FilteredBaseList);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task RestoreWritesTheChangeKeptOfflineToTheUnitOfTheSameMacAndItsValuesToTheRecord()
+    {
+        var offline = Get<IOfflineDeviceService>();
+        var project = Get<IProjectService>().GlobalProject;
+        var kept = new OfflineDeviceDto
+        {
+            Id = Guid.NewGuid(), Name = "Front gate", MacAddress = "18:E8:0F:5A:00:01", FirmwareName = "K17IP",
+            OfflineDeviceChanges = [new DeviceParameterValueChangedDto { FullyQualifiedName = Volume, Value = "6" }]
+        };
+        Directory.CreateDirectory(Folder);
+        await offline.WriteToFile(kept, $"{kept.Id}.json", offline.GetProjectSubDirectory(project));
+        var standIn = unit.Host.Devices[0];
+        var model = new DeviceModel(new DiscoveredDevice
+        {
+            DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
+            MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
+        });
+        for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(model) is not DeviceStatus.Connected; attempt++)
+        {
+            Assert.True(attempt < 40);
+            await Task.Delay(250);
+        }
+
+        // As the command does: the unit's settings are loaded, the records read, and the changes
+        // of the record of the unit's MAC in the page's project written in offline mode.
+        await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
+        var load = Get<DeviceLoadParameterListViewModel>();
+        load.SetupDevices([model]);
+        await load.LoadAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(load.Loaded);
+        var migration = Get<IOfflineMigrationService>();
+        var record = (await migration.GetAllOfflineDtos())
+            .Single(o => model.MacAddress == o.MacAddress && o.ProjectModel?.Id == project.Id && o.OfflineDeviceChanges?.Count > 0);
+        var restore = Get<AdvancedDeviceProgramParameterViewModel>();
+        restore.DisplayMode = AdvancedProgramDisplayMode.OfflineMode;
+        restore.OfflineDeviceListMigrationViewModel.FullBaseList.Add(new DeviceParametersChangedModel { DeviceModel = model, Changes = [.. record.OfflineDeviceChanges] });
+        await restore.LoadAsync();
+        var writing = Run(restore.WriteCommand);
+        await Until(() => restore.IsCompleted);
+        await restore.DeviceProgramParameterListViewModel!.UnloadAsync();
+        await writing.WaitAsync(TimeSpan.FromSeconds(5));
+
+        // The write session keeps the unit's values, read back, in its records; clearing the
+        // record's changes is the command's own last step.
+        Assert.Equal(6, standIn.EE[0x2C]);
+        Assert.Contains(Record(kept.Id)!.OfflineDeviceValues, x => x.FullyQualifiedName == Volume && x.Value == "6");
+        await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+        await offline.DeleteFile($"{kept.Id}.json", offline.GetProjectSubDirectory(project));
+    }
+}
+
+/// <summary>
 /// The offline product choice's firmware download, from the firmware server stand-in.
 /// </summary>
 public class OfflineFirmwareDownloadTests : IClassFixture<FirmwareServerFixture>

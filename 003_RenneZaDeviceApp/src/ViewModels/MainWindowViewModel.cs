@@ -11,6 +11,7 @@ public class MainWindowViewModel : ViewModelBase
     public string Title => "RenneZa Device App";
 
     public TagListViewModel TagList { get; } = Ioc.Default.GetRequiredService<TagListViewModel>();
+    public OfflineDeviceListViewModel OfflineDeviceList { get; } = Ioc.Default.GetRequiredService<OfflineDeviceListViewModel>();
     public SettingsViewModel Settings { get; } = Ioc.Default.GetRequiredService<SettingsViewModel>();
     public AboutViewModel AboutViewModel { get; } = Ioc.Default.GetRequiredService<AboutViewModel>();
 }

@@ -175,8 +175,8 @@ public class OfflineDeviceListViewModel : BaseDeviceListViewModel
 		    // Add each device to the list
 		    offlineDevices.Select(x => new DeviceModel(x)).ForEach(x =>
 		    {
-			    // If the product code and firmware name are not null, lookup the product name from the firmware
-			    if (x.ProductCode.HasValue && !string.IsNullOrEmpty(x.FirmwareName) && productDictionary.TryGetValue((x.FirmwareName, x.ProductCode), out var product))
+			    // Lookup the product name from the firmware name and product code; a product without a code stands for any code
+			    if (!string.IsNullOrEmpty(x.FirmwareName) && (productDictionary.TryGetValue((x.FirmwareName, x.ProductCode), out var product) || productDictionary.TryGetValue((x.FirmwareName, null), out product)))
 				    x.ProductName = product.Name;
 			    
 			    FullBaseList.Add(x);
@@ -202,7 +202,7 @@ public class OfflineDeviceListViewModel : BaseDeviceListViewModel
 	    List<ProductFamily> productFamilies = await _productService.GetSupportedProductFamilies();
 	    
 	    // Filter the products to only include products that are in the selected devices
-	    List<Product> products = productFamilies.SelectMany(x => x.Products.GetOrEmpty()).Where(x => selectedDevices.Any(d => d.FirmwareName == x.FirmwareName && d.ProductCode == x.ProductCode)).ToList();
+	    List<Product> products = productFamilies.SelectMany(x => x.Products.GetOrEmpty()).Where(x => selectedDevices.Any(d => d.FirmwareName == x.FirmwareName && (x.ProductCode == null || d.ProductCode == x.ProductCode))).ToList();
 	    // Stops here when none of the selected devices corresponds to a supported product, since
 	    // there would be no parameters to show.
 	    if (products.Count == 0)
@@ -259,6 +259,7 @@ public class OfflineDeviceListViewModel : BaseDeviceListViewModel
 			    vm.ConfigurationViewModel.ProductName = "Multi Product";
 			    vm.ConfigurationViewModel.GroupedFirmwareParameters = parameters.GetOrEmpty().ToObservableCollection();
 				vm.HasConfirmationButton = false;
+				vm.SetupDevices(selectedDevices, SelectedProject);
 		    });
     }
 
@@ -274,6 +275,12 @@ public class OfflineDeviceListViewModel : BaseDeviceListViewModel
 	    await base.LoadAsync();
 	    await InitializeOfflineDevices(true);
     }
+
+    /// <summary>
+    /// The page leaves the main window's view on every change of tab, and its list is its own, so it
+    /// keeps following the list (the base stops at unload).
+    /// </summary>
+    public override Task UnloadAsync() => Task.CompletedTask;
 
     private async Task InitializeProducts()
     {
