@@ -11,6 +11,12 @@ public class ParameterConfirmationModel
     public string? DisplayName { get; set; }
     public List<DeviceValueChangedModel> ValueChangedModels { get; set; } = [];
     public IEnumerable<DeviceValueChangedModel> Children => ValueChangedModels;
+
+    // The review row of the settings window: the setting and its new value, shown only when every
+    // device gets the same one.
+    public string? SettingName => DisplayName;
+    public string? SettingValue => ValueChangedModels.FirstOrDefault()?.NewValue;
+    public bool IsHidden => ValueChangedModels.Select(x => x.NewValue).Distinct().Count() > 1;
 }
 
 /// <summary>
@@ -25,4 +31,9 @@ public class DeviceValueChangedModel
     public Exception? Exception { get; set; }
     public List<WritableParameter> Parameters { get; set; } = [];
     public List<object?> NewValues { get; set; } = [];
+
+    // The review row of the settings window: the device and its new value or error.
+    public string? ParameterName => DeviceModel.DisplayName;
+    public string? ParameterValue => NewValue;
+    public Exception? Error => Exception;
 }
