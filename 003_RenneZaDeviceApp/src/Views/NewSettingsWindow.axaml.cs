@@ -480,6 +480,8 @@ namespace RenneZa.Device.App.Views
                         new StackPanel
                         {
                             [Grid.ColumnProperty] = 2,
+                            // Gone once the devices are being written, as the classic window's Write.
+                            [!Visual.IsVisibleProperty] = new Binding("DeviceProgramParameterListViewModel") { Converter = ObjectConverters.IsNull },
                             Orientation = Orientation.Horizontal,
                             Spacing = 10,
                             Children =
