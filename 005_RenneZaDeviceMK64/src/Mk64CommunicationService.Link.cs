@@ -109,6 +109,8 @@ public partial class Mk64CommunicationService
             device.UnformattedMACAddress = identity[5];
             device.MACAddress = string.Join(":", identity[5].ToUpperInvariant().ChunkSplitString(2));
             device.DisplayName = identity[6];
+            // The emergency (audio-announcing) units.
+            device.IsEmergencyDevice = device.FirmwareName is "4TBIP" or "4TBIN" or "E16PG";
 
             if (!isReadPic) return DeviceStatus.AuthenticatedButNotAccessControlCode;
 

@@ -66,8 +66,15 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
         var window = App.CreateMainWindow();
         window.Show();
         var pages = (MainWindowViewModel)window.DataContext!;
+        ShowPage(window, pages.TagList);
         await Until(() => pages.TagList.Loaded);
         return (window, pages);
+    }
+
+    private static void ShowPage(Window window, object page)
+    {
+        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+        tabs.SelectedItem = tabs.Items.OfType<TabItem>().First(x => x.Content == page);
     }
 
     private static Task Run(System.Windows.Input.ICommand command) => ((IAsyncRelayCommand)command).ExecuteAsync(null);
@@ -82,10 +89,9 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
         var (window, pages) = await OpenMainWindow();
         var page = pages.TagList;
         // The page is left and shown again before it is used.
-        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
-        tabs.SelectedIndex = 1;
+        ShowPage(window, pages.Settings);
         await Until(() => pages.Settings.Loaded);
-        tabs.SelectedIndex = 0;
+        ShowPage(window, pages.TagList);
         await Until(() => window.GetVisualDescendants().OfType<DataGrid>().Any());
         var grid = window.GetVisualDescendants().OfType<DataGrid>().First();
 
@@ -174,12 +180,11 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     public async Task TheChosenThemeIsSavedWhenTheSettingsPageIsLeftAndAppliedAtTheNextStart()
     {
         var (window, pages) = await OpenMainWindow();
-        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
-        tabs.SelectedIndex = 1;
+        ShowPage(window, pages.Settings);
         await Until(() => pages.Settings.Loaded);
 
         pages.Settings.SystemThemeModels.Single(x => x.Name == "Dark").IsChecked = true;
-        tabs.SelectedIndex = 0;
+        ShowPage(window, pages.TagList);
         await Until(() => File.ReadAllText(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Settings", "settings.json")).Contains("\"SelectedTheme\":\"Dark\""));
         window.Close();
 

@@ -135,7 +135,24 @@ namespace RenneZa.Core.App.ViewModels
             // this instance updating after unload.
             FullBaseList.CollectionChanged -= BaseListOnCollectionChanged;
             SelectedFilteredBaseList.CollectionChanged -= SelectedFilteredBaseListOnCollectionChanged;
+            _isUnloaded = true;
             return base.UnloadAsync();
+        }
+        private bool _isUnloaded;
+        /// <summary>
+        /// A view shown again after an unload (a page whose tab was left) follows the lists again.
+        /// </summary>
+        public override void Register()
+        {
+            base.Register();
+            if (!_isUnloaded)
+                return;
+            _isUnloaded = false;
+            FullBaseList.CollectionChanged -= BaseListOnCollectionChanged;
+            FullBaseList.CollectionChanged += BaseListOnCollectionChanged;
+            SelectedFilteredBaseList.CollectionChanged += SelectedFilteredBaseListOnCollectionChanged;
+            SelectedFilteredBaseList.Clear();
+            ResetFilteredBaseList();
         }
         protected override void OnBaseListSelectionChanged(IList list)
         {

@@ -56,7 +56,9 @@ public partial class DeviceModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsAnnouncementError))]
     private AnnouncementStatus? _announcementStatus;
     [ObservableProperty] private AlarmMuteStatus _alarmMuteStatus;
-    [ObservableProperty] private OfflineDeviceStatus _offlineDeviceStatus;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasSyncError), nameof(SyncStatusToolTip))]
+    private OfflineDeviceStatus _offlineDeviceStatus;
     [ObservableProperty] private bool _connectAfterReboot;
     [ObservableProperty] private bool _suppressConnectionLostNotification;
     [ObservableProperty] private bool _remoteReboot;
@@ -73,6 +75,13 @@ public partial class DeviceModel : ObservableObject
     /// </summary>
     public bool IsAnnouncementError => AnnouncementStatus is Common.AnnouncementStatus.SipAndNetwork
         or Common.AnnouncementStatus.Sip or Common.AnnouncementStatus.Network or Common.AnnouncementStatus.Other;
+
+    /// <summary>
+    /// Offline changes wait to be restored to the unit (Configure > Restore Settings).
+    /// </summary>
+    public bool HasSyncError => OfflineDeviceStatus == OfflineDeviceStatus.Modified;
+
+    public string? SyncStatusToolTip => OfflineDeviceStatus.GetAttribute<System.ComponentModel.DescriptionAttribute>()?.Description;
 
     /// <summary>
     /// Every MK64 unit runs the microphone test; one without a microphone answers so itself.

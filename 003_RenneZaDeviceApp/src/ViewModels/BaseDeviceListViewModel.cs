@@ -146,10 +146,13 @@ public abstract partial class BaseDeviceListViewModel : BaseListViewModel<Device
     }
 
     /// <summary>
-    /// With the tag filter (licensed), only the devices carrying the chosen tag pass.
+    /// With the tag filter (licensed), only the devices carrying the chosen tag pass; with search
+    /// text, only the device picked from the search and those whose name holds the text.
     /// </summary>
     protected override bool FilterItem(DeviceModel item)
     {
+        if (SelectedFilterItem != item && !string.IsNullOrEmpty(FilteredText) && item.DisplayName?.Contains(FilteredText) != true)
+            return false;
         if (LicenseSession.IsLicensed && SelectedTag is not null && item.Tags?.Any(x => x.Id == SelectedTag.Id) != true)
             return false;
         return base.FilterItem(item);

@@ -33,7 +33,7 @@ using RenneZa.Device.MK64;
 namespace RenneZa.Device.App.ViewModels;
 
 public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
-    IRecipient<DeviceConnectionStatusChangedMessage>
+    IRecipient<DeviceConnectionStatusChangedMessage>, IRecipient<IpRebootedMessage>
 {
     private readonly IDeviceParameterService _deviceParameterService;
     private readonly IGenericDeviceCommunicationService _deviceCommunicationService;
@@ -352,6 +352,24 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         return base.UnloadAsync();
     }
 
+    /// <summary>
+    /// Shown again after an unload (its tab was left), the page follows the device lists again.
+    /// </summary>
+    public override void Register()
+    {
+        base.Register();
+        if (!Loaded)
+        {
+            return;
+        }
+
+        UnconnectedDevices.CollectionChanged -= UnconnectedDevicesOnCollectionChanged;
+        UnconnectedDevices.CollectionChanged += UnconnectedDevicesOnCollectionChanged;
+        ConnectedDevices.CollectionChanged -= ConnectedDevicesOnCollectionChanged;
+        ConnectedDevices.CollectionChanged += ConnectedDevicesOnCollectionChanged;
+        UpdateDiscoverCount();
+    }
+
     private void UpdateDiscoverCount()
     {
         OnPropertyChanged(nameof(DiscoverButtonText));
@@ -587,9 +605,9 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
                     DeviceModel = x
                 };
 
-                // Files are matched by MAC address only, and only the first file with pending
-                // changes is used.
-                Dto.OfflineDeviceDto? dto = offlineDeviceCache.FirstOrDefault(o => x.MacAddress == o.MacAddress && o.OfflineDeviceChanges?.Count > 0);
+                // Files are matched by MAC address and the page's project, as CheckForOfflineMigrations
+                // does, and only the first file with pending changes is used.
+                Dto.OfflineDeviceDto? dto = offlineDeviceCache.FirstOrDefault(o => x.MacAddress == o.MacAddress && o.ProjectModel?.Id == SelectedProject?.Id && o.OfflineDeviceChanges?.Count > 0);
                 dto?.OfflineDeviceChanges?.ForEach(p => model.Changes.Add(p));
                 if (dto != null)
                 {
@@ -608,8 +626,10 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             {
                 foreach ((_, Dto.OfflineDeviceDto offlineDeviceDto) in inPlayChanges)
                 {
-                    offlineDeviceDto.OfflineDeviceChanges = null;
                     string directory = _offlineDeviceService.GetProjectSubDirectory(offlineDeviceDto.ProjectModel);
+                    // The write step has stored the unit's values in the file since it was read; they stay.
+                    offlineDeviceDto.OfflineDeviceValues = (await _offlineDeviceService.ReadFromFile<Dto.OfflineDeviceDto>($"{offlineDeviceDto.Id}.json", directory))?.OfflineDeviceValues;
+                    offlineDeviceDto.OfflineDeviceChanges = null;
                     await _offlineDeviceService.WriteToFile(offlineDeviceDto, fileName: $"{offlineDeviceDto.Id}.json", subDirectory: directory);
                 }
             }
@@ -724,6 +744,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             return;
         }
 
+        bool reconnectOnReboot = (await _applicationSettingsService.GetApplicationSettings()).IsReconnectOnRebootEnabled;
         // At most 10 reboots are in flight at any time.
         SemaphoreSlim semaphoreSlim = new(10, 10);
 
@@ -744,6 +765,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             try
             {
                 await semaphore.WaitAsync();
+                deviceModel.ConnectAfterReboot = reconnectOnReboot;
                 deviceModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel, true);
             }
             finally
@@ -1095,5 +1117,19 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     {
         // The message may arrive off the UI thread, so property notifications are posted to it.
         Dispatcher.UIThread.Post(UpdateDiscoverCount);
+    }
+
+    /// <summary>
+    /// A rebooted unit answers again: the ones to reconnect after a reboot are connected again, the
+    /// others are ready.
+    /// </summary>
+    public void Receive(IpRebootedMessage message)
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            List<DeviceModel> rebooted = ConnectedDevices.Where(x => x.IpAddress == message.Value).ToList();
+            rebooted.Where(x => !x.ConnectAfterReboot).ForEach(x => x.DeviceStatus = DeviceStatus.Ready);
+            Connect(rebooted.Where(x => x.ConnectAfterReboot).ToList()).FireAndForget();
+        });
     }
 }

@@ -10,6 +10,7 @@ public class MainWindowViewModel : ViewModelBase
 {
     public string Title => "RenneZa Device App";
 
+    public ConnectedDeviceListViewModel ConnectedDeviceList { get; } = Ioc.Default.GetRequiredService<ConnectedDeviceListViewModel>();
     public TagListViewModel TagList { get; } = Ioc.Default.GetRequiredService<TagListViewModel>();
     public OfflineDeviceListViewModel OfflineDeviceList { get; } = Ioc.Default.GetRequiredService<OfflineDeviceListViewModel>();
     public SettingsViewModel Settings { get; } = Ioc.Default.GetRequiredService<SettingsViewModel>();

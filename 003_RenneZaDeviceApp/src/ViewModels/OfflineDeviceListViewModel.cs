@@ -276,12 +276,6 @@ public class OfflineDeviceListViewModel : BaseDeviceListViewModel
 	    await InitializeOfflineDevices(true);
     }
 
-    /// <summary>
-    /// The page leaves the main window's view on every change of tab, and its list is its own, so it
-    /// keeps following the list (the base stops at unload).
-    /// </summary>
-    public override Task UnloadAsync() => Task.CompletedTask;
-
     private async Task InitializeProducts()
     {
 	    Products = await _productService.GetSupportedProductFamilies();

@@ -224,12 +224,6 @@ public partial class TagListViewModel : BaseListViewModel<TagModel>, IRecipient<
         }
     }
 
-    /// <summary>
-    /// The page leaves the main window's view on every change of tab, and its list is its own, so it
-    /// keeps following the list (the base stops at unload).
-    /// </summary>
-    public override Task UnloadAsync() => Task.CompletedTask;
-
     protected override async Task ListMovePostProcessing()
     {
         // The whole list is written in its current order, then reloaded so that the sequences

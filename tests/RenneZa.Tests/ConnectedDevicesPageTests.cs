@@ -1,0 +1,118 @@
+using System.Net;
+using Avalonia.Headless.XUnit;
+using CommunityToolkit.Mvvm.Input;
+using DeviceStandIn;
+using RenneZa.Device.App;
+using RenneZa.Device.App.Dto;
+using RenneZa.Device.App.Models;
+using RenneZa.Device.App.Services;
+using RenneZa.Device.App.ViewModels;
+using RenneZa.Device.App.Views;
+using RenneZa.Device.Common;
+using RenneZa.Device.MK64;
+using static RenneZa.Tests.Ui;
+
+namespace RenneZa.Tests;
+
+/// <summary>
+/// Two stand-in units of their own (127.0.29.x).
+/// </summary>
+public sealed class PageUnits : IDisposable
+{
+    public StandInHost Host { get; } = new(2, IPAddress.Parse("127.0.29.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+
+    public void Dispose() => Host.Dispose();
+}
+
+/// <summary>
+/// The connected devices page, the main window's first page, with the commands of its menu.
+/// </summary>
+public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnits>
+{
+    /// <summary>The main window with its first page shown and both units connected by it (unit 2 with its saved login).</summary>
+    private async Task<(MainWindow Window, ConnectedDeviceListViewModel Page, List<DeviceModel> Devices)> ConnectBothAsync()
+    {
+        await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
+        {
+            Credentials = new() { ["18:E8:0F:5A:00:02"] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
+        });
+        var window = App.CreateMainWindow();
+        window.Show();
+        var page = ((MainWindowViewModel)window.DataContext!).ConnectedDeviceList;
+        await Until(() => page.Loaded);
+        var devices = units.Host.Devices.Select(x => new DeviceModel(new DiscoveredDevice
+        {
+            DisplayName = x.Name, Family = x.Family, IPAddress = x.Address.ToString(), Port = x.Port,
+            MACAddress = string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))
+        })).ToList();
+        // A unit takes a moment to see the link of an earlier test go.
+        for (var attempt = 0; attempt < 40 && devices.Any(x => x.DeviceStatus != DeviceStatus.Connected); attempt++)
+        {
+            await page.Connect(devices.Where(x => x.DeviceStatus != DeviceStatus.Connected).ToList());
+            await Task.Delay(250);
+        }
+        await Until(() => devices.All(page.FilteredBaseList.Contains));
+        Assert.Equal([DeviceStatus.Connected, DeviceStatus.Connected], devices.Select(x => x.DeviceStatus));
+        return (window, page, devices);
+    }
+
+    private static async Task RunOnSelected(ConnectedDeviceListViewModel page, System.Windows.Input.ICommand command, DeviceModel device)
+    {
+        page.SelectedFilteredBaseList.Clear();
+        page.SelectedFilteredBaseList.Add(device);
+        await ((IAsyncRelayCommand)command).ExecuteAsync(null);
+    }
+
+    [AvaloniaFact]
+    public async Task DisconnectTakesOneDeviceOffThePageAndLeavesTheOther()
+    {
+        var (window, page, devices) = await ConnectBothAsync();
+
+        await RunOnSelected(page, page.DisconnectDevicesCommand, devices[0]);
+        await Until(() => !page.FilteredBaseList.Contains(devices[0]));
+
+        Assert.Equal([devices[1]], page.FilteredBaseList.Where(devices.Contains));
+        Assert.Equal(DeviceStatus.Disconnected, devices[0].DeviceStatus);
+        await DisconnectAll(devices.Skip(1));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ARebootedDeviceComesBackConnectedWhenReconnectAfterRebootIsOn()
+    {
+        var settings = Get<IApplicationSettingsService>();
+        var saved = await settings.GetApplicationSettings();
+        saved.IsReconnectOnRebootEnabled = true;
+        await settings.SaveApplicationSettings(saved);
+        var (window, page, devices) = await ConnectBothAsync();
+
+        Get<IDeviceWatchService>(); // as the start-up does
+
+        await RunOnSelected(page, page.RebootDevicesCommand, devices[1]);
+        Assert.Equal(DeviceStatus.Rebooting, devices[1].DeviceStatus);
+        // The watch pings every 5 s and reports a unit that answers again 8 s later.
+        for (var wait = 0; wait < 3; wait++)
+            await Until(() => devices[1].DeviceStatus == DeviceStatus.Connected);
+
+        Assert.Equal(DeviceStatus.Connected, devices[1].DeviceStatus);
+        Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
+        saved.IsReconnectOnRebootEnabled = false;
+        await settings.SaveApplicationSettings(saved);
+        await DisconnectAll(devices);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TemporaryMuteIsReadBackFromTheDevice()
+    {
+        var (window, page, devices) = await ConnectBothAsync();
+
+        await RunOnSelected(page, page.TemporaryMuteAlarmCommand, devices[0]);
+
+        Assert.Equal(AlarmMuteStatus.TemporaryMute, devices[0].AlarmMuteStatus);
+        Assert.Equal(AlarmMuteStatus.TemporaryMute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[0].Device));
+        Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
+        await DisconnectAll(devices);
+        window.Close();
+    }
+}
