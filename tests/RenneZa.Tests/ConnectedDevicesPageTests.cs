@@ -103,6 +103,22 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
     }
 
     [AvaloniaFact]
+    public async Task SettingsOpensTheSettingsWindowOnceTheLoadWindowHasReadTheDevices()
+    {
+        var (window, page, devices) = await ConnectBothAsync();
+
+        var configuring = RunOnSelected(page, page.ConfigureDevicesCommand, devices[0]);
+        await Until(() => Windows.OfType<NewSettingsWindow>().Any(x => x.IsVisible));
+
+        var settings = Windows.OfType<NewSettingsWindow>().Single(x => x.IsVisible);
+        Assert.Equal([devices[0]], ((NewSettingsViewModel)settings.DataContext!).AuthenticatedDevices);
+        settings.Close();
+        await configuring;
+        await DisconnectAll(devices);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task TemporaryMuteIsReadBackFromTheDevice()
     {
         var (window, page, devices) = await ConnectBothAsync();

@@ -16,11 +16,11 @@ public static class WindowHelper
         {
             var windowService = Ioc.Default.GetRequiredService<IWindowService>();
 
-            // Windows with no session CreatedDate are left out. Of the rest, an active window
+            // Windows with no session CreatedDate, and one being closed, are left out. Of the rest, an active window
             // comes first, then the newest one.
             return desktopApp.Windows
                 .Select(x => new { Window = x, CreatedDate = windowService.GetWindowSessionInformation(x)?.CreatedDate })
-                .Where(x => x.CreatedDate != null)
+                .Where(x => x.CreatedDate != null && x.Window.IsVisible)
                 .OrderByDescending(x => x.Window.IsActive)
                 .ThenByDescending(x => x.CreatedDate)
                 .FirstOrDefault()?.Window;

@@ -1,14 +1,16 @@
 using Avalonia.Controls;
+using Avalonia.Layout;
 
 namespace RenneZa.Device.App.Helpers;
 
 public static class DataGridRowHelper
 {
     /// <summary>
-    /// The grid takes the height of its header and rows, and no more than its space allows.
+    /// The grid takes the height of its header and rows, from the top of its space and no more than it allows.
     /// </summary>
     public static void AutoSizeDataGrid(DataGrid dataGrid, int itemCount)
     {
-        dataGrid.MaxHeight = (itemCount + 1) * dataGrid.RowHeight + 2;
+        dataGrid.VerticalAlignment = VerticalAlignment.Top;
+        dataGrid.MaxHeight = (itemCount + 1) * dataGrid.RowHeight + 16;
     }
 }
