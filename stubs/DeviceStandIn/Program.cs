@@ -1,5 +1,5 @@
 // Stand-in for MK64 units (no unit is reachable here): serves [count] units (2 by default) on 127.0.0.2,
-// 127.0.0.3, ... at the MK64 port, and answers mDNS browse queries on RENNEZA_MDNS_ENDPOINT (127.0.0.1:15353
+// 127.0.0.3, ... (from RENNEZA_STANDIN_ADDRESS when set) at the MK64 port, and answers mDNS browse queries on RENNEZA_MDNS_ENDPOINT (127.0.0.1:15353
 // by default). With a folder as second argument it also serves the firmware files there as the firmware server
 // (FirmwareServer) on RENNEZA_FIRMWARE_SERVER (http://127.0.0.1:55599/ by default), a loopback address.
 // A line "ga <unit> <code>" sends the announcement GA[code] from that unit, "card <unit> <facility> <number>" holds a
@@ -11,7 +11,7 @@ using RenneZa.Device.MK64;
 
 var count = args.Length > 0 ? int.Parse(args[0]) : 2;
 var mdns = IPEndPoint.Parse(Environment.GetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT") ?? "127.0.0.1:15353");
-using var host = new StandInHost(count, IPAddress.Parse("127.0.0.2"), Mk64CommunicationService.DevicePort, mdns);
+using var host = new StandInHost(count, IPAddress.Parse(Environment.GetEnvironmentVariable("RENNEZA_STANDIN_ADDRESS") ?? "127.0.0.2"), Mk64CommunicationService.DevicePort, mdns);
 var firmwareUri = new Uri(Environment.GetEnvironmentVariable("RENNEZA_FIRMWARE_SERVER") ?? "http://127.0.0.1:55599/");
 using var firmware = args.Length > 1 ? new FirmwareServer(args[1], new IPEndPoint(IPAddress.Parse(firmwareUri.Host), firmwareUri.Port)) : null;
 
