@@ -7,6 +7,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using DeviceStandIn;
+using RenneZa.Core.App.Services;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
 using RenneZa.Device.App.ViewModels;
@@ -41,9 +42,20 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
 
     private StandInDevice StandIn(int index) => units.Host.Devices[index];
 
+    /// <summary>
+    /// Deletes the offline records that earlier tests' connections left: the tenant names of a unit's
+    /// codes and phone entries are kept in the records of its MAC.
+    /// </summary>
+    internal static void DeleteOfflineRecords()
+    {
+        foreach (var file in Directory.CreateDirectory(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices")).EnumerateFiles("*.json", SearchOption.AllDirectories))
+            file.Delete();
+    }
+
     /// <summary>Connects the stand-in unit (the last test's link let go first), its flash holding only the given codes.</summary>
     private async Task<DeviceEntryCodeModel> ConnectAsync(int index, params byte[][] codes)
     {
+        DeleteOfflineRecords();
         var standIn = StandIn(index);
         Array.Clear(standIn.Flash);
         for (var i = 0; i < codes.Length; i++) codes[i].CopyTo(standIn.Flash, i * 13);

@@ -42,7 +42,6 @@ public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<Offline
     {
         for (var i = 0; i < 600 && !condition(); i++)
         {
-            Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
         }
         Assert.True(condition());
@@ -113,54 +112,80 @@ public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<Offline
     }
 
     [AvaloniaFact]
-    public async Task RestoreWritesTheChangeKeptOfflineToTheUnitOfTheSameMacAndItsValuesToTheRecord()
+    public async Task RestoreFromThePageWritesTheChangeKeptForTheUnitsMacInThePagesProjectOnly()
     {
         var offline = Get<IOfflineDeviceService>();
-        var project = Get<IProjectService>().GlobalProject;
-        var kept = new OfflineDeviceDto
+        var projects = Get<IProjectService>();
+        var other = new ProjectModel { Id = Guid.NewGuid(), Name = "Other site" };
+        await projects.WriteSequencedProjects([projects.GlobalProject, other]);
+        var records = new List<(OfflineDeviceDto Record, string Folder)>();
+        foreach (var (project, volume) in new[] { (other, "3"), (projects.GlobalProject, "6") })
         {
-            Id = Guid.NewGuid(), Name = "Front gate", MacAddress = "18:E8:0F:5A:00:01", FirmwareName = "K17IP",
-            OfflineDeviceChanges = [new DeviceParameterValueChangedDto { FullyQualifiedName = Volume, Value = "6" }]
-        };
-        Directory.CreateDirectory(Folder);
-        await offline.WriteToFile(kept, $"{kept.Id}.json", offline.GetProjectSubDirectory(project));
+            var record = new OfflineDeviceDto
+            {
+                Id = Guid.NewGuid(), Name = "Front gate", MacAddress = "18:E8:0F:5A:00:01", FirmwareName = "K17IP",
+                OfflineDeviceChanges = [new DeviceParameterValueChangedDto { FullyQualifiedName = Volume, Value = volume }]
+            };
+            records.Add((record, offline.GetProjectSubDirectory(project)));
+            Directory.CreateDirectory(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices", records[^1].Folder));
+            await offline.WriteToFile(record, $"{record.Id}.json", records[^1].Folder);
+        }
+        var window = App.CreateMainWindow();
+        window.Show();
+        var page = ((MainWindowViewModel)window.DataContext!).ConnectedDeviceList;
+        await Until(() => page.Loaded);
         var standIn = unit.Host.Devices[0];
         var model = new DeviceModel(new DiscoveredDevice
         {
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
-        for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(model) is not DeviceStatus.Connected; attempt++)
+        for (var attempt = 0; model.DeviceStatus is not DeviceStatus.Connected; attempt++)
         {
             Assert.True(attempt < 40);
+            await page.Connect([model]);
             await Task.Delay(250);
         }
+        await Until(() => page.FilteredBaseList.Contains(model));
 
-        // As the command does: the unit's settings are loaded, the records read, and the changes
-        // of the record of the unit's MAC in the page's project written in offline mode.
-        await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
-        var load = Get<DeviceLoadParameterListViewModel>();
-        load.SetupDevices([model]);
-        await load.LoadAsync().WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.True(load.Loaded);
-        var migration = Get<IOfflineMigrationService>();
-        var record = (await migration.GetAllOfflineDtos())
-            .Single(o => model.MacAddress == o.MacAddress && o.ProjectModel?.Id == project.Id && o.OfflineDeviceChanges?.Count > 0);
-        var restore = Get<AdvancedDeviceProgramParameterViewModel>();
-        restore.DisplayMode = AdvancedProgramDisplayMode.OfflineMode;
-        restore.OfflineDeviceListMigrationViewModel.FullBaseList.Add(new DeviceParametersChangedModel { DeviceModel = model, Changes = [.. record.OfflineDeviceChanges] });
-        await restore.LoadAsync();
-        var writing = Run(restore.WriteCommand);
-        await Until(() => restore.IsCompleted);
-        await restore.DeviceProgramParameterListViewModel!.UnloadAsync();
-        await writing.WaitAsync(TimeSpan.FromSeconds(5));
+        page.SelectedFilteredBaseList.Clear();
+        page.SelectedFilteredBaseList.Add(model);
+        async Task<List<DeviceParameterValueChangedDto>> Restore()
+        {
+            var restoring = Run(page.MigrateOfflineChangesCommand);
+            await Until(() => Windows.Any(x => x.IsVisible && x.DataContext is AdvancedDeviceProgramParameterViewModel));
+            var restore = Windows.Select(x => x.DataContext).OfType<AdvancedDeviceProgramParameterViewModel>().Single();
+            var changes = restore.OfflineDeviceListMigrationViewModel.FullBaseList.Single().Changes.ToList();
+            if (changes.Count > 0)
+            {
+                var writing = Run(restore.WriteCommand);
+                await Until(() => restore.IsCompleted);
+                await restore.DeviceProgramParameterListViewModel!.UnloadAsync();
+                await writing.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+            Windows.Single(x => x.DataContext == restore).Close();
+            await restoring.WaitAsync(TimeSpan.FromSeconds(30));
+            return changes;
+        }
 
-        // The write session keeps the unit's values, read back, in its records; clearing the
-        // record's changes is the command's own last step.
+        // The page's project is Global: its record is written to the unit and cleared, with the
+        // unit's values kept; the other project's record is not applied, then or once it is the
+        // only one with changes.
+        Assert.Equal([(Volume, "6")], (await Restore()).Select(x => (x.FullyQualifiedName, x.Value)));
         Assert.Equal(6, standIn.EE[0x2C]);
-        Assert.Contains(Record(kept.Id)!.OfflineDeviceValues, x => x.FullyQualifiedName == Volume && x.Value == "6");
+        var restored = Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(Path.Combine(Folder, $"{records[1].Record.Id}.json")))!;
+        Assert.Null(restored.OfflineDeviceChanges);
+        Assert.Contains(restored.OfflineDeviceValues, x => x.FullyQualifiedName == Volume && x.Value == "6");
+        Assert.Empty(await Restore());
+        Assert.Equal(6, standIn.EE[0x2C]);
+        var untouched = Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(
+            Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices", records[0].Folder, $"{records[0].Record.Id}.json")))!;
+        Assert.Equal([(Volume, "3")], untouched.OfflineDeviceChanges.Select(x => (x.FullyQualifiedName, x.Value)));
         await Get<IGenericDeviceCommunicationService>().Disconnect(model);
-        await offline.DeleteFile($"{kept.Id}.json", offline.GetProjectSubDirectory(project));
+        foreach (var (record, folder) in records)
+            await offline.DeleteFile($"{record.Id}.json", folder);
+        await projects.DeleteFile(other.FileName);
+        window.Close();
     }
 }
 

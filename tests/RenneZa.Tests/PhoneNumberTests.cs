@@ -44,6 +44,7 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
     /// <summary>Connects the unit, its phone book holding only the given entries (primary, roll-over, dial code or null).</summary>
     private async Task<DevicePhoneEntryModel> ConnectAsync(int index, params (int Entry, string Primary, string RollOver, int? DialCode)[] entries)
     {
+        EntryCodeTests.DeleteOfflineRecords();
         var standIn = StandIn(index);
         Array.Clear(standIn.Flash, 20000, 251 * 40);
         Array.Fill(standIn.Flash, (byte)0xFF, 16384, 1000);
