@@ -2,6 +2,7 @@ using System.Net;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -213,12 +214,23 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
     [AvaloniaFact]
     public void LettersInTheKeylessDigitsAreRefusedWithTheCodesMessage()
     {
+        var window = Get<AddEntryCodeWindow>();
         var dialog = Get<AddEntryCodeViewModel>();
-        dialog.EntryType = dialog.EntryTypeOptions.Single(o => o.Model == EntryCodeEntryType.KeyOnly);
+        (window.DataContext, dialog.EntryType) = (dialog, dialog.EntryTypeOptions.Single(o => o.Model == EntryCodeEntryType.KeyOnly));
+        window.Show();
+        var box = window.GetLogicalDescendants().OfType<TextBox>().Single(x => x.PlaceholderText == "Keyless code");
 
-        dialog.KeylessCode = "abc";
+        box.Focus();
+        window.KeyTextInput("12a4");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("124", "124"), (dialog.KeylessCode, box.Text));
 
-        Assert.Equal("", dialog.KeylessCode);
+        box.Clear();
+        window.KeyTextInput("abc");
+        Dispatcher.UIThread.RunJobs();
+        window.Close();
+
+        Assert.Equal(("", ""), (dialog.KeylessCode, box.Text));
         Assert.Equal(["Key Only Entry Type selected with no Keyless Code entered"], dialog.GetErrors(nameof(dialog.KeylessCode)).Cast<string>());
     }
 

@@ -301,8 +301,9 @@ public partial class AddEntryCodeViewModel : ViewModelBase
     /// <inheritdoc/>
     partial void OnKeylessCodeChanged(string value)
     {
-        // Always only contains numbers.
-        KeylessCode = ConvertToOnlyNumbers(value, false);
+        // Always only contains numbers; scheduled like the card number, since a box being typed in
+        // takes no new value from inside its own change.
+        Dispatcher.UIThread.Post(() => KeylessCode = ConvertToOnlyNumbers(KeylessCode, false));
 
         // If longer than allowed, trim.
         if (KeylessCode.Length > 6)
