@@ -4,7 +4,8 @@
 // (FirmwareServer) on RENNEZA_FIRMWARE_SERVER (http://127.0.0.1:55599/ by default), a loopback address.
 // A line "ga <unit> <code>" sends the announcement GA[code] from that unit, "card <unit> <facility> <number>" holds a
 // card to its reader, "code <unit> <digits>" types a code at its keypad and "call <unit> <speed dial>" makes a call of
-// 20 s (both go to its event log); Ctrl+C ends it.
+// 20 s (both go to its event log), "product <unit> <code>" gives it another product code (the program reads it at
+// its next login; K17IP code 2 is the keypad unit without dial codes); Ctrl+C ends it.
 using System.Net;
 using DeviceStandIn;
 using RenneZa.Device.MK64;
@@ -44,6 +45,11 @@ while (Console.ReadLine() is { } line)
     {
         host.Devices[unit - 1].Call(speedDial, true, DateTime.Now);
         host.Devices[unit - 1].Call(speedDial, false, DateTime.Now.AddSeconds(20));
+    }
+    else if (parts.Length == 3 && parts[0] == "product" && int.TryParse(parts[1], out unit) && unit >= 1 && unit <= count
+             && byte.TryParse(parts[2], out var productCode))
+    {
+        host.Devices[unit - 1].ProductCode = productCode;
     }
 }
 await Task.Delay(Timeout.Infinite);
