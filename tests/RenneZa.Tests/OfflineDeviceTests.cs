@@ -181,7 +181,8 @@ public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<Offline
         var untouched = Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(
             Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices", records[0].Folder, $"{records[0].Record.Id}.json")))!;
         Assert.Equal([(Volume, "3")], untouched.OfflineDeviceChanges.Select(x => (x.FullyQualifiedName, x.Value)));
-        await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+        // The page's list is the session's: later tests must not find this unit's MAC connected.
+        await Ui.DisconnectAll([model]);
         foreach (var (record, folder) in records)
             await offline.DeleteFile($"{record.Id}.json", folder);
         await projects.DeleteFile(other.FileName);
