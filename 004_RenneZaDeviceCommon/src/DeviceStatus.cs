@@ -87,7 +87,7 @@ namespace RenneZa.Device.Common
         [Description("An error occured while talking to the device")]
         Error,
 
-        [Description("Logged in, but the security code was not checked")]
+        [Description("Logged in")]
         AuthenticatedButNotAccessControlCode,
 
         [Description("Logged in, but the product is not one this application supports")]

@@ -47,8 +47,8 @@ public partial class Mk64CommunicationService
     private const int RetryTime = 200;
 
     /// <summary>
-    /// Opens the link and, unless skipAuth, logs in (see AuthenticateDevice). Connected when logged
-    /// in with the security code checked (or not logged in, for skipAuth); otherwise the refusal.
+    /// Opens the link and, unless skipAuth, logs in (see AuthenticateDevice). Connected when not
+    /// logged in, for skipAuth; otherwise what the log in gave.
     /// </summary>
     public async Task<DeviceStatus> Connect(MK64Device device, bool isDebugging, bool isReadPic, bool tlsMode = false, bool skipAuth = false)
     {
@@ -79,13 +79,13 @@ public partial class Mk64CommunicationService
             return status;
         }
 
-        return status == DeviceStatus.Authenticated ? DeviceStatus.Connected : status;
+        return status;
     }
 
     /// <summary>
     /// Logs in with Username/Password, reads the identity, and, when isReadPic, has the PIC check the
-    /// security code (its bytes go in every PIC frame) and sets the reset hold-off. Authenticated, or
-    /// AuthenticatedButNotAccessControlCode when the PIC was not asked, or the refusal.
+    /// security code (its bytes go in every PIC frame) and sets the reset hold-off.
+    /// AuthenticatedButNotAccessControlCode when logged in (the app then checks the product), or the refusal.
     /// </summary>
     public async Task<DeviceStatus> AuthenticateDevice(MK64Device device, bool isDebugging, bool isReadPic)
     {
@@ -126,7 +126,7 @@ public partial class Mk64CommunicationService
             device.IsPicAuthenticated = true;
             await SetMK64ResetHoldOff(device, true).ConfigureAwait(false);
             device.AlarmMuteStatus = await GetAlarmStatus(device).ConfigureAwait(false);
-            return DeviceStatus.Authenticated;
+            return DeviceStatus.AuthenticatedButNotAccessControlCode;
         }
         catch (Exception ex)
         {

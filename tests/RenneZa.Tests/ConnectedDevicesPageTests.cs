@@ -36,25 +36,33 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         {
             Credentials = new() { ["18:E8:0F:5A:00:02"] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
         });
+        var (window, page) = await OpenPageAsync();
+        var devices = units.Host.Devices.Select(Model).ToList();
+        // A unit takes a moment to see the link of an earlier test go.
+        for (var attempt = 0; attempt < 40 && devices.Any(x => x.DeviceStatus != DeviceStatus.AuthenticatedButNotAccessControlCode); attempt++)
+        {
+            await page.Connect(devices.Where(x => x.DeviceStatus != DeviceStatus.AuthenticatedButNotAccessControlCode).ToList());
+            await Task.Delay(250);
+        }
+        await Until(() => devices.All(page.FilteredBaseList.Contains));
+        Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], devices.Select(x => x.DeviceStatus));
+        return (window, page, devices);
+    }
+
+    private static async Task<(MainWindow Window, ConnectedDeviceListViewModel Page)> OpenPageAsync()
+    {
         var window = App.CreateMainWindow();
         window.Show();
         var page = ((MainWindowViewModel)window.DataContext!).ConnectedDeviceList;
         await Until(() => page.Loaded);
-        var devices = units.Host.Devices.Select(x => new DeviceModel(new DiscoveredDevice
-        {
-            DisplayName = x.Name, Family = x.Family, IPAddress = x.Address.ToString(), Port = x.Port,
-            MACAddress = string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))
-        })).ToList();
-        // A unit takes a moment to see the link of an earlier test go.
-        for (var attempt = 0; attempt < 40 && devices.Any(x => x.DeviceStatus != DeviceStatus.Connected); attempt++)
-        {
-            await page.Connect(devices.Where(x => x.DeviceStatus != DeviceStatus.Connected).ToList());
-            await Task.Delay(250);
-        }
-        await Until(() => devices.All(page.FilteredBaseList.Contains));
-        Assert.Equal([DeviceStatus.Connected, DeviceStatus.Connected], devices.Select(x => x.DeviceStatus));
-        return (window, page, devices);
+        return (window, page);
     }
+
+    private static DeviceModel Model(StandInDevice x) => new(new DiscoveredDevice
+    {
+        DisplayName = x.Name, Family = x.Family, IPAddress = x.Address.ToString(), Port = x.Port,
+        MACAddress = string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))
+    });
 
     private static async Task RunOnSelected(ConnectedDeviceListViewModel page, System.Windows.Input.ICommand command, DeviceModel device)
     {
@@ -92,9 +100,9 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         Assert.Equal(DeviceStatus.Rebooting, devices[1].DeviceStatus);
         // The watch pings every 5 s and reports a unit that answers again 8 s later.
         for (var wait = 0; wait < 3; wait++)
-            await Until(() => devices[1].DeviceStatus == DeviceStatus.Connected);
+            await Until(() => devices[1].DeviceStatus == DeviceStatus.AuthenticatedButNotAccessControlCode);
 
-        Assert.Equal(DeviceStatus.Connected, devices[1].DeviceStatus);
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, devices[1].DeviceStatus);
         Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
         saved.IsReconnectOnRebootEnabled = false;
         await settings.SaveApplicationSettings(saved);
@@ -129,6 +137,38 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         Assert.Equal(AlarmMuteStatus.TemporaryMute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[0].Device));
         Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
         await DisconnectAll(devices);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ConnectedUnitsShowTheirProductNamesFromTheProductFile()
+    {
+        var (window, _, devices) = await ConnectBothAsync();
+
+        Assert.Equal(["K17IP Keypad Entry Phone", "E16IP Entry Phone"], devices.Select(x => x.ProductName));
+        await DisconnectAll(devices);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AUnitOfAProductTheProductFileLacksIsRefused()
+    {
+        var standIn = units.Host.Devices[0];
+        var identity = (standIn.FirmwareName, standIn.ProductCode);
+        (standIn.FirmwareName, standIn.ProductCode) = ("X99IP", 7);
+        var (window, page) = await OpenPageAsync();
+        var device = Model(standIn);
+        // A unit takes a moment to see the link of an earlier test go.
+        for (var attempt = 0; attempt < 40 && device.DeviceStatus != DeviceStatus.AuthenticatedButInvalidDevice; attempt++)
+        {
+            await page.Connect([device]);
+            await Task.Delay(250);
+        }
+        (standIn.FirmwareName, standIn.ProductCode) = identity;
+
+        Assert.Equal((DeviceStatus.AuthenticatedButInvalidDevice, "X99IP | 7"), (device.DeviceStatus, device.ProductName));
+        Assert.DoesNotContain(device, page.FilteredBaseList);
+        await DisconnectAll([device]);
         window.Close();
     }
 }

@@ -61,7 +61,7 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
     {
         var model = Unit(0, manual: true);
 
-        Assert.Equal(DeviceStatus.Connected, await ConnectAsync(model));
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
 
         Assert.IsType<MK64Device>(model.Device);
         Assert.Equal(("K17IP", "18:E8:0F:5A:00:01"), (model.FirmwareName, model.MacAddress));
@@ -73,7 +73,7 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
     {
         var communication = Get<IGenericDeviceCommunicationService>();
         var model = Unit(0);
-        Assert.Equal(DeviceStatus.Connected, await ConnectAsync(model));
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
         var device = (ISupportedDevice)model.Device;
         await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
         var accessCode = device.Parameters.Single(x => x.FullyQualifiedName == "Device.Codes.Access.Code").Parameters[0];
@@ -87,7 +87,7 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
         Assert.True(load.IsComplete && write.IsComplete, load.ErrorMessage + " | " + write.ErrorMessage);
         // The loaded settings include ones that need a restart, so the write ends with a reboot.
         var again = Unit(0);
-        Assert.Equal(DeviceStatus.Connected, await ConnectAsync(again));
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(again));
         Assert.Equal("4321", await communication.GetAsciiParameter((ISupportedDevice)again.Device, accessCode, forceRefresh: true));
         await communication.Disconnect(again);
     }
@@ -96,7 +96,7 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
     public async Task NewCredentialsReachTheDeviceAsUsernameAndPassword()
     {
         var model = Unit(0);
-        Assert.Equal(DeviceStatus.Connected, await ConnectAsync(model));
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
         var change = new DeviceChangeCredentialModel { DeviceModel = model, SupportsSecurityCode = false };
 
         var session = Get<ICredentialService>().SaveCredentials([(change, "installer", "s3cret-pass", "845464")]);

@@ -58,7 +58,7 @@ public class DeviceFirmwareServiceTests(FirmwareServerFixture fixture) : IClassF
             DisplayName = unit.Name, Family = unit.Family, IPAddress = unit.Address.ToString(), Port = unit.Port,
             MACAddress = string.Join(":", unit.Mac.ToUpperInvariant().ChunkSplitString(2)),
         });
-        for (var attempt = 0; await Link.Connect(device) is not DeviceStatus.Connected; attempt++)
+        for (var attempt = 0; await Link.Connect(device) is not DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
         {
             Assert.True(attempt < 40, $"The unit did not take the link: {device.DeviceStatus}");
             await Task.Delay(250);

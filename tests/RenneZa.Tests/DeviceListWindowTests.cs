@@ -63,7 +63,7 @@ public class DiscoveredDeviceListTests(StandInUnits units)
         await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
 
         var connected = viewModel.ConnectedDevices.Where(x => macs.Contains(x.MacAddress!)).ToList();
-        Assert.Equal([DeviceStatus.Connected, DeviceStatus.Connected], connected.Select(x => x.DeviceStatus));
+        Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], connected.Select(x => x.DeviceStatus));
         Assert.DoesNotContain(viewModel.FilteredBaseList, x => macs.Contains(x.MacAddress!));
         await Ui.DisconnectAll(connected);
     }

@@ -53,7 +53,7 @@ public class DeviceSettingsTests(SettingsStandInUnits units) : IClassFixture<Set
         for (var attempt = 0; ; attempt++)
         {
             var status = await Get<IGenericDeviceCommunicationService>().Connect(model);
-            if (status == DeviceStatus.Connected) return model;
+            if (status == DeviceStatus.AuthenticatedButNotAccessControlCode) return model;
             Assert.True(attempt < 40, $"{standIn.Address}: {status}");
             await Task.Delay(250);
         }

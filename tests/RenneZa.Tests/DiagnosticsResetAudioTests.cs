@@ -39,7 +39,7 @@ public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<D
         for (var attempt = 0; ; attempt++)
         {
             var status = await Get<IGenericDeviceCommunicationService>().Connect(model);
-            if (status == DeviceStatus.Connected) break;
+            if (status == DeviceStatus.AuthenticatedButNotAccessControlCode) break;
             Assert.True(attempt < 40, status.ToString());
             await Task.Delay(250);
         }

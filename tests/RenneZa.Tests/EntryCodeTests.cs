@@ -65,7 +65,7 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
-        for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(model) is var status && status != DeviceStatus.Connected; attempt++)
+        for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(model) is var status && status != DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
         {
             Assert.True(attempt < 20, $"the unit did not take the link: {status}");
             await Task.Delay(250);

@@ -125,7 +125,7 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().Chunk(2).Select(x => new string(x)))
         });
         var communication = Get<IGenericDeviceCommunicationService>();
-        Assert.Equal(DeviceStatus.Connected, await communication.Connect(model));
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await communication.Connect(model));
         var debug = Get<DeviceDebugViewModel>();
         await debug.LoadAsync();
         debug.Register();

@@ -79,7 +79,7 @@ public class IPSettingsAndCredentialTests
         {
             var unit = host.Devices[i];
             var (status, model) = await ConnectAsync(unit, $"127.0.13.6{i}", (unit.Settings["AU"], unit.Settings["AP"], unit.SecurityCode));
-            Assert.Equal(DeviceStatus.Connected, status);
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
             Assert.Equal(("0", $"127.0.13.6{i}", "255.255.255.0", "127.0.13.1", "127.0.13.1"),
                 (await ReadAsync(model, x => x.IPMode), await ReadAsync(model, x => x.LastKnownIpAddress), await ReadAsync(model, x => x.LastKnownSubnetMask),
                     await ReadAsync(model, x => x.LastKnownGateway), await ReadAsync(model, x => x.LastKnownDNSServer)));
@@ -122,7 +122,7 @@ public class IPSettingsAndCredentialTests
         await communication.ResetIPSettings(model);
 
         var (status, again) = await ConnectAsync(unit);
-        Assert.Equal(DeviceStatus.Connected, status);
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
         Assert.Equal(("1", "127.0.13.20"), (await ReadAsync(again, x => x.IPMode), await ReadAsync(again, x => x.LastKnownIpAddress)));
         await communication.Disconnect(again);
     }
@@ -143,7 +143,7 @@ public class IPSettingsAndCredentialTests
 
         Assert.True(window.IsCompleted && window.ProgressBarViewModel!.ProgressBarModel!.IsComplete, window.ProgressBarViewModel?.ProgressBarModel?.ErrorMessage);
         var (status, again) = await ConnectAsync(unit, credentials: ("installer", "n3w-pass", "135790"));
-        Assert.Equal(DeviceStatus.Connected, status);
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
         await Get<IGenericDeviceCommunicationService>().Disconnect(again);
         Assert.Equal(DeviceStatus.UsernamePasswordFailed, (await ConnectAsync(unit, credentials: ("user", "password", "135790"))).Status);
         Assert.Equal(DeviceStatus.SecurityCodeFailed, (await ConnectAsync(unit, credentials: ("installer", "n3w-pass", "845464"))).Status);

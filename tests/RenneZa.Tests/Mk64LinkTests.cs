@@ -58,7 +58,7 @@ public partial class Mk64LinkTests(StandInUnits units)
     private async Task<MK64Device> Connected(int index, MK64Device? device = null)
     {
         device ??= Unit(index);
-        Assert.Equal(DeviceStatus.Connected, await Connect(device));
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await Connect(device));
         return device;
     }
 

@@ -140,7 +140,7 @@ public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<Offline
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
-        for (var attempt = 0; model.DeviceStatus is not DeviceStatus.Connected; attempt++)
+        for (var attempt = 0; model.DeviceStatus is not DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
         {
             Assert.True(attempt < 40);
             await page.Connect([model]);

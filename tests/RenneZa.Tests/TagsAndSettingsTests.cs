@@ -237,7 +237,7 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
         login.LoginCommand.Execute(null);
         await connecting.WaitAsync(TimeSpan.FromSeconds(30));
 
-        Assert.Equal(DeviceStatus.Connected, device.DeviceStatus);
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, device.DeviceStatus);
         Assert.Contains(device, page.ConnectedDevices);
         await Get<IGenericDeviceCommunicationService>().Disconnect(device);
         page.ConnectedDevices.Remove(device);

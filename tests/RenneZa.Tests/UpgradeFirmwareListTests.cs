@@ -29,7 +29,7 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
 
     private static async Task Connect(DeviceModel device)
     {
-        for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(device) is not DeviceStatus.Connected; attempt++)
+        for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(device) is not DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
         {
             Assert.True(attempt < 40, $"The unit did not take the link: {device.DeviceStatus}");
             await Task.Delay(250);
@@ -91,7 +91,7 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
 
         await window.UpgradeUnitFirmware();
 
-        Assert.Equal(DeviceStatus.Connected, first.DeviceModel.DeviceStatus);
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, first.DeviceModel.DeviceStatus);
         await Connect(second.DeviceModel);
         Assert.Equal(("E16IP", "2.31"), (second.DeviceModel.FirmwareName, second.DeviceModel.FirmwareVersion));
         await Get<IGenericDeviceCommunicationService>().Disconnect(first.DeviceModel);

@@ -46,7 +46,7 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
         });
         for (var attempt = 0; attempt < 20; attempt++)
         {
-            if (await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Connect(model) == DeviceStatus.Connected) return model;
+            if (await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Connect(model) == DeviceStatus.AuthenticatedButNotAccessControlCode) return model;
             await Task.Delay(250);
         }
         throw new TimeoutException("The unit did not take the link");

@@ -128,7 +128,7 @@ namespace RenneZa.Device.App.ViewModels
             // Row checks are cleared before the base time is read. A disconnected device leaves
             // the NTP properties at their previous values.
             ClearRows();
-            if (DeviceModel.DeviceModel.DeviceStatus == DeviceStatus.Connected)
+            if (DeviceModel.DeviceModel.DeviceStatus is DeviceStatus.Connected or DeviceStatus.AuthenticatedButNotAccessControlCode)
             {
                 // The read runs on; its result or failure lands in the NTP properties.
                 _ = ReadNtpBaseTime();
@@ -306,7 +306,7 @@ namespace RenneZa.Device.App.ViewModels
         {
             // Devices that are not connected, and calls with no focused row return silently,
             // without a status message.
-            if (SelectedEntryCode == null || DeviceModel.DeviceModel.DeviceStatus != DeviceStatus.Connected)
+            if (SelectedEntryCode == null || DeviceModel.DeviceModel.DeviceStatus is not (DeviceStatus.Connected or DeviceStatus.AuthenticatedButNotAccessControlCode))
             {
                 return;
             }
