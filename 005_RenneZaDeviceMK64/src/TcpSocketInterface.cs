@@ -246,6 +246,9 @@ public class TcpSocketInterface : IDisposable
                                     '4' or 'c' => AnnouncementStatus.ConnectionProcessed,
                                     _ => AnnouncementStatus.Unknown,
                                 };
+                                // An alarm being announced: its first digit is the AnnouncementStatus, 1 (SIP and network) to 5 (lost connection).
+                                if (message.Length > 1 && message[0] is >= '1' and <= '5')
+                                    announcementStatus = (AnnouncementStatus)(message[0] - '0');
 
                                 _lastGa = announcementStatus;
 

@@ -102,10 +102,17 @@ public sealed partial class StandInDevice
         lock (_sync) _sessions.ForEach(s => s.Client.Dispose());
     }
 
-    /// <summary>Sends an announcement ("GA[code]") on every open link.</summary>
+    /// <summary>Sends an announcement ("GA[code]") on every open link. A first digit 1-5 announces an alarm
+    /// (AnnouncementStatus), which the alarm input shows until the next announcement (RAM 45 = 0x10, RAM 1480 bit 0).</summary>
     public void Announce(string code)
     {
-        lock (_sync) _sessions.ForEach(s => s.Send(Encoding.ASCII.GetBytes($"GA[{code}]\n")));
+        lock (_sync)
+        {
+            var isAlarm = code.Length > 1 && code[0] is >= '1' and <= '5';
+            RAM[45] = (byte)(isAlarm ? RAM[45] | 0x10 : RAM[45] & ~0x10);
+            RAM[1480] = (byte)(isAlarm ? RAM[1480] | 1 : RAM[1480] & ~1);
+            _sessions.ForEach(s => s.Send(Encoding.ASCII.GetBytes($"GA[{code}]\n")));
+        }
     }
 
     /// <summary>Drops every link and answers again after the restart; RAM and the unsaved settings are lost.</summary>

@@ -171,4 +171,22 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         await DisconnectAll([device]);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task AnAlarmAnnouncedOnSipShowsInAlarmAndSipStatusAndAsksToSilenceIt()
+    {
+        var (window, _, devices) = await ConnectBothAsync();
+        Assert.Equal(("Registered", false), (devices[0].SipStatus, devices[0].HasSipStatusError));
+
+        units.Host.Devices[0].Announce("24");
+        await Until(() => Windows.Any(x => x.Title == "SIP Registration or Network Failure"));
+        Windows.Single(x => x.Title == "SIP Registration or Network Failure").Close();
+
+        Assert.Equal((AnnouncementStatus.Sip, "Not Registered", true), (devices[0].AnnouncementStatus, devices[0].SipStatus, devices[0].HasSipStatusError));
+        units.Host.Devices[0].Announce("04");
+        await Until(() => devices[0].AnnouncementStatus == AnnouncementStatus.Idle);
+        Assert.Equal("Registered", devices[0].SipStatus);
+        await DisconnectAll(devices);
+        window.Close();
+    }
 }

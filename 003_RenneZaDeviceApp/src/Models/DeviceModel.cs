@@ -53,7 +53,7 @@ public partial class DeviceModel : ObservableObject
     [ObservableProperty] private string? _productName;
     [ObservableProperty] private byte? _productCode;
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsAnnouncementError))]
+    [NotifyPropertyChangedFor(nameof(IsAnnouncementError), nameof(SipStatus), nameof(HasSipStatusError), nameof(SipStatusToolTip))]
     private AnnouncementStatus? _announcementStatus;
     [ObservableProperty] private AlarmMuteStatus _alarmMuteStatus;
     [ObservableProperty]
@@ -75,6 +75,17 @@ public partial class DeviceModel : ObservableObject
     /// </summary>
     public bool IsAnnouncementError => AnnouncementStatus is Common.AnnouncementStatus.SipAndNetwork
         or Common.AnnouncementStatus.Sip or Common.AnnouncementStatus.Network or Common.AnnouncementStatus.Other;
+
+    /// <summary>
+    /// The unit's SIP registration as its announcements tell it: an alarm on SIP, or a lost
+    /// connection to its server, is a SIP registration failure. Empty until it is connected.
+    /// </summary>
+    public string? SipStatus => AnnouncementStatus is null ? null : HasSipStatusError ? "Not Registered" : "Registered";
+
+    public bool HasSipStatusError => AnnouncementStatus is Common.AnnouncementStatus.SipAndNetwork
+        or Common.AnnouncementStatus.Sip or Common.AnnouncementStatus.LostConnection;
+
+    public string? SipStatusToolTip => HasSipStatusError ? "Unit not registered, please check SIP server settings" : null;
 
     /// <summary>
     /// Offline changes wait to be restored to the unit (Configure > Restore Settings).

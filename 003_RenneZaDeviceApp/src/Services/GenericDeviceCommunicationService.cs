@@ -56,6 +56,10 @@ namespace RenneZa.Device.App.Services
         /// batch could both find no batch answer and both show a dialog.
         /// </summary>
         private readonly SemaphoreSlim _alarmPromptSemaphore = new(1, 1);
+        /// <summary>
+        /// Each connected device's handler of its unit's announcements, let go at Disconnect.
+        /// </summary>
+        private readonly ConcurrentDictionary<DeviceModel, Action<AnnouncementStatus>> _announcementHandlers = new();
 
         /// <summary>
         /// The MK64 communication service is also cast to IDeviceValidator. If the injected
@@ -195,6 +199,10 @@ namespace RenneZa.Device.App.Services
                 }
 
                 deviceModel.DeviceStatus = status;
+                // A device connected again keeps its one handler.
+                var onAnnouncement = _announcementHandlers.GetOrAdd(deviceModel, model => announcement => _ = OnAnnouncementReceived(model, announcement));
+                supportedDevice.OnAnnouncementReceived -= onAnnouncement;
+                supportedDevice.OnAnnouncementReceived += onAnnouncement;
                 return status;
             }
             catch (Exception ex)
@@ -280,6 +288,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync();
                 deviceModel.ConnectAfterReboot = false;
                 deviceModel.SuppressConnectionLostNotification = true;
+                if (_announcementHandlers.TryRemove(deviceModel, out var onAnnouncement)) device.OnAnnouncementReceived -= onAnnouncement;
                 if (device is MK64Device mk64Device)
                 {
                     return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
