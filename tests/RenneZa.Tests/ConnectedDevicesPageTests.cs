@@ -1,5 +1,6 @@
 using System.Net;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using DeviceStandIn;
 using RenneZa.Device.App;
@@ -109,6 +110,25 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         await DisconnectAll(devices);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task AUnitWhoseLinkDropsIsShownLostOnceAndAJobOnItIsRefused()
+    {
+        var (window, page, devices) = await ConnectBothAsync();
+
+        await units.Host.Devices[0].RebootAsync();
+        await Until(() => devices[0].DeviceStatus == DeviceStatus.ConnectionLost);
+        await RunOnSelected(page, page.TemporaryMuteAlarmCommand, devices[0]);
+        await Until(() => Shown(window).Contains("Not connected"));
+
+        Assert.Equal(["Connection lost", "Not connected"], Shown(window).Where(x => x is "Connection lost" or "Not connected"));
+        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, devices[1].DeviceStatus);
+        await DisconnectAll(devices);
+        window.Close();
+    }
+
+    private static List<string?> Shown(Avalonia.Controls.Window window) => window.GetVisualDescendants()
+        .OfType<Avalonia.Controls.Notifications.NotificationCard>().Select(x => (x.Content as Avalonia.Controls.Notifications.Notification)?.Title).ToList();
 
     [AvaloniaFact]
     public async Task SettingsOpensTheSettingsWindowOnceTheLoadWindowHasReadTheDevices()

@@ -1,6 +1,8 @@
 using Avalonia.Collections;
 using RenneZa.Device.App.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
+using RenneZa.Device.App.Messages;
 using RenneZa.Device.App.Dto;
 using RenneZa.Device.Common;
 using RenneZa.Device.MK64;
@@ -69,6 +71,22 @@ public partial class DeviceModel : ObservableObject
     [ObservableProperty] private string? _softwareUpgradeToolTip;
     [ObservableProperty] private DateTime? _lastNetworkDate;
     [ObservableProperty] private DateTime? _lastConnectedDate;
+
+    /// <summary>
+    /// The model follows its unit's link: a link that closes without the program asking (no
+    /// SuppressConnectionLostNotification) is reported as a unit that can no longer be reached.
+    /// </summary>
+    partial void OnDeviceChanged(IDevice? oldValue, IDevice newValue)
+    {
+        if (oldValue is ISupportedDevice old) old.OnAnnouncementReceived -= OnLinkAnnouncement;
+        if (newValue is ISupportedDevice supported) supported.OnAnnouncementReceived += OnLinkAnnouncement;
+    }
+
+    private void OnLinkAnnouncement(AnnouncementStatus status)
+    {
+        if (status == Common.AnnouncementStatus.Disconnected && !SuppressConnectionLostNotification && System.Net.IPAddress.TryParse(IpAddress, out var address))
+            StrongReferenceMessenger.Default.Send(new DevicePingFailedMessage(address));
+    }
 
     /// <summary>
     /// The unit is announcing an alarm (an "Activated" announcement status).

@@ -1201,7 +1201,7 @@ namespace RenneZa.Device.App.Services
 
         /// <summary>
         /// A reboot message is sent because the middleware reset restarts the unit's networking. If
-        /// the reset throws, no message is sent.
+        /// the reset throws, no message is sent. As in RebootDevice, the expected drop is not reported.
         /// </summary>
         public async Task ResetIPSettings(DeviceModel deviceModel)
         {
@@ -1209,6 +1209,7 @@ namespace RenneZa.Device.App.Services
             try
             {
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
+                deviceModel.SuppressConnectionLostNotification = true;
                 if (device is MK64Device mk64Device)
                 {
                     await Mk64CommunicationService.MiddlewareReset(mk64Device).ConfigureAwait(false);

@@ -33,7 +33,7 @@ using RenneZa.Device.MK64;
 namespace RenneZa.Device.App.ViewModels;
 
 public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
-    IRecipient<DeviceConnectionStatusChangedMessage>, IRecipient<IpRebootedMessage>
+    IRecipient<DeviceConnectionStatusChangedMessage>, IRecipient<IpRebootedMessage>, IRecipient<DevicePingFailedMessage>
 {
     private readonly IDeviceParameterService _deviceParameterService;
     private readonly IGenericDeviceCommunicationService _deviceCommunicationService;
@@ -466,7 +466,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task ConfigureDevices()
     {
         List<DeviceModel> devices = SelectedFilteredBaseList.ToList();
-        if (devices is not { Count: > 0 })
+        if (devices is not { Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -557,7 +557,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task MigrateOfflineChanges()
     {
         List<DeviceModel> devices = SelectedFilteredBaseList.ToList();
-        if (devices is not { Count: > 0 })
+        if (devices is not { Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -652,7 +652,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task DiagnosticDevices()
     {
         AvaloniaList<DeviceModel>? devices = SelectedFilteredBaseList;
-        if (devices is not {Count: > 0 })
+        if (devices is not {Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -673,7 +673,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         // True uses the selection. False, from the toast, uses every outdated device in the full
         // list, selected or not.
         List<DeviceModel> devices = openSelected ? SelectedFilteredBaseList.ToList() : FullBaseList.Where(x => x.IsSoftwareOutdated).ToList();
-        if (devices is not { Count: > 0 })
+        if (devices is not { Count: > 0 } || (openSelected && IsAnySelectedNotConnected()))
         {
             return;
         }
@@ -723,7 +723,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task AssignDevicesIPAddresses()
     {
         AvaloniaList<DeviceModel>? devices = SelectedFilteredBaseList;
-        if (devices is not {Count: > 0 })
+        if (devices is not {Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -739,7 +739,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task RebootDevices()
     {
         List<DeviceModel> deviceModels = SelectedFilteredBaseList.ToList();
-        if (deviceModels is not { Count: > 0 })
+        if (deviceModels is not { Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -782,7 +782,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task UpdateDevicesCredentials()
     {
         AvaloniaList<DeviceModel>? devices = SelectedFilteredBaseList;
-        if (devices is not {Count: > 0 })
+        if (devices is not {Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -802,7 +802,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     {
         List<DeviceModel> selectedEmergencyDevices = SelectedFilteredBaseList.Where(x => x.IsEmergencyDevice).ToList();
 
-        if (selectedEmergencyDevices.Count == 0)
+        if (selectedEmergencyDevices.Count == 0 || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -822,7 +822,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task SetAlarmMute(AlarmMuteStatus status)
     {
         AvaloniaList<DeviceModel>? devices = SelectedFilteredBaseList;
-        if (devices is not {Count: > 0 })
+        if (devices is not {Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -879,7 +879,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task ResetIPSettings()
     {
         List<DeviceModel> deviceModels = SelectedFilteredBaseList.ToList();
-        if (deviceModels is not { Count: > 0 })
+        if (deviceModels is not { Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -892,7 +892,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     private async Task ResetToFactorySettings()
     {
         List<DeviceModel> list = SelectedFilteredBaseList.ToList();
-        if (list is not { Count: > 0 })
+        if (list is not { Count: > 0 } || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -912,7 +912,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     {
         // Only devices flagged by the alternate SIP check are reverted.
         List<DeviceModel> list = SelectedFilteredBaseList.Where(x => x.IsAlternateServerSet).ToList();
-        if (list.Count == 0)
+        if (list.Count == 0 || IsAnySelectedNotConnected())
         {
             NotifyInformation("No selected devices", "None of the selected devices have an alternate sip server set");
             return;
@@ -949,7 +949,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             })
             .ToList();
 
-        if (supportedDevices.Count == 0)
+        if (supportedDevices.Count == 0 || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -1036,7 +1036,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
                 DeviceModel = x
             }).ToList();
 
-        if (supportedDevices.Count == 0)
+        if (supportedDevices.Count == 0 || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -1068,7 +1068,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     {
         // Only the first selected device that supports remotes is opened.
         DeviceModel? selectedDevice = SelectedFilteredBaseList.FirstOrDefault(x => x.SupportsWirelessRemotes);
-        if (selectedDevice == null)
+        if (selectedDevice == null || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -1089,7 +1089,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
     {
         // Only the first selected device that supports the event log is opened.
         DeviceModel? selectedDevice = SelectedFilteredBaseList.FirstOrDefault(x => x.SupportsEventLog);
-        if (selectedDevice == null)
+        if (selectedDevice == null || IsAnySelectedNotConnected())
         {
             return;
         }
@@ -1131,5 +1131,32 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             rebooted.Where(x => !x.ConnectAfterReboot).ForEach(x => x.DeviceStatus = DeviceStatus.Ready);
             Connect(rebooted.Where(x => x.ConnectAfterReboot).ToList()).FireAndForget();
         });
+    }
+
+    /// <summary>
+    /// A connected unit that stopped answering, or whose link closed without the program asking, is shown lost
+    /// and reported once (the suppression holds until it logs in again).
+    /// </summary>
+    public void Receive(DevicePingFailedMessage message)
+    {
+        Dispatcher.UIThread.Post(() => ConnectedDevices.Where(x => x.IpAddress == message.Value.ToString() && !x.SuppressConnectionLostNotification).ToList().ForEach(x =>
+        {
+            x.SuppressConnectionLostNotification = true;
+            x.DeviceStatus = DeviceStatus.ConnectionLost;
+            NotifyError("Connection lost", $"{x.DisplayName}: {DeviceStatus.ConnectionLost.GetAttribute<System.ComponentModel.DescriptionAttribute>()?.Description}");
+        }));
+    }
+
+    /// <summary>
+    /// Jobs run only on units with their link, as Connect takes them onto the page; any other selected unit (lost,
+    /// or restarted without a reconnect) refuses the job with a message.
+    /// </summary>
+    private bool IsAnySelectedNotConnected()
+    {
+        var notConnected = SelectedFilteredBaseList.Where(x => x.DeviceStatus is not (DeviceStatus.Connected or DeviceStatus.Authenticated
+            or DeviceStatus.AuthenticatedButNotAccessControlCode)).Select(x => x.DisplayName).ToList();
+        if (notConnected.Count > 0)
+            NotifyError("Not connected", $"{string.Join(", ", notConnected)}: not connected; disconnect and connect again.");
+        return notConnected.Count > 0;
     }
 }
