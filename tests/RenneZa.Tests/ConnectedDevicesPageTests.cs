@@ -28,7 +28,7 @@ public sealed class PageUnits : IDisposable
 /// <summary>
 /// The connected devices page, the main window's first page, with the commands of its menu.
 /// </summary>
-public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnits>
+public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnits>, IClassFixture<FirmwareServerFixture>
 {
     /// <summary>The main window with its first page shown and both units connected by it (unit 2 with its saved login).</summary>
     private async Task<(MainWindow Window, ConnectedDeviceListViewModel Page, List<DeviceModel> Devices)> ConnectBothAsync()
@@ -129,6 +129,26 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
 
     private static List<string?> Shown(Avalonia.Controls.Window window) => window.GetVisualDescendants()
         .OfType<Avalonia.Controls.Notifications.NotificationCard>().Select(x => (x.Content as Avalonia.Controls.Notifications.Notification)?.Title).ToList();
+
+    [AvaloniaFact]
+    public async Task ARemoteIpUpgradeFromACustomServerEndsWithTheUnitReconnectedOnItsNewVersion()
+    {
+        var (window, page, devices) = await ConnectBothAsync();
+        Get<IDeviceWatchService>(); // as the start-up does
+        var upgrade = Get<UpgradeFirmwareListViewModel>();
+        upgrade.ReconnectAfterReboot = true;
+        upgrade.FullBaseList.Add(new DeviceFirmwareUpgradeModel(devices[1]));
+        var source = Get<IpFirmwareSourceSelectionViewModel>();
+        (source.IsCustomServerSelected, source.CustomServerUrl) = (true, new Uri(FirmwareServerFixture.Server).Host);
+
+        await upgrade.UpgradeIpFirmware(source);
+        for (var wait = 0; wait < 3; wait++)
+            await Until(() => devices[1].DeviceStatus == DeviceStatus.AuthenticatedButNotAccessControlCode);
+
+        Assert.Equal((DeviceStatus.AuthenticatedButNotAccessControlCode, "6.7.0"), (devices[1].DeviceStatus, devices[1].MiddlewareVersion));
+        await DisconnectAll(devices);
+        window.Close();
+    }
 
     [AvaloniaFact]
     public async Task SettingsOpensTheSettingsWindowOnceTheLoadWindowHasReadTheDevices()

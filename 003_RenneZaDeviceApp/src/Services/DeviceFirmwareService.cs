@@ -490,6 +490,11 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
         if (reconnectAfterReboot)
             deviceModel.DeviceModel.ConnectAfterReboot = true;
 
+        // The unit restarts on its own once it has its image: the link is closed and the restart is
+        // watched as any reboot, so the page reconnects the unit (or marks it) when it answers again.
+        stream.Tasks.Add(new ProgressTask(async () => deviceModel.DeviceModel.DeviceStatus = await _deviceCommunicationService
+            .RebootDevice(deviceModel.DeviceModel, sendCommand: false).ConfigureAwait(false)));
+
         return stream;
     }
 
