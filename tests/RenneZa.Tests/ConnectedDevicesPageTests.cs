@@ -151,6 +151,40 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
     }
 
     [AvaloniaFact]
+    public async Task AUnitGivenANewStaticAddressIsFoundAndReconnectedThere()
+    {
+        using var host = new StandInHost(1, IPAddress.Parse("127.0.29.20"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+        var mdns = Environment.GetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT");
+        Environment.SetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT", host.MdnsEndpoint.ToString());
+        var settings = Get<IApplicationSettingsService>();
+        var saved = await settings.GetApplicationSettings();
+        saved.IsReconnectOnRebootEnabled = true;
+        await settings.SaveApplicationSettings(saved);
+        var (window, page) = await OpenPageAsync();
+        Get<IDeviceWatchService>(); // as the start-up does
+        Get<IDiscoveredDeviceSession>().StartDiscovery(1);
+        await Until(() => page.UnconnectedDevices.Any(x => x.IpAddress == "127.0.29.20"));
+        var device = page.UnconnectedDevices.Single(x => x.IpAddress == "127.0.29.20");
+        await page.Connect([device]);
+        var editor = Get<MultiDeviceEditIPAddressViewModel>();
+        editor.SetupDevices([device]);
+        await editor.LoadAsync();
+        var row = editor.DevicesViewModels[0].IPSettingsViewModel;
+        (row.IpMode, row.IpAddress, row.SubnetMask, row.Gateway, row.DnsServer) = ("Static", "127.0.29.40", "255.0.0.0", "127.0.0.1", "127.0.0.1");
+
+        await ((IAsyncRelayCommand)editor.WriteIPSettingsCommand).ExecuteAsync(null);
+        for (var wait = 0; wait < 3; wait++)
+            await Until(() => device is { DeviceStatus: DeviceStatus.AuthenticatedButNotAccessControlCode, IpAddress: "127.0.29.40" });
+
+        Assert.Equal((DeviceStatus.AuthenticatedButNotAccessControlCode, "127.0.29.40"), (device.DeviceStatus, device.IpAddress));
+        Environment.SetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT", mdns);
+        saved.IsReconnectOnRebootEnabled = false;
+        await settings.SaveApplicationSettings(saved);
+        await DisconnectAll([device]);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SettingsOpensTheSettingsWindowOnceTheLoadWindowHasReadTheDevices()
     {
         var (window, page, devices) = await ConnectBothAsync();

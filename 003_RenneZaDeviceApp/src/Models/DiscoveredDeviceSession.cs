@@ -15,10 +15,12 @@ public class DiscoveredDeviceSession : UnconnectedDeviceSession, IDiscoveredDevi
     private Logger _logger = LogManager.GetCurrentClassLogger();
 
     private readonly IDeviceDiscovery _deviceDiscovery;
+    private readonly IConnectedDeviceSession _connectedDeviceSession;
 
-    public DiscoveredDeviceSession(IDeviceDiscovery deviceDiscovery)
+    public DiscoveredDeviceSession(IDeviceDiscovery deviceDiscovery, IConnectedDeviceSession connectedDeviceSession)
     {
        _deviceDiscovery = deviceDiscovery;
+       _connectedDeviceSession = connectedDeviceSession;
        _deviceDiscovery.DeviceDiscovered += OnDeviceDiscovered;
        // Not awaited, so construction returns at once and the loop runs for the object's whole
        // lifetime with no way to stop it.
@@ -31,12 +33,13 @@ public class DiscoveredDeviceSession : UnconnectedDeviceSession, IDiscoveredDevi
     public void StartDiscovery(int scanSeconds) => _deviceDiscovery.StartDiscoveryScanner(scanSeconds);
 
     /// <summary>
-    /// A device found again (by MAC) is updated in place and counts as online.
+    /// A device found again (by MAC) is updated in place and counts as online. One found at another address,
+    /// connected or not, has moved there (a static address written to it): it is reconnected there as after a restart.
     /// </summary>
     public void OnDeviceDiscovered(object? sender, DiscoveredDeviceEventArgs e) => Dispatcher.UIThread.Post(() =>
     {
         var device = e.Device!;
-        var known = UnconnectedDevices.FirstOrDefault(x => x.MacAddress == device.MACAddress);
+        var known = UnconnectedDevices.Concat(_connectedDeviceSession.ConnectedDevices).FirstOrDefault(x => x.MacAddress == device.MACAddress);
         if (known is null)
         {
             known = new DeviceModel(device);
@@ -47,6 +50,11 @@ public class DiscoveredDeviceSession : UnconnectedDeviceSession, IDiscoveredDevi
             known.Device = device;
             known.IpAddress = device.IPAddress;
             known.DisplayName = device.DisplayName;
+        }
+        else if (known.IpAddress != device.IPAddress)
+        {
+            known.Device.IPAddress = known.IpAddress = device.IPAddress;
+            StrongReferenceMessenger.Default.Send(new IpRebootedMessage(device.IPAddress));
         }
 
         known.LastNetworkDate = DateTime.Now;
