@@ -53,7 +53,7 @@ public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<D
     }
 
     [AvaloniaFact]
-    public async Task MicAndSpeakerTestPassesOnAUnitWithAMicrophoneAndFailsOnOneWithout()
+    public async Task MicAndSpeakerTestPassesOnAUnitWithAMicrophoneAndSkipsOneWithout()
     {
         DeviceModel withMic = await Connected(0), withoutMic = await Connected(1);
         var viewModel = Get<DiagnosticDeviceListViewModel>();
@@ -61,7 +61,7 @@ public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<D
 
         await viewModel.TestMicsAndSpeakersCommand.ExecuteAsync(null);
 
-        Assert.Equal(["Passed", "Error"], viewModel.FullBaseList.Select(x => x.MicSpeakerResult));
+        Assert.Equal(["Passed", "No Microphone"], viewModel.FullBaseList.Select(x => x.MicSpeakerResult));
         await Disconnect(withMic, withoutMic);
     }
 

@@ -84,9 +84,9 @@ public partial class DeviceModel : ObservableObject
     public string? SyncStatusToolTip => OfflineDeviceStatus.GetAttribute<System.ComponentModel.DescriptionAttribute>()?.Description;
 
     /// <summary>
-    /// Every MK64 unit runs the microphone test; one without a microphone answers so itself.
+    /// Every MK64 unit runs the microphone test but the E16IP entry phone, which has no microphone.
     /// </summary>
-    public bool IsMicrophoneSupported => Device is MK64Device;
+    public bool IsMicrophoneSupported => Device is MK64Device && FirmwareName != ProductTypes.PE16IP;
 
     /// <summary>
     /// The card reader belongs to the access-control unit, the one with the entry-code database.
