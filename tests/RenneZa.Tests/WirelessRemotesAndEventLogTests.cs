@@ -77,6 +77,16 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
         return viewModel;
     }
 
+    private static async Task PairThroughTheWindow(WirelessRemotesViewModel remotes)
+    {
+        var pairingOpen = ((IAsyncRelayCommand)remotes.OpenPairingWindowCommand).ExecuteAsync(null);
+        await Until(() => Desktop.Windows.OfType<PairingWindow>().Any());
+        var pairing = (PairingViewModel)Desktop.Windows.OfType<PairingWindow>().Single().DataContext!;
+        await ((IAsyncRelayCommand)pairing.BeginPairingCommand).ExecuteAsync(null);
+        // The pairing window closes itself once the list has found the new remote.
+        await Until(() => pairingOpen.IsCompleted);
+    }
+
     [AvaloniaFact]
     public async Task PairingBondsARemoteThatIsListedWithBatteryAndCheckInAndUnpairingTakesItAway()
     {
@@ -88,12 +98,7 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
         await Until(() => remotes.Loaded);
         Assert.Empty(remotes.FullBaseList);
 
-        var pairingOpen = ((IAsyncRelayCommand)remotes.OpenPairingWindowCommand).ExecuteAsync(null);
-        await Until(() => Desktop.Windows.OfType<PairingWindow>().Any());
-        var pairing = (PairingViewModel)Desktop.Windows.OfType<PairingWindow>().Single().DataContext!;
-        await ((IAsyncRelayCommand)pairing.BeginPairingCommand).ExecuteAsync(null);
-        // The pairing window closes itself once the list has found the new remote.
-        await Until(() => pairingOpen.IsCompleted);
+        await PairThroughTheWindow(remotes);
 
         var remote = Assert.Single(remotes.FullBaseList);
         Assert.Equal(("5A:00:01:B0:00:01", true), (remote.MacAddress, remote.IsPaired));
@@ -109,6 +114,27 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
         await Until(() => remotes.FullBaseList.Count == 0);
         Assert.All(Unit.Bonds, bond => Assert.Null(bond));
 
+        Desktop.Windows.OfType<WirelessRemotesWindow>().Single().Close();
+        host.Close();
+        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+    }
+
+    [AvaloniaFact]
+    public async Task AfterASecondPairingTheFirstRemoteKeepsItsBatteryAndCheckIn()
+    {
+        var model = await ConnectAsync();
+        var host = Host();
+        var remotes = Ioc.Default.GetRequiredService<WirelessRemotesViewModel>();
+        remotes.Device = model;
+        await Ioc.Default.GetRequiredService<WirelessRemotesWindow>().ShowWithActiveWindow<WirelessRemotesViewModel>(viewModel: remotes, openType: WindowExtensions.OpenType.Window);
+        await Until(() => remotes.Loaded);
+        await PairThroughTheWindow(remotes);
+        var checkIn = remotes.FullBaseList.Single().LastUsed;
+
+        await PairThroughTheWindow(remotes);
+
+        var first = remotes.FullBaseList.Single(r => r.MacAddress == "5A:00:01:B0:00:01");
+        Assert.Equal((2, 3.2, BatteryStatus.Good, checkIn), (remotes.FullBaseList.Count, first.BatteryVoltage, first.BatteryStatus, first.LastUsed));
         Desktop.Windows.OfType<WirelessRemotesWindow>().Single().Close();
         host.Close();
         await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);

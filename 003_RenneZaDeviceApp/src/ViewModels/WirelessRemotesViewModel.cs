@@ -121,6 +121,10 @@ public partial class WirelessRemotesViewModel : BaseListViewModel<PairedRemoteMo
         FullBaseList.Clear();
         foreach (var remote in remotes)
         {
+            // A remote listed before keeps the battery and check-in read for it, as they are not read again.
+            if (previousRemotes.FirstOrDefault(r => !string.IsNullOrEmpty(r.MacAddress) && r.MacAddress == remote.MacAddress) is { } listed)
+                (remote.BatteryVoltage, remote.RawVoltage, remote.BatteryStatus, remote.LastUsed, remote.MillisecondsSinceLastCheckIn) =
+                    (listed.BatteryVoltage, listed.RawVoltage, listed.BatteryStatus, listed.LastUsed, listed.MillisecondsSinceLastCheckIn);
             var remoteModel = new PairedRemoteModel(remote);
             FullBaseList.Add(remoteModel);
         }
