@@ -48,12 +48,13 @@ public partial class App : Application
             var splashWindow = new SplashScreenWindow { DataContext = splash };
             desktop.MainWindow = splashWindow;
             AddStartupJobs(splash);
-            splash.AddJob(() =>
+            splash.AddJob(async () =>
             {
-                desktop.MainWindow = CreateMainWindow();
-                desktop.MainWindow.Show();
+                var mainWindow = CreateMainWindow();
+                desktop.MainWindow = mainWindow;
+                mainWindow.Show();
                 splashWindow.Close();
-                return Task.CompletedTask;
+                await StartFindingDevices(mainWindow);
             });
             splashWindow.Opened += (_, _) => splash.RunJobs();
         }
@@ -101,6 +102,23 @@ public partial class App : Application
         Ioc.Default.GetRequiredService<INotificationService>().RegisterWindow(mainWindow);
         mainWindow.RegisterAndLoad();
         return mainWindow;
+    }
+
+    /// <summary>
+    /// Begins finding devices as the settings page's "At start" says: its connected devices page opens
+    /// the Discover Devices or the Manual Input window, or neither when it is Disabled.
+    /// </summary>
+    public static async Task StartFindingDevices(MainWindow mainWindow)
+    {
+        var page = ((MainWindowViewModel)mainWindow.DataContext!).ConnectedDeviceList;
+        var settings = await Ioc.Default.GetRequiredService<IApplicationSettingsService>().GetApplicationSettings();
+        var command = settings.AutoStartMode switch
+        {
+            AutoStartMode.Discovery => page.OpenDiscoveredDevicesCommand,
+            AutoStartMode.ManualInput => page.OpenManualDeviceListCommand,
+            _ => null
+        };
+        command?.Execute(null);
     }
 
     private static ServiceProvider ConfigureServices()

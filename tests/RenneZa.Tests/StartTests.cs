@@ -3,8 +3,12 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using RenneZa.Core.App.Helpers;
+using RenneZa.Device.App;
+using RenneZa.Device.App.Models;
+using RenneZa.Device.App.Services;
 using RenneZa.Device.App.ViewModels;
 using RenneZa.Device.App.Views;
+using static RenneZa.Tests.Ui;
 
 namespace RenneZa.Tests;
 
@@ -15,6 +19,8 @@ public class StartTests
     {
         var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
         var splash = Assert.IsType<SplashScreenWindow>(desktop.MainWindow);
+        // Nothing opens over the main window at this start.
+        await SaveAutoStartMode(AutoStartMode.Disabled);
         splash.Show();
 
         for (var i = 0; i < 200 && desktop.MainWindow is not MainWindow; i++)
@@ -28,5 +34,32 @@ public class StartTests
         Assert.Same(mainWindow, WindowHelper.GetActiveWindow());
         Assert.False(splash.IsVisible);
         mainWindow.Hide();
+    }
+
+    private static async Task SaveAutoStartMode(AutoStartMode mode)
+    {
+        var settings = await Get<IApplicationSettingsService>().GetApplicationSettings();
+        settings.AutoStartMode = mode;
+        await Get<IApplicationSettingsService>().SaveApplicationSettings(settings);
+    }
+
+    [AvaloniaFact]
+    public async Task EachAtStartModeOpensItsOwnWindowOfTheDevicesPageAtStart()
+    {
+        foreach (var (mode, opens) in new (AutoStartMode, Type?)[]
+                 { (AutoStartMode.Discovery, typeof(DiscoveredDeviceListWindow)), (AutoStartMode.ManualInput, typeof(ManualDeviceEntryListWindow)), (AutoStartMode.Disabled, null) })
+        {
+            await SaveAutoStartMode(mode);
+            var mainWindow = App.CreateMainWindow();
+            mainWindow.Show();
+
+            await App.StartFindingDevices(mainWindow);
+            Dispatcher.UIThread.RunJobs();
+
+            var opened = Windows.Where(x => x.Owner == mainWindow).ToList();
+            Assert.Equal(opens, opened.SingleOrDefault()?.GetType());
+            opened.ForEach(x => x.Close());
+            mainWindow.Close();
+        }
     }
 }
