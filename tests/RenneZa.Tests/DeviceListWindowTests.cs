@@ -55,6 +55,8 @@ public class DiscoveredDeviceListTests(StandInUnits units)
         });
         Ui.Get<IDiscoveredDeviceSession>().StartDiscovery(1);
         var viewModel = Ui.Get<DiscoveredDeviceListViewModel>();
+        // As its window does: registered, it lists a unit again once the unit is seen online.
+        viewModel.Register();
         await viewModel.LoadAsync();
         var macs = units.Host.Devices.Select(x => string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))).ToList();
         await Ui.Until(() => macs.All(m => viewModel.FilteredBaseList.Any(x => x.MacAddress == m)));
@@ -65,6 +67,7 @@ public class DiscoveredDeviceListTests(StandInUnits units)
         var connected = viewModel.ConnectedDevices.Where(x => macs.Contains(x.MacAddress!)).ToList();
         Assert.Equal([DeviceStatus.Connected, DeviceStatus.Connected], connected.Select(x => x.DeviceStatus));
         Assert.DoesNotContain(viewModel.FilteredBaseList, x => macs.Contains(x.MacAddress!));
+        viewModel.UnRegister();
         await Ui.DisconnectAll(connected);
     }
 }
