@@ -5,7 +5,8 @@
 // A line "ga <unit> <code>" sends the announcement GA[code] from that unit, "card <unit> <facility> <number>" holds a
 // card to its reader, "code <unit> <digits>" types a code at its keypad and "call <unit> <speed dial>" makes a call of
 // 20 s (both go to its event log), "product <unit> <code>" gives it another product code (the program reads it at
-// its next login; K17IP code 2 is the keypad unit without dial codes); Ctrl+C ends it.
+// its next login; K17IP code 2 is the keypad unit without dial codes), "alternate <unit> <server>" moves it to an
+// alternate SIP server (its own server and proxy kept as the primary ones); Ctrl+C ends it.
 using System.Net;
 using DeviceStandIn;
 using RenneZa.Device.MK64;
@@ -50,6 +51,10 @@ while (Console.ReadLine() is { } line)
              && byte.TryParse(parts[2], out var productCode))
     {
         host.Devices[unit - 1].ProductCode = productCode;
+    }
+    else if (parts.Length == 3 && parts[0] == "alternate" && int.TryParse(parts[1], out unit) && unit >= 1 && unit <= count)
+    {
+        host.Devices[unit - 1].UseAlternateSipServer(parts[2]);
     }
 }
 await Task.Delay(Timeout.Infinite);

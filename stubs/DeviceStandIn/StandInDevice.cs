@@ -4,7 +4,7 @@
 // LEN, checksum and security bytes checked, answered "ND[S <LEN> <code><data>]"), the EE, RAM and external
 // flash, the test cells that turn a written 0x55 into a result, the unit reset (EE 0xFF <- 0), the last card
 // read (RAM 0x3A3-0x3A5), the audio image (from flash address 0), four BLE bonds (pairing status "Done" when it is
-// not open), the event log (StandInDevice.EventLog.cs), announcements ("GA[..]"),
+// not open), the event log (StandInDevice.EventLog.cs), announcements ("GA[..]"), a move to an alternate SIP server,
 // reboot (the link drops and comes back) and firmware upgrades (StandInDevice.Firmware.cs). At each start it
 // takes the saved IP settings (a static loopback address becomes the one it listens on; DHCP gives it its own
 // address), reports them as the last known ones (WA, WB, WC, WE) and takes the saved security code (SC). The
@@ -85,6 +85,22 @@ public sealed partial class StandInDevice
             RAM[0x3A3] = facility;
             RAM[0x3A4] = (byte)(number >> 8);
             RAM[0x3A5] = (byte)number;
+        }
+    }
+
+    /// <summary>
+    /// The unit moves to an alternate SIP server (as when its own one fails): its server and proxy (UR, UX) stay in EE
+    /// as the primary ones, with the alternate server (SIP.EE.Server 0x40, SIP.EE.Alternate.Server 0x60 and
+    /// SIP.EE.Proxy 0x80 of the program's parameter file, 32 bytes each), and it uses the alternate as both.
+    /// </summary>
+    public void UseAlternateSipServer(string server)
+    {
+        lock (_sync)
+        {
+            if (Settings["UR"] == server) return;
+            foreach (var (address, text) in new[] { (0x40, Settings["UR"]), (0x60, server), (0x80, Settings["UX"]) })
+                Encoding.ASCII.GetBytes(text.PadRight(32, '\0')[..32]).CopyTo(EE, address);
+            Settings["UR"] = Settings["UX"] = server;
         }
     }
 

@@ -1,4 +1,6 @@
 using System.Net;
+using Avalonia.Controls;
+using Avalonia.Controls.Notifications;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
@@ -196,6 +198,28 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         Assert.Equal([devices[0]], ((NewSettingsViewModel)settings.DataContext!).AuthenticatedDevices);
         settings.Close();
         await configuring;
+        await DisconnectAll(devices);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AUnitOnItsAlternateSipServerIsFlaggedAndRevertedToItsPrimaryServer()
+    {
+        var unit = units.Host.Devices[0];
+        (unit.Settings["UR"], unit.Settings["UX"]) = ("127.0.29.50", "127.0.29.51");
+        unit.UseAlternateSipServer("127.0.29.60");
+        var (window, page, devices) = await ConnectBothAsync();
+        string SipServerCell() => ((TextBlock)window.GetVisualDescendants().OfType<DataGrid>().First().Columns.Single(x => x.Header as string == "SIP Server")
+            .GetCellContent(window.GetVisualDescendants().OfType<DataGridRow>().Single(x => x.DataContext == devices[0]))!).Text!;
+        bool IsWarned() => window.GetVisualDescendants().OfType<NotificationCard>().Any(x => ((Notification)x.Content!).Title == "Alternate SIP Server");
+
+        await Until(IsWarned);
+        Assert.True(IsWarned());
+        Assert.Equal("Alternate", SipServerCell());
+        await RunOnSelected(page, page.RevertToPrimarySipServerCommand, devices[0]);
+
+        Assert.Equal(("127.0.29.50", "127.0.29.51"), (unit.Settings["UR"], unit.Settings["UX"]));
+        Assert.Equal("Primary", SipServerCell());
         await DisconnectAll(devices);
         window.Close();
     }

@@ -570,7 +570,7 @@ public partial class ConnectedDeviceListView : UserControl
         DataGrid.Columns.Add(new DataGridTextColumn
         {
             Header = "SIP Server",
-            Binding = new Binding("IsAlternateServerSet") { Converter = new FuncValueConverter<bool, string>(x => x ? "Alternate" : "Primary") }
+            Binding = new Binding("IsAlternateServerSet") { Mode = BindingMode.OneWay, Converter = new FuncValueConverter<bool, string>(x => x ? "Alternate" : "Primary") }
         });
         DataGrid.Columns.Add(new DataGridTextColumn
         {
