@@ -23,11 +23,11 @@ using RenneZa.Device.Common;
 namespace RenneZa.Tests;
 
 /// <summary>
-/// Two stand-in units of this file's own (127.0.19.x).
+/// Three stand-in units of this file's own (127.0.19.x).
 /// </summary>
 public sealed class TagAndSettingsUnits : IDisposable
 {
-    public StandInHost Host { get; } = new(2, IPAddress.Parse("127.0.19.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+    public StandInHost Host { get; } = new(3, IPAddress.Parse("127.0.19.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
     public void Dispose() => Host.Dispose();
 }
 
@@ -242,6 +242,38 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
         await Get<IGenericDeviceCommunicationService>().Disconnect(device);
         page.ConnectedDevices.Remove(device);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task UnitsWithEncryptedLoginsConnectedInOneBatchAllUseTheOneMasterPasswordPrompt()
+    {
+        var units2And3 = units.Host.Devices.Skip(1).ToList();
+        string Mac(StandInDevice unit) => string.Join(":", unit.Mac.ToUpperInvariant().ChunkSplitString(2));
+        await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
+        {
+            Credentials = units2And3.ToDictionary(Mac, x => new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = x.Settings["AP"], EncryptedSecurityCode = x.SecurityCode })
+        });
+        var keys = Get<IKeyCredentialService>();
+        Assert.True(await keys.EnableEncryptionAsync("first-master"));
+        keys.DerivedKey = null;
+        var parent = new Window();
+        parent.Show();
+        var page = ActivatorUtilities.CreateInstance<DeviceListPage>(Ioc.Default);
+        var devices = units2And3.Select(x => new DeviceModel(new DiscoveredDevice
+        {
+            DisplayName = x.Name, Family = x.Family, IPAddress = x.Address.ToString(), Port = x.Port, MACAddress = Mac(x)
+        })).ToList();
+
+        var connecting = page.Connect(devices);
+        var login = (CredentialManagementLoginViewModel)(await Dialog<CredentialManagementLoginWindow>()).DataContext!;
+        login.Password = "first-master";
+        login.LoginCommand.Execute(null);
+        await connecting.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], devices.Select(x => x.DeviceStatus));
+        Assert.DoesNotContain(Windows.OfType<CredentialManagementLoginWindow>(), x => x.IsVisible);
+        await Ui.DisconnectAll(devices);
+        parent.Close();
     }
 
     [AvaloniaFact]

@@ -28,6 +28,8 @@ public abstract partial class BaseDeviceListViewModel : BaseListViewModel<Device
     private readonly IDeviceCredentialService _deviceCredentialService;
     private readonly IKeyCredentialService _keyCredentialService;
     private readonly IDeviceConnectionCoordinator _connectionCoordinator;
+    /// <summary>The master-password prompt of the batch being connected, which all its units wait for.</summary>
+    private Task<bool>? _keyPrompt;
 
     protected BaseDeviceListViewModel(ITagService tagService, IDeviceCacheSession deviceCacheSession,
         IGenericDeviceCommunicationService deviceCommunicationService, IProjectService projectService,
@@ -226,6 +228,7 @@ public abstract partial class BaseDeviceListViewModel : BaseListViewModel<Device
         finally
         {
             IsLoading = false;
+            _keyPrompt = null;
         }
     }
 
@@ -239,7 +242,7 @@ public abstract partial class BaseDeviceListViewModel : BaseListViewModel<Device
 
     /// <summary>
     /// The credentials saved for the device's MAC, decrypted with the master password when they are
-    /// encrypted (asked for once).
+    /// encrypted (asked for once for the batch).
     /// </summary>
     private async Task ApplySavedCredentials(DeviceModel device)
     {
@@ -254,7 +257,7 @@ public abstract partial class BaseDeviceListViewModel : BaseListViewModel<Device
             : EncryptionHelper.Decrypt(_keyCredentialService.DerivedKey, value, saved.Salt);
 
         if (saved.Salt is not null && _keyCredentialService.DerivedKey is null
-            && !await _keyCredentialService.PromptForDerivedKeyAsync(saved.EncryptedPassword ?? saved.EncryptedUserId ?? string.Empty, saved.Salt))
+            && !await (_keyPrompt ??= _keyCredentialService.PromptForDerivedKeyAsync(saved.EncryptedPassword ?? saved.EncryptedUserId ?? string.Empty, saved.Salt)))
             return;
 
         try
