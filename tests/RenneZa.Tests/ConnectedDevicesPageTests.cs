@@ -234,6 +234,8 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         Assert.Equal(AlarmMuteStatus.TemporaryMute, devices[0].AlarmMuteStatus);
         Assert.Equal(AlarmMuteStatus.TemporaryMute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[0].Device));
         Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
+        // The unit keeps its mute: later tests have it unmuted, so that an alarm asks to be silenced.
+        await RunOnSelected(page, page.ActivateAlarmCommand, devices[0]);
         await DisconnectAll(devices);
         window.Close();
     }
