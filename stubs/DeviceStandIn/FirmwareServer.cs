@@ -50,7 +50,7 @@ public sealed class FirmwareServer : IDisposable
                 entries.Add(new Entry("MK64", "R" + image.Groups[1].Value, IpImageType, name));
             }
         }
-        return entries;
+        return entries.OrderByDescending(x => Version.Parse(x.FirmwareVersion[1..])).ToList();
     }
 
     private async Task AcceptAsync()

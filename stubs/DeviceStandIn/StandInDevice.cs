@@ -66,6 +66,8 @@ public sealed partial class StandInDevice
             ["SP"] = "RXPG: DISABLED", ["CE"] = "0", ["GB"] = "0", ["GC"] = "0",
             // The code settings of the program's parameter file (Assets/FirmwareParameters).
             ["AC"] = "1234", ["SC"] = SecurityCode,
+            // The emergency audio file name, empty until an audio file is uploaded.
+            ["AF"] = "",
         };
         // The time zone settings of the parameter file: UTC, no DST, DST from the 2nd Sunday of March to the 1st of November.
         new byte[] { 12, 0, 2, 1 }.CopyTo(EE, 0x2D);
@@ -428,7 +430,7 @@ public sealed partial class StandInDevice
     private void WriteEE(byte address, byte value)
     {
         EE[address] = value;
-        if (address == 0xCC && value == 0) ResetRam();
+        if (address == 0xCC && value == 0) RestartPic();
         if (address == 0xFF && value == 0) ResetUnit();
         if (value != 0x55) return;
         var result = address switch
@@ -448,6 +450,15 @@ public sealed partial class StandInDevice
         _factoryEE.CopyTo(EE, 0);
         Settings["SC"] = _saved["SC"] = SecurityCode = "845464";
         ResetRam();
+    }
+
+    /// <summary>A PIC restart clears RAM but for the permanent alarm mute flags (RAM 0x2D bits 4 and 6, RAM 0x3E bit 2), which last.</summary>
+    private void RestartPic()
+    {
+        var (muted2D, muted3E) = (RAM[0x2D] & 0x50, RAM[0x3E] & 0x04);
+        ResetRam();
+        RAM[0x2D] |= (byte)muted2D;
+        RAM[0x3E] |= (byte)muted3E;
     }
 
     /// <summary>The result replaces the 0x55; a relay that works also shows as activated in RAM 272 for 2 s.</summary>

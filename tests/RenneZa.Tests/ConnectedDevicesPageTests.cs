@@ -241,6 +241,43 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
     }
 
     [AvaloniaFact]
+    public async Task PermanentMuteOnBothKindsOfUnitIsReadBackAtTheNextConnectUntilUnmuted()
+    {
+        try
+        {
+            // Unit 1 (K17IP) restarts its PIC by EE, unit 2 (E16IP) by CE; the flag outlasts both.
+            Assert.Equal([AlarmMuteStatus.PermanentMute, AlarmMuteStatus.PermanentMute], await RunThenReconnectAsync(x => x.PermanentMuteAlarmCommand));
+            Assert.Equal([AlarmMuteStatus.Unmute, AlarmMuteStatus.Unmute], await RunThenReconnectAsync(x => x.ActivateAlarmCommand));
+        }
+        finally
+        {
+            // Left muted, a unit would not ask a later test to silence its alarm.
+            foreach (var unit in units.Host.Devices) (unit.RAM[0x2D], unit.RAM[0x3E]) = (0, 0);
+        }
+    }
+
+    /// <summary>Runs the page's command on both units, then connects them again and gives their alarm status as read.</summary>
+    private async Task<List<AlarmMuteStatus>> RunThenReconnectAsync(Func<ConnectedDeviceListViewModel, System.Windows.Input.ICommand> command)
+    {
+        var (window, page, devices) = await ConnectBothAsync();
+        try
+        {
+            page.SelectedFilteredBaseList.Clear();
+            page.SelectedFilteredBaseList.AddRange(devices);
+            await ((IAsyncRelayCommand)command(page)).ExecuteAsync(null);
+        }
+        finally
+        {
+            await DisconnectAll(devices);
+            window.Close();
+        }
+        (window, _, devices) = await ConnectBothAsync();
+        await DisconnectAll(devices);
+        window.Close();
+        return devices.Select(x => x.AlarmMuteStatus).ToList();
+    }
+
+    [AvaloniaFact]
     public async Task ConnectedUnitsShowTheirProductNamesFromTheProductFile()
     {
         var (window, _, devices) = await ConnectBothAsync();

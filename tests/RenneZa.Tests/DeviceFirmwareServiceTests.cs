@@ -78,8 +78,8 @@ public class DeviceFirmwareServiceTests(FirmwareServerFixture fixture) : IClassF
         Assert.Equal(FirmwareIndexType.Online, index.Type);
         Assert.Equal(
         [
-            ("K17IP", "2.15", FirmwareType.PIC, "K17IP-V2.15.hex"), ("K17IP", "2.20", FirmwareType.PIC, "K17IP-V2.20.hex"),
-            ("K17IP", "2.9", FirmwareType.PIC, "K17IP-V2.9.hex"), ("MK64", "6.7.0", FirmwareType.MK64, "MK64-R6.7.0-.MBARX"),
+            ("MK64", "6.7.0", FirmwareType.MK64, "MK64-R6.7.0-.MBARX"), ("K17IP", "2.20", FirmwareType.PIC, "K17IP-V2.20.hex"),
+            ("K17IP", "2.15", FirmwareType.PIC, "K17IP-V2.15.hex"), ("K17IP", "2.9", FirmwareType.PIC, "K17IP-V2.9.hex"),
         ], index.FirmwareInformations.Select(x => (x.Name, x.Version, x.Type, x.FileName)));
     }
 
