@@ -19,8 +19,10 @@ public sealed class StandInHost : IDisposable
     /// <summary>
     /// Unit 1 has the factory credentials (user / password / 845464); each other unit n has
     /// admin / gate-n / n repeated six times. Port 0 gives each unit a free port (its SRV record names it).
+    /// Unit n's MAC is macPrefix and n in four hex digits; as a MAC names one unit, hosts that one program
+    /// sees at the same time need different prefixes.
     /// </summary>
-    public StandInHost(int count, IPAddress firstAddress, int port, IPEndPoint mdnsEndpoint)
+    public StandInHost(int count, IPAddress firstAddress, int port, IPEndPoint mdnsEndpoint, string macPrefix = "18e80f5a")
     {
         var first = firstAddress.GetAddressBytes();
         Devices = Enumerable.Range(1, count).Select(n =>
@@ -32,7 +34,7 @@ public sealed class StandInHost : IDisposable
                 // Unit 3 is an emergency paging unit, one that plays audio.
                 FirmwareName = n == 3 ? "E16PG" : n % 2 == 1 ? "K17IP" : "E16IP",
                 ProductCode = (byte)(n % 2),
-                Mac = $"18e80f5a{n:x4}",
+                Mac = $"{macPrefix}{n:x4}",
                 Address = new IPAddress(new[] { first[0], first[1], first[2], (byte)(first[3] + n - 1) }),
                 SecurityCode = n == 1 ? "845464" : new string((char)('0' + n % 10), 6),
                 HasMicrophone = n % 2 == 1,

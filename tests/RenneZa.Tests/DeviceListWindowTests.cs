@@ -3,9 +3,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using DeviceStandIn;
+using RenneZa.Core.App.Extensions;
 using RenneZa.Device.App.Dto;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
@@ -47,28 +49,53 @@ internal static class Ui
 public class DiscoveredDeviceListTests(StandInUnits units)
 {
     [AvaloniaFact]
-    public async Task TheDiscoveredWindowConnectsTheSelectedDevicesWithTheirSavedCredentials()
+    public async Task TheDiscoveredWindowKeepsItsSelectionAcrossScansAndConnectsTheSelectedDevicesWithTheirSavedCredentials()
     {
+        var session = Ui.Get<IDiscoveredDeviceSession>();
+        var macs = units.Host.Devices.Select(x => string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))).ToList();
         await Ui.Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
         {
-            Credentials = new() { ["18:E8:0F:5A:00:02"] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
+            Credentials = new() { [macs[1]] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
         });
-        Ui.Get<IDiscoveredDeviceSession>().StartDiscovery(1);
+        // Unit 2 is new to the session: it is found only after the window has opened.
+        session.UnconnectedDevices.RemoveAll(session.UnconnectedDevices.Where(x => x.MacAddress == macs[1]).ToList());
+        var answers = 0;
+        EventHandler<DiscoveredDeviceEventArgs> counted = (_, e) =>
+        {
+            if (macs.Contains(e.Device?.MACAddress!)) Interlocked.Increment(ref answers);
+        };
+        var host = new Window();
+        host.Show();
+        var window = Ui.Get<DiscoveredDeviceListWindow>();
         var viewModel = Ui.Get<DiscoveredDeviceListViewModel>();
-        // As its window does: it follows the discovery's messages, then loads.
-        viewModel.Register();
-        await viewModel.LoadAsync();
-        var macs = units.Host.Devices.Select(x => string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))).ToList();
-        await Ui.Until(() => macs.All(m => viewModel.FilteredBaseList.Any(x => x.MacAddress == m)));
+        try
+        {
+            await window.ShowWithActiveWindow<DiscoveredDeviceListViewModel>(viewModel: viewModel, openType: WindowExtensions.OpenType.Window);
+            session.StartDiscovery(1);
+            await Ui.Until(() => macs.All(m => viewModel.FilteredBaseList.Any(x => x.MacAddress == m)));
 
-        viewModel.SelectedFilteredBaseList.AddRange(viewModel.FilteredBaseList.Where(x => macs.Contains(x.MacAddress!)));
-        await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
+            var grid = window.GetLogicalDescendants().OfType<DataGrid>().Single();
+            viewModel.FilteredBaseList.Where(x => macs.Contains(x.MacAddress!)).ToList().ForEach(x => grid.SelectedItems.Add(x));
+            Ui.Get<IDeviceDiscovery>().DeviceDiscovered += counted;
+            // Discovery answers for both units again, scan after scan.
+            await Ui.Until(() => answers >= 3 * macs.Count);
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(answers >= 3 * macs.Count);
+            Assert.Equal(macs, viewModel.SelectedFilteredBaseList.Select(x => x.MacAddress!).Order());
 
-        var connected = viewModel.ConnectedDevices.Where(x => macs.Contains(x.MacAddress!)).ToList();
-        Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], connected.Select(x => x.DeviceStatus));
-        Assert.DoesNotContain(viewModel.FilteredBaseList, x => macs.Contains(x.MacAddress!));
-        viewModel.UnRegister();
-        await Ui.DisconnectAll(connected);
+            await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
+
+            var connected = viewModel.ConnectedDevices.Where(x => macs.Contains(x.MacAddress!)).ToList();
+            Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], connected.Select(x => x.DeviceStatus));
+            Assert.DoesNotContain(viewModel.FilteredBaseList, x => macs.Contains(x.MacAddress!));
+        }
+        finally
+        {
+            Ui.Get<IDeviceDiscovery>().DeviceDiscovered -= counted;
+            window.Close();
+            host.Close();
+            await Ui.DisconnectAll(viewModel.ConnectedDevices.Where(x => macs.Contains(x.MacAddress!)));
+        }
     }
 }
 

@@ -12,7 +12,8 @@ namespace RenneZa.Tests;
 /// </summary>
 public sealed class StandInUnits : IDisposable
 {
-    public StandInHost Host { get; } = new(2, IPAddress.Parse("127.0.4.2"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+    /// <summary>The units discovery finds: their MACs are their own (18:E8:0F:5B:00:0n), as the other hosts' units are connected while discovery runs.</summary>
+    public StandInHost Host { get; } = new(2, IPAddress.Parse("127.0.4.2"), 0, new IPEndPoint(IPAddress.Loopback, 0), "18e80f5b");
 
     public StandInUnits() => Environment.SetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT", Host.MdnsEndpoint.ToString());
 
@@ -75,7 +76,7 @@ public partial class Mk64LinkTests(StandInUnits units)
     {
         var device = await Connected(1);
 
-        Assert.Equal(("E16IP", (byte?)0, "18:E8:0F:5A:00:02", "Stand-in 2"), (device.FirmwareName, device.ProductCode, device.MACAddress, device.DisplayName));
+        Assert.Equal(("E16IP", (byte?)0, "18:E8:0F:5B:00:02", "Stand-in 2"), (device.FirmwareName, device.ProductCode, device.MACAddress, device.DisplayName));
         Assert.True(device.IsPicAuthenticated);
         Assert.Equal(DeviceStatus.Disconnected, await _service.Disconnect(device));
     }
@@ -212,7 +213,7 @@ public partial class Mk64LinkTests(StandInUnits units)
 
         Assert.True(await _service.BLEStartPairing(device, 30));
         var remote = Assert.Single(await _service.BLEGetAllPairedRemotes(device));
-        Assert.Equal("5A:00:01:B0:00:01", remote.MacAddress);
+        Assert.Equal("5B:00:01:B0:00:01", remote.MacAddress);
         Assert.True(await _service.BLERemoveBond(device, remote.Index));
         Assert.Equal(0, await _service.BLEGetBondedDevicesCount(device));
         await _service.Disconnect(device);
@@ -235,7 +236,7 @@ public partial class Mk64LinkTests(StandInUnits units)
         discovery.StopCountinousScanner();
 
         Assert.Equal(
-            [("Stand-in 1", "VIK02", "18:E8:0F:5A:00:01"), ("Stand-in 2", "VIK01", "18:E8:0F:5A:00:02")],
+            [("Stand-in 1", "VIK02", "18:E8:0F:5B:00:01"), ("Stand-in 2", "VIK01", "18:E8:0F:5B:00:02")],
             new[] { "127.0.4.2", "127.0.4.3" }.Select(ip => (found[ip].DisplayName, found[ip].Family, found[ip].MACAddress)));
     }
 }

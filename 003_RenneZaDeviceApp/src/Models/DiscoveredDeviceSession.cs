@@ -35,11 +35,13 @@ public class DiscoveredDeviceSession : UnconnectedDeviceSession, IDiscoveredDevi
     /// <summary>
     /// A device found again (by MAC) is updated in place and counts as online. One found at another address,
     /// connected or not, has moved there (a static address written to it): it is reconnected there as after a restart.
+    /// As the pinger does, the lists are told only when a device is new, back online or at another address.
     /// </summary>
     public void OnDeviceDiscovered(object? sender, DiscoveredDeviceEventArgs e) => Dispatcher.UIThread.Post(() =>
     {
         var device = e.Device!;
         var known = UnconnectedDevices.Concat(_connectedDeviceSession.ConnectedDevices).FirstOrDefault(x => x.MacAddress == device.MACAddress);
+        var changed = known is null || !known.IsOnline || known.IpAddress != device.IPAddress;
         if (known is null)
         {
             known = new DeviceModel(device);
@@ -59,7 +61,8 @@ public class DiscoveredDeviceSession : UnconnectedDeviceSession, IDiscoveredDevi
 
         known.LastNetworkDate = DateTime.Now;
         known.IsOnline = true;
-        StrongReferenceMessenger.Default.Send(new DeviceConnectionStatusChangedMessage());
+        if (changed)
+            StrongReferenceMessenger.Default.Send(new DeviceConnectionStatusChangedMessage());
     });
 
     private async Task StartPinger()
