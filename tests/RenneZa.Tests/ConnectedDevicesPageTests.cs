@@ -32,8 +32,18 @@ public sealed class PageUnits : IDisposable
 /// </summary>
 public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnits>, IClassFixture<FirmwareServerFixture>
 {
+    /// <summary>The main window with its page and the units it connected; disposed, the units are disconnected and the window closed.</summary>
+    private sealed record PageSession(MainWindow Window, ConnectedDeviceListViewModel Page, List<DeviceModel> Devices) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            await DisconnectAll(Devices);
+            Window.Close();
+        }
+    }
+
     /// <summary>The main window with its first page shown and both units connected by it (unit 2 with its saved login).</summary>
-    private async Task<(MainWindow Window, ConnectedDeviceListViewModel Page, List<DeviceModel> Devices)> ConnectBothAsync()
+    private async Task<PageSession> ConnectBothAsync()
     {
         await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
         {
@@ -48,8 +58,11 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
             await Task.Delay(250);
         }
         await Until(() => devices.All(page.FilteredBaseList.Contains));
+        var session = new PageSession(window, page, devices);
+        if (devices.Any(x => x.DeviceStatus != DeviceStatus.AuthenticatedButNotAccessControlCode))
+            await session.DisposeAsync();
         Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], devices.Select(x => x.DeviceStatus));
-        return (window, page, devices);
+        return session;
     }
 
     private static async Task<(MainWindow Window, ConnectedDeviceListViewModel Page)> OpenPageAsync()
@@ -77,15 +90,14 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
     [AvaloniaFact]
     public async Task DisconnectTakesOneDeviceOffThePageAndLeavesTheOther()
     {
-        var (window, page, devices) = await ConnectBothAsync();
+        await using var session = await ConnectBothAsync();
+        var (_, page, devices) = session;
 
         await RunOnSelected(page, page.DisconnectDevicesCommand, devices[0]);
         await Until(() => !page.FilteredBaseList.Contains(devices[0]));
 
         Assert.Equal([devices[1]], page.FilteredBaseList.Where(devices.Contains));
         Assert.Equal(DeviceStatus.Disconnected, devices[0].DeviceStatus);
-        await DisconnectAll(devices.Skip(1));
-        window.Close();
     }
 
     [AvaloniaFact]
@@ -95,28 +107,33 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         var saved = await settings.GetApplicationSettings();
         saved.IsReconnectOnRebootEnabled = true;
         await settings.SaveApplicationSettings(saved);
-        var (window, page, devices) = await ConnectBothAsync();
+        try
+        {
+            await using var session = await ConnectBothAsync();
+            var (_, page, devices) = session;
+            Get<IDeviceWatchService>(); // as the start-up does
 
-        Get<IDeviceWatchService>(); // as the start-up does
+            await RunOnSelected(page, page.RebootDevicesCommand, devices[1]);
+            Assert.Equal(DeviceStatus.Rebooting, devices[1].DeviceStatus);
+            // The watch pings every 5 s and reports a unit that answers again 8 s later.
+            for (var wait = 0; wait < 3; wait++)
+                await Until(() => devices[1].DeviceStatus == DeviceStatus.AuthenticatedButNotAccessControlCode);
 
-        await RunOnSelected(page, page.RebootDevicesCommand, devices[1]);
-        Assert.Equal(DeviceStatus.Rebooting, devices[1].DeviceStatus);
-        // The watch pings every 5 s and reports a unit that answers again 8 s later.
-        for (var wait = 0; wait < 3; wait++)
-            await Until(() => devices[1].DeviceStatus == DeviceStatus.AuthenticatedButNotAccessControlCode);
-
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, devices[1].DeviceStatus);
-        Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
-        saved.IsReconnectOnRebootEnabled = false;
-        await settings.SaveApplicationSettings(saved);
-        await DisconnectAll(devices);
-        window.Close();
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, devices[1].DeviceStatus);
+            Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
+        }
+        finally
+        {
+            saved.IsReconnectOnRebootEnabled = false;
+            await settings.SaveApplicationSettings(saved);
+        }
     }
 
     [AvaloniaFact]
     public async Task AUnitWhoseLinkDropsIsShownLostOnceAndAJobOnItIsRefused()
     {
-        var (window, page, devices) = await ConnectBothAsync();
+        await using var session = await ConnectBothAsync();
+        var (window, page, devices) = session;
 
         await units.Host.Devices[0].RebootAsync();
         await Until(() => devices[0].DeviceStatus == DeviceStatus.ConnectionLost);
@@ -125,8 +142,6 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
 
         Assert.Equal(["Connection lost", "Not connected"], Shown(window).Where(x => x is "Connection lost" or "Not connected"));
         Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, devices[1].DeviceStatus);
-        await DisconnectAll(devices);
-        window.Close();
     }
 
     private static List<string?> Shown(Avalonia.Controls.Window window) => window.GetVisualDescendants()
@@ -135,7 +150,8 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
     [AvaloniaFact]
     public async Task ARemoteIpUpgradeFromACustomServerEndsWithTheUnitReconnectedOnItsNewVersion()
     {
-        var (window, page, devices) = await ConnectBothAsync();
+        await using var session = await ConnectBothAsync();
+        var devices = session.Devices;
         Get<IDeviceWatchService>(); // as the start-up does
         var upgrade = Get<UpgradeFirmwareListViewModel>();
         upgrade.ReconnectAfterReboot = true;
@@ -148,14 +164,13 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
             await Until(() => devices[1].DeviceStatus == DeviceStatus.AuthenticatedButNotAccessControlCode);
 
         Assert.Equal((DeviceStatus.AuthenticatedButNotAccessControlCode, "6.7.0"), (devices[1].DeviceStatus, devices[1].MiddlewareVersion));
-        await DisconnectAll(devices);
-        window.Close();
     }
 
     [AvaloniaFact]
     public async Task AUnitGivenANewStaticAddressIsFoundAndReconnectedThere()
     {
-        using var host = new StandInHost(1, IPAddress.Parse("127.0.29.20"), 0, new IPEndPoint(IPAddress.Loopback, 0));
+        // Discovery finds this host's unit: its MAC is its own.
+        using var host = new StandInHost(1, IPAddress.Parse("127.0.29.20"), 0, new IPEndPoint(IPAddress.Loopback, 0), "18e80f5c");
         var mdns = Environment.GetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT");
         Environment.SetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT", host.MdnsEndpoint.ToString());
         var settings = Get<IApplicationSettingsService>();
@@ -163,81 +178,107 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         saved.IsReconnectOnRebootEnabled = true;
         await settings.SaveApplicationSettings(saved);
         var (window, page) = await OpenPageAsync();
-        Get<IDeviceWatchService>(); // as the start-up does
-        Get<IDiscoveredDeviceSession>().StartDiscovery(1);
-        await Until(() => page.UnconnectedDevices.Any(x => x.IpAddress == "127.0.29.20"));
-        var device = page.UnconnectedDevices.Single(x => x.IpAddress == "127.0.29.20");
-        await page.Connect([device]);
-        var editor = Get<MultiDeviceEditIPAddressViewModel>();
-        editor.SetupDevices([device]);
-        await editor.LoadAsync();
-        var row = editor.DevicesViewModels[0].IPSettingsViewModel;
-        (row.IpMode, row.IpAddress, row.SubnetMask, row.Gateway, row.DnsServer) = ("Static", "127.0.29.40", "255.0.0.0", "127.0.0.1", "127.0.0.1");
+        DeviceModel? device = null;
+        try
+        {
+            Get<IDeviceWatchService>(); // as the start-up does
+            Get<IDiscoveredDeviceSession>().StartDiscovery(1);
+            await Until(() => page.UnconnectedDevices.Any(x => x.IpAddress == "127.0.29.20"));
+            device = page.UnconnectedDevices.Single(x => x.IpAddress == "127.0.29.20");
+            await page.Connect([device]);
+            var editor = Get<MultiDeviceEditIPAddressViewModel>();
+            editor.SetupDevices([device]);
+            await editor.LoadAsync();
+            var row = editor.DevicesViewModels[0].IPSettingsViewModel;
+            (row.IpMode, row.IpAddress, row.SubnetMask, row.Gateway, row.DnsServer) = ("Static", "127.0.29.40", "255.0.0.0", "127.0.0.1", "127.0.0.1");
 
-        await ((IAsyncRelayCommand)editor.WriteIPSettingsCommand).ExecuteAsync(null);
-        for (var wait = 0; wait < 3; wait++)
-            await Until(() => device is { DeviceStatus: DeviceStatus.AuthenticatedButNotAccessControlCode, IpAddress: "127.0.29.40" });
+            await ((IAsyncRelayCommand)editor.WriteIPSettingsCommand).ExecuteAsync(null);
+            for (var wait = 0; wait < 3; wait++)
+                await Until(() => device is { DeviceStatus: DeviceStatus.AuthenticatedButNotAccessControlCode, IpAddress: "127.0.29.40" });
 
-        Assert.Equal((DeviceStatus.AuthenticatedButNotAccessControlCode, "127.0.29.40"), (device.DeviceStatus, device.IpAddress));
-        Environment.SetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT", mdns);
-        saved.IsReconnectOnRebootEnabled = false;
-        await settings.SaveApplicationSettings(saved);
-        await DisconnectAll([device]);
-        window.Close();
+            Assert.Equal((DeviceStatus.AuthenticatedButNotAccessControlCode, "127.0.29.40"), (device.DeviceStatus, device.IpAddress));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RENNEZA_MDNS_ENDPOINT", mdns);
+            saved.IsReconnectOnRebootEnabled = false;
+            await settings.SaveApplicationSettings(saved);
+            if (device != null)
+                await DisconnectAll([device]);
+            window.Close();
+        }
     }
 
     [AvaloniaFact]
     public async Task SettingsOpensTheSettingsWindowOnceTheLoadWindowHasReadTheDevices()
     {
-        var (window, page, devices) = await ConnectBothAsync();
+        await using var session = await ConnectBothAsync();
+        var (_, page, devices) = session;
 
         var configuring = RunOnSelected(page, page.ConfigureDevicesCommand, devices[0]);
-        await Until(() => Windows.OfType<NewSettingsWindow>().Any(x => x.IsVisible));
+        try
+        {
+            await Until(() => Windows.OfType<NewSettingsWindow>().Any(x => x.IsVisible));
 
-        var settings = Windows.OfType<NewSettingsWindow>().Single(x => x.IsVisible);
-        Assert.Equal([devices[0]], ((NewSettingsViewModel)settings.DataContext!).AuthenticatedDevices);
-        settings.Close();
-        await configuring;
-        await DisconnectAll(devices);
-        window.Close();
+            var settings = Windows.OfType<NewSettingsWindow>().Single(x => x.IsVisible);
+            Assert.Equal([devices[0]], ((NewSettingsViewModel)settings.DataContext!).AuthenticatedDevices);
+            settings.Close();
+            await configuring;
+        }
+        finally
+        {
+            Windows.OfType<NewSettingsWindow>().ToList().ForEach(x => x.Close());
+        }
     }
 
     [AvaloniaFact]
     public async Task AUnitOnItsAlternateSipServerIsFlaggedAndRevertedToItsPrimaryServer()
     {
         var unit = units.Host.Devices[0];
+        var found = (unit.Settings["UR"], unit.Settings["UX"]);
         (unit.Settings["UR"], unit.Settings["UX"]) = ("127.0.29.50", "127.0.29.51");
         unit.UseAlternateSipServer("127.0.29.60");
-        var (window, page, devices) = await ConnectBothAsync();
-        string SipServerCell() => ((TextBlock)window.GetVisualDescendants().OfType<DataGrid>().First().Columns.Single(x => x.Header as string == "SIP Server")
-            .GetCellContent(window.GetVisualDescendants().OfType<DataGridRow>().Single(x => x.DataContext == devices[0]))!).Text!;
-        bool IsWarned() => window.GetVisualDescendants().OfType<NotificationCard>().Any(x => ((Notification)x.Content!).Title == "Alternate SIP Server");
+        try
+        {
+            await using var session = await ConnectBothAsync();
+            var (window, page, devices) = session;
+            string SipServerCell() => ((TextBlock)window.GetVisualDescendants().OfType<DataGrid>().First().Columns.Single(x => x.Header as string == "SIP Server")
+                .GetCellContent(window.GetVisualDescendants().OfType<DataGridRow>().Single(x => x.DataContext == devices[0]))!).Text!;
+            bool IsWarned() => window.GetVisualDescendants().OfType<NotificationCard>().Any(x => ((Notification)x.Content!).Title == "Alternate SIP Server");
 
-        await Until(IsWarned);
-        Assert.True(IsWarned());
-        Assert.Equal("Alternate", SipServerCell());
-        await RunOnSelected(page, page.RevertToPrimarySipServerCommand, devices[0]);
+            await Until(IsWarned);
+            Assert.True(IsWarned());
+            Assert.Equal("Alternate", SipServerCell());
+            await RunOnSelected(page, page.RevertToPrimarySipServerCommand, devices[0]);
 
-        Assert.Equal(("127.0.29.50", "127.0.29.51"), (unit.Settings["UR"], unit.Settings["UX"]));
-        Assert.Equal("Primary", SipServerCell());
-        await DisconnectAll(devices);
-        window.Close();
+            Assert.Equal(("127.0.29.50", "127.0.29.51"), (unit.Settings["UR"], unit.Settings["UX"]));
+            Assert.Equal("Primary", SipServerCell());
+        }
+        finally
+        {
+            (unit.Settings["UR"], unit.Settings["UX"]) = found;
+        }
     }
 
     [AvaloniaFact]
     public async Task TemporaryMuteIsReadBackFromTheDevice()
     {
-        var (window, page, devices) = await ConnectBothAsync();
+        await using var session = await ConnectBothAsync();
+        var (_, page, devices) = session;
 
-        await RunOnSelected(page, page.TemporaryMuteAlarmCommand, devices[0]);
+        try
+        {
+            await RunOnSelected(page, page.TemporaryMuteAlarmCommand, devices[0]);
 
-        Assert.Equal(AlarmMuteStatus.TemporaryMute, devices[0].AlarmMuteStatus);
-        Assert.Equal(AlarmMuteStatus.TemporaryMute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[0].Device));
-        Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
-        // The unit keeps its mute: later tests have it unmuted, so that an alarm asks to be silenced.
-        await RunOnSelected(page, page.ActivateAlarmCommand, devices[0]);
-        await DisconnectAll(devices);
-        window.Close();
+            Assert.Equal(AlarmMuteStatus.TemporaryMute, devices[0].AlarmMuteStatus);
+            Assert.Equal(AlarmMuteStatus.TemporaryMute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[0].Device));
+            Assert.Equal(AlarmMuteStatus.Unmute, await Get<IGenericDeviceCommunicationService>().GetAlarmStatus((ISupportedDevice)devices[1].Device));
+        }
+        finally
+        {
+            // The unit keeps its mute: later tests have it unmuted, so that an alarm asks to be silenced.
+            await RunOnSelected(page, page.ActivateAlarmCommand, devices[0]);
+        }
     }
 
     [AvaloniaFact]
@@ -259,32 +300,22 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
     /// <summary>Runs the page's command on both units, then connects them again and gives their alarm status as read.</summary>
     private async Task<List<AlarmMuteStatus>> RunThenReconnectAsync(Func<ConnectedDeviceListViewModel, System.Windows.Input.ICommand> command)
     {
-        var (window, page, devices) = await ConnectBothAsync();
-        try
+        await using (var session = await ConnectBothAsync())
         {
-            page.SelectedFilteredBaseList.Clear();
-            page.SelectedFilteredBaseList.AddRange(devices);
-            await ((IAsyncRelayCommand)command(page)).ExecuteAsync(null);
+            session.Page.SelectedFilteredBaseList.Clear();
+            session.Page.SelectedFilteredBaseList.AddRange(session.Devices);
+            await ((IAsyncRelayCommand)command(session.Page)).ExecuteAsync(null);
         }
-        finally
-        {
-            await DisconnectAll(devices);
-            window.Close();
-        }
-        (window, _, devices) = await ConnectBothAsync();
-        await DisconnectAll(devices);
-        window.Close();
-        return devices.Select(x => x.AlarmMuteStatus).ToList();
+        await using var again = await ConnectBothAsync();
+        return again.Devices.Select(x => x.AlarmMuteStatus).ToList();
     }
 
     [AvaloniaFact]
     public async Task ConnectedUnitsShowTheirProductNamesFromTheProductFile()
     {
-        var (window, _, devices) = await ConnectBothAsync();
+        await using var session = await ConnectBothAsync();
 
-        Assert.Equal(["K17IP Keypad Entry Phone", "E16IP Entry Phone"], devices.Select(x => x.ProductName));
-        await DisconnectAll(devices);
-        window.Close();
+        Assert.Equal(["K17IP Keypad Entry Phone", "E16IP Entry Phone"], session.Devices.Select(x => x.ProductName));
     }
 
     [AvaloniaFact]
@@ -295,35 +326,49 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         (standIn.FirmwareName, standIn.ProductCode) = ("X99IP", 7);
         var (window, page) = await OpenPageAsync();
         var device = Model(standIn);
-        // A unit takes a moment to see the link of an earlier test go.
-        for (var attempt = 0; attempt < 40 && device.DeviceStatus != DeviceStatus.AuthenticatedButInvalidDevice; attempt++)
+        try
         {
-            await page.Connect([device]);
-            await Task.Delay(250);
-        }
-        (standIn.FirmwareName, standIn.ProductCode) = identity;
+            // A unit takes a moment to see the link of an earlier test go.
+            for (var attempt = 0; attempt < 40 && device.DeviceStatus != DeviceStatus.AuthenticatedButInvalidDevice; attempt++)
+            {
+                await page.Connect([device]);
+                await Task.Delay(250);
+            }
 
-        Assert.Equal((DeviceStatus.AuthenticatedButInvalidDevice, "X99IP | 7"), (device.DeviceStatus, device.ProductName));
-        Assert.DoesNotContain(device, page.FilteredBaseList);
-        await DisconnectAll([device]);
-        window.Close();
+            Assert.Equal((DeviceStatus.AuthenticatedButInvalidDevice, "X99IP | 7"), (device.DeviceStatus, device.ProductName));
+            Assert.DoesNotContain(device, page.FilteredBaseList);
+        }
+        finally
+        {
+            (standIn.FirmwareName, standIn.ProductCode) = identity;
+            await DisconnectAll([device]);
+            window.Close();
+        }
     }
 
     [AvaloniaFact]
     public async Task AnAlarmAnnouncedOnSipShowsInAlarmAndSipStatusAndAsksToSilenceIt()
     {
-        var (window, _, devices) = await ConnectBothAsync();
-        Assert.Equal(("Registered", false), (devices[0].SipStatus, devices[0].HasSipStatusError));
+        await using var session = await ConnectBothAsync();
+        var devices = session.Devices;
+        try
+        {
+            Assert.Equal(("Registered", false), (devices[0].SipStatus, devices[0].HasSipStatusError));
 
-        units.Host.Devices[0].Announce("24");
-        await Until(() => Windows.Any(x => x.Title == "SIP Registration or Network Failure"));
-        Windows.Single(x => x.Title == "SIP Registration or Network Failure").Close();
+            units.Host.Devices[0].Announce("24");
+            await Until(() => Windows.Any(x => x.Title == "SIP Registration or Network Failure"));
+            Windows.Single(x => x.Title == "SIP Registration or Network Failure").Close();
 
-        Assert.Equal((AnnouncementStatus.Sip, "Not Registered", true), (devices[0].AnnouncementStatus, devices[0].SipStatus, devices[0].HasSipStatusError));
-        units.Host.Devices[0].Announce("04");
-        await Until(() => devices[0].AnnouncementStatus == AnnouncementStatus.Idle);
-        Assert.Equal("Registered", devices[0].SipStatus);
-        await DisconnectAll(devices);
-        window.Close();
+            Assert.Equal((AnnouncementStatus.Sip, "Not Registered", true), (devices[0].AnnouncementStatus, devices[0].SipStatus, devices[0].HasSipStatusError));
+            units.Host.Devices[0].Announce("04");
+            await Until(() => devices[0].AnnouncementStatus == AnnouncementStatus.Idle);
+            Assert.Equal("Registered", devices[0].SipStatus);
+        }
+        finally
+        {
+            // The alarm input is cleared and its prompt closed.
+            units.Host.Devices[0].Announce("04");
+            Windows.Where(x => x.Title == "SIP Registration or Network Failure").ToList().ForEach(x => x.Close());
+        }
     }
 }

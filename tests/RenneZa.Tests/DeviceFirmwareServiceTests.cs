@@ -89,17 +89,23 @@ public class DeviceFirmwareServiceTests(FirmwareServerFixture fixture) : IClassF
         ClearCache("PIC-K17IP-2.15");
         await Service.LoadOnlineFirmwares();
         var device = await Connected();
-        var upgrade = new DeviceFirmwareUpgradeModel(device);
-        upgrade.FirmwareUpgradeModel.NewVersion = "2.15";
+        try
+        {
+            var upgrade = new DeviceFirmwareUpgradeModel(device);
+            upgrade.FirmwareUpgradeModel.NewVersion = "2.15";
 
-        var session = await Service.UpgradeDevicesFirmware([upgrade], false, UnitFirmwareSource.DownloadFromZenvizo);
-        await Ioc.Default.GetRequiredService<IProgressBarService>().WhenAllAsync(session, TestContext.Current.CancellationToken);
+            var session = await Service.UpgradeDevicesFirmware([upgrade], false, UnitFirmwareSource.DownloadFromZenvizo);
+            await Ioc.Default.GetRequiredService<IProgressBarService>().WhenAllAsync(session, TestContext.Current.CancellationToken);
 
-        Assert.Equal(DeviceStatus.Rebooting, device.DeviceStatus);
-        await Connected(device);
-        Assert.Equal(("K17IP", "2.15"), (device.FirmwareName, device.FirmwareVersion));
-        await Link.Disconnect(device);
-        ClearCache("PIC-K17IP-2.15");
+            Assert.Equal(DeviceStatus.Rebooting, device.DeviceStatus);
+            await Connected(device);
+            Assert.Equal(("K17IP", "2.15"), (device.FirmwareName, device.FirmwareVersion));
+        }
+        finally
+        {
+            await Link.Disconnect(device);
+            ClearCache("PIC-K17IP-2.15");
+        }
     }
 
     [AvaloniaFact]
@@ -108,17 +114,23 @@ public class DeviceFirmwareServiceTests(FirmwareServerFixture fixture) : IClassF
         ClearCache("MK64-6.7.0");
         await Service.LoadOnlineFirmwares();
         var device = await Connected();
-        var upgrade = new DeviceFirmwareUpgradeModel(device);
-        upgrade.MiddlewareUpgradeModel.NewVersion = "6.7.0";
+        try
+        {
+            var upgrade = new DeviceFirmwareUpgradeModel(device);
+            upgrade.MiddlewareUpgradeModel.NewVersion = "6.7.0";
 
-        var session = await Service.UpgradeDevicesMiddleware([upgrade], false, IpFirmwareSource.DownloadFromZenvizo);
-        await Ioc.Default.GetRequiredService<IProgressBarService>().WhenAllAsync(session, TestContext.Current.CancellationToken);
+            var session = await Service.UpgradeDevicesMiddleware([upgrade], false, IpFirmwareSource.DownloadFromZenvizo);
+            await Ioc.Default.GetRequiredService<IProgressBarService>().WhenAllAsync(session, TestContext.Current.CancellationToken);
 
-        Assert.Equal(DeviceStatus.Rebooting, device.DeviceStatus);
-        await Connected(device);
-        Assert.Equal("6.7.0", device.MiddlewareVersion);
-        await Link.Disconnect(device);
-        ClearCache("MK64-6.7.0");
+            Assert.Equal(DeviceStatus.Rebooting, device.DeviceStatus);
+            await Connected(device);
+            Assert.Equal("6.7.0", device.MiddlewareVersion);
+        }
+        finally
+        {
+            await Link.Disconnect(device);
+            ClearCache("MK64-6.7.0");
+        }
     }
 
     [AvaloniaFact]
@@ -128,13 +140,20 @@ public class DeviceFirmwareServiceTests(FirmwareServerFixture fixture) : IClassF
         var hex = Encoding.ASCII.GetString(Mk64LinkTests.UnitFirmware("K17IP V2.30")).Split("\r\n");
         hex[2] = hex[2][..20] + (hex[2][20] == '0' ? '1' : '0') + hex[2][21..];
         var file = Path.GetTempFileName();
-        await File.WriteAllTextAsync(file, string.Join("\r\n", hex), TestContext.Current.CancellationToken);
+        try
+        {
+            await File.WriteAllTextAsync(file, string.Join("\r\n", hex), TestContext.Current.CancellationToken);
 
-        var error = await Assert.ThrowsAsync<FormatException>(() =>
-            Service.UpgradeDevicesFirmware([new DeviceFirmwareUpgradeModel(device)], false, UnitFirmwareSource.LocalFile, file));
+            var error = await Assert.ThrowsAsync<FormatException>(() =>
+                Service.UpgradeDevicesFirmware([new DeviceFirmwareUpgradeModel(device)], false, UnitFirmwareSource.LocalFile, file));
 
-        Assert.Equal("The firmware file is corrupt: line 3 fails its length or checksum", error.Message);
-        Assert.Equal(DeviceStatus.Disconnected, await Link.Disconnect(device));
-        File.Delete(file);
+            Assert.Equal("The firmware file is corrupt: line 3 fails its length or checksum", error.Message);
+            Assert.Equal(DeviceStatus.Disconnected, await Link.Disconnect(device));
+        }
+        finally
+        {
+            await Link.Disconnect(device);
+            File.Delete(file);
+        }
     }
 }

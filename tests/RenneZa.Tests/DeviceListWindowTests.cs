@@ -118,27 +118,34 @@ public class ManualDeviceEntryListTests : IClassFixture<ManualEntryUnits>
     [AvaloniaFact]
     public async Task ARangeAddedInTheManualWindowIsStoredAndItsDevicesConnect()
     {
+        var open = Ui.Windows.ToList();
         var parent = new Window();
         parent.Show();
         var viewModel = Ui.Get<ManualDeviceEntryListViewModel>();
-        await viewModel.LoadAsync();
+        try
+        {
+            await viewModel.LoadAsync();
 
-        viewModel.CreateNewManualEntryCommand.Execute(null);
-        await Ui.Until(() => Ui.Windows.OfType<ManualDeviceEntryAddDeviceWindow>().Any());
-        var add = (ManualDeviceEntryAddDeviceViewModel)Ui.Windows.OfType<ManualDeviceEntryAddDeviceWindow>().Single().DataContext!;
-        add.IpText = "127.0.9.2-3";
-        add.AddIpAddressCommand.Execute(null);
-        await Ui.Until(() => viewModel.FullBaseList.Count(x => x.IpAddress!.StartsWith("127.0.9.")) == 2);
+            viewModel.CreateNewManualEntryCommand.Execute(null);
+            await Ui.Until(() => Ui.Windows.OfType<ManualDeviceEntryAddDeviceWindow>().Any());
+            var add = (ManualDeviceEntryAddDeviceViewModel)Ui.Windows.OfType<ManualDeviceEntryAddDeviceWindow>().Single().DataContext!;
+            add.IpText = "127.0.9.2-3";
+            add.AddIpAddressCommand.Execute(null);
+            await Ui.Until(() => viewModel.FullBaseList.Count(x => x.IpAddress!.StartsWith("127.0.9.")) == 2);
 
-        Assert.Equal(2, Ui.Get<IManualDeviceEntryService>().DiscoverFiles("Global").Count());
-        viewModel.SelectedFilteredBaseList.AddRange(viewModel.FullBaseList.Where(x => x.IpAddress!.StartsWith("127.0.9.")));
-        await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
+            Assert.Equal(2, Ui.Get<IManualDeviceEntryService>().DiscoverFiles("Global").Count());
+            viewModel.SelectedFilteredBaseList.AddRange(viewModel.FullBaseList.Where(x => x.IpAddress!.StartsWith("127.0.9.")));
+            await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
 
-        var connected = viewModel.ConnectedDevices.Where(x => x.IpAddress!.StartsWith("127.0.9.")).ToList();
-        Assert.Equal(["Stand-in 1", "Stand-in 2"], connected.Select(x => x.DisplayName).Order());
-        Assert.All(connected, x => Assert.IsType<MK64Device>(x.Device));
-        await Ui.DisconnectAll(connected);
-        parent.Close();
+            var connected = viewModel.ConnectedDevices.Where(x => x.IpAddress!.StartsWith("127.0.9.")).ToList();
+            Assert.Equal(["Stand-in 1", "Stand-in 2"], connected.Select(x => x.DisplayName).Order());
+            Assert.All(connected, x => Assert.IsType<MK64Device>(x.Device));
+        }
+        finally
+        {
+            await Ui.DisconnectAll(viewModel.ConnectedDevices.Where(x => x.IpAddress!.StartsWith("127.0.9.")));
+            Ui.Windows.Except(open).ToList().ForEach(x => x.Close());
+        }
     }
 
     [AvaloniaFact]

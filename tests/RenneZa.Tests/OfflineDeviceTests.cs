@@ -66,49 +66,59 @@ public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<Offline
     [AvaloniaFact]
     public async Task TheOfflinePageCreatesADeviceKeepsAChangedSettingForItAndDeletesIt()
     {
+        var open = Windows.ToList();
         var window = App.CreateMainWindow();
         window.Show();
         var page = ((MainWindowViewModel)window.DataContext!).OfflineDeviceList;
-        // The page is shown, left and shown again before it is used.
-        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
-        tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(x => x.Header as string == "Offline Devices");
-        await Until(() => page.Loaded);
-        tabs.SelectedIndex = 0;
-        Dispatcher.UIThread.RunJobs();
-        tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(x => x.Header as string == "Offline Devices");
-        await Until(() => window.GetVisualDescendants().OfType<OfflineDeviceListView>().SelectMany(x => x.GetVisualDescendants()).OfType<DataGrid>().Any());
-        var grid = window.GetVisualDescendants().OfType<OfflineDeviceListView>().Single().GetVisualDescendants().OfType<DataGrid>().Single();
+        try
+        {
+            // The page is shown, left and shown again before it is used.
+            var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+            tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(x => x.Header as string == "Offline Devices");
+            await Until(() => page.Loaded);
+            tabs.SelectedIndex = 0;
+            Dispatcher.UIThread.RunJobs();
+            tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(x => x.Header as string == "Offline Devices");
+            await Until(() => window.GetVisualDescendants().OfType<OfflineDeviceListView>().SelectMany(x => x.GetVisualDescendants()).OfType<DataGrid>().Any());
+            var grid = window.GetVisualDescendants().OfType<OfflineDeviceListView>().Single().GetVisualDescendants().OfType<DataGrid>().Single();
 
-        var creating = Run(page.CreateOfflineDeviceCommand);
-        var create = await Dialog<OfflineDeviceViewModel>();
-        create.Name = "Back gate";
-        create.MacAddress = "18-e8-0f-5a-00-01";
-        create.SelectedProduct = create.Products.Single(x => x.FirmwareName == "K17IP");
-        await Run(create.SaveCommand);
-        await creating;
-        await Until(() => page.FilteredBaseList.Any(x => x.DisplayName == "Back gate"));
-        var device = page.FilteredBaseList.Single(x => x.DisplayName == "Back gate");
-        Assert.Equal(("18:E8:0F:5A:00:01", "K17IP", "K17IP Keypad Entry Phone"), (Record(device.Id)!.MacAddress, Record(device.Id)!.FirmwareName, device.ProductName));
+            var creating = Run(page.CreateOfflineDeviceCommand);
+            var create = await Dialog<OfflineDeviceViewModel>();
+            create.Name = "Back gate";
+            create.MacAddress = "18-e8-0f-5a-00-01";
+            create.SelectedProduct = create.Products.Single(x => x.FirmwareName == "K17IP");
+            await Run(create.SaveCommand);
+            await creating;
+            await Until(() => page.FilteredBaseList.Any(x => x.DisplayName == "Back gate"));
+            var device = page.FilteredBaseList.Single(x => x.DisplayName == "Back gate");
+            Assert.Equal(("18:E8:0F:5A:00:01", "K17IP", "K17IP Keypad Entry Phone"), (Record(device.Id)!.MacAddress, Record(device.Id)!.FirmwareName, device.ProductName));
 
-        grid.SelectedItem = device;
-        await Until(() => page.SelectedFilteredBaseList.SingleOrDefault() == device);
-        var configuring = Run(page.ConfigureDevicesCommand);
-        var configuration = await Dialog<OfflineConfigurationViewModel>();
-        var volume = configuration.ConfigurationViewModel.GroupedFirmwareParameters.SelectMany(x => x.ParameterViewModels)
-            .OfType<IntParameterViewModel>().Single(x => x.Parameter.FullyQualifiedName == Volume);
-        volume.ValueDisplay = "7";
-        await Run(configuration.SaveCommand);
-        await configuring;
-        Assert.Equal([(Volume, "7")], Record(device.Id)!.OfflineDeviceChanges.Select(x => (x.FullyQualifiedName, x.Value)));
+            grid.SelectedItem = device;
+            await Until(() => page.SelectedFilteredBaseList.SingleOrDefault() == device);
+            var configuring = Run(page.ConfigureDevicesCommand);
+            var configuration = await Dialog<OfflineConfigurationViewModel>();
+            var volume = configuration.ConfigurationViewModel.GroupedFirmwareParameters.SelectMany(x => x.ParameterViewModels)
+                .OfType<IntParameterViewModel>().Single(x => x.Parameter.FullyQualifiedName == Volume);
+            volume.ValueDisplay = "7";
+            await Run(configuration.SaveCommand);
+            await configuring;
+            Assert.Equal([(Volume, "7")], Record(device.Id)!.OfflineDeviceChanges.Select(x => (x.FullyQualifiedName, x.Value)));
 
-        var deleting = Run(page.DeleteDevicesCommand);
-        await Until(() => Windows.Any(w => w.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Yes")));
-        var yes = Windows.SelectMany(w => w.GetVisualDescendants().OfType<Button>()).First(b => b.Content as string == "Yes");
-        yes.Command!.Execute(yes.CommandParameter);
-        await deleting;
-        Assert.False(File.Exists(Path.Combine(Folder, $"{device.Id}.json")));
-        Assert.DoesNotContain(device, page.FilteredBaseList);
-        window.Close();
+            var deleting = Run(page.DeleteDevicesCommand);
+            await Until(() => Windows.Any(w => w.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Yes")));
+            var yes = Windows.SelectMany(w => w.GetVisualDescendants().OfType<Button>()).First(b => b.Content as string == "Yes");
+            yes.Command!.Execute(yes.CommandParameter);
+            await deleting;
+            Assert.False(File.Exists(Path.Combine(Folder, $"{device.Id}.json")));
+            Assert.DoesNotContain(device, page.FilteredBaseList);
+        }
+        finally
+        {
+            foreach (var left in page.FullBaseList.Where(x => x.DisplayName == "Back gate"))
+                File.Delete(Path.Combine(Folder, $"{left.Id}.json"));
+            foreach (var opened in Windows.Except(open).ToList())
+                opened.Close();
+        }
     }
 
     [AvaloniaFact]
@@ -130,63 +140,71 @@ public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<Offline
             Directory.CreateDirectory(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices", records[^1].Folder));
             await offline.WriteToFile(record, $"{record.Id}.json", records[^1].Folder);
         }
+        var open = Windows.ToList();
         var window = App.CreateMainWindow();
         window.Show();
         var page = ((MainWindowViewModel)window.DataContext!).ConnectedDeviceList;
-        await Until(() => page.Loaded);
         var standIn = unit.Host.Devices[0];
         var model = new DeviceModel(new DiscoveredDevice
         {
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
-        for (var attempt = 0; model.DeviceStatus is not DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
+        try
         {
-            Assert.True(attempt < 40);
-            await page.Connect([model]);
-            await Task.Delay(250);
-        }
-        await Until(() => page.FilteredBaseList.Contains(model));
-
-        page.SelectedFilteredBaseList.Clear();
-        page.SelectedFilteredBaseList.Add(model);
-        async Task<List<DeviceParameterValueChangedDto>> Restore()
-        {
-            var restoring = Run(page.MigrateOfflineChangesCommand);
-            await Until(() => Windows.Any(x => x.IsVisible && x.DataContext is AdvancedDeviceProgramParameterViewModel));
-            var restore = Windows.Select(x => x.DataContext).OfType<AdvancedDeviceProgramParameterViewModel>().Single();
-            var changes = restore.OfflineDeviceListMigrationViewModel.FullBaseList.Single().Changes.ToList();
-            if (changes.Count > 0)
+            await Until(() => page.Loaded);
+            for (var attempt = 0; model.DeviceStatus is not DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
             {
-                var writing = Run(restore.WriteCommand);
-                await Until(() => restore.IsCompleted);
-                await restore.DeviceProgramParameterListViewModel!.UnloadAsync();
-                await writing.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.True(attempt < 40);
+                await page.Connect([model]);
+                await Task.Delay(250);
             }
-            Windows.Single(x => x.DataContext == restore).Close();
-            await restoring.WaitAsync(TimeSpan.FromSeconds(30));
-            return changes;
-        }
+            await Until(() => page.FilteredBaseList.Contains(model));
 
-        // The page's project is Global: its record is written to the unit and cleared, with the
-        // unit's values kept; the other project's record is not applied, then or once it is the
-        // only one with changes.
-        Assert.Equal([(Volume, "6")], (await Restore()).Select(x => (x.FullyQualifiedName, x.Value)));
-        Assert.Equal(6, standIn.EE[0x2C]);
-        var restored = Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(Path.Combine(Folder, $"{records[1].Record.Id}.json")))!;
-        Assert.Null(restored.OfflineDeviceChanges);
-        Assert.Contains(restored.OfflineDeviceValues, x => x.FullyQualifiedName == Volume && x.Value == "6");
-        Assert.Empty(await Restore());
-        Assert.Equal(6, standIn.EE[0x2C]);
-        var untouched = Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(
-            Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices", records[0].Folder, $"{records[0].Record.Id}.json")))!;
-        Assert.Equal([(Volume, "3")], untouched.OfflineDeviceChanges.Select(x => (x.FullyQualifiedName, x.Value)));
-        // The page's list is the session's: later tests must not find this unit's MAC connected.
-        await Ui.DisconnectAll([model]);
-        foreach (var (record, folder) in records)
-            await offline.DeleteFile($"{record.Id}.json", folder);
-        await projects.DeleteFile(other.FileName);
-        window.Close();
+            page.SelectedFilteredBaseList.Clear();
+            page.SelectedFilteredBaseList.Add(model);
+            async Task<List<DeviceParameterValueChangedDto>> Restore()
+            {
+                var restoring = Run(page.MigrateOfflineChangesCommand);
+                await Until(() => Windows.Any(x => x.IsVisible && x.DataContext is AdvancedDeviceProgramParameterViewModel));
+                var restore = Windows.Select(x => x.DataContext).OfType<AdvancedDeviceProgramParameterViewModel>().Single();
+                var changes = restore.OfflineDeviceListMigrationViewModel.FullBaseList.Single().Changes.ToList();
+                if (changes.Count > 0)
+                {
+                    var writing = Run(restore.WriteCommand);
+                    await Until(() => restore.IsCompleted);
+                    await restore.DeviceProgramParameterListViewModel!.UnloadAsync();
+                    await writing.WaitAsync(TimeSpan.FromSeconds(5));
+                }
+                Windows.Single(x => x.DataContext == restore).Close();
+                await restoring.WaitAsync(TimeSpan.FromSeconds(30));
+                return changes;
+            }
+
+            // The page's project is Global: its record is written to the unit and cleared, with the
+            // unit's values kept; the other project's record is not applied, then or once it is the
+            // only one with changes.
+            Assert.Equal([(Volume, "6")], (await Restore()).Select(x => (x.FullyQualifiedName, x.Value)));
+            Assert.Equal(6, standIn.EE[0x2C]);
+            var restored = Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(Path.Combine(Folder, $"{records[1].Record.Id}.json")))!;
+            Assert.Null(restored.OfflineDeviceChanges);
+            Assert.Contains(restored.OfflineDeviceValues, x => x.FullyQualifiedName == Volume && x.Value == "6");
+            Assert.Empty(await Restore());
+            Assert.Equal(6, standIn.EE[0x2C]);
+            var untouched = Newtonsoft.Json.JsonConvert.DeserializeObject<OfflineDeviceDto>(File.ReadAllText(
+                Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Offline Devices", records[0].Folder, $"{records[0].Record.Id}.json")))!;
+            Assert.Equal([(Volume, "3")], untouched.OfflineDeviceChanges.Select(x => (x.FullyQualifiedName, x.Value)));
+        }
+        finally
+        {
+            // The page's list is the session's: later tests must not find this unit's MAC connected.
+            await Ui.DisconnectAll([model]);
+            foreach (var (record, folder) in records)
+                await offline.DeleteFile($"{record.Id}.json", folder);
+            await projects.DeleteFile(other.FileName);
+            foreach (var opened in Windows.Except(open).ToList())
+                opened.Close();
+        }
     }
 }
 

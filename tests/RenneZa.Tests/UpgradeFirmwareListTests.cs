@@ -23,9 +23,18 @@ public sealed class FirmwareWindowUnits : IDisposable
 /// firmware server stand-in (K17IP 2.9, 2.15, 2.20 and IP 6.7.0).
 /// </summary>
 public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
-    : IClassFixture<FirmwareWindowUnits>, IClassFixture<FirmwareServerFixture>
+    : IClassFixture<FirmwareWindowUnits>, IClassFixture<FirmwareServerFixture>, IAsyncDisposable
 {
     private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
+
+    /// <summary>The units the test connected: they are disconnected after it, whether it passes or not.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var device in _connected)
+            await Get<IGenericDeviceCommunicationService>().Disconnect(device);
+    }
 
     private static async Task Connect(DeviceModel device)
     {
@@ -49,6 +58,7 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
             Username = n == 1 ? "user" : "admin", Password = n == 1 ? "password" : $"gate-{n}",
             SecurityCode = n == 1 ? "845464" : new string((char)('0' + n), 6),
         });
+        _connected.Add(device);
         await Connect(device);
         return new DeviceFirmwareUpgradeModel(device);
     }
@@ -75,8 +85,6 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
         await Connect(first.DeviceModel);
         await Connect(third.DeviceModel);
         Assert.Equal(("2.20", "2.15"), (first.DeviceModel.FirmwareVersion, third.DeviceModel.FirmwareVersion));
-        await Get<IGenericDeviceCommunicationService>().Disconnect(first.DeviceModel);
-        await Get<IGenericDeviceCommunicationService>().Disconnect(third.DeviceModel);
     }
 
     [AvaloniaFact]
@@ -94,8 +102,6 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
         Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, first.DeviceModel.DeviceStatus);
         await Connect(second.DeviceModel);
         Assert.Equal(("E16IP", "2.31"), (second.DeviceModel.FirmwareName, second.DeviceModel.FirmwareVersion));
-        await Get<IGenericDeviceCommunicationService>().Disconnect(first.DeviceModel);
-        await Get<IGenericDeviceCommunicationService>().Disconnect(second.DeviceModel);
         File.Delete(window.UnitLocalFilePath);
     }
 
@@ -114,7 +120,6 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
 
         await Connect(row.DeviceModel);
         Assert.Equal("6.8.1", row.DeviceModel.MiddlewareVersion);
-        await Get<IGenericDeviceCommunicationService>().Disconnect(row.DeviceModel);
         Directory.Delete(Path.GetDirectoryName(source.LocalFilePath)!, true);
     }
 
@@ -131,6 +136,5 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
         Assert.Equal(DeviceStatus.NotConnected, row.DeviceModel.DeviceStatus);
         await Connect(row.DeviceModel);
         Assert.Equal(firmware, (row.DeviceModel.FirmwareName, row.DeviceModel.FirmwareVersion));
-        await Get<IGenericDeviceCommunicationService>().Disconnect(row.DeviceModel);
     }
 }
