@@ -42,6 +42,9 @@ public class DeviceSettingsTests(SettingsStandInUnits units) : IClassFixture<Set
 {
     private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
 
+    /// <summary>The links this test opened (or tried to), let go in its finally.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
     private async Task<DeviceModel> ConnectAsync(int index)
     {
         var standIn = units.Host.Devices[index];
@@ -50,6 +53,7 @@ public class DeviceSettingsTests(SettingsStandInUnits units) : IClassFixture<Set
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
+        _connected.Add(model);
         for (var attempt = 0; ; attempt++)
         {
             var status = await Get<IGenericDeviceCommunicationService>().Connect(model);
@@ -85,122 +89,144 @@ public class DeviceSettingsTests(SettingsStandInUnits units) : IClassFixture<Set
         await write.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
+    private async Task DisconnectAsync()
+    {
+        foreach (var model in _connected) await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+    }
+
     private static T Editor<T>(DeviceParameterListViewModel viewModel, string fqn) =>
         viewModel.ParameterViewModels.Where(x => x.Parameter.FullyQualifiedName == fqn).OfType<T>().Single();
 
     [AvaloniaFact]
     public async Task OneDeviceLoadsItsSettingsAndAChangedOptionAndIntegerReadBackAfterItsReboot()
     {
-        var model = await ConnectAsync(0);
-        var viewModel = Get<DeviceParameterListViewModel>();
-        viewModel.AuthenticatedDevices = [model];
-        viewModel.GroupedFirmwareParameters = [.. await LoadAsync(model)];
-        var window = new DeviceParameterListWindow { DataContext = viewModel };
-        window.Show();
-        await viewModel.LoadAsync();
-        Dispatcher.UIThread.RunJobs();
+        DeviceParameterListWindow? window = null;
+        try
+        {
+            var model = await ConnectAsync(0);
+            var viewModel = Get<DeviceParameterListViewModel>();
+            viewModel.AuthenticatedDevices = [model];
+            viewModel.GroupedFirmwareParameters = [.. await LoadAsync(model)];
+            window = new DeviceParameterListWindow { DataContext = viewModel };
+            window.Show();
+            await viewModel.LoadAsync();
+            Dispatcher.UIThread.RunJobs();
 
-        Assert.NotEmpty(window.GetVisualDescendants().OfType<OptionParameterView>());
-        Assert.DoesNotContain(window.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == "Failed to find view");
-        var mode = Editor<OptionParameterViewModel>(viewModel, "Device.Settings.Inbound.Call.Mode");
-        var vlan = Editor<IntParameterViewModel>(viewModel, "VLAN.Id");
-        Assert.Equal(("Ring", "1"), (mode.SelectedItem?.DisplayName, vlan.ValueDisplay));
-        mode.SelectedItem = mode.Options!.Single(x => x.DisplayName == "Auto Answer");
-        vlan.ValueDisplay = "100";
-        Assert.True(mode.IsChecked && vlan.IsChecked);
-        await WriteAsync(viewModel);
-        window.Close();
+            Assert.NotEmpty(window.GetVisualDescendants().OfType<OptionParameterView>());
+            Assert.DoesNotContain(window.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == "Failed to find view");
+            var mode = Editor<OptionParameterViewModel>(viewModel, "Device.Settings.Inbound.Call.Mode");
+            var vlan = Editor<IntParameterViewModel>(viewModel, "VLAN.Id");
+            Assert.Equal(("Ring", "1"), (mode.SelectedItem?.DisplayName, vlan.ValueDisplay));
+            mode.SelectedItem = mode.Options!.Single(x => x.DisplayName == "Auto Answer");
+            vlan.ValueDisplay = "100";
+            Assert.True(mode.IsChecked && vlan.IsChecked);
+            await WriteAsync(viewModel);
 
-        var again = await ConnectAsync(0);
-        await Get<IDeviceParameterService>().GetVersionedParametersForDevices([again]);
-        var device = (ISupportedDevice)again.Device;
-        var communication = Get<IGenericDeviceCommunicationService>();
-        WritableParameter Location(string fqn) => device.Parameters.Single(x => x.FullyQualifiedName == fqn).Parameters[0];
-        Assert.Equal(1L, await communication.GetParameterAsObject(device, Location("Device.Settings.Inbound.Call.Mode")));
-        Assert.Equal("100", await communication.GetParameterAsObject(device, Location("VLAN.Id")));
-        await communication.Disconnect(again);
+            var again = await ConnectAsync(0);
+            await Get<IDeviceParameterService>().GetVersionedParametersForDevices([again]);
+            var device = (ISupportedDevice)again.Device;
+            var communication = Get<IGenericDeviceCommunicationService>();
+            WritableParameter Location(string fqn) => device.Parameters.Single(x => x.FullyQualifiedName == fqn).Parameters[0];
+            Assert.Equal(1L, await communication.GetParameterAsObject(device, Location("Device.Settings.Inbound.Call.Mode")));
+            Assert.Equal("100", await communication.GetParameterAsObject(device, Location("VLAN.Id")));
+        }
+        finally { window?.Close(); await DisconnectAsync(); }
     }
 
     [AvaloniaFact]
     public async Task WithTwoDevicesOneChangedValueIsWrittenToBoth()
     {
-        List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
-        await LoadAsync(devices);
-        var viewModel = Get<AdvancedDeviceProgramParameterViewModel>();
-        viewModel.DisplayMode = AdvancedProgramDisplayMode.OnlineMode;
-        devices.ForEach(x => viewModel.OfflineDeviceListMigrationViewModel.FullBaseList.Add(new DeviceParametersChangedModel { DeviceModel = x }));
-        await viewModel.LoadAsync();
+        try
+        {
+            List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
+            await LoadAsync(devices);
+            var viewModel = Get<AdvancedDeviceProgramParameterViewModel>();
+            viewModel.DisplayMode = AdvancedProgramDisplayMode.OnlineMode;
+            devices.ForEach(x => viewModel.OfflineDeviceListMigrationViewModel.FullBaseList.Add(new DeviceParametersChangedModel { DeviceModel = x }));
+            await viewModel.LoadAsync();
 
-        var relay = Editor<OptionParameterViewModel>(viewModel, "Device.Settings.Relay.Mode");
-        relay.SelectedItem = relay.Options!.Single(x => x.DisplayName == "Door Strike");
-        await WriteAsync(viewModel);
+            var relay = Editor<OptionParameterViewModel>(viewModel, "Device.Settings.Relay.Mode");
+            relay.SelectedItem = relay.Options!.Single(x => x.DisplayName == "Door Strike");
+            await WriteAsync(viewModel);
 
-        Assert.All(units.Host.Devices, x => Assert.Equal(1, x.EE[0x2A]));
+            Assert.All(units.Host.Devices, x => Assert.Equal(1, x.EE[0x2A]));
+        }
+        finally { await DisconnectAsync(); }
     }
 
     [AvaloniaFact]
     public async Task AnIntegerOutOfRangeShowsItsErrorAndNothingIsWritten()
     {
-        var model = await ConnectAsync(0);
-        var viewModel = Get<DeviceParameterListViewModel>();
-        viewModel.AuthenticatedDevices = [model];
-        viewModel.GroupedFirmwareParameters = [.. await LoadAsync(model)];
-        await viewModel.LoadAsync();
-        var volume = Editor<IntParameterViewModel>(viewModel, "Device.Settings.Speaker.Volume");
-        var window = new Window { Content = volume };
-        window.Show();
-        var box = window.GetVisualDescendants().OfType<TextBox>().Single();
+        Window? window = null;
+        try
+        {
+            var model = await ConnectAsync(0);
+            var viewModel = Get<DeviceParameterListViewModel>();
+            viewModel.AuthenticatedDevices = [model];
+            viewModel.GroupedFirmwareParameters = [.. await LoadAsync(model)];
+            await viewModel.LoadAsync();
+            var volume = Editor<IntParameterViewModel>(viewModel, "Device.Settings.Speaker.Volume");
+            window = new Window { Content = volume };
+            window.Show();
+            var box = window.GetVisualDescendants().OfType<TextBox>().Single();
 
-        box.Text = "11";
-        Dispatcher.UIThread.RunJobs();
-        await ((IAsyncRelayCommand)viewModel.WriteCommand).ExecuteAsync(null);
+            box.Text = "11";
+            Dispatcher.UIThread.RunJobs();
+            await ((IAsyncRelayCommand)viewModel.WriteCommand).ExecuteAsync(null);
 
-        Assert.True(DataValidationErrors.GetHasErrors(box));
-        Assert.Equal(["Speaker Volume must be between 0 and 10."], volume.GetErrors(nameof(volume.ValueDisplay)).Cast<string>());
-        Assert.Null(viewModel.DeviceProgramParameterListViewModel);
-        Assert.Equal(0, units.Host.Devices[0].EE[0x2C]);
-        window.Close();
-        await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+            Assert.True(DataValidationErrors.GetHasErrors(box));
+            Assert.Equal(["Speaker Volume must be between 0 and 10."], volume.GetErrors(nameof(volume.ValueDisplay)).Cast<string>());
+            Assert.Null(viewModel.DeviceProgramParameterListViewModel);
+            Assert.Equal(0, units.Host.Devices[0].EE[0x2C]);
+        }
+        finally { window?.Close(); await DisconnectAsync(); }
     }
 
     [AvaloniaFact]
     public async Task TheNtpBaseTimeActionReadsTheDevicesTime()
     {
-        var model = await ConnectAsync(1);
-        var viewModel = Get<DeviceParameterListViewModel>();
-        viewModel.AuthenticatedDevices = [model];
-        viewModel.GroupedFirmwareParameters = [.. await LoadAsync(model)];
-        await viewModel.LoadAsync();
-        var action = viewModel.ParameterViewModels.OfType<ReadNtpBaseTimeActionViewModel>().Single();
+        try
+        {
+            var model = await ConnectAsync(1);
+            var viewModel = Get<DeviceParameterListViewModel>();
+            viewModel.AuthenticatedDevices = [model];
+            viewModel.GroupedFirmwareParameters = [.. await LoadAsync(model)];
+            await viewModel.LoadAsync();
+            var action = viewModel.ParameterViewModels.OfType<ReadNtpBaseTimeActionViewModel>().Single();
 
-        await ((IAsyncRelayCommand)action.ExecuteCommand).ExecuteAsync(null);
+            await ((IAsyncRelayCommand)action.ExecuteCommand).ExecuteAsync(null);
 
-        var ram = units.Host.Devices[1].RAM;
-        var minutes = ram[992] | ram[993] << 8;
-        Assert.False(action.ResultIsError, action.ResultToolTip);
-        Assert.Contains($"{ram[991]} ", action.ResultText);
-        Assert.EndsWith($"20{ram[989]} {minutes / 60:D2}:{minutes % 60:D2}", action.ResultText);
-        Assert.Equal("UTC+0", action.ResultToolTip);
-        await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+            var ram = units.Host.Devices[1].RAM;
+            var minutes = ram[992] | ram[993] << 8;
+            Assert.False(action.ResultIsError, action.ResultToolTip);
+            Assert.Contains($"{ram[991]} ", action.ResultText);
+            Assert.EndsWith($"20{ram[989]} {minutes / 60:D2}:{minutes % 60:D2}", action.ResultText);
+            Assert.Equal("UTC+0", action.ResultToolTip);
+        }
+        finally { await DisconnectAsync(); }
     }
 
     [AvaloniaFact]
     public async Task OfflineModeWritesEachDeviceTheChangesKeptForIt()
     {
-        var model = await ConnectAsync(1);
-        await LoadAsync(model);
-        var viewModel = Get<AdvancedDeviceProgramParameterViewModel>();
-        viewModel.DisplayMode = AdvancedProgramDisplayMode.OfflineMode;
-        viewModel.OfflineDeviceListMigrationViewModel.FullBaseList.Add(new DeviceParametersChangedModel
+        try
         {
-            DeviceModel = model,
-            Changes = [new DeviceParameterValueChangedDto { FullyQualifiedName = "Device.Settings.Speaker.Volume", Value = "7" }]
-        });
-        await viewModel.LoadAsync();
+            var model = await ConnectAsync(1);
+            await LoadAsync(model);
+            var viewModel = Get<AdvancedDeviceProgramParameterViewModel>();
+            viewModel.DisplayMode = AdvancedProgramDisplayMode.OfflineMode;
+            viewModel.OfflineDeviceListMigrationViewModel.FullBaseList.Add(new DeviceParametersChangedModel
+            {
+                DeviceModel = model,
+                Changes = [new DeviceParameterValueChangedDto { FullyQualifiedName = "Device.Settings.Speaker.Volume", Value = "7" }]
+            });
+            await viewModel.LoadAsync();
 
-        await WriteAsync(viewModel);
+            await WriteAsync(viewModel);
 
-        Assert.Equal(7, units.Host.Devices[1].EE[0x2C]);
+            Assert.Equal(7, units.Host.Devices[1].EE[0x2C]);
+        }
+        finally { await DisconnectAsync(); }
     }
 
     [AvaloniaFact]

@@ -43,6 +43,9 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
 
     private StandInDevice StandIn(int index) => units.Host.Devices[index];
 
+    /// <summary>The links this test opened (or tried to), let go in its finally.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
     /// <summary>
     /// Deletes the offline records that earlier tests' connections left: the tenant names of a unit's
     /// codes and phone entries are kept in the records of its MAC.
@@ -65,6 +68,7 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
+        _connected.Add(model);
         for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(model) is var status && status != DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
         {
             Assert.True(attempt < 20, $"the unit did not take the link: {status}");
@@ -73,9 +77,9 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
         return new DeviceEntryCodeModel { DeviceModel = model, IsRelay1Enabled = true };
     }
 
-    private static async Task DisconnectAsync(params DeviceEntryCodeModel[] devices)
+    private async Task DisconnectAsync()
     {
-        foreach (var device in devices) await Get<IGenericDeviceCommunicationService>().Disconnect(device.DeviceModel);
+        foreach (var model in _connected) await Get<IGenericDeviceCommunicationService>().Disconnect(model);
     }
 
     /// <summary>Loads the devices through the load window's view model, then gives the list window's view model.</summary>
@@ -131,9 +135,9 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
     [AvaloniaFact]
     public async Task TheCodesOfTwoDevicesLoadAsTheirFlashHoldsThem()
     {
-        var (first, second) = (await ConnectAsync(0), await ConnectAsync(2, WeekdayCode));
         try
         {
+            var (first, second) = (await ConnectAsync(0), await ConnectAsync(2, WeekdayCode));
             var list = await LoadAsync(first, second);
 
             Assert.Equal([1000, 1000], list.FullBaseList.Select(x => x.EntryCodes.Count));
@@ -141,16 +145,16 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
             Assert.Equal(new EntryCode(EntryCodeRelayFunction.Momentary, true, false, false, EntryCodeEntryType.KeyOnly, "1204", "0", "0",
                 false, true, true, true, true, true, false, TimeSpan.FromHours(8), TimeSpan.FromHours(17), ""), second.EntryCodes[0].ToModel());
         }
-        finally { await DisconnectAsync(first, second); }
+        finally { await DisconnectAsync(); }
     }
 
     [AvaloniaFact]
     public async Task AddedKeylessAndCardCodesAreWrittenAndReadBackFromFlash()
     {
         var host = Host();
-        var device = await ConnectAsync(0, WeekdayCode);
         try
         {
+            var device = await ConnectAsync(0, WeekdayCode);
             var list = await LoadAsync(device);
             var codes = list.SelectedDeviceViewModel!;
 
@@ -179,7 +183,7 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
             Assert.Equal([keyless, card], Flash(0).Skip(1).Take(2).Select(x => x with { TenantName = "" }));
             Assert.False(codes.FullBaseList[1].IsAnyMemoryChanges);
         }
-        finally { await DisconnectAsync(device); host.Close(); }
+        finally { await DisconnectAsync(); host.Close(); }
     }
 
     [AvaloniaFact]
@@ -187,10 +191,10 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
     {
         var host = Host();
         var card = new byte[] { 0x49, 0, 0, 0, 0x12, 0x34, 0x05, 0x7F, 0, 0, 0xA0, 0x05, 0 };
-        var (first, second) = (await ConnectAsync(0, WeekdayCode, card), await ConnectAsync(2));
         PickedFiles.Save = PickedFiles.Open = Path.Combine(Directory.CreateTempSubdirectory().FullName, "codes.csv");
         try
         {
+            var (first, second) = (await ConnectAsync(0, WeekdayCode, card), await ConnectAsync(2));
             var list = await LoadAsync(first, second);
             await list.SelectedDeviceViewModel!.ExportEntryCodesCommand.ExecuteAsync(null);
             list.SelectedDevice = second;
@@ -201,15 +205,15 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
             Assert.Equal(StandIn(0).Flash[..26], StandIn(2).Flash[..26]);
             Assert.All(Flash(2).Skip(2), x => Assert.True(x.IsEmpty()));
         }
-        finally { await DisconnectAsync(first, second); host.Close(); }
+        finally { await DisconnectAsync(); host.Close(); }
     }
 
     [AvaloniaFact]
     public async Task SelectedCodesAreAddedToTheCheckedDevices()
     {
-        var (first, second) = (await ConnectAsync(0, WeekdayCode), await ConnectAsync(2, WeekdayCode));
         try
         {
+            var (first, second) = (await ConnectAsync(0, WeekdayCode), await ConnectAsync(2, WeekdayCode));
             var list = await LoadAsync(first, second);
             list.SelectedDeviceViewModel!.SelectedFilteredBaseList.Add(first.EntryCodes[0]);
             second.IsChecked = true;
@@ -220,7 +224,7 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
             Assert.Equal(first.EntryCodes[0].ToModel(), second.EntryCodes[1].ToModel());
             Assert.True(second.EntryCodes.Skip(2).All(x => x.IsEmpty) && second.HasUnsavedChanges);
         }
-        finally { await DisconnectAsync(first, second); }
+        finally { await DisconnectAsync(); }
     }
 
     [AvaloniaFact]
@@ -230,17 +234,21 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
         var dialog = Get<AddEntryCodeViewModel>();
         (window.DataContext, dialog.EntryType) = (dialog, dialog.EntryTypeOptions.Single(o => o.Model == EntryCodeEntryType.KeyOnly));
         window.Show();
-        var box = window.GetLogicalDescendants().OfType<TextBox>().Single(x => x.PlaceholderText == "Keyless code");
+        TextBox box;
+        try
+        {
+            box = window.GetLogicalDescendants().OfType<TextBox>().Single(x => x.PlaceholderText == "Keyless code");
 
-        box.Focus();
-        window.KeyTextInput("12a4");
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal(("124", "124"), (dialog.KeylessCode, box.Text));
+            box.Focus();
+            window.KeyTextInput("12a4");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(("124", "124"), (dialog.KeylessCode, box.Text));
 
-        box.Clear();
-        window.KeyTextInput("abc");
-        Dispatcher.UIThread.RunJobs();
-        window.Close();
+            box.Clear();
+            window.KeyTextInput("abc");
+            Dispatcher.UIThread.RunJobs();
+        }
+        finally { window.Close(); }
 
         Assert.Equal(("", ""), (dialog.KeylessCode, box.Text));
         Assert.Equal(["Key Only Entry Type selected with no Keyless Code entered"], dialog.GetErrors(nameof(dialog.KeylessCode)).Cast<string>());
@@ -250,9 +258,9 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
     public async Task RevertRestoresTheLoadedCodes()
     {
         var host = Host();
-        var device = await ConnectAsync(0, WeekdayCode);
         try
         {
+            var device = await ConnectAsync(0, WeekdayCode);
             var codes = (await LoadAsync(device)).SelectedDeviceViewModel!;
             var loaded = device.EntryCodes.Select(x => x.ToModel()).ToList();
             device.EntryCodes[0].ScheduleDays[0].Enabled = true;
@@ -265,6 +273,6 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
 
             Assert.Equal(loaded, device.EntryCodes.Select(x => x.ToModel()));
         }
-        finally { await DisconnectAsync(device); host.Close(); }
+        finally { await DisconnectAsync(); host.Close(); }
     }
 }

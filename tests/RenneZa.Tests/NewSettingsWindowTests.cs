@@ -42,6 +42,9 @@ public class NewSettingsWindowTests(NewSettingsStandInUnits units) : IClassFixtu
 {
     private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
 
+    /// <summary>The links this test opened (or tried to), let go in its finally.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
     private async Task<DeviceModel> ConnectAsync(int index)
     {
         var standIn = units.Host.Devices[index];
@@ -50,6 +53,7 @@ public class NewSettingsWindowTests(NewSettingsStandInUnits units) : IClassFixtu
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
+        _connected.Add(model);
         for (var attempt = 0; ; attempt++)
         {
             var status = await Get<IGenericDeviceCommunicationService>().Connect(model);
@@ -103,33 +107,36 @@ public class NewSettingsWindowTests(NewSettingsStandInUnits units) : IClassFixtu
     [AvaloniaFact]
     public async Task ASettingFoundByNameAndChangedForOneDeviceIsReviewedAndWrittenToThatDeviceOnly()
     {
-        List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
-        var viewModel = await OpenAsync(devices);
-        var window = new NewSettingsWindow { DataContext = viewModel };
-        window.Show();
+        NewSettingsWindow? window = null;
+        try
+        {
+            List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
+            var viewModel = await OpenAsync(devices);
+            window = new NewSettingsWindow { DataContext = viewModel };
+            window.Show();
 
-        var vlan = Setting(viewModel, "VLAN Id");
-        Assert.Equal(["VLAN"], viewModel.Subcategories.Select(x => x.Name));
-        vlan.IsExpanded = true;
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal(3, window.GetVisualDescendants().OfType<IntParameterView>().Count());
-        ((IntParameterViewModel)vlan.PerDeviceValues[1].ParameterViewModel).ValueDisplay = "100";
-        Assert.True(vlan.IsMixed && vlan.IsIncluded);
-        Assert.Equal(1, viewModel.ChangeCount);
+            var vlan = Setting(viewModel, "VLAN Id");
+            Assert.Equal(["VLAN"], viewModel.Subcategories.Select(x => x.Name));
+            vlan.IsExpanded = true;
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(3, window.GetVisualDescendants().OfType<IntParameterView>().Count());
+            ((IntParameterViewModel)vlan.PerDeviceValues[1].ParameterViewModel).ValueDisplay = "100";
+            Assert.True(vlan.IsMixed && vlan.IsIncluded);
+            Assert.Equal(1, viewModel.ChangeCount);
 
-        viewModel.ReviewCommand.Execute(null);
-        var change = Assert.Single(Assert.Single(viewModel.ChangedValues).ValueChangedModels);
-        Assert.Equal(("VLAN Id", "Stand-in 2", "100"), (viewModel.ChangedValues[0].SettingName, change.ParameterName, change.ParameterValue));
-        await ConfirmAsync(viewModel);
-        window.Close();
+            viewModel.ReviewCommand.Execute(null);
+            var change = Assert.Single(Assert.Single(viewModel.ChangedValues).ValueChangedModels);
+            Assert.Equal(("VLAN Id", "Stand-in 2", "100"), (viewModel.ChangedValues[0].SettingName, change.ParameterName, change.ParameterValue));
+            await ConfirmAsync(viewModel);
 
-        var again = await ConnectAsync(1);
-        await Get<IDeviceParameterService>().GetVersionedParametersForDevices([again]);
-        var device = (ISupportedDevice)again.Device;
-        var communication = Get<IGenericDeviceCommunicationService>();
-        Assert.Equal("100", await communication.GetParameterAsObject(device, device.Parameters.Single(x => x.FullyQualifiedName == "VLAN.Id").Parameters[0]));
-        Assert.Equal("1", units.Host.Devices[0].Settings["VI"]);
-        await DisconnectAsync([devices[0], again]);
+            var again = await ConnectAsync(1);
+            await Get<IDeviceParameterService>().GetVersionedParametersForDevices([again]);
+            var device = (ISupportedDevice)again.Device;
+            var communication = Get<IGenericDeviceCommunicationService>();
+            Assert.Equal("100", await communication.GetParameterAsObject(device, device.Parameters.Single(x => x.FullyQualifiedName == "VLAN.Id").Parameters[0]));
+            Assert.Equal("1", units.Host.Devices[0].Settings["VI"]);
+        }
+        finally { window?.Close(); await DisconnectAsync(_connected); }
     }
 
     [AvaloniaFact]
@@ -137,59 +144,68 @@ public class NewSettingsWindowTests(NewSettingsStandInUnits units) : IClassFixtu
     {
         units.Host.Devices[0].EE[0x29] = 2;
         var file = Path.Combine(Directory.CreateTempSubdirectory("renneza-settings").FullName, "settings.csv");
-        List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
-        var exporting = await OpenAsync(devices[0]);
-        var host = Host(file);
-        await ((IAsyncRelayCommand)exporting.ExportAllCommand).ExecuteAsync(null);
-        Assert.Contains("Device.Settings.Inbound.Call.Mode,Access Code", File.ReadAllLines(file));
+        Window? host = null;
+        try
+        {
+            List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
+            var exporting = await OpenAsync(devices[0]);
+            host = Host(file);
+            await ((IAsyncRelayCommand)exporting.ExportAllCommand).ExecuteAsync(null);
+            Assert.Contains("Device.Settings.Inbound.Call.Mode,Access Code", File.ReadAllLines(file));
 
-        var importing = await OpenAsync(devices[1]);
-        await ((IAsyncRelayCommand)importing.ImportCommand).ExecuteAsync(null);
-        Assert.True(Setting(importing, "Inbound Call Mode").IsIncluded);
-        await ConfirmAsync(importing);
-        host.Close();
+            var importing = await OpenAsync(devices[1]);
+            await ((IAsyncRelayCommand)importing.ImportCommand).ExecuteAsync(null);
+            Assert.True(Setting(importing, "Inbound Call Mode").IsIncluded);
+            await ConfirmAsync(importing);
 
-        Assert.Equal(2, units.Host.Devices[1].EE[0x29]);
-        await DisconnectAsync(devices);
+            Assert.Equal(2, units.Host.Devices[1].EE[0x29]);
+        }
+        finally { host?.Close(); await DisconnectAsync(_connected); }
     }
 
     [AvaloniaFact]
     public async Task DiscardPutsTheReadValuesBackAndNothingIsWritten()
     {
-        List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
-        var viewModel = await OpenAsync(devices);
-        var relay = Setting(viewModel, "Relay 1 Mode");
-        var editor = (OptionParameterViewModel)relay.Editor;
-        editor.SelectedItem = editor.Options!.Single(x => x.DisplayName == "Alarm");
-        Assert.Equal(2, viewModel.ChangeCount);
+        try
+        {
+            List<DeviceModel> devices = [await ConnectAsync(0), await ConnectAsync(1)];
+            var viewModel = await OpenAsync(devices);
+            var relay = Setting(viewModel, "Relay 1 Mode");
+            var editor = (OptionParameterViewModel)relay.Editor;
+            editor.SelectedItem = editor.Options!.Single(x => x.DisplayName == "Alarm");
+            Assert.Equal(2, viewModel.ChangeCount);
 
-        viewModel.DiscardCommand.Execute(null);
-        viewModel.ReviewCommand.Execute(null);
-        await ((IAsyncRelayCommand)viewModel.ConfirmCommand).ExecuteAsync(null);
+            viewModel.DiscardCommand.Execute(null);
+            viewModel.ReviewCommand.Execute(null);
+            await ((IAsyncRelayCommand)viewModel.ConfirmCommand).ExecuteAsync(null);
 
-        Assert.Equal((0, false), (viewModel.ChangeCount, relay.IsIncluded));
-        Assert.All(relay.PerDeviceValues, x => Assert.Equal("Disabled", x.ParameterViewModel.ExportValue()));
-        Assert.Empty(viewModel.ChangedValues);
-        Assert.Null(viewModel.DeviceProgramParameterListViewModel);
-        Assert.All(units.Host.Devices, x => Assert.Equal(0, x.EE[0x2A]));
-        await DisconnectAsync(devices);
+            Assert.Equal((0, false), (viewModel.ChangeCount, relay.IsIncluded));
+            Assert.All(relay.PerDeviceValues, x => Assert.Equal("Disabled", x.ParameterViewModel.ExportValue()));
+            Assert.Empty(viewModel.ChangedValues);
+            Assert.Null(viewModel.DeviceProgramParameterListViewModel);
+            Assert.All(units.Host.Devices, x => Assert.Equal(0, x.EE[0x2A]));
+        }
+        finally { await DisconnectAsync(_connected); }
     }
 
     [AvaloniaFact]
     public async Task AValueOutOfRangeShowsItsErrorInTheReviewAndNothingIsWritten()
     {
-        var device = await ConnectAsync(0);
-        var viewModel = await OpenAsync(device);
-        ((IntParameterViewModel)Setting(viewModel, "Speaker Volume").Editor).ValueDisplay = "11";
+        try
+        {
+            var device = await ConnectAsync(0);
+            var viewModel = await OpenAsync(device);
+            ((IntParameterViewModel)Setting(viewModel, "Speaker Volume").Editor).ValueDisplay = "11";
 
-        viewModel.ReviewCommand.Execute(null);
-        await ((IAsyncRelayCommand)viewModel.ConfirmCommand).ExecuteAsync(null);
+            viewModel.ReviewCommand.Execute(null);
+            await ((IAsyncRelayCommand)viewModel.ConfirmCommand).ExecuteAsync(null);
 
-        var change = Assert.Single(Assert.Single(viewModel.ChangedValues).ValueChangedModels);
-        Assert.Equal("Speaker Volume must be between 0 and 10.", change.Error?.Message);
-        Assert.Null(viewModel.DeviceProgramParameterListViewModel);
-        Assert.Equal(0, units.Host.Devices[0].EE[0x2C]);
-        await DisconnectAsync(device);
+            var change = Assert.Single(Assert.Single(viewModel.ChangedValues).ValueChangedModels);
+            Assert.Equal("Speaker Volume must be between 0 and 10.", change.Error?.Message);
+            Assert.Null(viewModel.DeviceProgramParameterListViewModel);
+            Assert.Equal(0, units.Host.Devices[0].EE[0x2C]);
+        }
+        finally { await DisconnectAsync(_connected); }
     }
 
     /// <summary>A window whose file pickers open and save the one file given.</summary>

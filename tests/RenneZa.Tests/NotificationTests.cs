@@ -18,15 +18,21 @@ public class NotificationTests
         notifications.RegisterWindow(window);
         window.Show();
 
-        notifications.NotifyError("Connect failed", "Device did not answer");
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
+        try
+        {
+            notifications.NotifyError("Connect failed", "Device did not answer");
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
 
-        var card = Assert.Single(window.GetVisualDescendants().OfType<NotificationCard>());
-        var notification = Assert.IsType<Notification>(card.Content);
-        Assert.Equal(("Connect failed", "Device did not answer", NotificationType.Error),
-            (notification.Title, notification.Message, notification.Type));
-        notifications.UnregisterWindow(window);
-        window.Close();
+            var card = Assert.Single(window.GetVisualDescendants().OfType<NotificationCard>());
+            var notification = Assert.IsType<Notification>(card.Content);
+            Assert.Equal(("Connect failed", "Device did not answer", NotificationType.Error),
+                (notification.Title, notification.Message, notification.Type));
+        }
+        finally
+        {
+            notifications.UnregisterWindow(window);
+            window.Close();
+        }
     }
 }

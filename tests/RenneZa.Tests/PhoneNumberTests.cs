@@ -41,6 +41,9 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
 
     private StandInDevice StandIn(int index) => units.Host.Devices[index];
 
+    /// <summary>The links this test opened (or tried to), let go in its finally.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
     /// <summary>Connects the unit, its phone book holding only the given entries (primary, roll-over, dial code or null).</summary>
     private async Task<DevicePhoneEntryModel> ConnectAsync(int index, params (int Entry, string Primary, string RollOver, int? DialCode)[] entries)
     {
@@ -59,6 +62,7 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
             DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().ChunkSplitString(2))
         });
+        _connected.Add(model);
         for (var attempt = 0; await Get<IGenericDeviceCommunicationService>().Connect(model) is var status && status != DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
         {
             Assert.True(attempt < 20, $"the unit did not take the link: {status}");
@@ -67,9 +71,9 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
         return new DevicePhoneEntryModel { DeviceModel = model };
     }
 
-    private static async Task DisconnectAsync(params DevicePhoneEntryModel[] devices)
+    private async Task DisconnectAsync()
     {
-        foreach (var device in devices) await Get<IGenericDeviceCommunicationService>().Disconnect(device.DeviceModel);
+        foreach (var model in _connected) await Get<IGenericDeviceCommunicationService>().Disconnect(model);
     }
 
     /// <summary>Loads the devices through the load window's view model, then gives the list window's view model.</summary>
@@ -93,9 +97,9 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
     [AvaloniaFact]
     public async Task TwoPhoneBooksLoadAsTheirFlashHoldsThem()
     {
-        var (first, second) = (await ConnectAsync(0, (0, "5551234", "5559876", 7)), await ConnectAsync(1, (3, "0800", "", null)));
         try
         {
+            var (first, second) = (await ConnectAsync(0, (0, "5551234", "5559876", 7)), await ConnectAsync(1, (3, "0800", "", null)));
             await LoadAsync(first, second);
 
             Assert.Equal(251, first.PhoneEntries.Count);
@@ -105,16 +109,16 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
             Assert.Equal(["1", "2", "3", "4", "5", "6", "7", "8", "9", "0", "*", "#"], second.PhoneEntries.Select(x => x.Index));
             Assert.Equal("0800", second.PhoneEntries[3].PrimaryPhoneNumber);
         }
-        finally { await DisconnectAsync(first, second); }
+        finally { await DisconnectAsync(); }
     }
 
     [AvaloniaFact]
     public async Task AnAddedEntryIsWrittenAndReadBackWithItsNeighboursUnchanged()
     {
         var host = EntryCodeTests.Host();
-        var device = await ConnectAsync(0, (0, "5551234", "5559876", 7), (2, "5550002", "", 9));
         try
         {
+            var device = await ConnectAsync(0, (0, "5551234", "5559876", 7), (2, "5550002", "", 9));
             var list = await LoadAsync(device);
             var book = list.SelectedDeviceViewModel!;
             await book.LoadAsync();
@@ -134,17 +138,17 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
             Assert.Equal([(7, 0), (9, 2), (42, 1)], dialCodes.Select((entry, code) => (code, (int)entry)).Where(x => x.Item2 != 0xFF));
             Assert.False(book.FullBaseList[1].IsMemoryChanged);
         }
-        finally { await DisconnectAsync(device); host.Close(); }
+        finally { await DisconnectAsync(); host.Close(); }
     }
 
     [AvaloniaFact]
     public async Task AnExportedPhoneBookImportsIntoTheOtherDeviceWithItsDialCodes()
     {
         var host = EntryCodeTests.Host();
-        var (first, second) = (await ConnectAsync(0, (0, "5551234", "5559876", 7), (2, "5550002", "", 9)), await ConnectAsync(2));
         PickedFiles.Save = PickedFiles.Open = Path.Combine(Directory.CreateTempSubdirectory().FullName, "phones.csv");
         try
         {
+            var (first, second) = (await ConnectAsync(0, (0, "5551234", "5559876", 7), (2, "5550002", "", 9)), await ConnectAsync(2));
             var list = await LoadAsync(first, second);
             await list.SelectedDeviceViewModel!.LoadAsync();
             await ((IAsyncRelayCommand)list.SelectedDeviceViewModel.ExportPhoneNumberCommand).ExecuteAsync(null);
@@ -159,17 +163,17 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
             Assert.Equal([new("5551234", "5559876"), new PhoneEntry("5550002", "")], entries.Take(2));
             Assert.Equal([(7, 0), (9, 1)], dialCodes.Select((entry, code) => (code, (int)entry)).Where(x => x.Item2 != 0xFF));
         }
-        finally { await DisconnectAsync(first, second); host.Close(); }
+        finally { await DisconnectAsync(); host.Close(); }
     }
 
     [AvaloniaFact]
     public async Task WithoutDialCodesAnExportedEntryImportsBackByItsIndex()
     {
         var host = EntryCodeTests.Host();
-        var device = await ConnectAsync(1, (3, "0800", "0900", null));
         PickedFiles.Save = PickedFiles.Open = Path.Combine(Directory.CreateTempSubdirectory().FullName, "keys.csv");
         try
         {
+            var device = await ConnectAsync(1, (3, "0800", "0900", null));
             var book = (await LoadAsync(device)).SelectedDeviceViewModel!;
             await book.LoadAsync();
             await ((IAsyncRelayCommand)book.ExportPhoneNumberCommand).ExecuteAsync(null);
@@ -179,16 +183,16 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
             Assert.Equal(["Index,TenantName,PrimaryPhoneNumber,RolloverPhoneNumber", "4,,0800,0900"], File.ReadLines(PickedFiles.Open));
             Assert.Equal(("0800", "0900"), (book.FullBaseList[3].PrimaryPhoneNumber, book.FullBaseList[3].RollOverPhoneNumber));
         }
-        finally { await DisconnectAsync(device); host.Close(); }
+        finally { await DisconnectAsync(); host.Close(); }
     }
 
     [AvaloniaFact]
     public async Task AddingATargetDeviceCopiesThePhoneBookAndRemovingItRestoresItsOwn()
     {
-        var (first, second) = (await ConnectAsync(0, (0, "5551234", "5559876", 7)), await ConnectAsync(2, (5, "5550005", "", null)));
         static (string, string, string) Numbers(PhoneEntryModel x) => (x.PrimaryPhoneNumber, x.RollOverPhoneNumber, x.SpeedDial);
         try
         {
+            var (first, second) = (await ConnectAsync(0, (0, "5551234", "5559876", 7)), await ConnectAsync(2, (5, "5550005", "", null)));
             var book = (await LoadAsync(first, second)).SelectedDeviceViewModel!;
 
             book.SelectedTargetDevice = second;
@@ -199,7 +203,7 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
             Assert.Equal(("5550005", "", ""), Numbers(second.PhoneEntries[5]));
             Assert.True(second.PhoneEntries[0].IsEmptyRow);
         }
-        finally { await DisconnectAsync(first, second); }
+        finally { await DisconnectAsync(); }
     }
 
     [AvaloniaFact]

@@ -19,21 +19,19 @@ public class StartTests
     {
         var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
         var splash = Assert.IsType<SplashScreenWindow>(desktop.MainWindow);
-        // Nothing opens over the main window at this start.
+        // Nothing opens over the main window at this start (left saved: the start reads it after the main window shows).
         await SaveAutoStartMode(AutoStartMode.Disabled);
         splash.Show();
-
-        for (var i = 0; i < 200 && desktop.MainWindow is not MainWindow; i++)
+        try
         {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
+            await Until(() => desktop.MainWindow is MainWindow);
 
-        var mainWindow = Assert.IsType<MainWindow>(desktop.MainWindow);
-        Assert.IsType<MainWindowViewModel>(mainWindow.DataContext);
-        Assert.Same(mainWindow, WindowHelper.GetActiveWindow());
-        Assert.False(splash.IsVisible);
-        mainWindow.Hide();
+            var mainWindow = Assert.IsType<MainWindow>(desktop.MainWindow);
+            Assert.IsType<MainWindowViewModel>(mainWindow.DataContext);
+            Assert.Same(mainWindow, WindowHelper.GetActiveWindow());
+            Assert.False(splash.IsVisible);
+        }
+        finally { desktop.MainWindow?.Hide(); }
     }
 
     private static async Task SaveAutoStartMode(AutoStartMode mode)
@@ -46,20 +44,31 @@ public class StartTests
     [AvaloniaFact]
     public async Task EachAtStartModeOpensItsOwnWindowOfTheDevicesPageAtStart()
     {
-        foreach (var (mode, opens) in new (AutoStartMode, Type?)[]
-                 { (AutoStartMode.Discovery, typeof(DiscoveredDeviceListWindow)), (AutoStartMode.ManualInput, typeof(ManualDeviceEntryListWindow)), (AutoStartMode.Disabled, null) })
+        var saved = (await Get<IApplicationSettingsService>().GetApplicationSettings()).AutoStartMode;
+        try
         {
-            await SaveAutoStartMode(mode);
-            var mainWindow = App.CreateMainWindow();
-            mainWindow.Show();
+            foreach (var (mode, opens) in new (AutoStartMode, Type?)[]
+                     { (AutoStartMode.Discovery, typeof(DiscoveredDeviceListWindow)), (AutoStartMode.ManualInput, typeof(ManualDeviceEntryListWindow)), (AutoStartMode.Disabled, null) })
+            {
+                await SaveAutoStartMode(mode);
+                var mainWindow = App.CreateMainWindow();
+                try
+                {
+                    mainWindow.Show();
 
-            await App.StartFindingDevices(mainWindow);
-            Dispatcher.UIThread.RunJobs();
+                    await App.StartFindingDevices(mainWindow);
+                    Dispatcher.UIThread.RunJobs();
 
-            var opened = Windows.Where(x => x.Owner == mainWindow).ToList();
-            Assert.Equal(opens, opened.SingleOrDefault()?.GetType());
-            opened.ForEach(x => x.Close());
-            mainWindow.Close();
+                    var opened = Windows.Where(x => x.Owner == mainWindow).ToList();
+                    Assert.Equal(opens, opened.SingleOrDefault()?.GetType());
+                }
+                finally
+                {
+                    Windows.Where(x => x.Owner == mainWindow).ToList().ForEach(x => x.Close());
+                    mainWindow.Close();
+                }
+            }
         }
+        finally { await SaveAutoStartMode(saved); }
     }
 }
