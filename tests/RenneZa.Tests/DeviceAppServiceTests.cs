@@ -42,15 +42,24 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
         return new DeviceModel(device);
     }
 
+    /// <summary>The models the test has connected, disconnected at its end whether it passes or not.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
     /// <summary>Connects once the unit has let the last client go.</summary>
-    private static async Task<DeviceStatus> ConnectAsync(DeviceModel model)
+    private async Task<DeviceStatus> ConnectAsync(DeviceModel model)
     {
+        _connected.Add(model);
         for (var attempt = 0; ; attempt++)
         {
             var status = await Get<IGenericDeviceCommunicationService>().Connect(model);
             if (status is not (DeviceStatus.UserAlreadyConnected or DeviceStatus.FailedToConnect) || attempt == 20) return status;
             await Task.Delay(250);
         }
+    }
+
+    private async Task DisconnectAll()
+    {
+        foreach (var model in _connected) await Get<IGenericDeviceCommunicationService>().Disconnect(model);
     }
 
     private static async Task RunAsync(BaseProgressBarModel session) =>
@@ -60,12 +69,17 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
     public async Task AManualEntryConnectsOverTheMk64LinkAndLearnsItsIdentity()
     {
         var model = Unit(0, manual: true);
+        try
+        {
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
 
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
-
-        Assert.IsType<MK64Device>(model.Device);
-        Assert.Equal(("K17IP", "18:E8:0F:5A:00:01"), (model.FirmwareName, model.MacAddress));
-        await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+            Assert.IsType<MK64Device>(model.Device);
+            Assert.Equal(("K17IP", "18:E8:0F:5A:00:01"), (model.FirmwareName, model.MacAddress));
+        }
+        finally
+        {
+            await DisconnectAll();
+        }
     }
 
     [AvaloniaFact]
@@ -73,39 +87,51 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
     {
         var communication = Get<IGenericDeviceCommunicationService>();
         var model = Unit(0);
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
-        var device = (ISupportedDevice)model.Device;
-        await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
-        var accessCode = device.Parameters.Single(x => x.FullyQualifiedName == "Device.Codes.Access.Code").Parameters[0];
+        try
+        {
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
+            var device = (ISupportedDevice)model.Device;
+            await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
+            var accessCode = device.Parameters.Single(x => x.FullyQualifiedName == "Device.Codes.Access.Code").Parameters[0];
 
-        var load = Get<IDeviceParameterListService>().CreateDeviceParameterLoadSession(device, CancellationToken.None);
-        await RunAsync(load);
-        await communication.SetAsciiParameter(device, accessCode, "4321", immediateWrite: false);
-        var write = await Get<IDeviceParameterListService>().CreateDeviceMemoryWriteSession(model);
-        await RunAsync(write);
+            var load = Get<IDeviceParameterListService>().CreateDeviceParameterLoadSession(device, CancellationToken.None);
+            await RunAsync(load);
+            await communication.SetAsciiParameter(device, accessCode, "4321", immediateWrite: false);
+            var write = await Get<IDeviceParameterListService>().CreateDeviceMemoryWriteSession(model);
+            await RunAsync(write);
 
-        Assert.True(load.IsComplete && write.IsComplete, load.ErrorMessage + " | " + write.ErrorMessage);
-        // The loaded settings include ones that need a restart, so the write ends with a reboot.
-        var again = Unit(0);
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(again));
-        Assert.Equal("4321", await communication.GetAsciiParameter((ISupportedDevice)again.Device, accessCode, forceRefresh: true));
-        await communication.Disconnect(again);
+            Assert.True(load.IsComplete && write.IsComplete, load.ErrorMessage + " | " + write.ErrorMessage);
+            // The loaded settings include ones that need a restart, so the write ends with a reboot.
+            var again = Unit(0);
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(again));
+            Assert.Equal("4321", await communication.GetAsciiParameter((ISupportedDevice)again.Device, accessCode, forceRefresh: true));
+        }
+        finally
+        {
+            await DisconnectAll();
+        }
     }
 
     [AvaloniaFact]
     public async Task NewCredentialsReachTheDeviceAsUsernameAndPassword()
     {
         var model = Unit(0);
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
-        var change = new DeviceChangeCredentialModel { DeviceModel = model, SupportsSecurityCode = false };
+        try
+        {
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await ConnectAsync(model));
+            var change = new DeviceChangeCredentialModel { DeviceModel = model, SupportsSecurityCode = false };
 
-        var session = Get<ICredentialService>().SaveCredentials([(change, "installer", "s3cret-pass", "845464")]);
-        await RunAsync(session);
-        Assert.True(session.IsComplete, session.ErrorMessage);
+            var session = Get<ICredentialService>().SaveCredentials([(change, "installer", "s3cret-pass", "845464")]);
+            await RunAsync(session);
+            Assert.True(session.IsComplete, session.ErrorMessage);
 
-        Assert.Equal(("installer", "s3cret-pass"), (units.Host.Devices[0].Settings["AU"], units.Host.Devices[0].Settings["AP"]));
-        await Get<IGenericDeviceCommunicationService>().Disconnect(model);
-        units.Host.Devices[0].Initialize("user", "password");
+            Assert.Equal(("installer", "s3cret-pass"), (units.Host.Devices[0].Settings["AU"], units.Host.Devices[0].Settings["AP"]));
+        }
+        finally
+        {
+            await DisconnectAll();
+            units.Host.Devices[0].Initialize("user", "password");
+        }
     }
 
     [AvaloniaFact]
@@ -115,12 +141,20 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
         var project = new ProjectModel { Id = Guid.NewGuid(), Name = "Site A" };
         await projects.WriteSequencedProjects([project]);
         var settings = Get<IApplicationSettingsService>();
-        await settings.SaveApplicationSettings(new ApplicationSettingsModel { SelectedProjectId = project.Id.ToString() });
+        var saved = await settings.GetApplicationSettings();
+        try
+        {
+            await settings.SaveApplicationSettings(new ApplicationSettingsModel { SelectedProjectId = project.Id.ToString() });
 
-        await Get<ILicenseSession>().StartSession();
+            await Get<ILicenseSession>().StartSession();
 
-        Assert.False(Get<ILicenseSession>().IsLicensed);
-        Assert.Same(projects.GlobalProject, await projects.GetDefaultProject());
+            Assert.False(Get<ILicenseSession>().IsLicensed);
+            Assert.Same(projects.GlobalProject, await projects.GetDefaultProject());
+        }
+        finally
+        {
+            await settings.SaveApplicationSettings(saved);
+        }
     }
 
     [AvaloniaFact]
@@ -142,19 +176,29 @@ public class DeviceAppServiceTests(OwnStandInUnits units) : IClassFixture<OwnSta
     public async Task MasterPasswordEncryptsSavedCredentialsAndAWrongOneIsRefused()
     {
         var store = Get<IDeviceCredentialService>();
-        await store.WriteCredentialsAsync(new DeviceCredentialsDto
-        {
-            Credentials = new() { ["18:E8:0F:5A:00:01"] = new DeviceCredentialDto { EncryptedUserId = "user", EncryptedPassword = "password" } }
-        });
         var keys = Get<IKeyCredentialService>();
+        var (before, key) = (await store.GetCredentialsAsync(), keys.DerivedKey);
+        try
+        {
+            await store.WriteCredentialsAsync(new DeviceCredentialsDto
+            {
+                Credentials = new() { ["18:E8:0F:5A:00:01"] = new DeviceCredentialDto { EncryptedUserId = "user", EncryptedPassword = "password" } }
+            });
 
-        Assert.True(await keys.EnableEncryptionAsync("first-master"));
-        var saved = (await store.GetCredentialsAsync())!.Credentials["18:E8:0F:5A:00:01"];
-        Assert.NotEqual("password", saved.EncryptedPassword);
-        Assert.False(await keys.ChangeMasterPasswordAsync("wrong-master", "second-master"));
-        Assert.True(await keys.ChangeMasterPasswordAsync("first-master", "second-master"));
-        saved = (await store.GetCredentialsAsync())!.Credentials["18:E8:0F:5A:00:01"];
-        Assert.Equal("password", EncryptionHelper.Decrypt(KeyDerivationHelper.DeriveKey("second-master"), saved.EncryptedPassword!, saved.Salt!));
+            Assert.True(await keys.EnableEncryptionAsync("first-master"));
+            var saved = (await store.GetCredentialsAsync())!.Credentials["18:E8:0F:5A:00:01"];
+            Assert.NotEqual("password", saved.EncryptedPassword);
+            Assert.False(await keys.ChangeMasterPasswordAsync("wrong-master", "second-master"));
+            Assert.True(await keys.ChangeMasterPasswordAsync("first-master", "second-master"));
+            saved = (await store.GetCredentialsAsync())!.Credentials["18:E8:0F:5A:00:01"];
+            Assert.Equal("password", EncryptionHelper.Decrypt(KeyDerivationHelper.DeriveKey("second-master"), saved.EncryptedPassword!, saved.Salt!));
+        }
+        finally
+        {
+            // The saved logins and the session's master key as they were.
+            await store.WriteCredentialsAsync(before ?? new DeviceCredentialsDto { Credentials = [] });
+            keys.DerivedKey = key;
+        }
     }
 }
 

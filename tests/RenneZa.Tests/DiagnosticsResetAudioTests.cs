@@ -25,6 +25,9 @@ public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<D
 {
     private static T Get<T>() where T : class => Ioc.Default.GetRequiredService<T>();
 
+    /// <summary>The models the test has connected, disconnected at its end whether it passes or not.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
     /// <summary>The unit connected with the credentials and security code it has now.</summary>
     private async Task<DeviceModel> Connected(int index)
     {
@@ -36,6 +39,7 @@ public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<D
         });
         (device.Username, device.Password, device.SecurityCode) = (standIn.Settings["AU"], standIn.Settings["AP"], standIn.SecurityCode);
         var model = new DeviceModel(device);
+        _connected.Add(model);
         for (var attempt = 0; ; attempt++)
         {
             var status = await Get<IGenericDeviceCommunicationService>().Connect(model);
@@ -55,45 +59,63 @@ public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<D
     [AvaloniaFact]
     public async Task MicAndSpeakerTestPassesOnAUnitWithAMicrophoneAndSkipsOneWithout()
     {
-        DeviceModel withMic = await Connected(0), withoutMic = await Connected(1);
-        var viewModel = Get<DiagnosticDeviceListViewModel>();
-        viewModel.FullBaseList.AddRange([new DiagnosticDeviceModel(withMic), new DiagnosticDeviceModel(withoutMic)]);
+        try
+        {
+            DeviceModel withMic = await Connected(0), withoutMic = await Connected(1);
+            var viewModel = Get<DiagnosticDeviceListViewModel>();
+            viewModel.FullBaseList.AddRange([new DiagnosticDeviceModel(withMic), new DiagnosticDeviceModel(withoutMic)]);
 
-        await viewModel.TestMicsAndSpeakersCommand.ExecuteAsync(null);
+            await viewModel.TestMicsAndSpeakersCommand.ExecuteAsync(null);
 
-        Assert.Equal(["Passed", "No Microphone"], viewModel.FullBaseList.Select(x => x.MicSpeakerResult));
-        await Disconnect(withMic, withoutMic);
+            Assert.Equal(["Passed", "No Microphone"], viewModel.FullBaseList.Select(x => x.MicSpeakerResult));
+        }
+        finally
+        {
+            await Disconnect([.. _connected]);
+        }
     }
 
     [AvaloniaFact]
     public async Task RelayTestReportsTheRelayOfItsModeActivated()
     {
         units.Host.Devices[0].EE[0x2A] = 1;
-        var model = await Connected(0);
-        var viewModel = Get<DiagnosticDeviceListViewModel>();
-        viewModel.FullBaseList.Add(new DiagnosticDeviceModel(model));
-        await viewModel.LoadAsync();
+        try
+        {
+            var model = await Connected(0);
+            var viewModel = Get<DiagnosticDeviceListViewModel>();
+            viewModel.FullBaseList.Add(new DiagnosticDeviceModel(model));
+            await viewModel.LoadAsync();
 
-        await viewModel.TestRelay1Command.ExecuteAsync(null);
+            await viewModel.TestRelay1Command.ExecuteAsync(null);
 
-        var row = viewModel.FullBaseList[0];
-        Assert.Equal(("Door Strike", "Activated"), (row.RelayModel1!.RelayMode, row.RelayModel1.LastReadRelayStatus));
-        Assert.NotNull(row.RelayModel2);
-        await Disconnect(model);
+            var row = viewModel.FullBaseList[0];
+            Assert.Equal(("Door Strike", "Activated"), (row.RelayModel1!.RelayMode, row.RelayModel1.LastReadRelayStatus));
+            Assert.NotNull(row.RelayModel2);
+        }
+        finally
+        {
+            await Disconnect([.. _connected]);
+        }
     }
 
     [AvaloniaFact]
     public async Task LastCardReadShowsTheCardTheUnitHolds()
     {
         units.Host.Devices[0].PresentCard(12, 34567);
-        var model = await Connected(0);
-        var viewModel = Get<DiagnosticDeviceListViewModel>();
-        viewModel.FullBaseList.Add(new DiagnosticDeviceModel(model));
+        try
+        {
+            var model = await Connected(0);
+            var viewModel = Get<DiagnosticDeviceListViewModel>();
+            viewModel.FullBaseList.Add(new DiagnosticDeviceModel(model));
 
-        await viewModel.ReadLastCardInformationCommand.ExecuteAsync(null);
+            await viewModel.ReadLastCardInformationCommand.ExecuteAsync(null);
 
-        Assert.Equal(("34567", "12"), (viewModel.FullBaseList[0].CardReaderCardNumber, viewModel.FullBaseList[0].CardReaderFacilityCode));
-        await Disconnect(model);
+            Assert.Equal(("34567", "12"), (viewModel.FullBaseList[0].CardReaderCardNumber, viewModel.FullBaseList[0].CardReaderFacilityCode));
+        }
+        finally
+        {
+            await Disconnect([.. _connected]);
+        }
     }
 
     [AvaloniaFact]
@@ -101,41 +123,53 @@ public class DiagnosticsResetAudioTests(DiagnosticUnits units) : IClassFixture<D
     {
         var standIn = units.Host.Devices[1];
         standIn.EE[0x2A] = 2;
-        var model = await Connected(1);
-        var viewModel = Get<FactoryResetViewModel>();
-        viewModel.FullBaseList.Add(new FactoryResetDeviceModel { DeviceModel = model });
+        try
+        {
+            var model = await Connected(1);
+            var viewModel = Get<FactoryResetViewModel>();
+            viewModel.FullBaseList.Add(new FactoryResetDeviceModel { DeviceModel = model });
 
-        await viewModel.FactoryResetCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
+            await viewModel.FactoryResetCommand.ExecuteAsync(null);
+            Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal("Factory reset complete", viewModel.FullBaseList[0].Step);
-        Assert.Equal("845464", standIn.SecurityCode);
-        var again = await Connected(1);
-        var relayMode = ((ISupportedDevice)again.Device).Parameters.First(x => x.FullyQualifiedName == "Device.Settings.Relay.Mode");
-        Assert.Equal(0, await Get<IGenericDeviceCommunicationService>().GetBinaryParameter((ISupportedDevice)again.Device, relayMode.Parameters[0], forceRefresh: true));
-        await Disconnect(again);
+            Assert.Equal("Factory reset complete", viewModel.FullBaseList[0].Step);
+            Assert.Equal("845464", standIn.SecurityCode);
+            var again = await Connected(1);
+            var relayMode = ((ISupportedDevice)again.Device).Parameters.First(x => x.FullyQualifiedName == "Device.Settings.Relay.Mode");
+            Assert.Equal(0, await Get<IGenericDeviceCommunicationService>().GetBinaryParameter((ISupportedDevice)again.Device, relayMode.Parameters[0], forceRefresh: true));
+        }
+        finally
+        {
+            await Disconnect([.. _connected]);
+        }
     }
 
     [AvaloniaFact]
     public async Task AnUploadedAudioFilePlaysAndAfterClearingThereIsNoFileToPlay()
     {
-        var model = await Connected(2);
-        var viewModel = Get<DeviceAudioManagementViewModel>();
-        viewModel.FullBaseList.Add(new AudioDeviceModel(model));
-        var row = viewModel.FullBaseList[0];
+        try
+        {
+            var model = await Connected(2);
+            var viewModel = Get<DeviceAudioManagementViewModel>();
+            viewModel.FullBaseList.Add(new AudioDeviceModel(model));
+            var row = viewModel.FullBaseList[0];
 
-        await viewModel.ClearAudioCommand.ExecuteAsync(null);
-        await viewModel.PlayAudioCommand.ExecuteAsync(null);
-        Assert.Equal(("NoFileUploaded", ""), (row.Result, row.AudioFileName));
+            await viewModel.ClearAudioCommand.ExecuteAsync(null);
+            await viewModel.PlayAudioCommand.ExecuteAsync(null);
+            Assert.Equal(("NoFileUploaded", ""), (row.Result, row.AudioFileName));
 
-        var upload = await Get<IDeviceAudioService>().GetAudioUploadSession([row], "chime.wav", Enumerable.Range(0, 150).Select(i => (byte)i).ToArray());
-        await Get<RenneZa.Core.App.Services.IProgressBarService>().WhenAllAsync(upload, CancellationToken.None);
-        row.AudioFileName = null;
-        await viewModel.LoadAsync();
-        await viewModel.PlayAudioCommand.ExecuteAsync(null);
+            var upload = await Get<IDeviceAudioService>().GetAudioUploadSession([row], "chime.wav", Enumerable.Range(0, 150).Select(i => (byte)i).ToArray());
+            await Get<RenneZa.Core.App.Services.IProgressBarService>().WhenAllAsync(upload, CancellationToken.None);
+            row.AudioFileName = null;
+            await viewModel.LoadAsync();
+            await viewModel.PlayAudioCommand.ExecuteAsync(null);
 
-        Assert.Equal(("Completed", "chime.wav"), (row.Result, row.AudioFileName));
-        Assert.Equal(149, units.Host.Devices[2].Flash[149]);
-        await Disconnect(model);
+            Assert.Equal(("Completed", "chime.wav"), (row.Result, row.AudioFileName));
+            Assert.Equal(149, units.Host.Devices[2].Flash[149]);
+        }
+        finally
+        {
+            await Disconnect([.. _connected]);
+        }
     }
 }

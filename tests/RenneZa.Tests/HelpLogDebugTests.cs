@@ -65,18 +65,24 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
         var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
         var main = App.CreateMainWindow();
         main.Show();
+        try
+        {
+            var shown = Get<IKeyListenerService>().HandleKeyDown(main, Key.F1, KeyModifiers.None);
+            var window = await WaitFor(() => desktop.Windows.OfType<HelpListWindow>().FirstOrDefault());
+            var help = await WaitFor(() => (window.DataContext as HelpListViewModel)?.SelectedHelp);
+            var text = await WaitFor(() => help.MarkdownText);
 
-        var shown = Get<IKeyListenerService>().HandleKeyDown(main, Key.F1, KeyModifiers.None);
-        var window = await WaitFor(() => desktop.Windows.OfType<HelpListWindow>().FirstOrDefault());
-        var help = await WaitFor(() => (window.DataContext as HelpListViewModel)?.SelectedHelp);
-        var text = await WaitFor(() => help.MarkdownText);
-
-        Assert.Equal("application_files.md", help.HelpModel!.MarkdownFile);
-        Assert.Contains("> " + Path.Combine(DirectoryHelper.VikingAppDirectory, "Logs"), text);
-        Assert.DoesNotContain("> {", text);
-        window.Close();
-        await shown;
-        main.Close();
+            Assert.Equal("application_files.md", help.HelpModel!.MarkdownFile);
+            Assert.Contains("> " + Path.Combine(DirectoryHelper.VikingAppDirectory, "Logs"), text);
+            Assert.DoesNotContain("> {", text);
+            window.Close();
+            await shown;
+        }
+        finally
+        {
+            // Closing the main window closes the help list it owns.
+            main.Close();
+        }
     }
 
     [AvaloniaFact]
@@ -100,18 +106,24 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
         var log = Get<ApplicationLogViewModel>();
         await log.LoadAsync();
         log.Register();
-        var session = Get<ProgressBarModel>();
-        session.ProgressTasks.Add(new ProgressTask(() => throw new IOException("unit offline"), "Read the unit"));
+        try
+        {
+            var session = Get<ProgressBarModel>();
+            session.ProgressTasks.Add(new ProgressTask(() => throw new IOException("unit offline"), "Read the unit"));
 
-        await Get<IProgressBarService>().WhenAllAsync(session, CancellationToken.None);
-        await WaitFor(() => log.FullBaseList.FirstOrDefault(x => x.Message == "Read the unit"));
-        log.LevelFilter.FilterValue = NLog.LogLevel.Error;
-        log.LevelFilter.Apply();
+            await Get<IProgressBarService>().WhenAllAsync(session, CancellationToken.None);
+            await WaitFor(() => log.FullBaseList.FirstOrDefault(x => x.Message == "Read the unit"));
+            log.LevelFilter.FilterValue = NLog.LogLevel.Error;
+            log.LevelFilter.Apply();
 
-        var row = Assert.Single(log.FilteredBaseList, x => x.Message == "Read the unit");
-        Assert.Equal("ProgressBar", row.Source);
-        Assert.All(log.FilteredBaseList, x => Assert.Equal(NLog.LogLevel.Error, x.LogLevel));
-        log.UnRegister();
+            var row = Assert.Single(log.FilteredBaseList, x => x.Message == "Read the unit");
+            Assert.Equal("ProgressBar", row.Source);
+            Assert.All(log.FilteredBaseList, x => Assert.Equal(NLog.LogLevel.Error, x.LogLevel));
+        }
+        finally
+        {
+            log.UnRegister();
+        }
     }
 
     [AvaloniaFact]
@@ -125,25 +137,31 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
             MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().Chunk(2).Select(x => new string(x)))
         });
         var communication = Get<IGenericDeviceCommunicationService>();
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await communication.Connect(model));
         var debug = Get<DeviceDebugViewModel>();
-        await debug.LoadAsync();
-        debug.Register();
-        debug.SelectedDevice = model;
+        try
+        {
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await communication.Connect(model));
+            await debug.LoadAsync();
+            debug.Register();
+            debug.SelectedDevice = model;
 
-        debug.SelectedEepromAddress = "F0";
-        debug.EepromValue.Text = "5A";
-        await Run(debug.WriteEepromCommand);
-        debug.EepromValue.Text = null;
-        await Run(debug.ReadEepromCommand);
-        debug.IpCommand = "ID";
-        await Run(debug.SendIpCommandCommand);
+            debug.SelectedEepromAddress = "F0";
+            debug.EepromValue.Text = "5A";
+            await Run(debug.WriteEepromCommand);
+            debug.EepromValue.Text = null;
+            await Run(debug.ReadEepromCommand);
+            debug.IpCommand = "ID";
+            await Run(debug.SendIpCommandCommand);
 
-        Assert.Equal((byte)0x5A, standIn.EE[0xF0]);
-        Assert.Equal("5A", debug.EepromValue.Text);
-        var answer = await WaitFor(() => debug.Logs.FirstOrDefault(x => x.Message.StartsWith("ID -> ")));
-        Assert.Contains($";{standIn.Mac};", answer.Message);
-        debug.UnRegister();
-        await communication.Disconnect(model);
+            Assert.Equal((byte)0x5A, standIn.EE[0xF0]);
+            Assert.Equal("5A", debug.EepromValue.Text);
+            var answer = await WaitFor(() => debug.Logs.FirstOrDefault(x => x.Message.StartsWith("ID -> ")));
+            Assert.Contains($";{standIn.Mac};", answer.Message);
+        }
+        finally
+        {
+            debug.UnRegister();
+            await communication.Disconnect(model);
+        }
     }
 }

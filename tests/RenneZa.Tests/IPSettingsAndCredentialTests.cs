@@ -22,8 +22,11 @@ public class IPSettingsAndCredentialTests
     private static StandInHost Host(int count, string firstAddress) =>
         new(count, IPAddress.Parse(firstAddress), 0, new IPEndPoint(IPAddress.Loopback, 0));
 
+    /// <summary>The models the test has connected, disconnected at its end whether it passes or not.</summary>
+    private readonly List<DeviceModel> _connected = [];
+
     /// <summary>Connects to the unit at the address, with the credentials given, once it answers there.</summary>
-    private static async Task<(DeviceStatus Status, DeviceModel Model)> ConnectAsync(StandInDevice unit, string? address = null,
+    private async Task<(DeviceStatus Status, DeviceModel Model)> ConnectAsync(StandInDevice unit, string? address = null,
         (string Username, string Password, string SecurityCode)? credentials = null)
     {
         var communication = Get<IGenericDeviceCommunicationService>();
@@ -34,6 +37,7 @@ public class IPSettingsAndCredentialTests
         });
         var device = (MK64Device)communication.GetSupportedDevice(model.Device);
         model.Device = device;
+        _connected.Add(model);
         if (credentials is { } c)
             (device.Username, device.Password, device.SecurityCode) = c;
         for (var attempt = 0; ; attempt++)
@@ -42,6 +46,11 @@ public class IPSettingsAndCredentialTests
             if (status is not (DeviceStatus.UserAlreadyConnected or DeviceStatus.FailedToConnect) || attempt == 40) return (status, model);
             await Task.Delay(250);
         }
+    }
+
+    private async Task DisconnectAll()
+    {
+        foreach (var model in _connected) await Get<IGenericDeviceCommunicationService>().Disconnect(model);
     }
 
     private static async Task<string> ReadAsync(DeviceModel model, Func<IPParameters, FirmwareParameter> parameter)
@@ -57,33 +66,40 @@ public class IPSettingsAndCredentialTests
     public async Task TwoDevicesGivenStaticAddressesReportTheirNewSettingsAfterTheRestart()
     {
         using var host = Host(2, "127.0.13.2");
-        var models = new List<DeviceModel>();
-        foreach (var unit in host.Devices)
-            models.Add((await ConnectAsync(unit, credentials: (unit.Settings["AU"], unit.Settings["AP"], unit.SecurityCode))).Model);
-        var editor = Get<MultiDeviceEditIPAddressViewModel>();
-        editor.SetupDevices(models);
-        await editor.LoadAsync();
-
-        var shared = editor.MultiIPSettingsViewModel;
-        Assert.Equal(("DHCP", "127.0.13.*"), (shared.IpMode, shared.IpAddress));
-        (shared.IpMode, shared.SubnetMask, shared.Gateway, shared.DnsServer) = ("Static", "255.255.255.0", "127.0.13.1", "127.0.13.1");
-        await Run(editor.AssignIPAddressesCommand);
-        // Every loopback address answers a ping, so only the devices' own addresses are free.
-        Assert.Equal(["127.0.13.2", "127.0.13.3"], editor.DevicesViewModels.Select(x => x.IPSettingsViewModel.IpAddress));
-        editor.DevicesViewModels[0].IPSettingsViewModel.IpAddress = "127.0.13.60";
-        editor.DevicesViewModels[1].IPSettingsViewModel.IpAddress = "127.0.13.61";
-        await Run(editor.WriteIPSettingsCommand);
-        Assert.True(editor.IsCompleted);
-
-        for (var i = 0; i < 2; i++)
+        try
         {
-            var unit = host.Devices[i];
-            var (status, model) = await ConnectAsync(unit, $"127.0.13.6{i}", (unit.Settings["AU"], unit.Settings["AP"], unit.SecurityCode));
-            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
-            Assert.Equal(("0", $"127.0.13.6{i}", "255.255.255.0", "127.0.13.1", "127.0.13.1"),
-                (await ReadAsync(model, x => x.IPMode), await ReadAsync(model, x => x.LastKnownIpAddress), await ReadAsync(model, x => x.LastKnownSubnetMask),
-                    await ReadAsync(model, x => x.LastKnownGateway), await ReadAsync(model, x => x.LastKnownDNSServer)));
-            await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+            var models = new List<DeviceModel>();
+            foreach (var unit in host.Devices)
+                models.Add((await ConnectAsync(unit, credentials: (unit.Settings["AU"], unit.Settings["AP"], unit.SecurityCode))).Model);
+            var editor = Get<MultiDeviceEditIPAddressViewModel>();
+            editor.SetupDevices(models);
+            await editor.LoadAsync();
+
+            var shared = editor.MultiIPSettingsViewModel;
+            Assert.Equal(("DHCP", "127.0.13.*"), (shared.IpMode, shared.IpAddress));
+            (shared.IpMode, shared.SubnetMask, shared.Gateway, shared.DnsServer) = ("Static", "255.255.255.0", "127.0.13.1", "127.0.13.1");
+            await Run(editor.AssignIPAddressesCommand);
+            // Every loopback address answers a ping, so only the devices' own addresses are free.
+            Assert.Equal(["127.0.13.2", "127.0.13.3"], editor.DevicesViewModels.Select(x => x.IPSettingsViewModel.IpAddress));
+            editor.DevicesViewModels[0].IPSettingsViewModel.IpAddress = "127.0.13.60";
+            editor.DevicesViewModels[1].IPSettingsViewModel.IpAddress = "127.0.13.61";
+            await Run(editor.WriteIPSettingsCommand);
+            Assert.True(editor.IsCompleted);
+
+            for (var i = 0; i < 2; i++)
+            {
+                var unit = host.Devices[i];
+                var (status, model) = await ConnectAsync(unit, $"127.0.13.6{i}", (unit.Settings["AU"], unit.Settings["AP"], unit.SecurityCode));
+                Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
+                Assert.Equal(("0", $"127.0.13.6{i}", "255.255.255.0", "127.0.13.1", "127.0.13.1"),
+                    (await ReadAsync(model, x => x.IPMode), await ReadAsync(model, x => x.LastKnownIpAddress), await ReadAsync(model, x => x.LastKnownSubnetMask),
+                        await ReadAsync(model, x => x.LastKnownGateway), await ReadAsync(model, x => x.LastKnownDNSServer)));
+                await Get<IGenericDeviceCommunicationService>().Disconnect(model);
+            }
+        }
+        finally
+        {
+            await DisconnectAll();
         }
     }
 
@@ -109,44 +125,57 @@ public class IPSettingsAndCredentialTests
     public async Task ResetIPSettingsReturnsADeviceToItsDefaults()
     {
         using var host = Host(1, "127.0.13.20");
-        var unit = host.Devices[0];
-        var communication = Get<IGenericDeviceCommunicationService>();
-        var (_, model) = await ConnectAsync(unit);
-        var device = (ISupportedDevice)model.Device;
-        var ipParameters = await communication.GetIPParameters(device);
-        await communication.SetAsciiParameter(device, ipParameters.IPMode, "0");
-        await communication.SetAsciiParameter(device, ipParameters.StaticIpAddress, "127.0.13.70");
-        await communication.RebootDevice(model);
-        (_, model) = await ConnectAsync(unit, "127.0.13.70");
+        try
+        {
+            var unit = host.Devices[0];
+            var communication = Get<IGenericDeviceCommunicationService>();
+            var (_, model) = await ConnectAsync(unit);
+            var device = (ISupportedDevice)model.Device;
+            var ipParameters = await communication.GetIPParameters(device);
+            await communication.SetAsciiParameter(device, ipParameters.IPMode, "0");
+            await communication.SetAsciiParameter(device, ipParameters.StaticIpAddress, "127.0.13.70");
+            await communication.RebootDevice(model);
+            (_, model) = await ConnectAsync(unit, "127.0.13.70");
 
-        await communication.ResetIPSettings(model);
+            await communication.ResetIPSettings(model);
 
-        var (status, again) = await ConnectAsync(unit);
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
-        Assert.Equal(("1", "127.0.13.20"), (await ReadAsync(again, x => x.IPMode), await ReadAsync(again, x => x.LastKnownIpAddress)));
-        await communication.Disconnect(again);
+            var (status, again) = await ConnectAsync(unit);
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
+            Assert.Equal(("1", "127.0.13.20"), (await ReadAsync(again, x => x.IPMode), await ReadAsync(again, x => x.LastKnownIpAddress)));
+        }
+        finally
+        {
+            await DisconnectAll();
+        }
     }
 
     [AvaloniaFact]
     public async Task NewPasswordAndSecurityCodeLogInAndTheOldOnesAreRefused()
     {
         using var host = Host(1, "127.0.13.30");
-        var unit = host.Devices[0];
-        var (_, model) = await ConnectAsync(unit);
-        await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
-        var window = Get<DeviceChangeCredentialViewModel>();
-        window.FullBaseList.Add(new DeviceChangeCredentialModel { DeviceModel = model });
-        window.ApplyPasswords(new SetPasswordViewModel { PasswordText = "n3w-pass" });
-        (window.Username, window.SecurityCode) = ("installer", "135790");
+        try
+        {
+            var unit = host.Devices[0];
+            var (_, model) = await ConnectAsync(unit);
+            await Get<IDeviceParameterService>().GetVersionedParametersForDevices([model]);
+            var window = Get<DeviceChangeCredentialViewModel>();
+            window.FullBaseList.Add(new DeviceChangeCredentialModel { DeviceModel = model });
+            window.ApplyPasswords(new SetPasswordViewModel { PasswordText = "n3w-pass" });
+            (window.Username, window.SecurityCode) = ("installer", "135790");
 
-        await Run(window.SaveCredentialsCommand);
+            await Run(window.SaveCredentialsCommand);
 
-        Assert.True(window.IsCompleted && window.ProgressBarViewModel!.ProgressBarModel!.IsComplete, window.ProgressBarViewModel?.ProgressBarModel?.ErrorMessage);
-        var (status, again) = await ConnectAsync(unit, credentials: ("installer", "n3w-pass", "135790"));
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
-        await Get<IGenericDeviceCommunicationService>().Disconnect(again);
-        Assert.Equal(DeviceStatus.UsernamePasswordFailed, (await ConnectAsync(unit, credentials: ("user", "password", "135790"))).Status);
-        Assert.Equal(DeviceStatus.SecurityCodeFailed, (await ConnectAsync(unit, credentials: ("installer", "n3w-pass", "845464"))).Status);
+            Assert.True(window.IsCompleted && window.ProgressBarViewModel!.ProgressBarModel!.IsComplete, window.ProgressBarViewModel?.ProgressBarModel?.ErrorMessage);
+            var (status, again) = await ConnectAsync(unit, credentials: ("installer", "n3w-pass", "135790"));
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, status);
+            await Get<IGenericDeviceCommunicationService>().Disconnect(again);
+            Assert.Equal(DeviceStatus.UsernamePasswordFailed, (await ConnectAsync(unit, credentials: ("user", "password", "135790"))).Status);
+            Assert.Equal(DeviceStatus.SecurityCodeFailed, (await ConnectAsync(unit, credentials: ("installer", "n3w-pass", "845464"))).Status);
+        }
+        finally
+        {
+            await DisconnectAll();
+        }
     }
 
     [AvaloniaFact]

@@ -47,15 +47,23 @@ public partial class Mk64LinkTests
     public async Task AUnitFirmwareUpgradeEndsWithTheUnitReportingTheNewVersion()
     {
         var device = await Connected(1);
-        var segments = _service.ProcessFirmwareSegments(UnitFirmware("E16IP V2.15"));
+        try
+        {
+            var segments = _service.ProcessFirmwareSegments(UnitFirmware("E16IP V2.15"));
 
-        Assert.True(await _service.BeginFirmwareUpgrade(device));
-        foreach (var segment in segments) await _service.UploadFirmwareSegment(device, segment);
-        await _service.EndFirmwareUpgrade(device);
+            Assert.True(await _service.BeginFirmwareUpgrade(device));
+            foreach (var segment in segments) await _service.UploadFirmwareSegment(device, segment);
+            await _service.EndFirmwareUpgrade(device);
 
-        device = await Connected(1);
-        Assert.Equal(("E16IP", "2.15"), (device.FirmwareName, device.FirmwareVersion));
-        await _service.Disconnect(device);
+            device = await Connected(1);
+            Assert.Equal(("E16IP", "2.15"), (device.FirmwareName, device.FirmwareVersion));
+        }
+        finally
+        {
+            // A unit left in its bootloader starts its firmware again.
+            if (units.Host.Devices[1].IsInBootloader) await _service.EndFirmwareUpgrade(device);
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
@@ -72,45 +80,65 @@ public partial class Mk64LinkTests
     public async Task ABlockOutsideTheProgramMemoryIsRefusedAndTheUnitLeavesTheBootloaderWithItsFirmware()
     {
         var device = await Connected(0);
-        var segment = Assert.Single(_service.ProcessFirmwareSegments(Hex("K17IP V2.20", (0x8000, new byte[64]))));
+        try
+        {
+            var segment = Assert.Single(_service.ProcessFirmwareSegments(Hex("K17IP V2.20", (0x8000, new byte[64]))));
 
-        Assert.True(await _service.BeginFirmwareUpgrade(device));
-        var error = await Assert.ThrowsAsync<IOException>(() => _service.UploadFirmwareSegment(device, segment));
-        Assert.Equal("The bootloader refused to write the block at 0x8000", error.Message);
-        await _service.EndFirmwareUpgrade(device);
+            Assert.True(await _service.BeginFirmwareUpgrade(device));
+            var error = await Assert.ThrowsAsync<IOException>(() => _service.UploadFirmwareSegment(device, segment));
+            Assert.Equal("The bootloader refused to write the block at 0x8000", error.Message);
+            await _service.EndFirmwareUpgrade(device);
 
-        device = await Connected(0);
-        Assert.Equal(("K17IP", "1.52"), (device.FirmwareName, device.FirmwareVersion));
-        await _service.Disconnect(device);
+            device = await Connected(0);
+            Assert.Equal(("K17IP", "1.52"), (device.FirmwareName, device.FirmwareVersion));
+        }
+        finally
+        {
+            // A unit left in its bootloader starts its firmware again.
+            if (units.Host.Devices[0].IsInBootloader) await _service.EndFirmwareUpgrade(device);
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
     public async Task AnIpUpgradeEndsWithTheUnitReportingTheNewVersion()
     {
         var device = await Connected(0);
-        var segments = _service.ProcessMiddlewareSegments(Mbarx("MK64-R6.3.0-.bin", "6.3.0"));
+        try
+        {
+            var segments = _service.ProcessMiddlewareSegments(Mbarx("MK64-R6.3.0-.bin", "6.3.0"));
 
-        Assert.True(await _service.BeginMiddlewareUpgrade(device, segments));
-        foreach (var segment in segments) Assert.True(await _service.UploadMiddlewareSegment(device, segment));
-        await _service.EndMiddlewareUpgrade(device);
+            Assert.True(await _service.BeginMiddlewareUpgrade(device, segments));
+            foreach (var segment in segments) Assert.True(await _service.UploadMiddlewareSegment(device, segment));
+            await _service.EndMiddlewareUpgrade(device);
 
-        device = await Connected(0);
-        Assert.Equal("6.3.0", device.MiddlewareVersion);
-        await _service.Disconnect(device);
+            device = await Connected(0);
+            Assert.Equal("6.3.0", device.MiddlewareVersion);
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
     public async Task AnIpImageThatArrivesChangedIsRefusedAtTheEnd()
     {
         var device = await Connected(1);
-        var segments = _service.ProcessMiddlewareSegments(Mbarx("MK64-R6.5.0-.bin", "6.5.0"));
+        try
+        {
+            var segments = _service.ProcessMiddlewareSegments(Mbarx("MK64-R6.5.0-.bin", "6.5.0"));
 
-        Assert.True(await _service.BeginMiddlewareUpgrade(device, segments));
-        segments[1].Data[0] ^= 0xFF;
-        foreach (var segment in segments) Assert.True(await _service.UploadMiddlewareSegment(device, segment));
-        var error = await Assert.ThrowsAsync<ASDCommandFailureException>(() => _service.EndMiddlewareUpgrade(device));
-        Assert.Equal("The unit refused the IP firmware: ER[UE]", error.Message);
-        await _service.Disconnect(device);
+            Assert.True(await _service.BeginMiddlewareUpgrade(device, segments));
+            segments[1].Data[0] ^= 0xFF;
+            foreach (var segment in segments) Assert.True(await _service.UploadMiddlewareSegment(device, segment));
+            var error = await Assert.ThrowsAsync<ASDCommandFailureException>(() => _service.EndMiddlewareUpgrade(device));
+            Assert.Equal("The unit refused the IP firmware: ER[UE]", error.Message);
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
@@ -121,15 +149,21 @@ public partial class Mk64LinkTests
         await File.WriteAllBytesAsync(Path.Combine(folder.FullName, "MK64-R6.10.0-.MBARX"), Mbarx("MK64-R6.10.0-.bin", "6.10.0"), TestContext.Current.CancellationToken);
         using var server = new FirmwareServer(folder.FullName, new IPEndPoint(IPAddress.Loopback, 0));
         var device = await Connected(1);
-        var dropped = new TaskCompletionSource();
-        device.DeviceSocket!.OnAnnouncementReceived += status => { if (status == AnnouncementStatus.Disconnected) dropped.TrySetResult(); };
+        try
+        {
+            var dropped = new TaskCompletionSource();
+            device.DeviceSocket!.OnAnnouncementReceived += status => { if (status == AnnouncementStatus.Disconnected) dropped.TrySetResult(); };
 
-        await _service.TriggerRemoteFirmwareUpgrade(device, "127.0.0.1", server.Endpoint.Port);
-        await dropped.Task.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken);
+            await _service.TriggerRemoteFirmwareUpgrade(device, "127.0.0.1", server.Endpoint.Port);
+            await dropped.Task.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken);
 
-        device = await Connected(1);
-        Assert.Equal("6.10.0", device.MiddlewareVersion);
-        await _service.Disconnect(device);
-        folder.Delete(true);
+            device = await Connected(1);
+            Assert.Equal("6.10.0", device.MiddlewareVersion);
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+            folder.Delete(true);
+        }
     }
 }

@@ -76,9 +76,15 @@ public partial class Mk64LinkTests(StandInUnits units)
     {
         var device = await Connected(1);
 
-        Assert.Equal(("E16IP", (byte?)0, "18:E8:0F:5B:00:02", "Stand-in 2"), (device.FirmwareName, device.ProductCode, device.MACAddress, device.DisplayName));
-        Assert.True(device.IsPicAuthenticated);
-        Assert.Equal(DeviceStatus.Disconnected, await _service.Disconnect(device));
+        try
+        {
+            Assert.Equal(("E16IP", (byte?)0, "18:E8:0F:5B:00:02", "Stand-in 2"), (device.FirmwareName, device.ProductCode, device.MACAddress, device.DisplayName));
+            Assert.True(device.IsPicAuthenticated);
+        }
+        finally
+        {
+            Assert.Equal(DeviceStatus.Disconnected, await _service.Disconnect(device));
+        }
     }
 
     [Fact]
@@ -93,8 +99,14 @@ public partial class Mk64LinkTests(StandInUnits units)
         Assert.Equal(DeviceStatus.SecurityCodeFailed, await Connect(wrongCode));
 
         var first = await Connected(0);
-        Assert.Equal(DeviceStatus.UserAlreadyConnected, await _service.Connect(Unit(0), false, true));
-        await _service.Disconnect(first);
+        try
+        {
+            Assert.Equal(DeviceStatus.UserAlreadyConnected, await _service.Connect(Unit(0), false, true));
+        }
+        finally
+        {
+            await _service.Disconnect(first);
+        }
     }
 
     [Fact]
@@ -104,20 +116,26 @@ public partial class Mk64LinkTests(StandInUnits units)
         var liveLogging = new WritableParameter { Address = 0x39, FlagBitMask = "3", MemoryType = "EEFlag", DataType = "Bool" };
         var delay = new WritableParameter { Address = 0x120, MemoryBlockSize = 1, MemoryType = "RAM", DataType = "Binary" };
         var device = await Connected(0);
-        Assert.Equal("", await _service.GetAsciiParameter(device, name));
-        Assert.False(await _service.GetBoolParameter(device, liveLogging));
+        try
+        {
+            Assert.Equal("", await _service.GetAsciiParameter(device, name));
+            Assert.False(await _service.GetBoolParameter(device, liveLogging));
 
-        await _service.SetAsciiParameter(device, name, "Lobby", false);
-        await _service.SetBoolParameter(device, liveLogging, true, false);
-        await _service.SetBinaryParameter(device, delay, 7, false);
-        await WriteAll(device);
-        await _service.Disconnect(device);
+            await _service.SetAsciiParameter(device, name, "Lobby", false);
+            await _service.SetBoolParameter(device, liveLogging, true, false);
+            await _service.SetBinaryParameter(device, delay, 7, false);
+            await WriteAll(device);
+            await _service.Disconnect(device);
 
-        device = await Connected(0);
-        Assert.Equal("Lobby", await _service.GetAsciiParameter(device, name));
-        Assert.True(await _service.GetBoolParameter(device, liveLogging));
-        Assert.Equal(7, await _service.GetBinaryParameter(device, delay));
-        await _service.Disconnect(device);
+            device = await Connected(0);
+            Assert.Equal("Lobby", await _service.GetAsciiParameter(device, name));
+            Assert.True(await _service.GetBoolParameter(device, liveLogging));
+            Assert.Equal(7, await _service.GetBinaryParameter(device, delay));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
@@ -125,12 +143,18 @@ public partial class Mk64LinkTests(StandInUnits units)
     {
         var flag = new WritableParameter { Address = 0x50, FlagBitMask = "0", MemoryType = "EEFlag", DataType = "Bool" };
         var device = await Connected(1);
-        Assert.False(await _service.GetBoolParameter(device, flag));
+        try
+        {
+            Assert.False(await _service.GetBoolParameter(device, flag));
 
-        units.Host.Devices[1].EE[0x50] = 1;
-        Assert.False(await _service.GetBoolParameter(device, flag));
-        Assert.True(await _service.GetBoolParameter(device, flag, true));
-        await _service.Disconnect(device);
+            units.Host.Devices[1].EE[0x50] = 1;
+            Assert.False(await _service.GetBoolParameter(device, flag));
+            Assert.True(await _service.GetBoolParameter(device, flag, true));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
@@ -142,8 +166,14 @@ public partial class Mk64LinkTests(StandInUnits units)
         stored.CopyTo(units.Host.Devices[0].Flash, 65536);
         var device = await Connected(0);
 
-        Assert.Equal(stored, await _service.GetEventLogBlock(device, 0));
-        await _service.Disconnect(device);
+        try
+        {
+            Assert.Equal(stored, await _service.GetEventLogBlock(device, 0));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
@@ -151,32 +181,45 @@ public partial class Mk64LinkTests(StandInUnits units)
     {
         "5550001"u8.ToArray().CopyTo(units.Host.Devices[0].Flash, 20040);
         var device = await Connected(0);
-        await _service.GetPhoneNumberBlock(device, 0);
-        await _service.GetPhoneNumberBlock(device, 1);
+        try
+        {
+            await _service.GetPhoneNumberBlock(device, 0);
+            await _service.GetPhoneNumberBlock(device, 1);
 
-        await _service.SetPhoneNumber(device, new PhoneEntry("5551234", "5559876"), 0);
-        await WriteAll(device);
-        await _service.Disconnect(device);
+            await _service.SetPhoneNumber(device, new PhoneEntry("5551234", "5559876"), 0);
+            await WriteAll(device);
+            await _service.Disconnect(device);
 
-        device = await Connected(0);
-        var entries = _service.ConvertFlashBlocksToPhoneEntries([await _service.GetPhoneNumberBlock(device, 0), await _service.GetPhoneNumberBlock(device, 1)]);
-        Assert.Equal([new PhoneEntry("5551234", "5559876"), new PhoneEntry("5550001", "")], entries.Take(2));
-        await _service.Disconnect(device);
+            device = await Connected(0);
+            var entries = _service.ConvertFlashBlocksToPhoneEntries([await _service.GetPhoneNumberBlock(device, 0), await _service.GetPhoneNumberBlock(device, 1)]);
+            Assert.Equal([new PhoneEntry("5551234", "5559876"), new PhoneEntry("5550001", "")], entries.Take(2));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
     public async Task ANewPasswordSentAsANonceCommandIsTheOneThatLogsIn()
     {
         var device = await Connected(1);
-        await _service.SetPassword(device, "gate-2b");
-        await _service.Disconnect(device);
+        try
+        {
+            await _service.SetPassword(device, "gate-2b");
+            await _service.Disconnect(device);
 
-        Assert.Equal(DeviceStatus.UsernamePasswordFailed, await Connect(Unit(1)));
-        var changed = Unit(1);
-        changed.Password = "gate-2b";
-        device = await Connected(1, changed);
-        await _service.SetPassword(device, Credentials[1].Password);
-        await _service.Disconnect(device);
+            Assert.Equal(DeviceStatus.UsernamePasswordFailed, await Connect(Unit(1)));
+            var changed = Unit(1);
+            changed.Password = "gate-2b";
+            device = await Connected(1, changed);
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+            // The unit's password back as the host gave it.
+            units.Host.Devices[1].Settings["AP"] = Credentials[1].Password;
+        }
     }
 
     [Fact]
@@ -184,15 +227,21 @@ public partial class Mk64LinkTests(StandInUnits units)
     {
         var sipServer = new WritableParameter { ASDCommand = "UR", DataType = "Ascii" };
         var device = await Connected(1);
-        Assert.Equal(RegistrationStatus.NotRegistered, await _service.GetRegistrationStatus(device));
-        await _service.SetAsciiParameter(device, sipServer, "127.0.0.9");
+        try
+        {
+            Assert.Equal(RegistrationStatus.NotRegistered, await _service.GetRegistrationStatus(device));
+            await _service.SetAsciiParameter(device, sipServer, "127.0.0.9");
 
-        Assert.Equal(DeviceStatus.Rebooting, await _service.RebootDevice(device));
+            Assert.Equal(DeviceStatus.Rebooting, await _service.RebootDevice(device));
 
-        device = await Connected(1);
-        Assert.Equal("127.0.0.9", await _service.GetAsciiParameter(device, sipServer));
-        Assert.Equal(RegistrationStatus.Registered, await _service.GetRegistrationStatus(device));
-        await _service.Disconnect(device);
+            device = await Connected(1);
+            Assert.Equal("127.0.0.9", await _service.GetAsciiParameter(device, sipServer));
+            Assert.Equal(RegistrationStatus.Registered, await _service.GetRegistrationStatus(device));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
@@ -200,10 +249,16 @@ public partial class Mk64LinkTests(StandInUnits units)
     {
         var device = await Connected(0);
 
-        Assert.Equal(RelayTestResponse.Activated, await _service.TestRelay(device, true));
-        Assert.Equal(RelayStatusResponse.Activated, await _service.ReadRelayStatus(device));
-        Assert.Equal(MicrophoneTestResponse.Passed, await _service.TestMicrophoneAndSpeaker(device));
-        await _service.Disconnect(device);
+        try
+        {
+            Assert.Equal(RelayTestResponse.Activated, await _service.TestRelay(device, true));
+            Assert.Equal(RelayStatusResponse.Activated, await _service.ReadRelayStatus(device));
+            Assert.Equal(MicrophoneTestResponse.Passed, await _service.TestMicrophoneAndSpeaker(device));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]
@@ -211,12 +266,18 @@ public partial class Mk64LinkTests(StandInUnits units)
     {
         var device = await Connected(0);
 
-        Assert.True(await _service.BLEStartPairing(device, 30));
-        var remote = Assert.Single(await _service.BLEGetAllPairedRemotes(device));
-        Assert.Equal("5B:00:01:B0:00:01", remote.MacAddress);
-        Assert.True(await _service.BLERemoveBond(device, remote.Index));
-        Assert.Equal(0, await _service.BLEGetBondedDevicesCount(device));
-        await _service.Disconnect(device);
+        try
+        {
+            Assert.True(await _service.BLEStartPairing(device, 30));
+            var remote = Assert.Single(await _service.BLEGetAllPairedRemotes(device));
+            Assert.Equal("5B:00:01:B0:00:01", remote.MacAddress);
+            Assert.True(await _service.BLERemoveBond(device, remote.Index));
+            Assert.Equal(0, await _service.BLEGetBondedDevicesCount(device));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
     }
 
     [Fact]

@@ -62,22 +62,27 @@ public class ProgressTests
         viewModel.Initialize([good, failing], "Programming", (done, total) => $"{done}/{total} done", "All done");
         var window = new Window { Content = viewModel };
         window.Show();
+        try
+        {
+            await Task.WhenAll(viewModel.Summary.SourceModels.Select(x => Service.WhenAllAsync(x.Source, CancellationToken.None)));
+            Dispatcher.UIThread.RunJobs();
 
-        await Task.WhenAll(viewModel.Summary.SourceModels.Select(x => Service.WhenAllAsync(x.Source, CancellationToken.None)));
-        Dispatcher.UIThread.RunJobs();
+            var view = window.GetVisualDescendants().OfType<CollapsibleProgressView>().Single();
+            Assert.True(viewModel.Summary.HasErrors);
+            Assert.Equal("1/2 done", viewModel.Summary.ProgressText);
+            Assert.Contains(view.GetVisualDescendants().OfType<Button>(), b => b.Content as string == "Retry Failed" && b.IsEffectivelyVisible);
 
-        var view = window.GetVisualDescendants().OfType<CollapsibleProgressView>().Single();
-        Assert.True(viewModel.Summary.HasErrors);
-        Assert.Equal("1/2 done", viewModel.Summary.ProgressText);
-        Assert.Contains(view.GetVisualDescendants().OfType<Button>(), b => b.Content as string == "Retry Failed" && b.IsEffectivelyVisible);
+            broken = false;
+            viewModel.RetryAllFailedCommand.Execute(null);
+            await Service.WhenAllAsync(failing, CancellationToken.None);
 
-        broken = false;
-        viewModel.RetryAllFailedCommand.Execute(null);
-        await Service.WhenAllAsync(failing, CancellationToken.None);
-
-        Assert.False(viewModel.Summary.HasErrors);
-        Assert.Equal("All done", viewModel.Summary.ProgressText);
-        Assert.Equal(100, viewModel.Summary.ProgressPercent);
-        window.Close();
+            Assert.False(viewModel.Summary.HasErrors);
+            Assert.Equal("All done", viewModel.Summary.ProgressText);
+            Assert.Equal(100, viewModel.Summary.ProgressPercent);
+        }
+        finally
+        {
+            window.Close();
+        }
     }
 }

@@ -65,10 +65,18 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     {
         var window = App.CreateMainWindow();
         window.Show();
-        var pages = (MainWindowViewModel)window.DataContext!;
-        ShowPage(window, pages.TagList);
-        await Until(() => pages.TagList.Loaded);
-        return (window, pages);
+        try
+        {
+            var pages = (MainWindowViewModel)window.DataContext!;
+            ShowPage(window, pages.TagList);
+            await Until(() => pages.TagList.Loaded);
+            return (window, pages);
+        }
+        catch
+        {
+            window.Close();
+            throw;
+        }
     }
 
     private static void ShowPage(Window window, object page)
@@ -79,6 +87,21 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
 
     private static Task Run(System.Windows.Input.ICommand command) => ((IAsyncRelayCommand)command).ExecuteAsync(null);
 
+    /// <summary>Lets a connect begun by the test end (up to 30 s), then disconnects its devices and takes them off the connected list.</summary>
+    private static async Task EndConnect(Task? connecting, List<DeviceModel> devices)
+    {
+        if (connecting is null) return;
+        await Task.WhenAny(connecting, Task.Delay(TimeSpan.FromSeconds(30)));
+        await Ui.DisconnectAll(devices.Where(x => x.Device is ISupportedDevice));
+    }
+
+    /// <summary>Puts back the saved logins and the session's master key as they were before the test.</summary>
+    private static async Task RestoreLogins(DeviceCredentialsDto? saved, byte[]? key)
+    {
+        await Get<IDeviceCredentialService>().WriteCredentialsAsync(saved ?? new DeviceCredentialsDto { Credentials = [] });
+        Get<IKeyCredentialService>().DerivedKey = key;
+    }
+
     private static List<JObject> SavedTags() => Directory
         .GetFiles(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Tags", "Global"), "*.json")
         .Select(x => JObject.Parse(File.ReadAllText(x))).ToList();
@@ -87,55 +110,61 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     public async Task TagsPageCreatesRenamesMovesAndDeletesTagsInTheProjectsFolder()
     {
         var (window, pages) = await OpenMainWindow();
-        var page = pages.TagList;
-        // The page is left and shown again before it is used.
-        ShowPage(window, pages.Settings);
-        await Until(() => pages.Settings.Loaded);
-        ShowPage(window, pages.TagList);
-        await Until(() => window.GetVisualDescendants().OfType<DataGrid>().Any());
-        var grid = window.GetVisualDescendants().OfType<DataGrid>().First();
-
-        foreach (var name in new[] { "Entrance", "Lobby" })
+        try
         {
-            var creating = Run(page.CreateTagCommand);
-            ((TagViewModel)(await Dialog<TagWindow>()).DataContext!).Name = name;
-            await Run(((TagViewModel)(await Dialog<TagWindow>()).DataContext!).SaveCommand);
-            await creating;
-            await Until(() => page.FilteredBaseList.Any(x => x.Name == name));
+            var page = pages.TagList;
+            // The page is left and shown again before it is used.
+            ShowPage(window, pages.Settings);
+            await Until(() => pages.Settings.Loaded);
+            ShowPage(window, pages.TagList);
+            await Until(() => window.GetVisualDescendants().OfType<DataGrid>().Any());
+            var grid = window.GetVisualDescendants().OfType<DataGrid>().First();
+
+            foreach (var name in new[] { "Entrance", "Lobby" })
+            {
+                var creating = Run(page.CreateTagCommand);
+                ((TagViewModel)(await Dialog<TagWindow>()).DataContext!).Name = name;
+                await Run(((TagViewModel)(await Dialog<TagWindow>()).DataContext!).SaveCommand);
+                await creating;
+                await Until(() => page.FilteredBaseList.Any(x => x.Name == name));
+            }
+            // A new tag goes first.
+            Assert.Equal(["Lobby", "Entrance"], page.FilteredBaseList.Select(x => x.Name).Where(x => x is "Lobby" or "Entrance"));
+
+            grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Entrance");
+            await Until(() => page.SelectedFilteredBaseList.Count == 1);
+            var editing = Run(page.EditTagCommand);
+            var edit = (TagViewModel)(await Dialog<TagWindow>()).DataContext!;
+            edit.Name = "Main gate";
+            await Run(edit.SaveCommand);
+            await editing;
+            await Until(() => page.FilteredBaseList.Any(x => x.Name == "Main gate"));
+
+            grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Main gate");
+            await Until(() => page.SelectedFilteredBaseList.SingleOrDefault()?.Name == "Main gate");
+            await Run(page.MoveToTopCommand);
+            Assert.Equal("Main gate", page.FilteredBaseList[0].Name);
+
+            grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Lobby");
+            await Until(() => page.SelectedFilteredBaseList.SingleOrDefault()?.Name == "Lobby");
+            var deleting = Run(page.DeleteTagsCommand);
+            await Until(() => Windows.Any(w => w.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string is "Ok" or "OK")));
+            var ok = Windows.SelectMany(w => w.GetVisualDescendants().OfType<Button>()).First(b => b.Content as string is "Ok" or "OK");
+            ok.Command!.Execute(ok.CommandParameter);
+            await deleting;
+
+            var saved = SavedTags();
+            Assert.DoesNotContain(saved, x => (string?)x["Name"] is "Lobby" or "Entrance");
+            Assert.Equal(0, (int)saved.Single(x => (string?)x["Name"] == "Main gate")["Sequence"]!);
+            // Unlicensed, the page's project choice stays at Global.
+            var projects = window.GetVisualDescendants().OfType<ComboBox>().First();
+            Assert.False(projects.IsEnabled);
+            Assert.Same(Get<IProjectService>().GlobalProject, page.SelectedProject);
         }
-        // A new tag goes first.
-        Assert.Equal(["Lobby", "Entrance"], page.FilteredBaseList.Select(x => x.Name).Where(x => x is "Lobby" or "Entrance"));
-
-        grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Entrance");
-        await Until(() => page.SelectedFilteredBaseList.Count == 1);
-        var editing = Run(page.EditTagCommand);
-        var edit = (TagViewModel)(await Dialog<TagWindow>()).DataContext!;
-        edit.Name = "Main gate";
-        await Run(edit.SaveCommand);
-        await editing;
-        await Until(() => page.FilteredBaseList.Any(x => x.Name == "Main gate"));
-
-        grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Main gate");
-        await Until(() => page.SelectedFilteredBaseList.SingleOrDefault()?.Name == "Main gate");
-        await Run(page.MoveToTopCommand);
-        Assert.Equal("Main gate", page.FilteredBaseList[0].Name);
-
-        grid.SelectedItem = page.FilteredBaseList.Single(x => x.Name == "Lobby");
-        await Until(() => page.SelectedFilteredBaseList.SingleOrDefault()?.Name == "Lobby");
-        var deleting = Run(page.DeleteTagsCommand);
-        await Until(() => Windows.Any(w => w.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string is "Ok" or "OK")));
-        var ok = Windows.SelectMany(w => w.GetVisualDescendants().OfType<Button>()).First(b => b.Content as string is "Ok" or "OK");
-        ok.Command!.Execute(ok.CommandParameter);
-        await deleting;
-
-        var saved = SavedTags();
-        Assert.DoesNotContain(saved, x => (string?)x["Name"] is "Lobby" or "Entrance");
-        Assert.Equal(0, (int)saved.Single(x => (string?)x["Name"] == "Main gate")["Sequence"]!);
-        // Unlicensed, the page's project choice stays at Global.
-        var projects = window.GetVisualDescendants().OfType<ComboBox>().First();
-        Assert.False(projects.IsEnabled);
-        Assert.Same(Get<IProjectService>().GlobalProject, page.SelectedProject);
-        window.Close();
+        finally
+        {
+            window.Close();
+        }
     }
 
     [AvaloniaFact]
@@ -149,8 +178,14 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
         var tags = Get<ITagService>();
         await tags.WriteSequencedTags([.. await tags.GetTags(Get<IProjectService>().GlobalProject), tag], Get<IProjectService>().GlobalProject);
         page.Register();
-        await Until(() => page.AddTagMenuItems.Any(x => x.Header as string == "Car park"));
-        page.UnRegister();
+        try
+        {
+            await Until(() => page.AddTagMenuItems.Any(x => x.Header as string == "Car park"));
+        }
+        finally
+        {
+            page.UnRegister();
+        }
         var (tagged, other) = (new DeviceModel(new DiscoveredDevice { IPAddress = "127.0.19.50" }), new DeviceModel(new DiscoveredDevice { IPAddress = "127.0.19.51" }));
         page.FullBaseList.AddRange([tagged, other]);
 
@@ -179,25 +214,34 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     [AvaloniaFact]
     public async Task TheChosenThemeIsSavedWhenTheSettingsPageIsLeftAndAppliedAtTheNextStart()
     {
+        var saved = await Get<IApplicationSettingsService>().GetApplicationSettings();
         var (window, pages) = await OpenMainWindow();
-        ShowPage(window, pages.Settings);
-        await Until(() => pages.Settings.Loaded);
+        try
+        {
+            ShowPage(window, pages.Settings);
+            await Until(() => pages.Settings.Loaded);
 
-        pages.Settings.SystemThemeModels.Single(x => x.Name == "Dark").IsChecked = true;
-        ShowPage(window, pages.TagList);
-        await Until(() => File.ReadAllText(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Settings", "settings.json")).Contains("\"SelectedTheme\":\"Dark\""));
-        window.Close();
+            pages.Settings.SystemThemeModels.Single(x => x.Name == "Dark").IsChecked = true;
+            ShowPage(window, pages.TagList);
+            await Until(() => File.ReadAllText(Path.Combine(Get<IDefaultDirectory>().AppDirectory, "Settings", "settings.json")).Contains("\"SelectedTheme\":\"Dark\""));
+            window.Close();
 
-        Application.Current!.RequestedThemeVariant = ThemeVariant.Light;
-        var splash = new SplashScreenViewModel();
-        typeof(App).GetMethod("AddStartupJobs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .Invoke(Application.Current, [splash]);
-        // The start-up job that reads the settings (the second: after the licence session).
-        var job = ((System.Collections.IList)typeof(SplashScreenViewModel)
-            .GetField("_jobs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(splash)!)[1]!;
-        await ((Func<Task>)job.GetType().GetProperty("Task")!.GetValue(job)!)();
-        Assert.Equal(ThemeVariant.Dark, Application.Current.RequestedThemeVariant);
-        Application.Current.RequestedThemeVariant = ThemeVariant.Default;
+            Application.Current!.RequestedThemeVariant = ThemeVariant.Light;
+            var splash = new SplashScreenViewModel();
+            typeof(App).GetMethod("AddStartupJobs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(Application.Current, [splash]);
+            // The start-up job that reads the settings (the second: after the licence session).
+            var job = ((System.Collections.IList)typeof(SplashScreenViewModel)
+                .GetField("_jobs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(splash)!)[1]!;
+            await ((Func<Task>)job.GetType().GetProperty("Task")!.GetValue(job)!)();
+            Assert.Equal(ThemeVariant.Dark, Application.Current.RequestedThemeVariant);
+        }
+        finally
+        {
+            window.Close();
+            Application.Current!.RequestedThemeVariant = ThemeVariant.Default;
+            await Get<IApplicationSettingsService>().SaveApplicationSettings(saved);
+        }
     }
 
     [AvaloniaFact]
@@ -205,43 +249,53 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     {
         var unit = units.Host.Devices[1];
         var mac = string.Join(":", unit.Mac.ToUpperInvariant().ChunkSplitString(2));
-        await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
-        {
-            Credentials = new() { [mac] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
-        });
         var keys = Get<IKeyCredentialService>();
-        Assert.True(await keys.EnableEncryptionAsync("first-master"));
-        var (window, pages) = await OpenMainWindow();
-
-        var changing = Run(pages.Settings.ChangeMasterPasswordCommand);
-        var change = (ChangeMasterPasswordViewModel)(await Dialog<ChangeMasterPasswordWindow>()).DataContext!;
-        change.CurrentPassword = "first-master";
-        change.NewPassword = "short";
-        Assert.Equal(["Password must be at least 8 characters"], change.GetErrors(nameof(change.NewPassword)).Cast<string>());
-        Assert.False(change.CanSubmitPassword);
-        change.NewPassword = change.ConfirmedPassword = "second-master";
-        await Run(change.SubmitCommand);
-        await changing;
-        Assert.True(change.IsComplete);
-
-        // A later run: the master password is asked for at the first log in.
-        keys.DerivedKey = null;
-        var page = ActivatorUtilities.CreateInstance<DeviceListPage>(Ioc.Default);
+        var (saved, key) = (await Get<IDeviceCredentialService>().GetCredentialsAsync(), keys.DerivedKey);
         var device = new DeviceModel(new DiscoveredDevice
         {
             DisplayName = unit.Name, Family = unit.Family, IPAddress = unit.Address.ToString(), Port = unit.Port, MACAddress = mac
         });
-        var connecting = page.Connect([device]);
-        var login = (CredentialManagementLoginViewModel)(await Dialog<CredentialManagementLoginWindow>()).DataContext!;
-        login.Password = "second-master";
-        login.LoginCommand.Execute(null);
-        await connecting.WaitAsync(TimeSpan.FromSeconds(30));
+        Window? window = null;
+        Task? connecting = null;
+        try
+        {
+            await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
+            {
+                Credentials = new() { [mac] = new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = "gate-2", EncryptedSecurityCode = "222222" } }
+            });
+            Assert.True(await keys.EnableEncryptionAsync("first-master"));
+            (window, var pages) = await OpenMainWindow();
 
-        Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, device.DeviceStatus);
-        Assert.Contains(device, page.ConnectedDevices);
-        await Get<IGenericDeviceCommunicationService>().Disconnect(device);
-        page.ConnectedDevices.Remove(device);
-        window.Close();
+            var changing = Run(pages.Settings.ChangeMasterPasswordCommand);
+            var change = (ChangeMasterPasswordViewModel)(await Dialog<ChangeMasterPasswordWindow>()).DataContext!;
+            change.CurrentPassword = "first-master";
+            change.NewPassword = "short";
+            Assert.Equal(["Password must be at least 8 characters"], change.GetErrors(nameof(change.NewPassword)).Cast<string>());
+            Assert.False(change.CanSubmitPassword);
+            change.NewPassword = change.ConfirmedPassword = "second-master";
+            await Run(change.SubmitCommand);
+            await changing;
+            Assert.True(change.IsComplete);
+
+            // A later run: the master password is asked for at the first log in.
+            keys.DerivedKey = null;
+            var page = ActivatorUtilities.CreateInstance<DeviceListPage>(Ioc.Default);
+            connecting = page.Connect([device]);
+            var login = (CredentialManagementLoginViewModel)(await Dialog<CredentialManagementLoginWindow>()).DataContext!;
+            login.Password = "second-master";
+            login.LoginCommand.Execute(null);
+            await connecting.WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, device.DeviceStatus);
+            Assert.Contains(device, page.ConnectedDevices);
+        }
+        finally
+        {
+            // Closing the window closes the dialogs it owns; a connect left at the prompt then ends.
+            window?.Close();
+            await EndConnect(connecting, [device]);
+            await RestoreLogins(saved, key);
+        }
     }
 
     [AvaloniaFact]
@@ -249,13 +303,8 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     {
         var units2And3 = units.Host.Devices.Skip(1).ToList();
         string Mac(StandInDevice unit) => string.Join(":", unit.Mac.ToUpperInvariant().ChunkSplitString(2));
-        await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
-        {
-            Credentials = units2And3.ToDictionary(Mac, x => new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = x.Settings["AP"], EncryptedSecurityCode = x.SecurityCode })
-        });
         var keys = Get<IKeyCredentialService>();
-        Assert.True(await keys.EnableEncryptionAsync("first-master"));
-        keys.DerivedKey = null;
+        var (saved, key) = (await Get<IDeviceCredentialService>().GetCredentialsAsync(), keys.DerivedKey);
         var parent = new Window();
         parent.Show();
         var page = ActivatorUtilities.CreateInstance<DeviceListPage>(Ioc.Default);
@@ -263,17 +312,32 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
         {
             DisplayName = x.Name, Family = x.Family, IPAddress = x.Address.ToString(), Port = x.Port, MACAddress = Mac(x)
         })).ToList();
+        Task? connecting = null;
+        try
+        {
+            await Get<IDeviceCredentialService>().WriteCredentialsAsync(new DeviceCredentialsDto
+            {
+                Credentials = units2And3.ToDictionary(Mac, x => new DeviceCredentialDto { EncryptedUserId = "admin", EncryptedPassword = x.Settings["AP"], EncryptedSecurityCode = x.SecurityCode })
+            });
+            Assert.True(await keys.EnableEncryptionAsync("first-master"));
+            keys.DerivedKey = null;
 
-        var connecting = page.Connect(devices);
-        var login = (CredentialManagementLoginViewModel)(await Dialog<CredentialManagementLoginWindow>()).DataContext!;
-        login.Password = "first-master";
-        login.LoginCommand.Execute(null);
-        await connecting.WaitAsync(TimeSpan.FromSeconds(30));
+            connecting = page.Connect(devices);
+            var login = (CredentialManagementLoginViewModel)(await Dialog<CredentialManagementLoginWindow>()).DataContext!;
+            login.Password = "first-master";
+            login.LoginCommand.Execute(null);
+            await connecting.WaitAsync(TimeSpan.FromSeconds(30));
 
-        Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], devices.Select(x => x.DeviceStatus));
-        Assert.DoesNotContain(Windows.OfType<CredentialManagementLoginWindow>(), x => x.IsVisible);
-        await Ui.DisconnectAll(devices);
-        parent.Close();
+            Assert.Equal([DeviceStatus.AuthenticatedButNotAccessControlCode, DeviceStatus.AuthenticatedButNotAccessControlCode], devices.Select(x => x.DeviceStatus));
+            Assert.DoesNotContain(Windows.OfType<CredentialManagementLoginWindow>(), x => x.IsVisible);
+        }
+        finally
+        {
+            // Closing the window closes the prompt it owns; a connect left there then ends.
+            parent.Close();
+            await EndConnect(connecting, devices);
+            await RestoreLogins(saved, key);
+        }
     }
 
     [AvaloniaFact]
@@ -281,16 +345,24 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     {
         var project = new ProjectModel { Id = Guid.NewGuid(), Name = "Site B" };
         await Get<IProjectService>().WriteSequencedProjects([project]);
+        var saved = await Get<IApplicationSettingsService>().GetApplicationSettings();
         var settings = await Get<IApplicationSettingsService>().GetApplicationSettings();
         settings.SelectedProjectId = project.Id.ToString();
-        await Get<IApplicationSettingsService>().SaveApplicationSettings(settings);
+        try
+        {
+            await Get<IApplicationSettingsService>().SaveApplicationSettings(settings);
 
-        var page = Get<SettingsViewModel>();
-        await page.LoadAsync();
+            var page = Get<SettingsViewModel>();
+            await page.LoadAsync();
 
-        Assert.Equal([Get<IProjectService>().GlobalProject], page.Projects);
-        Assert.Same(Get<IProjectService>().GlobalProject, page.SelectedProject);
-        Assert.Equal("Not Licensed", page.LicenseName);
+            Assert.Equal([Get<IProjectService>().GlobalProject], page.Projects);
+            Assert.Same(Get<IProjectService>().GlobalProject, page.SelectedProject);
+            Assert.Equal("Not Licensed", page.LicenseName);
+        }
+        finally
+        {
+            await Get<IApplicationSettingsService>().SaveApplicationSettings(saved);
+        }
     }
 
     [AvaloniaFact]
@@ -301,10 +373,10 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
             .Select(x => $$"""{"PackageId":"RenneZa","Version":"{{x.Item1}}","Type":"{{x.Item2}}","FileName":"RenneZa-{{x.Item1}}-{{x.Item2.ToLowerInvariant()}}.nupkg","SHA1":"00","SHA256":"00","Size":1}"""));
         File.WriteAllText(Path.Combine(feed, "releases.linux.json"), $$"""{"Assets":[{{assets}}]}""");
         Environment.SetEnvironmentVariable("RENNEZA_UPDATE_FEED", feed);
-        // What the program does first (Program.Main).
-        Velopack.VelopackApp.Build().Run();
         try
         {
+            // What the program does first (Program.Main).
+            Velopack.VelopackApp.Build().Run();
             var versions = await new UpdateService().GetAvailableVersionsAsync();
             Assert.Equal(["1.10.0", "1.9.0", "1.2.0"], versions.Select(x => x.Version.ToString()));
         }

@@ -77,6 +77,12 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
         return viewModel;
     }
 
+    /// <summary>Closes every open window of the kind (with the dialogs it owns).</summary>
+    private static void CloseAll<T>() where T : Window
+    {
+        foreach (var window in Desktop.Windows.OfType<T>().ToList()) window.Close();
+    }
+
     private static async Task PairThroughTheWindow(WirelessRemotesViewModel remotes)
     {
         var pairingOpen = ((IAsyncRelayCommand)remotes.OpenPairingWindowCommand).ExecuteAsync(null);
@@ -92,31 +98,36 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
     {
         var model = await ConnectAsync();
         var host = Host();
-        var remotes = Ioc.Default.GetRequiredService<WirelessRemotesViewModel>();
-        Assert.PropertyChanged(remotes, nameof(WirelessRemotesViewModel.Title), () => remotes.Device = model);
-        await Ioc.Default.GetRequiredService<WirelessRemotesWindow>().ShowWithActiveWindow<WirelessRemotesViewModel>(viewModel: remotes, openType: WindowExtensions.OpenType.Window);
-        await Until(() => remotes.Loaded);
-        Assert.Empty(remotes.FullBaseList);
+        try
+        {
+            var remotes = Ioc.Default.GetRequiredService<WirelessRemotesViewModel>();
+            Assert.PropertyChanged(remotes, nameof(WirelessRemotesViewModel.Title), () => remotes.Device = model);
+            await Ioc.Default.GetRequiredService<WirelessRemotesWindow>().ShowWithActiveWindow<WirelessRemotesViewModel>(viewModel: remotes, openType: WindowExtensions.OpenType.Window);
+            await Until(() => remotes.Loaded);
+            Assert.Empty(remotes.FullBaseList);
 
-        await PairThroughTheWindow(remotes);
+            await PairThroughTheWindow(remotes);
 
-        var remote = Assert.Single(remotes.FullBaseList);
-        Assert.Equal(("5A:00:01:B0:00:01", true), (remote.MacAddress, remote.IsPaired));
-        Assert.Equal((3.2, BatteryStatus.Good), (remote.BatteryVoltage, remote.BatteryStatus));
-        Assert.InRange(remote.LastUsed!.Value, DateTime.Now.AddMinutes(-1), DateTime.Now);
-        Assert.Equal("Paired Remotes (1/4)", remotes.PairedRemotesHeader);
+            var remote = Assert.Single(remotes.FullBaseList);
+            Assert.Equal(("5A:00:01:B0:00:01", true), (remote.MacAddress, remote.IsPaired));
+            Assert.Equal((3.2, BatteryStatus.Good), (remote.BatteryVoltage, remote.BatteryStatus));
+            Assert.InRange(remote.LastUsed!.Value, DateTime.Now.AddMinutes(-1), DateTime.Now);
+            Assert.Equal("Paired Remotes (1/4)", remotes.PairedRemotesHeader);
 
-        remotes.UnpairRemoteCommand.Execute(remote);
-        Button? yes = null;
-        await Until(() => (yes = Desktop.Windows.SelectMany(w => w.GetVisualDescendants()).OfType<Button>()
-            .FirstOrDefault(b => b.Content as string == "Yes")) != null);
-        yes!.Command!.Execute(yes.CommandParameter);
-        await Until(() => remotes.FullBaseList.Count == 0);
-        Assert.All(Unit.Bonds, bond => Assert.Null(bond));
-
-        Desktop.Windows.OfType<WirelessRemotesWindow>().Single().Close();
-        host.Close();
-        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+            remotes.UnpairRemoteCommand.Execute(remote);
+            Button? yes = null;
+            await Until(() => (yes = Desktop.Windows.SelectMany(w => w.GetVisualDescendants()).OfType<Button>()
+                .FirstOrDefault(b => b.Content as string == "Yes")) != null);
+            yes!.Command!.Execute(yes.CommandParameter);
+            await Until(() => remotes.FullBaseList.Count == 0);
+            Assert.All(Unit.Bonds, bond => Assert.Null(bond));
+        }
+        finally
+        {
+            CloseAll<WirelessRemotesWindow>();
+            host.Close();
+            await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+        }
     }
 
     [AvaloniaFact]
@@ -124,119 +135,155 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
     {
         var model = await ConnectAsync();
         var host = Host();
-        var remotes = Ioc.Default.GetRequiredService<WirelessRemotesViewModel>();
-        remotes.Device = model;
-        await Ioc.Default.GetRequiredService<WirelessRemotesWindow>().ShowWithActiveWindow<WirelessRemotesViewModel>(viewModel: remotes, openType: WindowExtensions.OpenType.Window);
-        await Until(() => remotes.Loaded);
-        await PairThroughTheWindow(remotes);
-        var checkIn = remotes.FullBaseList.Single().LastUsed;
+        try
+        {
+            var remotes = Ioc.Default.GetRequiredService<WirelessRemotesViewModel>();
+            remotes.Device = model;
+            await Ioc.Default.GetRequiredService<WirelessRemotesWindow>().ShowWithActiveWindow<WirelessRemotesViewModel>(viewModel: remotes, openType: WindowExtensions.OpenType.Window);
+            await Until(() => remotes.Loaded);
+            await PairThroughTheWindow(remotes);
+            var checkIn = remotes.FullBaseList.Single().LastUsed;
 
-        await PairThroughTheWindow(remotes);
+            await PairThroughTheWindow(remotes);
 
-        var first = remotes.FullBaseList.Single(r => r.MacAddress == "5A:00:01:B0:00:01");
-        Assert.Equal((2, 3.2, BatteryStatus.Good, checkIn), (remotes.FullBaseList.Count, first.BatteryVoltage, first.BatteryStatus, first.LastUsed));
-        Desktop.Windows.OfType<WirelessRemotesWindow>().Single().Close();
-        host.Close();
-        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+            var first = remotes.FullBaseList.Single(r => r.MacAddress == "5A:00:01:B0:00:01");
+            Assert.Equal((2, 3.2, BatteryStatus.Good, checkIn), (remotes.FullBaseList.Count, first.BatteryVoltage, first.BatteryStatus, first.LastUsed));
+        }
+        finally
+        {
+            CloseAll<WirelessRemotesWindow>();
+            host.Close();
+            await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+        }
     }
 
     [AvaloniaFact]
     public async Task StopEndsAPairingStillOpenWhileItIsPolled()
     {
         var model = await ConnectAsync();
-        // With every slot taken no remote can bond, so pairing stays open.
-        for (var i = 0; i < 4; i++) Unit.Bonds[i] = new StandInDevice.Bond([1, 2, 3, 4, 5, (byte)i], 907, DateTime.Now);
-        var pairing = Ioc.Default.GetRequiredService<PairingViewModel>();
-        pairing.Device = model;
+        try
+        {
+            // With every slot taken no remote can bond, so pairing stays open.
+            for (var i = 0; i < 4; i++) Unit.Bonds[i] = new StandInDevice.Bond([1, 2, 3, 4, 5, (byte)i], 907, DateTime.Now);
+            var pairing = Ioc.Default.GetRequiredService<PairingViewModel>();
+            pairing.Device = model;
 
-        var begun = ((IAsyncRelayCommand)pairing.BeginPairingCommand).ExecuteAsync(null);
-        await Until(() => pairing.PairingStatus.StartsWith("Pairing "));
-        await ((IAsyncRelayCommand)pairing.StopPairingCommand).ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(5));
+            var begun = ((IAsyncRelayCommand)pairing.BeginPairingCommand).ExecuteAsync(null);
+            await Until(() => pairing.PairingStatus.StartsWith("Pairing "));
+            await ((IAsyncRelayCommand)pairing.StopPairingCommand).ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(5));
 
-        Assert.Equal(("Pairing stopped", false), (pairing.PairingStatus, pairing.IsPairing));
-        await begun;
-        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+            Assert.Equal(("Pairing stopped", false), (pairing.PairingStatus, pairing.IsPairing));
+            await begun;
+        }
+        finally
+        {
+            await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+        }
     }
 
     [AvaloniaFact]
     public async Task TheEventLogWindowListsEachRecordDecodedToItsDateDoorAndKind()
     {
         var model = await ConnectAsync();
-        // Code 3 opens both doors with 1234.
-        new byte[] { 0x99, 0x12, 0x34, 0x00 }.CopyTo(Unit.Flash, 2 * StandInDevice.EntryCodeSize);
-        Unit.EnterCode("1234", At);
-        Unit.Call(5, true, At.AddMinutes(70));
-        Unit.EnterCode("907", At.AddDays(1));
         var host = Host();
+        try
+        {
+            // Code 3 opens both doors with 1234.
+            new byte[] { 0x99, 0x12, 0x34, 0x00 }.CopyTo(Unit.Flash, 2 * StandInDevice.EntryCodeSize);
+            Unit.EnterCode("1234", At);
+            Unit.Call(5, true, At.AddMinutes(70));
+            Unit.EnterCode("907", At.AddDays(1));
 
-        await Ioc.Default.GetRequiredService<EventLogWindow>().ShowWithActiveWindow<EventLogViewModel>(
-            vm => vm.Device = model, openType: WindowExtensions.OpenType.Window);
-        var window = Desktop.Windows.OfType<EventLogWindow>().Single();
-        var eventLog = (EventLogViewModel)window.DataContext!;
-        await Until(() => eventLog.FullBaseList.Count == 3);
+            await Ioc.Default.GetRequiredService<EventLogWindow>().ShowWithActiveWindow<EventLogViewModel>(
+                vm => vm.Device = model, openType: WindowExtensions.OpenType.Window);
+            var window = Desktop.Windows.OfType<EventLogWindow>().Single();
+            var eventLog = (EventLogViewModel)window.DataContext!;
+            await Until(() => eventLog.FullBaseList.Count == 3);
 
-        Assert.Equal("Event Log - Stand-in 1", window.Title);
-        var (access, call, error) = (eventLog.FullBaseList[0], eventLog.FullBaseList[1], eventLog.FullBaseList[2]);
-        Assert.Equal((At, "Keyless", "1 + 2 Activated", "3", false), (access.Timestamp, access.LogType, access.DoorStatus, access.PositionInfo, access.IsError));
-        Assert.Equal((At.AddMinutes(70), "Call Begin", "5"), (call.Timestamp, call.LogType, call.SpeedDialInfo));
-        Assert.Equal((At.AddDays(1), "Error - Keyless 907", true), (error.Timestamp, error.LogType, error.IsError));
-        window.Close();
-        host.Close();
-        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+            Assert.Equal("Event Log - Stand-in 1", window.Title);
+            var (access, call, error) = (eventLog.FullBaseList[0], eventLog.FullBaseList[1], eventLog.FullBaseList[2]);
+            Assert.Equal((At, "Keyless", "1 + 2 Activated", "3", false), (access.Timestamp, access.LogType, access.DoorStatus, access.PositionInfo, access.IsError));
+            Assert.Equal((At.AddMinutes(70), "Call Begin", "5"), (call.Timestamp, call.LogType, call.SpeedDialInfo));
+            Assert.Equal((At.AddDays(1), "Error - Keyless 907", true), (error.Timestamp, error.LogType, error.IsError));
+        }
+        finally
+        {
+            CloseAll<EventLogWindow>();
+            host.Close();
+            await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+        }
     }
 
     [AvaloniaFact]
     public async Task ExportWritesTheListedRowsToTheChosenCsvFile()
     {
         var model = await ConnectAsync();
-        Unit.Call(0xFF, true, At);
-        var file = Path.Combine(Directory.CreateTempSubdirectory("renneza-event-log").FullName, "log.csv");
         var host = Host();
-        // The host window's file picker saves to that file.
-        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host, SaveTo.Create<IStorageProvider>(file));
-        var eventLog = await LoadedEventLog(model);
+        try
+        {
+            Unit.Call(0xFF, true, At);
+            var file = Path.Combine(Directory.CreateTempSubdirectory("renneza-event-log").FullName, "log.csv");
+            // The host window's file picker saves to that file.
+            typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host, SaveTo.Create<IStorageProvider>(file));
+            var eventLog = await LoadedEventLog(model);
 
-        await ((IAsyncRelayCommand)eventLog.ExportCommand).ExecuteAsync(null);
+            await ((IAsyncRelayCommand)eventLog.ExportCommand).ExecuteAsync(null);
 
-        Assert.Equal(["Timestamp,LogType,DoorStatus,SpeedDialInfo,PositionInfo,IsError",
-            $"{At:yyyy-MM-dd HH:mm:ss},Inbound Call Begin,,Inbound,,False"], File.ReadAllLines(file));
-        host.Close();
-        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+            Assert.Equal(["Timestamp,LogType,DoorStatus,SpeedDialInfo,PositionInfo,IsError",
+                $"{At:yyyy-MM-dd HH:mm:ss},Inbound Call Begin,,Inbound,,False"], File.ReadAllLines(file));
+        }
+        finally
+        {
+            host.Close();
+            await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+        }
     }
 
     [AvaloniaFact]
     public async Task MarkAllAsReadMovesTheReadPositionSoOnlyALaterRecordIsUnread()
     {
         var model = await ConnectAsync();
-        Unit.EnterCode("42", At);
-        Unit.EnterCode("43", At);
-        var eventLog = await LoadedEventLog(model);
-        Assert.Equal(2, eventLog.FullBaseList.Count);
+        try
+        {
+            Unit.EnterCode("42", At);
+            Unit.EnterCode("43", At);
+            var eventLog = await LoadedEventLog(model);
+            Assert.Equal(2, eventLog.FullBaseList.Count);
 
-        await ((IAsyncRelayCommand)eventLog.MarkAllAsReadCommand).ExecuteAsync(null);
-        Assert.Equal(16, Unit.EE[0x31] | Unit.EE[0x32] << 8);
-        Unit.Call(7, false, At);
-        eventLog.UnreadOnly = true;
-        await ((IAsyncRelayCommand)eventLog.DownloadCommand).ExecuteAsync(null);
+            await ((IAsyncRelayCommand)eventLog.MarkAllAsReadCommand).ExecuteAsync(null);
+            Assert.Equal(16, Unit.EE[0x31] | Unit.EE[0x32] << 8);
+            Unit.Call(7, false, At);
+            eventLog.UnreadOnly = true;
+            await ((IAsyncRelayCommand)eventLog.DownloadCommand).ExecuteAsync(null);
 
-        Assert.Equal("Call End", Assert.Single(eventLog.FullBaseList).LogType);
-        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+            Assert.Equal("Call End", Assert.Single(eventLog.FullBaseList).LogType);
+        }
+        finally
+        {
+            await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+        }
     }
 
     [AvaloniaFact]
     public async Task TurningDialPadErrorLoggingOffStopsTheUnitLoggingWrongCodes()
     {
         var model = await ConnectAsync();
-        var eventLog = await LoadedEventLog(model);
-        Assert.True(eventLog.LogDialPadErrors);
+        try
+        {
+            var eventLog = await LoadedEventLog(model);
+            Assert.True(eventLog.LogDialPadErrors);
 
-        eventLog.LogDialPadErrors = false;
-        eventLog.DisplayLiveLogging = true;
-        await Until(() => (Unit.EE[0x24] & 0x40) != 0 && (Unit.EE[0x39] & 0x08) != 0);
-        Unit.EnterCode("999", At);
+            eventLog.LogDialPadErrors = false;
+            eventLog.DisplayLiveLogging = true;
+            await Until(() => (Unit.EE[0x24] & 0x40) != 0 && (Unit.EE[0x39] & 0x08) != 0);
+            Unit.EnterCode("999", At);
 
-        Assert.Equal(0, Unit.EE[0x33]);
-        await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+            Assert.Equal(0, Unit.EE[0x33]);
+        }
+        finally
+        {
+            await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
+        }
     }
 
     /// <summary>Stands in for a window's file picker (and the file and folder it gives): a save goes to the one file given.</summary>
