@@ -39,7 +39,9 @@ internal static class Ui
     {
         foreach (var device in devices.ToList())
         {
-            await Get<IGenericDeviceCommunicationService>().Disconnect(device);
+            // A model that never got as far as a connect holds only what discovery found: it has no link.
+            if (device.Device is ISupportedDevice)
+                await Get<IGenericDeviceCommunicationService>().Disconnect(device);
             Get<IDeviceCacheSession>().ConnectedDeviceSession.ConnectedDevices.Remove(device);
         }
     }
