@@ -136,11 +136,14 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         var (window, page, devices) = session;
 
         await units.Host.Devices[0].RebootAsync();
-        await Until(() => devices[0].DeviceStatus == DeviceStatus.ConnectionLost);
+        await Until(() => devices[0].DeviceStatus == DeviceStatus.ConnectionLost && Shown(window).Contains("Connection lost"));
+        Assert.Equal(["Connection lost"], Shown(window).Where(x => x is "Connection lost" or "Not connected"));
         await RunOnSelected(page, page.TemporaryMuteAlarmCommand, devices[0]);
         await Until(() => Shown(window).Contains("Not connected"));
 
-        Assert.Equal(["Connection lost", "Not connected"], Shown(window).Where(x => x is "Connection lost" or "Not connected"));
+        // A card goes after 5 s, so the first may have gone by now; it did not come again.
+        Assert.Equal(["Not connected"], Shown(window).Where(x => x is "Not connected"));
+        Assert.True(Shown(window).Count(x => x == "Connection lost") <= 1);
         Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, devices[1].DeviceStatus);
     }
 

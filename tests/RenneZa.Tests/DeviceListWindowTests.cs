@@ -75,6 +75,8 @@ public class DiscoveredDeviceListTests(StandInUnits units)
             await window.ShowWithActiveWindow<DiscoveredDeviceListViewModel>(viewModel: viewModel, openType: WindowExtensions.OpenType.Window);
             session.StartDiscovery(1);
             await Ui.Until(() => macs.All(m => viewModel.FilteredBaseList.Any(x => x.MacAddress == m)));
+            // The rebuild of the list for the unit found last is posted: it is done before the rows are selected.
+            Dispatcher.UIThread.RunJobs();
 
             var grid = window.GetLogicalDescendants().OfType<DataGrid>().Single();
             viewModel.FilteredBaseList.Where(x => macs.Contains(x.MacAddress!)).ToList().ForEach(x => grid.SelectedItems.Add(x));
