@@ -2,11 +2,14 @@ using System.Net;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using DeviceStandIn;
 using RenneZa.Device.App;
 using RenneZa.Device.App.Dto;
+using RenneZa.Device.App.Messages;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
 using RenneZa.Device.App.ViewModels;
@@ -126,6 +129,36 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         {
             saved.IsReconnectOnRebootEnabled = false;
             await settings.SaveApplicationSettings(saved);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AUnitConnectedAgainBeforeItsRestartIsReportedStaysConnected()
+    {
+        var reported = new TaskCompletionSource();
+        var recipient = new object();
+        StrongReferenceMessenger.Default.Register<IpRebootedMessage>(recipient, (_, m) =>
+        {
+            if (m.Value == units.Host.Devices[1].Address.ToString()) reported.TrySetResult();
+        });
+        try
+        {
+            Get<IDeviceWatchService>(); // as the start-up does
+            await using (var first = await ConnectBothAsync())
+                await RunOnSelected(first.Page, first.Page.RebootDevicesCommand, first.Devices[1]);
+            await using var session = await ConnectBothAsync();
+
+            // The watch reports the restart 8 s after the unit answers again.
+            for (var wait = 0; wait < 3; wait++)
+                await Until(() => reported.Task.IsCompleted);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(reported.Task.IsCompleted);
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, session.Devices[1].DeviceStatus);
+        }
+        finally
+        {
+            StrongReferenceMessenger.Default.UnregisterAll(recipient);
         }
     }
 

@@ -74,7 +74,8 @@ public class DiscoveredDeviceListTests(StandInUnits units)
         {
             await window.ShowWithActiveWindow<DiscoveredDeviceListViewModel>(viewModel: viewModel, openType: WindowExtensions.OpenType.Window);
             session.StartDiscovery(1);
-            await Ui.Until(() => macs.All(m => viewModel.FilteredBaseList.Any(x => x.MacAddress == m)));
+            // The window has loaded (its load rebuilds the list) and lists both units.
+            await Ui.Until(() => viewModel.Loaded && macs.All(m => viewModel.FilteredBaseList.Any(x => x.MacAddress == m)));
             // The rebuild of the list for the unit found last is posted: it is done before the rows are selected.
             Dispatcher.UIThread.RunJobs();
 

@@ -1121,13 +1121,13 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
 
     /// <summary>
     /// A rebooted unit answers again: the ones to reconnect after a reboot are connected again, the
-    /// others are ready.
+    /// others are ready. A unit that has logged in since it went away (its lost-link notice is on again) is left as it is.
     /// </summary>
     public void Receive(IpRebootedMessage message)
     {
         Dispatcher.UIThread.Post(() =>
         {
-            List<DeviceModel> rebooted = ConnectedDevices.Where(x => x.IpAddress == message.Value).ToList();
+            List<DeviceModel> rebooted = ConnectedDevices.Where(x => x.IpAddress == message.Value && x.SuppressConnectionLostNotification).ToList();
             rebooted.Where(x => !x.ConnectAfterReboot).ForEach(x => x.DeviceStatus = DeviceStatus.Ready);
             Connect(rebooted.Where(x => x.ConnectAfterReboot).ToList()).FireAndForget();
         });
