@@ -1121,7 +1121,8 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
 
     /// <summary>
     /// A rebooted unit answers again: the ones to reconnect after a reboot are connected again, the
-    /// others are ready. A unit that has logged in since it went away (its lost-link notice is on again) is left as it is.
+    /// others are ready. A unit that has logged in again since it went away (the log in clears
+    /// SuppressConnectionLostNotification) is left as it is.
     /// </summary>
     public void Receive(IpRebootedMessage message)
     {
