@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using DeviceStandIn;
 using RenneZa.Core.App.Extensions;
 using RenneZa.Device.App.Dto;
+using RenneZa.Device.App.Messages;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
 using RenneZa.Device.App.ViewModels;
@@ -51,7 +52,7 @@ internal static class Ui
 public class DiscoveredDeviceListTests(StandInUnits units)
 {
     [AvaloniaFact]
-    public async Task TheDiscoveredWindowKeepsItsSelectionAcrossScansAndConnectsTheSelectedDevicesWithTheirSavedCredentials()
+    public async Task TheDiscoveredWindowKeepsItsSelectionAcrossScansAndRestartReportsAndConnectsTheSelectedDevicesWithTheirSavedCredentials()
     {
         var session = Ui.Get<IDiscoveredDeviceSession>();
         var macs = units.Host.Devices.Select(x => string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))).ToList();
@@ -86,6 +87,11 @@ public class DiscoveredDeviceListTests(StandInUnits units)
             await Ui.Until(() => answers >= 3 * macs.Count);
             Dispatcher.UIThread.RunJobs();
             Assert.True(answers >= 3 * macs.Count);
+            Assert.Equal(macs, viewModel.SelectedFilteredBaseList.Select(x => x.MacAddress!).Order());
+            // A restart report for a unit no page row waits for reconnects nothing, and the rows stay selected.
+            Ui.Get<ConnectedDeviceListViewModel>().Receive(new IpRebootedMessage("127.0.4.9"));
+            Dispatcher.UIThread.RunJobs();
+            Dispatcher.UIThread.RunJobs();
             Assert.Equal(macs, viewModel.SelectedFilteredBaseList.Select(x => x.MacAddress!).Order());
 
             await viewModel.ConnectDevicesCommand.ExecuteAsync(null);

@@ -220,7 +220,8 @@ public abstract partial class BaseDeviceListViewModel : BaseListViewModel<Device
                     ConnectedDevices.Add(device);
             }
 
-            StrongReferenceMessenger.Default.Send(new DeviceConnectionStatusChangedMessage());
+            if (connected.Count > 0)
+                StrongReferenceMessenger.Default.Send(new DeviceConnectionStatusChangedMessage());
             await OnDevicesConnected(connected);
             if (LicenseSession.IsLicensed && connected.Count > 0)
                 await PromptForSaveCredentials(connected);
