@@ -91,7 +91,6 @@ public class DiscoveredDeviceListTests(StandInUnits units)
             // A restart report for a unit no page row waits for reconnects nothing, and the rows stay selected.
             Ui.Get<ConnectedDeviceListViewModel>().Receive(new IpRebootedMessage("127.0.4.9"));
             Dispatcher.UIThread.RunJobs();
-            Dispatcher.UIThread.RunJobs();
             Assert.Equal(macs, viewModel.SelectedFilteredBaseList.Select(x => x.MacAddress!).Order());
 
             await viewModel.ConnectDevicesCommand.ExecuteAsync(null);
