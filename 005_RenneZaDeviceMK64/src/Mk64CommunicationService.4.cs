@@ -67,8 +67,8 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         var dstStartWeekNumber = dstStartBuffer[0];
         var dstEndWeekNumber = dstEndBuffer[0];
 
-        // offsetHours must have a value at this point. It stays null when no enum option matched
-        // the timezone byte, and .Value would then throw.
+        // offsetHours stays null when no enum option matched the timezone byte: the offset is unknown.
+        if (!offsetHours.HasValue) return offsetHours;
         var localTimeFromUtc = deviceUtcTime.Value.AddHours(offsetHours.Value);
 
         // Check if current local time falls within DST period

@@ -281,6 +281,29 @@ public partial class Mk64LinkTests(StandInUnits units)
     }
 
     [Fact]
+    public async Task ATimeZoneByteOfNoOptionWithDstOnGivesNoOffset()
+    {
+        FirmwareParameter TimeZone(string name, uint address) =>
+            new() { Group = "Time.Zone", Name = name, Address = address, MemoryBlockSize = 1, MemoryType = "EE", DataType = "Binary" };
+        var ee = units.Host.Devices[0].EE;
+        (ee[0x2D], ee[0x2E]) = (0xFF, 1);
+        var device = await Connected(0);
+        try
+        {
+            var timeZone = TimeZone("Time.Zone", 0x2D);
+            timeZone.EnumOption = new EnumerableOptions { Options = Enumerable.Range(0, 25).Select(i => new EnumerableOption { Value = i.ToString() }).ToList() };
+            device.Parameters = [timeZone, TimeZone("DST", 0x2E), TimeZone("DST.Start", 0x2F), TimeZone("DST.End", 0x30)];
+
+            Assert.True((await _service.GetNtpBaseTime(device)).IsTimezoneError);
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+            (ee[0x2D], ee[0x2E]) = (12, 0);
+        }
+    }
+
+    [Fact]
     public async Task AnMdnsBrowseFindsBothUnitsWithTheirFamiliesAndMacs()
     {
         using var discovery = new DeviceDiscovery();
