@@ -451,7 +451,7 @@ namespace RenneZa.Device.MK64
                     {
                         writeableParameters.Add(new PICMemoryWrite
                         {
-                            MemoryType = default(MemoryDataType).ToString(),
+                            MemoryType = inboundDataType.ToString(),
                             Address = inboundAddress,
                             Value = new byte[] { inboundPriority },
                         });
@@ -467,7 +467,7 @@ namespace RenneZa.Device.MK64
                         {
                             writeableParameters.Add(new PICMemoryWrite
                             {
-                                MemoryType = default(MemoryDataType).ToString(),
+                                MemoryType = outboundDataType.ToString(),
                                 Address = outboundAddress,
                                 Value = new byte[] { outboundPriority },
                             });

@@ -304,6 +304,37 @@ public partial class Mk64LinkTests(StandInUnits units)
     }
 
     [Fact]
+    public async Task RecalculatedCallPrioritiesAreWrittenToTheMemoryTheirParametersName()
+    {
+        var standIn = units.Host.Devices[0];
+        var ee = standIn.EE.ToArray();
+        var incoming = new FirmwareParameter { Name = "Incoming.Call.Priority.Standard", Address = 0x100, MemoryBlockSize = 1, MemoryType = "RAM", DataType = "Binary" };
+        var outgoing = new FirmwareParameter { Name = "Outgoing.Call.Priority.Standard", Address = 0x101, MemoryBlockSize = 1, MemoryType = "RAM", DataType = "Binary" };
+        (standIn.RAM[0x100], standIn.RAM[0x101]) = (1, 3);
+        var device = await Connected(0);
+        try
+        {
+            device.Parameters = [incoming, outgoing];
+            await _service.GetBinaryParameter(device, incoming);
+            await _service.GetBinaryParameter(device, outgoing);
+
+            // Incoming 3rd: the outgoing timeslot moves with it; then outgoing 5th: the incoming one moves.
+            await _service.SetBinaryParameter(device, incoming, 3, false);
+            foreach (var write in await _service.GetMemoryWriteList(device, false)) await _service.WriteMemory(device, write);
+            Assert.Equal((4, 2), (standIn.RAM[0x100], standIn.RAM[0x101]));
+            await _service.SetBinaryParameter(device, outgoing, 5, false);
+            foreach (var write in await _service.GetMemoryWriteList(device, false)) await _service.WriteMemory(device, write);
+            Assert.Equal((3, 6), (standIn.RAM[0x100], standIn.RAM[0x101]));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+            (standIn.RAM[0x100], standIn.RAM[0x101]) = (0, 0);
+            ee.CopyTo(standIn.EE, 0);
+        }
+    }
+
+    [Fact]
     public async Task AnMdnsBrowseFindsBothUnitsWithTheirFamiliesAndMacs()
     {
         using var discovery = new DeviceDiscovery();
