@@ -248,10 +248,8 @@ namespace RenneZa.Device.MK64
                         }
                     }
 
-                    // With middleware below "6", UO is set to 1 only for a loopback SIP server.
-                    // The comparison is ordinal on strings, so for example "10" counts as lower
-                    // than "6".
-                    if (string.CompareOrdinal(device.MiddlewareVersion, "6") < 0)
+                    // With middleware below 6, UO is set to 1 only for a loopback SIP server.
+                    if (System.Version.TryParse(device.MiddlewareVersion, out var middlewareVersion) && middlewareVersion.Major < 6)
                     {
                         if (sipServerParameterValue == "127.0.0.1")
                         {

@@ -335,6 +335,26 @@ public partial class Mk64LinkTests(StandInUnits units)
     }
 
     [Fact]
+    public async Task AWriteLeavesUOAsItIsOnAUnitWithMiddleware10()
+    {
+        var standIn = units.Host.Devices[1];
+        var middleware = standIn.MiddlewareVersion;
+        (standIn.MiddlewareVersion, standIn.Settings["UO"]) = ("10.0.1", "1");
+        var device = await Connected(1);
+        try
+        {
+            device.Parameters = [new FirmwareParameter { Group = "SIP", Name = "Server", ASDCommand = "UR", DataType = "Ascii" }];
+
+            Assert.Empty(await _service.GetMemoryWriteList(device, false));
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+            (standIn.MiddlewareVersion, standIn.Settings["UO"]) = (middleware, "0");
+        }
+    }
+
+    [Fact]
     public async Task AnMdnsBrowseFindsBothUnitsWithTheirFamiliesAndMacs()
     {
         using var discovery = new DeviceDiscovery();
