@@ -266,10 +266,6 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 
     public async Task<string> GetAsciiParameter(MK64Device device, WritableParameter parameter, bool forceRefresh = false, bool excludeZero = true)
     {
-        // Reading also raises the reboot flag unless RebootRequired is explicitly false.
-        if (parameter.RebootRequired ?? true)
-            device.IsRebootRequired = true;
-
         // This local helper reads through the ASD cache and stores whatever it fetches.
         async Task<string> GetCachedASDValue(string command)
         {
@@ -408,6 +404,9 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 
     public async Task<DeviceInteractionStatus> SetAsciiParameter(MK64Device device, WritableParameter parameter, string value, bool immediateWrite = true)
     {
+        if (parameter.RebootRequired ?? true)
+            device.IsRebootRequired = true;
+
         byte[] buffer;
 
         if (parameter.ASDCommand != null)

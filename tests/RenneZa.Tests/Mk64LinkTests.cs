@@ -355,6 +355,25 @@ public partial class Mk64LinkTests(StandInUnits units)
     }
 
     [Fact]
+    public async Task ReadingATextSettingAsksForNoRebootAndChangingItDoes()
+    {
+        var name = new WritableParameter { Address = 0x40, MemoryBlockSize = 8, MemoryType = "EE", DataType = "Ascii" };
+        var device = await Connected(1);
+        try
+        {
+            await _service.GetAsciiParameter(device, name);
+            Assert.False(device.IsRebootRequired);
+
+            await _service.SetAsciiParameter(device, name, "Gate", false);
+            Assert.True(device.IsRebootRequired);
+        }
+        finally
+        {
+            await _service.Disconnect(device);
+        }
+    }
+
+    [Fact]
     public async Task AnMdnsBrowseFindsBothUnitsWithTheirFamiliesAndMacs()
     {
         using var discovery = new DeviceDiscovery();
