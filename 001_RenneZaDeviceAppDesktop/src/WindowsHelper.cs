@@ -73,6 +73,7 @@ public class WindowsHelper
     /// <summary>
     /// Field order and the 128-character buffer must match the native layout for RtlGetVersion.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct RTL_OSVERSIONINFOEX
     {
         internal uint dwOSVersionInfoSize;
