@@ -127,8 +127,8 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         if (year == 0) return null;
         
         // The RAM holds only a two-digit year, and values below 69 are taken as 20xx. The year is
-        // not zero-padded, so a value of 5 gives "205" rather than "2005".
-        var fullYear = year < 69 ? $"20{year}" : $"19{year}";
+        // zero-padded, so a value of 5 gives "2005".
+        var fullYear = year < 69 ? $"20{year:D2}" : $"19{year}";
         var monthString = CultureInfo.CurrentCulture.DateTimeFormat.GetAbbreviatedMonthName(month);
 
         // Calculate hours and minutes
