@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.DependencyInjection;
@@ -225,15 +226,19 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
             var file = Path.Combine(Directory.CreateTempSubdirectory("renneza-event-log").FullName, "log.csv");
             // The host window's file picker saves to that file.
             typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host, SaveTo.Create<IStorageProvider>(file));
+            OpenedFile.Use(host);
             var eventLog = await LoadedEventLog(model);
 
             await ((IAsyncRelayCommand)eventLog.ExportCommand).ExecuteAsync(null);
 
-            Assert.Equal(["Timestamp,LogType,DoorStatus,SpeedDialInfo,PositionInfo,IsError",
-                $"{At:yyyy-MM-dd HH:mm:ss},Inbound Call Begin,,Inbound,,False"], File.ReadAllLines(file));
+            string[] rows = ["Timestamp,LogType,DoorStatus,SpeedDialInfo,PositionInfo,IsError", $"{At:yyyy-MM-dd HH:mm:ss},Inbound Call Begin,,Inbound,,False"];
+            Assert.Equal(rows, File.ReadAllLines(file));
+            // The file is opened once it is written whole.
+            Assert.Equal(rows, OpenedFile.Lines);
         }
         finally
         {
+            OpenedFile.Restore(host);
             host.Close();
             await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
         }
@@ -284,6 +289,37 @@ public class WirelessRemotesAndEventLogTests(RemotesAndEventLogUnit fixture) : I
         {
             await Ioc.Default.GetRequiredService<IGenericDeviceCommunicationService>().Disconnect(model);
         }
+    }
+
+    /// <summary>
+    /// Stands in for the desktop opening a file (a headless window opens none): the window's platform part, with
+    /// a launcher that keeps the lines the file held when it was opened.
+    /// </summary>
+    public class OpenedFile : DispatchProxy
+    {
+        private static readonly FieldInfo Impl = typeof(TopLevel).GetField("<PlatformImpl>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        private object? _impl;
+        public static string[]? Lines { get; private set; }
+
+        public static void Use(TopLevel window)
+        {
+            var impl = Create<IWindowImpl, OpenedFile>();
+            ((OpenedFile)(object)impl)._impl = Impl.GetValue(window);
+            Impl.SetValue(window, impl);
+            Lines = null;
+        }
+
+        public static void Restore(TopLevel window)
+        {
+            if (Impl.GetValue(window) is OpenedFile opened) Impl.SetValue(window, opened._impl);
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "TryGetFeature" when (Type)args![0]! == typeof(ILauncher) => Create<ILauncher, OpenedFile>(),
+            "LaunchUriAsync" => Task.FromResult((Lines = File.ReadAllLines(((Uri)args![0]!).LocalPath)) != null),
+            _ => method.Invoke(_impl, args)
+        };
     }
 
     /// <summary>Stands in for a window's file picker (and the file and folder it gives): a save goes to the one file given.</summary>

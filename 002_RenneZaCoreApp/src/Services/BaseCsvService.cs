@@ -140,6 +140,8 @@ public abstract class BaseCsvService<T> : BaseService, IBaseCsvService<T>
         await csv.NextRecordAsync();
         if (records.Count > 0)
             await csv.WriteRecordsAsync(records);
+        // Closed (the writer and the stream with it) before the file is opened.
+        await csv.DisposeAsync();
 
         if (launch)
             await topLevel.Launcher.LaunchUriAsync(saveFilePicker.Path);
