@@ -168,6 +168,43 @@ public class TagsAndSettingsTests(TagAndSettingsUnits units) : IClassFixture<Tag
     }
 
     [AvaloniaFact]
+    public async Task TwoNeighbouringTagsSelectedTogetherMoveUpAndDownAsOneBlock()
+    {
+        var (tags, global) = (Get<ITagService>(), Get<IProjectService>().GlobalProject);
+        var saved = await tags.GetTags(global);
+        List<TagModel> added = [new() { Name = "Block A" }, new() { Name = "Block B" }, new() { Name = "Block C" }];
+        await tags.WriteSequencedTags([.. added, .. saved], global);
+        var (window, pages) = await OpenMainWindow();
+        try
+        {
+            var page = pages.TagList;
+            await Until(() => page.FilteredBaseList.Count(x => x.Name is "Block A" or "Block B" or "Block C") == 3 && window.GetVisualDescendants().OfType<DataGrid>().Any());
+            var grid = window.GetVisualDescendants().OfType<DataGrid>().First();
+            async Task SelectAAndB()
+            {
+                grid.SelectedItems.Clear();
+                grid.SelectedItems.Add(page.FilteredBaseList.Single(x => x.Name == "Block A"));
+                grid.SelectedItems.Add(page.FilteredBaseList.Single(x => x.Name == "Block B"));
+                await Until(() => page.SelectedFilteredBaseList.Count == 2);
+            }
+
+            // The top two, selected in list order: up leaves them where they are, down moves both one place.
+            await SelectAAndB();
+            await Run(page.MoveUpCommand);
+            Assert.Equal(["Block A", "Block B", "Block C"], page.FullBaseList.Take(3).Select(x => x.Name));
+            await SelectAAndB();
+            await Run(page.MoveDownCommand);
+            Assert.Equal(["Block C", "Block A", "Block B"], page.FullBaseList.Take(3).Select(x => x.Name));
+        }
+        finally
+        {
+            window.Close();
+            foreach (var tag in added) await tags.DeleteFile(tag.FileName, tags.GetProjectSubDirectory(global));
+            await tags.WriteSequencedTags(saved, global);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task ATagAddedToADeviceShowsInItsRowAndFiltersTheListOnlyWithALicence()
     {
         var page = ActivatorUtilities.CreateInstance<DeviceListPage>(Ioc.Default);

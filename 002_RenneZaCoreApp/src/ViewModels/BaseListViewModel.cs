@@ -220,7 +220,8 @@ namespace RenneZa.Core.App.ViewModels
             try
             {
                 IsProcessingList = true;
-                var selected = SelectedFilteredBaseList.ToList();
+                // Top first, so selected neighbours move as one block.
+                var selected = SelectedFilteredBaseList.OrderBy(FullBaseList.IndexOf).ToList();
                 if (selected.Count == 0)
                     return;
 
@@ -231,8 +232,8 @@ namespace RenneZa.Core.App.ViewModels
                     // Calculate current position and desired position
                     var tgt = FullBaseList.IndexOf(x) - 1;
 
-                    // Skip if already at top
-                    if (tgt < 0)
+                    // Skip if already at top, or below a selected item that stayed there
+                    if (tgt < 0 || selected.Contains(FullBaseList[tgt]))
                         return;
 
                     // Attempt to remove at current position and insert at desired position
@@ -264,7 +265,8 @@ namespace RenneZa.Core.App.ViewModels
             try
             {
                 IsProcessingList = true;
-                var selected = SelectedFilteredBaseList.ToList();
+                // Bottom first, so selected neighbours move as one block.
+                var selected = SelectedFilteredBaseList.OrderByDescending(FullBaseList.IndexOf).ToList();
                 if (selected.Count == 0)
                     return;
 
@@ -275,8 +277,8 @@ namespace RenneZa.Core.App.ViewModels
                     // Calculate current position and desired position
                     var tgt = FullBaseList.IndexOf(x) + 1;
 
-                    // Skip if already at bottom
-                    if (tgt >= FullBaseList.Count)
+                    // Skip if already at bottom, or above a selected item that stayed there
+                    if (tgt >= FullBaseList.Count || selected.Contains(FullBaseList[tgt]))
                         return;
 
                     // Attempt to remove at current position and insert at desired position
