@@ -250,18 +250,14 @@ public static class WindowExtensions
                 window.Closing -= OwnerOnClosing;
             }
 
-            // Grid handlers are detached only for list view models, though they are attached for
-            // any view model.
-            if (control.DataContext is BaseListViewModel)
+            // Grid handlers are detached for any view model, as they are attached.
+            var firstDataGrid = control
+            .GetSelfAndLogicalDescendants()
+            .FirstOrDefault(x => x is DataGrid) as DataGrid;
+            if (firstDataGrid != null)
             {
-                var firstDataGrid = control
-                .GetSelfAndLogicalDescendants()
-                .FirstOrDefault(x => x is DataGrid) as DataGrid;
-                if (firstDataGrid != null)
-                {
-                    firstDataGrid.SelectionChanged -= DataGridSelectionChanged;
-                    firstDataGrid.CollectionView.CollectionChanged -= OnCollectionChanged;
-                }
+                firstDataGrid.SelectionChanged -= DataGridSelectionChanged;
+                firstDataGrid.CollectionView.CollectionChanged -= OnCollectionChanged;
             }
             StrongReferenceMessenger.Default.UnregisterAll(control);
             viewModel.UnRegister();
@@ -354,7 +350,8 @@ public static class WindowExtensions
         // FrameSize includes decorations, so the bounds check covers the title bar too.
         if (frameSize == null)
             return;
-        var (windowWidth, windowHeight) = frameSize.Value;
+        // In pixels, as the position and the screen bounds are.
+        var (windowWidth, windowHeight) = frameSize.Value * window.RenderScaling;
 
         var screen = window.Screens.ScreenFromWindow(window);
 
