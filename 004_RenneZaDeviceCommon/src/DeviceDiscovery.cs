@@ -54,6 +54,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
 
     public void StartDiscoveryTest()
     {
+        _cts?.Cancel();
         _cts = new CancellationTokenSource();
         Task.Run(() => ResolveAsync(_cts.Token));
 
@@ -118,6 +119,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
     {
         _cts.Cancel();
         _cts.Dispose();
+        _cts = null;
     }
 
     /// <summary>
@@ -376,6 +378,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
             {
                 // dispose managed state (managed objects)
                 scannerInstance?.Dispose();
+                _cts?.Cancel();
             }
 
             disposedValue = true;

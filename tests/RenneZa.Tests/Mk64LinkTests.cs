@@ -300,4 +300,28 @@ public partial class Mk64LinkTests(StandInUnits units)
             [("Stand-in 1", "VIK02", "18:E8:0F:5B:00:01"), ("Stand-in 2", "VIK01", "18:E8:0F:5B:00:02")],
             new[] { "127.0.4.2", "127.0.4.3" }.Select(ip => (found[ip].DisplayName, found[ip].Family, found[ip].MACAddress)));
     }
+
+    [Fact]
+    public async Task ADiscoveryLoopDisposedBeforeItsFirstBrowseFindsNothing()
+    {
+        var disposed = new DeviceDiscovery();
+        var foundByDisposed = 0;
+        disposed.DeviceDiscovered += (_, _) => Interlocked.Increment(ref foundByDisposed);
+        disposed.StartDiscoveryTest();
+        disposed.Dispose();
+        // A loop started after it, and so browsing after it, finds both units.
+        using var live = new DeviceDiscovery();
+        var found = new ConcurrentDictionary<string, bool>();
+        var both = new TaskCompletionSource();
+        live.DeviceDiscovered += (_, e) =>
+        {
+            found[e.Device.IPAddress] = true;
+            if (found.Count == 2) both.TrySetResult();
+        };
+        live.StartDiscoveryTest();
+
+        await both.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal(0, foundByDisposed);
+    }
 }
