@@ -61,7 +61,19 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
         NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
 
         // Initialize and bind to all active network interfaces
-        InitializeUdpClients();
+        try
+        {
+            InitializeUdpClients();
+        }
+        catch
+        {
+            // Nothing was bound: left stopped, so a later start can try again.
+            NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
+            NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+            _cancellationTokenSource.Dispose();
+            _cancellationTokenSource = null;
+            throw;
+        }
 
         // The token is captured here so the loop keeps it after StopAsync sets the field to null.
         var serviceToken = _cancellationTokenSource.Token;
@@ -273,9 +285,10 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
             return;
         }
 
+        UdpClient? client = null;
         try
         {
-            var client = new UdpClient(new IPEndPoint(ipAddress, LISTENING_PORT))
+            client = new UdpClient(new IPEndPoint(ipAddress, LISTENING_PORT))
             {
                 EnableBroadcast = true,
                 MulticastLoopback = false
@@ -308,6 +321,7 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
         }
         catch (Exception ex)
         {
+            client?.Dispose();
             var netEx = new Exception($"Failed to create UDP client for {ipAddress} - {ex.Message}. " +
                 "Please ensure your firewall is not blocking inbound UDP traffic."
             );
@@ -755,7 +769,7 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
 
     /// <summary>
     /// Marks the service disposed and unhooks events synchronously. The stop runs in the background
-    /// without being awaited, and any failure there is swallowed.
+    /// without being awaited, and any failure there is swallowed; the lock is disposed after it.
     /// </summary>
     public void Dispose()
     {
@@ -779,9 +793,9 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
             {
                 // Ignore errors during disposal
             }
+            _clientLock.Dispose();
         });
 
-        _clientLock.Dispose();
         GC.SuppressFinalize(this);
     }
 

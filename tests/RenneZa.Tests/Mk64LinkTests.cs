@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using DeviceStandIn;
 using RenneZa.Device.Common;
 using RenneZa.Device.MK64;
@@ -323,5 +325,20 @@ public partial class Mk64LinkTests(StandInUnits units)
         await both.Task.WaitAsync(TimeSpan.FromSeconds(20));
 
         Assert.Equal(0, foundByDisposed);
+    }
+
+    [Fact]
+    public void AUdpDiscoveryStartThatFindsNoNetworkCardCanBeTriedAgain()
+    {
+        // Only where no card would be bound (and sent from): the tests' own network namespace.
+        Assert.SkipWhen(NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up
+            && n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.GetIPProperties().UnicastAddresses
+                .Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address))),
+            "this machine has a network card");
+        using var discovery = new UDPDiscoveryService();
+        Assert.Throws<InvalidOperationException>(() => discovery.StartAsync());
+
+        Assert.False(discovery.IsRunning);
+        Assert.StartsWith("No active network cards", Assert.Throws<InvalidOperationException>(() => discovery.StartAsync()).Message);
     }
 }
