@@ -122,10 +122,11 @@ public class IPRangeService : IIPRangeService
 
     public int GetRangeCount(string ipRange)
     {
-        // The count is the product of the part sizes: "10.0.*.1-4" gives 1*1*256*4 = 1024.
-        return GetEnumerableList(ipRange)
-            .Select(x => x.Count)
-            .Aggregate(1, (x, y) => x * y);
+        // The count is the product of the part sizes: "10.0.*.1-4" gives 1*1*256*4 = 1024. It is
+        // worked out in long (all four parts "*" give 2^32) and capped at int.MaxValue.
+        return (int)Math.Min(int.MaxValue, GetEnumerableList(ipRange)
+            .Select(x => (long)x.Count)
+            .Aggregate(1L, (x, y) => x * y));
     }
 
     public IEnumerable<IPAddress> GetEnumerableIPsFromRange(string ipRange)

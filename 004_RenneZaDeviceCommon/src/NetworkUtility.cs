@@ -26,7 +26,7 @@ public class NetworkUtility
         // In windows, the ARP table will not be updated unless we first ping the ip
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            var ping = new Ping();
+            using var ping = new Ping();
             _ = await ping.SendPingAsync(ip).ConfigureAwait(false);
         }
 
