@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using DeviceStandIn;
 using RenneZa.Device.Common;
 using RenneZa.Device.MK64;
@@ -392,5 +394,44 @@ public partial class Mk64LinkTests(StandInUnits units)
         Assert.Equal(
             [("Stand-in 1", "VIK02", "18:E8:0F:5B:00:01"), ("Stand-in 2", "VIK01", "18:E8:0F:5B:00:02")],
             new[] { "127.0.4.2", "127.0.4.3" }.Select(ip => (found[ip].DisplayName, found[ip].Family, found[ip].MACAddress)));
+    }
+
+    [Fact]
+    public async Task ADiscoveryLoopDisposedBeforeItsFirstBrowseFindsNothing()
+    {
+        var disposed = new DeviceDiscovery();
+        var foundByDisposed = 0;
+        disposed.DeviceDiscovered += (_, _) => Interlocked.Increment(ref foundByDisposed);
+        disposed.StartDiscoveryTest();
+        disposed.Dispose();
+        // A loop started after it, and so browsing after it, finds both units.
+        using var live = new DeviceDiscovery();
+        var found = new ConcurrentDictionary<string, bool>();
+        var both = new TaskCompletionSource();
+        live.DeviceDiscovered += (_, e) =>
+        {
+            found[e.Device.IPAddress] = true;
+            if (found.Count == 2) both.TrySetResult();
+        };
+        live.StartDiscoveryTest();
+
+        await both.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal(0, foundByDisposed);
+    }
+
+    [Fact]
+    public void AUdpDiscoveryStartThatFindsNoNetworkCardCanBeTriedAgain()
+    {
+        // Only where no card would be bound (and sent from): the tests' own network namespace.
+        Assert.SkipWhen(NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up
+            && n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.GetIPProperties().UnicastAddresses
+                .Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address))),
+            "this machine has a network card");
+        using var discovery = new UDPDiscoveryService();
+        Assert.Throws<InvalidOperationException>(() => discovery.StartAsync());
+
+        Assert.False(discovery.IsRunning);
+        Assert.StartsWith("No active network cards", Assert.Throws<InvalidOperationException>(() => discovery.StartAsync()).Message);
     }
 }
