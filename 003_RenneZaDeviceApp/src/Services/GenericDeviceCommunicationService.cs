@@ -315,9 +315,9 @@ namespace RenneZa.Device.App.Services
             bool excludeZero = true,
             CancellationToken ctsToken = new())
         {
+            await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
             try
             {
-                await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
@@ -337,9 +337,9 @@ namespace RenneZa.Device.App.Services
         public async Task<string> SendCommand(ISupportedDevice device, string command,
             CancellationToken ctsToken = new())
         {
+            await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
             try
             {
-                await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
@@ -373,12 +373,12 @@ namespace RenneZa.Device.App.Services
             bool excludeZero = true,
             CancellationToken ctsToken = new(), bool takeLock = true)
         {
+            // Callers that pass takeLock false must already hold DeviceSemaphore. Taking it
+            // again here would deadlock, because the semaphore admits only one holder. Release
+            // is likewise skipped, so the caller's hold stays intact.
+            if (takeLock) await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
             try
             {
-                // Callers that pass takeLock false must already hold DeviceSemaphore. Taking it
-                // again here would deadlock, because the semaphore admits only one holder. Release
-                // is likewise skipped, so the caller's hold stays intact.
-                if (takeLock) await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
@@ -399,9 +399,9 @@ namespace RenneZa.Device.App.Services
             bool forceRefresh = false,
             CancellationToken ctsToken = new(), bool takeLock = true)
         {
+            if (takeLock) await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
             try
             {
-                if (takeLock) await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
@@ -421,9 +421,9 @@ namespace RenneZa.Device.App.Services
         public async Task<bool> GetBoolParameter(ISupportedDevice device, WritableParameter parameter,
             CancellationToken ctsToken, bool takeLock = true)
         {
+            if (takeLock) await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
             try
             {
-                if (takeLock) await device.DeviceSemaphore.WaitAsync(ctsToken).ConfigureAwait(false);
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
@@ -1631,9 +1631,9 @@ namespace RenneZa.Device.App.Services
         public async Task<byte[]> GetEventLogBlock(ISupportedDevice device, uint blockIndex, 
             CancellationToken cancellationToken = default, bool takeLock = true)
         {
+            if (takeLock) await device.DeviceSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                if (takeLock) await device.DeviceSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
