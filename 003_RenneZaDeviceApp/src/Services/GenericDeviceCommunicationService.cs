@@ -943,10 +943,9 @@ namespace RenneZa.Device.App.Services
                     {
                         if (supportedDevice is MK64Device activeMk64Device)
                         {
-                            // Up to three tries, and only a thrown exception causes a retry. Each
-                            // failure also adds 1 to i, so the loop makes at most two attempts: i
-                            // goes 0, then 2, then ends. If every attempt throws, the incoming
-                            // announcementStatus is posted unchanged and no prompt is shown.
+                            // Up to three tries, and only a thrown exception causes a retry. If
+                            // every attempt throws, the incoming announcementStatus is posted
+                            // unchanged and no prompt is shown.
                             for (int i = 0; i < 3; i++)
                             {
                                 try
@@ -970,7 +969,6 @@ namespace RenneZa.Device.App.Services
                                 catch (Exception e)
                                 {
                                     LogManager.GetCurrentClassLogger().WriteDeviceLog(LogLevel.Error, e.Message, activeMk64Device);
-                                    i++;
                                 }
                             }
                             // Posted to the UI thread because AnnouncementStatus is bound to the
