@@ -155,6 +155,33 @@ public class DeviceSettingsTests(SettingsStandInUnits units) : IClassFixture<Set
     }
 
     [AvaloniaFact]
+    public async Task ALoadWindowClosedWhileAnotherJobHoldsTheDeviceLeavesThatJobItsLock()
+    {
+        try
+        {
+            var model = await ConnectAsync(0);
+            var device = (ISupportedDevice)model.Device;
+            // Another job has the device.
+            await device.DeviceSemaphore.WaitAsync();
+            try
+            {
+                var load = Get<DeviceLoadParameterListViewModel>();
+                load.SetupDevices([model]);
+                var loading = load.LoadAsync();
+                await load.UnloadAsync();
+
+                await Assert.ThrowsAsync<OperationCanceledException>(() => loading);
+                Assert.Equal(0, device.DeviceSemaphore.CurrentCount);
+            }
+            finally
+            {
+                if (device.DeviceSemaphore.CurrentCount == 0) device.DeviceSemaphore.Release();
+            }
+        }
+        finally { await DisconnectAsync(); }
+    }
+
+    [AvaloniaFact]
     public async Task AnIntegerOutOfRangeShowsItsErrorAndNothingIsWritten()
     {
         Window? window = null;

@@ -25,17 +25,18 @@ public class DeviceParameterListService(
     {
         // The device semaphore is taken by the first task and released by the last, so every
         // parameter read in between runs while this session holds the device.
+        var lockTaken = false;
         var statusModel = CreateProgressSession(
         [
             new ProgressTask(
-                async () => { await device.DeviceSemaphore.WaitAsync(ctsToken); },
+                async () => { await device.DeviceSemaphore.WaitAsync(ctsToken); lockTaken = true; },
                 null
                 ),
             .. device.Parameters.SelectMany(appParameter => CreateParameterLoadTasks(device, appParameter, ctsToken)),
             new ProgressTask(
                 () =>
                 {
-                    ReleaseLockIfTaken(device);
+                    ReleaseLockIfTaken(device, ref lockTaken);
                     return Task.CompletedTask;
                 },
                 null)
@@ -44,7 +45,7 @@ public class DeviceParameterListService(
         // If a task fails, the last task never runs, so the lock has to be released here as well.
         statusModel.OnError = _ =>
         {
-            ReleaseLockIfTaken(device);
+            ReleaseLockIfTaken(device, ref lockTaken);
         };
 
         return statusModel;
@@ -96,9 +97,10 @@ public class DeviceParameterListService(
         bool reconnectOnReboot = false)
     {
         var device = (ISupportedDevice)deviceModel.Device;
+        var lockTaken = false;
         List<ProgressTask> tasks =
         [
-            new ProgressTask(async () => { await device.DeviceSemaphore.WaitAsync(ctsToken); }, null),
+            new ProgressTask(async () => { await device.DeviceSemaphore.WaitAsync(ctsToken); lockTaken = true; }, null),
             .. (await _genericDeviceCommunicationService.GetMemoryWrite(device, false)).Select((write) =>
             {
                 string? name = null;
@@ -143,7 +145,7 @@ public class DeviceParameterListService(
 
             // The lock is released before the cache update, so a slow cache write does not keep
             // the device blocked.
-            ReleaseLockIfTaken(device);
+            ReleaseLockIfTaken(device, ref lockTaken);
             await _offlineMigrationService.UpdateOfflineDeviceCache([deviceModel]).ConfigureAwait(false);
         }, "Rebooting if required");
         
@@ -151,7 +153,7 @@ public class DeviceParameterListService(
         var statusModel = CreateProgressSession(tasks, device.DisplayName);
         statusModel.OnError = _ =>
         {
-            ReleaseLockIfTaken(device);
+            ReleaseLockIfTaken(device, ref lockTaken);
         };
 
         return statusModel;
@@ -189,13 +191,14 @@ public class DeviceParameterListService(
     }
 
     /// <summary>
-    /// The release happens only when no slot is free. This means the final task and OnError can
-    /// both call it without adding a second slot.
+    /// The release happens only while this session holds the lock. This means the final task and
+    /// OnError can both call it, and neither frees a lock another session holds.
     /// </summary>
-    private void ReleaseLockIfTaken(ISupportedDevice supportedDevice)
+    private void ReleaseLockIfTaken(ISupportedDevice supportedDevice, ref bool lockTaken)
     {
-        if (supportedDevice.DeviceSemaphore.CurrentCount == 0)
+        if (lockTaken)
         {
+            lockTaken = false;
             supportedDevice.DeviceSemaphore.Release();
         }
     }
