@@ -207,6 +207,25 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
     }
 
     [AvaloniaFact]
+    public async Task ANegativeSpeedDialIsDroppedAndItsNumberStillWritten()
+    {
+        try
+        {
+            var device = await ConnectAsync(0, (0, "5551234", "5559876", 7));
+            var list = await LoadAsync(device);
+            (device.PhoneEntries[2].PrimaryPhoneNumber, device.PhoneEntries[2].SpeedDial) = ("5550002", "-1");
+
+            await list.WritePhoneNumbersCommand.ExecuteAsync(null);
+
+            Assert.True(list.WriteProgress is { IsComplete: true }, list.WriteProgress?.ErrorMessage);
+            var (entries, dialCodes) = Flash(0);
+            Assert.Equal(new PhoneEntry("5550002", ""), entries[2]);
+            Assert.Equal([(7, 0)], dialCodes.Select((entry, code) => (code, (int)entry)).Where(x => x.Item2 != 0xFF));
+        }
+        finally { await DisconnectAsync(); }
+    }
+
+    [AvaloniaFact]
     public void LettersInASpeedDialAreDroppedAndACodeInUseIsRefusedWithTheCodesMessage()
     {
         var dialog = Get<AddPhoneNumberViewModel>();

@@ -244,8 +244,8 @@ public class PhoneNumberService(
             foreach (var (entry, index) in deviceModel.PhoneEntries.Select((entry, index) => (entry, index)))
             {
                 // If two entries claim the same code, the later entry wins. Codes that are not
-                // numeric or are 1000 or above are dropped silently.
-                if (int.TryParse(entry.SpeedDial, out var dialCode) && dialCode < dialCodes.Count)
+                // numeric, are negative or are 1000 or above are dropped silently.
+                if (int.TryParse(entry.SpeedDial, out var dialCode) && dialCode >= 0 && dialCode < dialCodes.Count)
                 {
                     dialCodes[dialCode] = (byte)index;
                 }
