@@ -226,6 +226,33 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
     }
 
     [AvaloniaFact]
+    public async Task AWriteWaitingForTheUnitLeavesWhatTheJobHoldingItReads()
+    {
+        try
+        {
+            var device = await ConnectAsync(0, (0, "5551234", "5559876", 7));
+            var list = await LoadAsync(device);
+            device.PhoneEntries[0].PrimaryPhoneNumber = "5550000";
+            var unit = (MK64Device)device.DeviceModel.Device;
+
+            // Another job has the unit and reads its phone book, as a load does.
+            await unit.DeviceSemaphore.WaitAsync();
+            Task writing;
+            try
+            {
+                writing = list.WritePhoneNumbersCommand.ExecuteAsync(null);
+                Assert.Equal("5551234", Encoding.ASCII.GetString((await Get<IMk64CommunicationService>().GetPhoneNumberBlock(unit, 0))[..7]));
+            }
+            finally { unit.DeviceSemaphore.Release(); }
+            await writing.WaitAsync(TimeSpan.FromSeconds(60));
+
+            Assert.True(list.WriteProgress is { IsComplete: true }, list.WriteProgress?.ErrorMessage);
+            Assert.Equal(new PhoneEntry("5550000", "5559876"), Flash(0).Entries[0]);
+        }
+        finally { await DisconnectAsync(); }
+    }
+
+    [AvaloniaFact]
     public void LettersInASpeedDialAreDroppedAndACodeInUseIsRefusedWithTheCodesMessage()
     {
         var dialog = Get<AddPhoneNumberViewModel>();

@@ -199,10 +199,19 @@ public class PhoneNumberService(
 
     public async Task<AggregateProgressBarModel> UpdateDevicesPhoneNumbers(List<DevicePhoneEntryModel> devices)
     {
-        // Each device's direct writes and lock acquisition finish before the aggregate session is
+        // Each device's lock acquisition and direct writes finish before the aggregate session is
         // built.
         var tasks = devices.Select(GetTaskStreamForDevice).ToList();
-        await Task.WhenAll(tasks);
+        try
+        {
+            await Task.WhenAll(tasks);
+        }
+        catch
+        {
+            // The streams never run, so the devices that were prepared let their locks go here.
+            devices.Where((_, i) => tasks[i].IsCompletedSuccessfully).ToList().ForEach(ReleaseLockIfTaken);
+            throw;
+        }
 
         var streams = tasks.Select(x => x.Result).ToList();
 
@@ -261,13 +270,24 @@ public class PhoneNumberService(
             }
         }
 
-        //write changed phone numbers and dial codes prior starting
-        await WriteChangedEntriesToDevice();
+        // The device lock is taken before the direct writes and is held across the queued memory
+        // writes. It is released by the final task or by OnError, or here if the writes fail.
+        await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false); //release lock upon completion
+        try
+        {
+            //write changed phone numbers and dial codes prior starting
+            await WriteChangedEntriesToDevice();
 
-        // Direct writes must come first so that the memory write list includes them. This follows
-        // the "prior starting" note above.
-        var memoryWrites = await mk64CommunicationService.GetMemoryWriteList(device, true).ConfigureAwait(false);
-        progressStream.Tasks.AddRange(memoryWrites.Select(x => new ProgressTask(() => genericDeviceCommunicationService.WriteMemory(device, x, false))));
+            // Direct writes must come first so that the memory write list includes them. This follows
+            // the "prior starting" note above.
+            var memoryWrites = await mk64CommunicationService.GetMemoryWriteList(device, true).ConfigureAwait(false);
+            progressStream.Tasks.AddRange(memoryWrites.Select(x => new ProgressTask(() => genericDeviceCommunicationService.WriteMemory(device, x, false))));
+        }
+        catch
+        {
+            ReleaseLockIfTaken(deviceModel);
+            throw;
+        }
 
         //store offline data and release lock upon completion
         progressStream.Tasks.Add(new ProgressTask(async () =>
@@ -275,10 +295,6 @@ public class PhoneNumberService(
             await WriteOfflinePhoneNumbers(deviceModel);
             ReleaseLockIfTaken(deviceModel);
         }));
-
-        // The device lock is taken after the direct writes and is held across the queued memory
-        // writes. It is released by the final task or by OnError.
-        await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false); //release lock upon completion
 
         return progressStream;
     }
