@@ -228,6 +228,29 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
     }
 
     [AvaloniaFact]
+    public async Task AfterAWriteRefusedForOneDeviceBothAreWrittenOnceItsCodeIsCorrected()
+    {
+        try
+        {
+            var (first, second) = (await ConnectAsync(0, WeekdayCode), await ConnectAsync(2, WeekdayCode));
+            var list = await LoadAsync(first, second);
+            var code = first.EntryCodes[0].ToModel();
+            first.EntryCodes[1].CopyFrom(code with { KeylessCode = "4321" });
+            // An imported keyless code with a '#', which the conversion to the unit's bytes refuses.
+            second.EntryCodes[1].CopyFrom(code with { KeylessCode = "12#4" });
+            await list.WriteEntryCodesCommand.ExecuteAsync(null);
+            Assert.True(Flash(0)[1].IsEmpty());
+
+            second.EntryCodes[1].CopyFrom(code with { KeylessCode = "1244" });
+            await list.WriteEntryCodesCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(60));
+
+            Assert.True(list.WriteProgress!.IsComplete, list.WriteProgress.ErrorMessage);
+            Assert.Equal([code with { KeylessCode = "4321" }, code with { KeylessCode = "1244" }], [Flash(0)[1], Flash(2)[1]]);
+        }
+        finally { await DisconnectAsync(); }
+    }
+
+    [AvaloniaFact]
     public void LettersInTheKeylessDigitsAreRefusedWithTheCodesMessage()
     {
         var window = Get<AddEntryCodeWindow>();

@@ -165,7 +165,16 @@ public class EntryCodeService : BaseService, IEntryCodeService
         var tasks = devices.Select(GetTaskStreamForDevice).ToList();
 
         // Every device is prepared and locked before any progress session begins.
-        await Task.WhenAll(tasks);
+        try
+        {
+            await Task.WhenAll(tasks);
+        }
+        catch
+        {
+            // The streams never run, so the devices that were prepared let their locks go here.
+            devices.Where((_, i) => tasks[i].IsCompletedSuccessfully).ToList().ForEach(ReleaseLockIfTaken);
+            throw;
+        }
 
         return CreateAggregateProgressSession(tasks.Select(x => x.Result).ToList(), messageUpdateFormat: tuple => $"Uploading Entry Codes");
     }
@@ -194,27 +203,35 @@ public class EntryCodeService : BaseService, IEntryCodeService
             }
         }
 
-        await WriteEntryCodes();
+        // The lock is taken before the codes are set, and is held until SaveOfflineEntryCodes
+        // finishes; if setting them fails, it is let go here.
+        await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            await WriteEntryCodes();
 
-        // The memory writes are queued as progress tasks, so nothing reaches the device until the
-        // session runs them.
-        var writes = await _mk64CommunicationService.GetMemoryWriteList(device, true)
-            .ConfigureAwait(false);
+            // The memory writes are queued as progress tasks, so nothing reaches the device until the
+            // session runs them.
+            var writes = await _mk64CommunicationService.GetMemoryWriteList(device, true)
+                .ConfigureAwait(false);
 
-        progressStream.Tasks.AddRange(writes.Select(x => new Core.App.Models.ProgressTask(() => _genericDeviceCommunicationService.WriteMemory(device, x, false))));
+            progressStream.Tasks.AddRange(writes.Select(x => new Core.App.Models.ProgressTask(() => _genericDeviceCommunicationService.WriteMemory(device, x, false))));
+        }
+        catch
+        {
+            ReleaseLockIfTaken(deviceModel);
+            throw;
+        }
 
         async Task SaveOfflineEntryCodes()
         {
             await WriteOfflineEntryCodes(deviceModel);
-            // The device lock taken below is released only after the offline copy is saved, or by
+            // The device lock taken above is released only after the offline copy is saved, or by
             // OnError.
             ReleaseLockIfTaken(deviceModel);
         }
 
         progressStream.Tasks.Add(new Core.App.Models.ProgressTask(SaveOfflineEntryCodes));
-        // The lock is taken after the write list is built but before the session starts, and is
-        // held until SaveOfflineEntryCodes finishes.
-        await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
         return progressStream;
     }
 
