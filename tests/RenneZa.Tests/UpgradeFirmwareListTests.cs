@@ -3,6 +3,7 @@ using System.Text;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using DeviceStandIn;
+using RenneZa.Core.App.Services;
 using RenneZa.Device.App.Models;
 using RenneZa.Device.App.Services;
 using RenneZa.Device.App.ViewModels;
@@ -85,6 +86,31 @@ public class UpgradeFirmwareListTests(FirmwareWindowUnits units)
         await Connect(first.DeviceModel);
         await Connect(third.DeviceModel);
         Assert.Equal(("2.20", "2.15"), (first.DeviceModel.FirmwareVersion, third.DeviceModel.FirmwareVersion));
+    }
+
+    [AvaloniaFact]
+    public async Task AfterOneUnitsFirmwareFileFailsBothUnitsTakeAnotherVersion()
+    {
+        // A firmware file cut short in the program's firmware folder, which the window offers as K17IP 2.30.
+        var cut = Path.Combine(Get<IDefaultDirectory>().AppDirectory, Get<IDeviceFirmwareService>().DirectoryPath, "PIC-K17IP-2.30");
+        await File.WriteAllBytesAsync(cut, Mk64LinkTests.UnitFirmware("K17IP V2.30")[..200], TestContext.Current.CancellationToken);
+        try
+        {
+            var (first, third) = (await Row(1), await Row(5));
+            var window = Window(first, third);
+            await window.LoadAsync();
+            Assert.Equal("2.30", third.FirmwareUpgradeModel.NewVersion);
+            first.FirmwareUpgradeModel.NewVersion = "2.20";
+            await Assert.ThrowsAsync<FormatException>(window.UpgradeUnitFirmware);
+
+            third.FirmwareUpgradeModel.NewVersion = "2.20";
+            await window.UpgradeUnitFirmware().WaitAsync(TimeSpan.FromSeconds(60));
+
+            await Connect(first.DeviceModel);
+            await Connect(third.DeviceModel);
+            Assert.Equal(("2.20", "2.20"), (first.DeviceModel.FirmwareVersion, third.DeviceModel.FirmwareVersion));
+        }
+        finally { File.Delete(cut); }
     }
 
     [AvaloniaFact]

@@ -269,7 +269,16 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
             .Select(x => UpgradeDeviceFirmwareTaskStream(x, reconnectAfterReboot, customFirmware))
             .ToList();
 
-        await Task.WhenAll(tasks);
+        try
+        {
+            await Task.WhenAll(tasks);
+        }
+        catch
+        {
+            // The streams never run, so the devices whose locks were acquired let them go here.
+            devices.Where((_, i) => tasks[i].IsCompletedSuccessfully).ToList().ForEach(ReleaseLockIfTaken);
+            throw;
+        }
 
         var progressSessions = tasks.Select(x => x.Result).ToList();
         
@@ -444,7 +453,15 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
             .Select(x => UpgradeDeviceMiddlewareTaskStream(x, reconnectAfterReboot, customMiddleware))
             .ToList();
 
-        await Task.WhenAll(uploadTasks);
+        try
+        {
+            await Task.WhenAll(uploadTasks);
+        }
+        catch
+        {
+            devices.Where((_, i) => uploadTasks[i].IsCompletedSuccessfully).ToList().ForEach(ReleaseLockIfTaken);
+            throw;
+        }
 
         var uploadProgressSessions = uploadTasks.Select(x => x.Result).ToList();
 
@@ -470,7 +487,6 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
             {
                 NotificationService.NotifyError("Remote Upgrade Error",
                     $"Device {deviceModel.DeviceModel.DisplayName}: {error}");
-                ReleaseLockIfTaken(deviceModel);
             },
             Context = deviceModel
         };
