@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
@@ -162,6 +164,32 @@ public class PhoneNumberTests(PhoneNumberUnits units) : IClassFixture<PhoneNumbe
             var (entries, dialCodes) = Flash(2);
             Assert.Equal([new("5551234", "5559876"), new PhoneEntry("5550002", "")], entries.Take(2));
             Assert.Equal([(7, 0), (9, 1)], dialCodes.Select((entry, code) => (code, (int)entry)).Where(x => x.Item2 != 0xFF));
+        }
+        finally { await DisconnectAsync(); host.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task AnOverwritingImportCancelledAtTheTrimPromptKeepsTheExistingEntries()
+    {
+        var host = EntryCodeTests.Host();
+        PickedFiles.Open = Path.Combine(Directory.CreateTempSubdirectory().FullName, "phones.csv");
+        // One entry more than the unit's 251 rows.
+        File.WriteAllLines(PickedFiles.Open, ["TenantName,PrimaryPhoneNumber,RolloverPhoneNumber,DialCode", .. Enumerable.Range(0, 252).Select(i => $",555{i:D4},,")]);
+        try
+        {
+            var book = (await LoadAsync(await ConnectAsync(0, (0, "5551234", "5559876", 7)))).SelectedDeviceViewModel!;
+            await book.LoadAsync();
+
+            var importing = ((IAsyncRelayCommand)book.ImportPhoneNumbersCommand).ExecuteAsync(null);
+            var overwrite = await EntryCodeTests.Shown<Window>(w => w != host);
+            var yes = overwrite.GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "Yes");
+            yes.Command!.Execute(yes.CommandParameter);
+            var no = (await EntryCodeTests.Shown<Window>(w => w != host && w != overwrite)).GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "No");
+            no.Command!.Execute(no.CommandParameter);
+            await importing;
+
+            Assert.Equal(("5551234", "5559876", "7"), (book.FullBaseList[0].PrimaryPhoneNumber, book.FullBaseList[0].RollOverPhoneNumber, book.FullBaseList[0].SpeedDial));
+            Assert.All(book.FullBaseList.Skip(1), x => Assert.True(x.IsEmptyRow));
         }
         finally { await DisconnectAsync(); host.Close(); }
     }

@@ -245,9 +245,10 @@ namespace RenneZa.Device.App.ViewModels
             {
                 var imports = await this._phoneNumberCsvService.GetRecordsAsync();
                 // The overwrite-or-append prompt runs after the file is read but before empty rows
-                // are counted, so choosing Yes clears every row first and the later capacity check
-                // then sees the whole list as free.
-                if (!await this.CheckExistingRecordCount())
+                // are counted, so choosing Yes lets the capacity check see the whole list as free;
+                // the rows are cleared only once the import goes ahead.
+                var overwrite = await this.CheckExistingRecordCount();
+                if (overwrite == null)
                 {
                     return;
                 }
@@ -255,9 +256,14 @@ namespace RenneZa.Device.App.ViewModels
                 var imported = imports.Where(x => !x.IsEmpty()).ToList();
                 // An import with no non-empty records ends here with no message; the trim prompt
                 // appears only when there are more records than empty rows.
-                if (imported.Count == 0 || !await this.ConfirmTrimmedImport(imported.Cast<object>().ToList()))
+                if (imported.Count == 0 || !await this.ConfirmTrimmedImport(imported.Cast<object>().ToList(), overwrite.Value))
                 {
                     return;
+                }
+
+                if (overwrite.Value)
+                {
+                    this.FullBaseList.ForEach(x => x.Clear());
                 }
 
                 // Imported rows fill only rows that are currently empty, in list order; Zip stops
@@ -357,11 +363,11 @@ namespace RenneZa.Device.App.ViewModels
             }
         }
 
-        private async Task<bool> ConfirmTrimmedImport(List<object> objects)
+        private async Task<bool> ConfirmTrimmedImport(List<object> objects, bool overwrite)
         {
-            // Returns true without prompting when the empty rows can hold every record, counting
-            // from 0 up to an exact fit.
-            var items = this.FullBaseList.Count(x => x.IsEmptyRow);
+            // Returns true without prompting when the empty rows (all rows, when they are to be
+            // overwritten) can hold every record, counting from 0 up to an exact fit.
+            var items = overwrite ? this.FullBaseList.Count : this.FullBaseList.Count(x => x.IsEmptyRow);
             if (items >= objects.Count)
             {
                 return true;
@@ -372,13 +378,17 @@ namespace RenneZa.Device.App.ViewModels
                 $"Would you like to trim the import?\n\nYes - Trim the import\nNo - Cancel the import", ButtonEnum.YesNo).ShowWindowDialogAsync(WindowHelper.GetActiveWindow()) == ButtonResult.Yes;
         }
 
-        private async Task<bool> CheckExistingRecordCount()
+        /// <summary>
+        /// Whether the existing entries are to be overwritten (true) or appended to (false); null
+        /// cancels the import.
+        /// </summary>
+        private async Task<bool?> CheckExistingRecordCount()
         {
             // With no existing entries there is nothing to overwrite, so the prompt is skipped.
             var itemCount = this.FullBaseList.Count(x => !x.IsEmptyRow);
             if (itemCount == 0)
             {
-                return true;
+                return false;
             }
 
             switch (await MessageBoxManager.GetMessageBoxStandard("Existing Phone Entries",
@@ -389,16 +399,15 @@ namespace RenneZa.Device.App.ViewModels
                        $"Cancel - Cancel the import", ButtonEnum.YesNoCancel).ShowWindowDialogAsync(WindowHelper.GetActiveWindow()))
             {
                 case ButtonResult.Yes:
-                    this.FullBaseList.ForEach(x => x.Clear());
-                    break;
+                    return true;
                 case ButtonResult.No:
                     break;
                 // Cancel or closing the dialog both end the import.
                 default:
-                    return false;
+                    return null;
             }
 
-            return true;
+            return false;
         }
     }
 }
