@@ -107,6 +107,45 @@ public class DiscoveredDeviceListTests(StandInUnits units)
             await Ui.DisconnectAll(viewModel.ConnectedDevices.Where(x => macs.Contains(x.MacAddress!)));
         }
     }
+
+    [AvaloniaFact]
+    public async Task AClosedDiscoveredWindowNoLongerFollowsTheFamilyFilter()
+    {
+        var host = new Window();
+        host.Show();
+        var (closed, open) = (Ui.Get<DiscoveredDeviceListViewModel>(), Ui.Get<DiscoveredDeviceListViewModel>());
+        var family = DiscoveredDeviceListViewModel.DeviceFamilies[0];
+        var refreshes = 0;
+        System.ComponentModel.PropertyChangedEventHandler counted = (_, e) =>
+        {
+            if (e.PropertyName == nameof(closed.SelectedDevicesString)) refreshes++;
+        };
+        DiscoveredDeviceListWindow? window = null;
+        try
+        {
+            var first = Ui.Get<DiscoveredDeviceListWindow>();
+            await first.ShowWithActiveWindow<DiscoveredDeviceListViewModel>(viewModel: closed, openType: WindowExtensions.OpenType.Window);
+            await Ui.Until(() => closed.Loaded);
+            first.Close();
+            Dispatcher.UIThread.RunJobs();
+            window = Ui.Get<DiscoveredDeviceListWindow>();
+            await window.ShowWithActiveWindow<DiscoveredDeviceListViewModel>(viewModel: open, openType: WindowExtensions.OpenType.Window);
+            await Ui.Until(() => open.Loaded);
+            closed.PropertyChanged += counted;
+
+            open.ToggleDeviceFamilyCommand.Execute(family);
+
+            Assert.Equal("Devices (None)", open.SelectedDevicesString);
+            Assert.Equal(0, refreshes);
+        }
+        finally
+        {
+            closed.PropertyChanged -= counted;
+            family.IsSelected = true;
+            window?.Close();
+            host.Close();
+        }
+    }
 }
 
 public sealed class ManualEntryUnits : IDisposable

@@ -102,8 +102,8 @@ public partial class DiscoveredDeviceListViewModel : BaseDeviceListViewModel, IR
             }
         }
 
-        // Every family change must refresh both the label and the filter; UnloadAsync does not
-        // detach these handlers, so each LoadAsync adds one more.
+        // Every family change must refresh both the label and the filter; UnloadAsync detaches
+        // these handlers again.
         foreach (var deviceFamily in DeviceFamilies)
         {
             deviceFamily.PropertyChanged += DeviceFamilyFilterModelOnPropertyChanged;
@@ -124,6 +124,10 @@ public partial class DiscoveredDeviceListViewModel : BaseDeviceListViewModel, IR
     public override Task UnloadAsync()
     {
         ConnectedDevices.CollectionChanged -= ConnectedDevicesOnCollectionChanged;
+        foreach (var deviceFamily in DeviceFamilies)
+        {
+            deviceFamily.PropertyChanged -= DeviceFamilyFilterModelOnPropertyChanged;
+        }
 
         Task.Run(() =>
         {
