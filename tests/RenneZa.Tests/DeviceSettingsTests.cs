@@ -230,6 +230,19 @@ public class DeviceSettingsTests(SettingsStandInUnits units) : IClassFixture<Set
     }
 
     [AvaloniaFact]
+    public void TickingAllFlagsOfAFlagParameterSetsEachFlagBit()
+    {
+        var days = (BinaryParameterViewModel)ParameterHelper.ConvertToViewModel(System.Text.Json.JsonSerializer.Deserialize<JsonParameter>(
+                """{"Name":"Days","DataType":"Binary","BinOption":{"Options":[{"DisplayName":"Sunday","FlagBitMask":"0"},{"DisplayName":"Monday","FlagBitMask":"8"}]}}""",
+                new System.Text.Json.JsonSerializerOptions { Converters = { new OptionalConverter() } })!
+            .ConvertToGenericParameter(null));
+
+        days.Options[0].IsEnabled = true;
+
+        Assert.Equal<object>(257u, days.Value);
+    }
+
+    [AvaloniaFact]
     public void EveryKindOfParameterEditorHasAView()
     {
         IAppParameter Json(string json) => System.Text.Json.JsonSerializer

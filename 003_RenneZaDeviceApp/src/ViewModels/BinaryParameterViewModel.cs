@@ -62,9 +62,9 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
         
         if (options.Count == 0) return [];
 
-        // Length in whole bytes for the highest flag bit, e.g. highest bit 9 gives (9 + 7) / 8 = 2
+        // Length in whole bytes for the highest flag bit, e.g. highest bit 9 gives 9 / 8 + 1 = 2
         // bytes.
-        var buffer = new byte[(options.Select(x => int.Parse(x.BinaryOption.FlagBitMask!)).Max() + 7) / 8];
+        var buffer = new byte[options.Select(x => int.Parse(x.BinaryOption.FlagBitMask!)).Max() / 8 + 1];
 
         // IsAnyBitMask names an extra bit that is set whenever at least one flag is enabled.
         var aimValue = Parameter.BinOption?.IsAnyBitMask;
