@@ -46,14 +46,14 @@ namespace RenneZa.Device.App.Comparers
                 x = deviceModelX.IpAddress;
             }
 
-            // A missing or non-string address sorts after the other item.
+            // A missing or non-string address sorts after the other item; two missing ones are equal.
             if (y is not string ipY)
             {
-                return 1;
+                return x is string ? -1 : 0;
             }
             if (x is not string ipX)
             {
-                return -1;
+                return 1;
             }
 
             // Compares references. Equal strings held in separate instances fall through and still
@@ -63,10 +63,10 @@ namespace RenneZa.Device.App.Comparers
                 return 0;
             }
 
-            // An address that does not parse sorts after a valid one.
+            // An address that does not parse sorts after a valid one; two such are equal.
             if (!IPAddress.TryParse(ipY, out IPAddress? addressY))
             {
-                return -1;
+                return IPAddress.TryParse(ipX, out _) ? -1 : 0;
             }
 
             if (!IPAddress.TryParse(ipX, out var addressX))
