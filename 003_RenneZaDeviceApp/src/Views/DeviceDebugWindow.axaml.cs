@@ -40,12 +40,13 @@ public partial class DeviceDebugWindow : Window, IRecipient<DebugScrollMessage>
     /// </summary>
     public void Receive(DebugScrollMessage message)
     {
-        // The lookup only works because InitializeLayout registers "DataGrid" in the window's name
-        // scope. Renaming either side makes this null, and scrolling then silently does nothing.
-        var dataGrid = this.FindControl<DataGrid>("DataGrid");
-
         Dispatcher.UIThread.InvokeAsync(() =>
         {
+            // The lookup only works because InitializeLayout registers "DataGrid" in the window's
+            // name scope. Renaming either side makes this null, and scrolling then silently does
+            // nothing.
+            var dataGrid = this.FindControl<DataGrid>("DataGrid");
+
             // The list is read inside the dispatched call, so the count and last item are taken as
             // they are when the scroll runs. An empty log is skipped, because items[Count - 1]
             // would throw.
