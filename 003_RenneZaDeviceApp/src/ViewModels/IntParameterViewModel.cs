@@ -20,7 +20,13 @@ public partial class IntParameterViewModel : SingleParameterViewModel
    /// <summary>
    /// The range label this is displayed next to the displayed value, representing the min and max value for an integer with units.
    /// </summary>
-   public string RangeLabel => IntOption != null ? $"{IntOption.Min} - {IntOption.Max} {IntOption.Unit}" : string.Empty;
+   public string RangeLabel => IntOption != null ? $"{ToDisplay(IntOption.Min)} - {ToDisplay(IntOption.Max)} {IntOption.Unit}" : string.Empty;
+
+   /// <summary>
+   /// A stored number as it is displayed, divided by the multiplier as in ValueDisplay.
+   /// </summary>
+   private string? ToDisplay(string? stored) =>
+      int.TryParse(stored, out int val) && int.TryParse(IntOption?.Multiplier, out int mul) && mul > 0 ? (val / mul).ToString() : stored;
 
    /// <summary>
    /// The value currently being displayed in the UI.
@@ -127,10 +133,10 @@ public partial class IntParameterViewModel : SingleParameterViewModel
          return;
       }
       
-      // The bounds are checked against the stored, multiplied value, not the displayed one.
+      // The bounds are checked against the stored, multiplied value, and shown as displayed.
       if (value < min || value > max)
       {
-         AddError(nameof(ValueDisplay), $"{Parameter.DisplayName} must be between {min} and {max}.");
+         AddError(nameof(ValueDisplay), $"{Parameter.DisplayName} must be between {ToDisplay(IntOption!.Min)} and {ToDisplay(IntOption.Max)}.");
       }
 
       // The base check runs only when every check above has passed; each failure returns early,
