@@ -492,9 +492,8 @@ public partial class SettingsViewModel : ViewModelBase
         }
         
         // Return the first non-empty encrypted field as a sample
-        var encryptedText = encryptedCredential.EncryptedPassword ?? 
-                           encryptedCredential.EncryptedUserId ?? 
-                           encryptedCredential.EncryptedSecurityCode;
+        var encryptedText = new[] { encryptedCredential.EncryptedPassword, encryptedCredential.EncryptedUserId,
+                           encryptedCredential.EncryptedSecurityCode }.First(x => !string.IsNullOrEmpty(x));
         
         return (encryptedText, encryptedCredential.Salt);
     }
