@@ -255,6 +255,24 @@ public class EntryCodeTests(EntryCodeUnits units) : IClassFixture<EntryCodeUnits
     }
 
     [AvaloniaFact]
+    public void AnEntryTypeWithNoRelayFunctionCannotBeAdded()
+    {
+        var window = Get<AddEntryCodeWindow>();
+        var dialog = Get<AddEntryCodeViewModel>();
+        window.DataContext = dialog;
+        window.Show();
+        try
+        {
+            (dialog.EntryType, dialog.KeylessCode, dialog.IsRelay1Enabled) = (dialog.EntryTypeOptions.Single(o => o.Model == EntryCodeEntryType.KeyOnly), "1204", true);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.False(window.GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "Add").IsEnabled);
+            Assert.Equal(["Database Entry with no relay action selected"], dialog.GetErrors(nameof(dialog.RelayFunction)).Cast<string>());
+        }
+        finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
     public async Task RevertRestoresTheLoadedCodes()
     {
         var host = Host();

@@ -125,10 +125,9 @@ public partial class AddEntryCodeViewModel : ViewModelBase
 
         // If entry type set and relay function is not then show error.
         if (EntryType is not null && EntryType.Model is not EntryCodeEntryType.None &&
-            RelayFunction is not null && RelayFunction.Model is EntryCodeRelayFunction.None)
+            RelayFunction?.Model is null or EntryCodeRelayFunction.None)
         {
-            // Only an explicit Disabled relay function is flagged here; a null one passes this
-            // rule.
+            // No relay function chosen (the list offers no Disabled) counts the same as Disabled.
             AddError(nameof(RelayFunction), "Database Entry with no relay action selected");
         }
 
