@@ -72,10 +72,10 @@ public partial class ReadNtpBaseTimeActionViewModel(
         var timezoneErrorCount = results.Count(r =>
             r.Action is ReadNtpBaseTimeActionViewModel { IsTimezoneError: true });
 
-        // Subtracting both flagged counts assumes every NTP or timezone flag comes with a failed
-        // result; a device with both flags is subtracted twice, and a flagged success drives this
-        // below zero.
-        var genericErrorCount = results.Count(r => !r.IsSuccess) - ntpErrorCount - timezoneErrorCount;
+        // A failed device with neither flag counts as "other"; one with both flags is counted once
+        // under each of them.
+        var genericErrorCount = results.Count(r => !r.IsSuccess &&
+            r.Action is not (ReadNtpBaseTimeActionViewModel { IsNtpError: true } or ReadNtpBaseTimeActionViewModel { IsTimezoneError: true }));
 
         var detailedLines = results.Select(r =>
         {
