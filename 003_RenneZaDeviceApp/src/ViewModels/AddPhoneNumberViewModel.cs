@@ -59,8 +59,8 @@ public partial class AddPhoneNumberViewModel : ViewModelBase
         if (HasDialCodes && string.IsNullOrEmpty(SpeedDial) && !string.IsNullOrEmpty(RollOverPhoneNumber))
         {
             string error = string.IsNullOrEmpty(PrimaryPhoneNumber)
-                ? "Roll Over Phone Number set without Primary Phone Number"
-                : "Roll Over Phone Number set without Speed Dial or Primary Phone Number";
+                ? "Roll Over Phone Number set without Speed Dial or Primary Phone Number"
+                : "Roll Over Phone Number set without Speed Dial";
             AddError(nameof(RollOverPhoneNumber), error);
             return;
         }
