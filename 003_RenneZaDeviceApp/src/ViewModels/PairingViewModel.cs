@@ -114,6 +114,12 @@ namespace RenneZa.Device.App.ViewModels
          WirelessRemoteResult<bool> result = await _wirelessRemoteService.StartPairing(supportedDevice, PairingTimeoutSeconds);
          if (result.RequiresReboot)
          {
+            // Pairing did not start, so the source is let go and the screen no longer counts down.
+            _pairingCancellationTokenSource?.Dispose();
+            _pairingCancellationTokenSource = null;
+            IsPairing = false;
+            RemainingSeconds = 0;
+            PairingStatus = "Failed to start pairing";
             await HandleRebootPrompt(Device);
             return;
          }
