@@ -70,6 +70,9 @@ namespace RenneZa.Device.App.ViewModels
             var cts = new CancellationTokenSource();
             var token = cts.Token;
             _cts = cts;
+            // A view unloaded during the writes stops the wait at once.
+            if (disposeFailed)
+                cts.Cancel();
             var timeOut = 60;
 
             // remove devices that do not need reboot
@@ -108,7 +111,7 @@ namespace RenneZa.Device.App.ViewModels
                     Close?.Invoke();
                 }
             }
-            catch (Exception)
+            catch (OperationCanceledException)
             { }
             finally
             {
