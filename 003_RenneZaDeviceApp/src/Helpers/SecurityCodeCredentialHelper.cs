@@ -73,11 +73,12 @@ public static class SecurityCodeCredentialHelper
 			return true;
 		}
 
+		using var icon = AssetLoader.Open(new Uri("avares://RenneZa.Core.App/Assets/v-logo.ico"));
 		var messageBoxStandardParams = new MessageBoxStandardParams
 		{
 			ContentTitle = "Security Code Not Saved",
 			ContentMessage = "The new security code will not be saved to the credential manager.\n\nDo you want to continue anyways?",
-			WindowIcon = new WindowIcon(AssetLoader.Open(new Uri("avares://RenneZa.Core.App/Assets/v-logo.ico"))),
+			WindowIcon = new WindowIcon(icon),
 			ButtonDefinitions = ButtonEnum.YesNo,
 			WindowStartupLocation = WindowStartupLocation.CenterOwner
 		};
@@ -127,11 +128,12 @@ public static class SecurityCodeCredentialHelper
 			return true;
 		}
 
+		using var icon = AssetLoader.Open(new Uri("avares://RenneZa.Core.App/Assets/v-logo.ico"));
 		var messageBoxStandardParams = new MessageBoxStandardParams
 		{
 			ContentTitle = "Security Code Not Saved",
 			ContentMessage = "The security code will be reset to default but will not be saved to the credential manager.\n\nDo you want to continue anyways?",
-			WindowIcon = new WindowIcon(AssetLoader.Open(new Uri("avares://RenneZa.Core.App/Assets/v-logo.ico"))),
+			WindowIcon = new WindowIcon(icon),
 			ButtonDefinitions = ButtonEnum.YesNo,
 			WindowStartupLocation = WindowStartupLocation.CenterOwner
 		};
