@@ -122,6 +122,36 @@ public class OfflineDeviceTests(OfflineStandInUnit unit) : IClassFixture<Offline
     }
 
     [AvaloniaFact]
+    public async Task AProductsOfflineSettingsHoldItsFirmwaresNewestGroupsAndNoneKeptForAnotherProductCode()
+    {
+        var service = Get<IDeviceParameterService>();
+        var product = (await Get<IProductService>().GetSupportedProductFamilies()).SelectMany(x => x.Products!).First(x => x.FirmwareName == "K17IP");
+        // Definitions as a K17IP firmware file may give them (debug mode passes its own): codes from firmware 9.0,
+        // SIP from 10.2, VLAN and one time zone parameter for product code 1 only. The product names no code.
+        var definitions = await service.GetAllFirmwareInformation();
+        var firmware = definitions.Single(x => x.FirmwareName == "MK64");
+        var family = firmware.FamilyParameterGroups!.Single();
+        FirmwareGroupParameter Take(string name)
+        {
+            var group = family.ParameterGroups!.Single(x => x.Name == name);
+            family.ParameterGroups.Remove(group);
+            return group;
+        }
+        firmware.FirmwareName = product.FirmwareName;
+        firmware.FamilyParameterGroups!.Add(new FirmwareVersionGroup { FirmwareVersion = new FirmwareVersion { Min = "9.0" }, ParameterGroups = [Take("Device.Codes")] });
+        firmware.FamilyParameterGroups.Add(new FirmwareVersionGroup { FirmwareVersion = new FirmwareVersion { Min = "10.2" }, ParameterGroups = [Take("SIP")] });
+        firmware.ProductParameterGroups = [new ProductParameterGroup { ProductCodes = [1], ParameterGroups = [Take("VLAN")] }];
+        var coded = family.ParameterGroups!.Single(x => x.Name == "Time.Zone").AppParameters[0];
+        coded.ProductCodes = [1];
+
+        var groups = await service.GetOfflineParametersFromProduct(product, definitions);
+
+        Assert.Contains("SIP", groups.Select(x => x.Name));
+        Assert.DoesNotContain("VLAN", groups.Select(x => x.Name));
+        Assert.DoesNotContain(coded, groups.SelectMany(x => x.FirmwareParameters));
+    }
+
+    [AvaloniaFact]
     public async Task RestoreFromThePageWritesTheChangeKeptForTheUnitsMacInThePagesProjectOnly()
     {
         var offline = Get<IOfflineDeviceService>();

@@ -102,7 +102,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
 
     public async Task<List<GroupedFirmwareParameters>> GetOfflineParametersFromProduct(Product product, List<FirmwareInformation>? productInformation = default)
     {
-        var allFirmwareInformation = await GetAllFirmwareInformation();
+        var allFirmwareInformation = productInformation ?? await GetAllFirmwareInformation();
         return GetOfflineParametersFromProductCache(product, allFirmwareInformation);
     }
 
@@ -378,7 +378,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
         // Handle nulls and empty lists safely
         var firmwareMaxVersion = versionGroups
             .Select(x => x.FirmwareVersion?.Max ?? x.FirmwareVersion?.Min)
-            .Max() ?? "0.0";
+            .MaxBy(x => System.Version.TryParse(x, out var version) ? version : null) ?? "0.0";
         if (System.Version.TryParse(firmwareMaxVersion, out var firmwareVersion))
         {
             // The offline version is one major above the highest known bound, so that open-ended
@@ -389,7 +389,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
 
         var middlewareMaxVersion = versionGroups
             .Select(x => x.MiddlewareVersion?.Max ?? x.MiddlewareVersion?.Min)
-            .Max() ?? "0.0";
+            .MaxBy(x => System.Version.TryParse(x, out var version) ? version : null) ?? "0.0";
         if (System.Version.TryParse(middlewareMaxVersion, out var middlewareVersion))
         {
             // Middleware bumps the major the same way, but with a floor of 1. For example, "0.5"
@@ -539,7 +539,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
                         .Select(parameterGroup =>
                         {
                             var matchingParameters = parameterGroup.AppParameters.GetOrEmpty()
-                                .Where(param => (param.ProductCodes == null || param.ProductCodes.Contains(productCode.Value))
+                                .Where(param => (param.ProductCodes == null || (productCode.HasValue && param.ProductCodes.Contains(productCode.Value)))
                                                 && (param.FirmwareVersion is null || param.FirmwareVersion.IsVersionCompatible(firmwareVersion))
                                                 && (param.MiddlewareVersion is null || param.MiddlewareVersion.IsVersionCompatible(middlewareVersion)))
                                 .ToList();
@@ -569,7 +569,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
 
             // Keep only the product groups for this product code
             var productGroups = (information?.ProductParameterGroups ?? Enumerable.Empty<ProductParameterGroup>())
-                .Select(group => group.ProductCodes.GetOrEmpty().Contains(productCode.Value) ? group : null)
+                .Select(group => productCode.HasValue && group.ProductCodes.GetOrEmpty().Contains(productCode.Value) ? group : null)
                 .Where(group => group != null)
                 .Cast<VersionGroup>();
 
