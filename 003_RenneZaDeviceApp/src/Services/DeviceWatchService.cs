@@ -85,12 +85,12 @@ public class DeviceWatchService : BaseService, IDeviceWatchService, IRecipient<D
                     {
                         // A device that answers leaves quick watch and goes back into the regular
                         // list.
-                        _quickWatch.ToList()
+                        copyQuickList
                             .Where(x => !quickCheckFailedConnections.Contains(x.IPAddress))
                             .Where(x => _quickWatch.Remove(x))
                             .ForEach(x =>
                             {
-                                _addresses.Add(x.IPAddress);
+                                if (!_addresses.Contains(x.IPAddress)) _addresses.Add(x.IPAddress);
                                 // The rebooted message goes out 8 seconds after the first answer.
                                 // This is not awaited, so the loop does not wait for it.
                                 Task.Delay(8000).ContinueWith(delegate
