@@ -127,6 +127,40 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
     }
 
     [AvaloniaFact]
+    public async Task AnOptionSetOnAUnitWhoseLinkIsGoneShowsTheErrorInTheApplicationLog()
+    {
+        UseLogServiceTarget();
+        var standIn = unit.Host.Devices[0];
+        var model = new DeviceModel(new DiscoveredDevice
+        {
+            DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
+            MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().Chunk(2).Select(x => new string(x)))
+        });
+        var communication = Get<IGenericDeviceCommunicationService>();
+        var log = Get<ApplicationLogViewModel>();
+        await log.LoadAsync();
+        log.Register();
+        try
+        {
+            Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await communication.Connect(model));
+            var eventLog = Get<EventLogViewModel>();
+            eventLog.Device = model;
+            await eventLog.LoadAsync();
+            await communication.Disconnect(model);
+
+            eventLog.LogDialPadErrors = !eventLog.LogDialPadErrors;
+
+            var row = await WaitFor(() => log.FullBaseList.FirstOrDefault(x => x.Source == "OnLogDialPadErrorsChanged"));
+            Assert.Contains("Device socket is null", row.Message);
+        }
+        finally
+        {
+            log.UnRegister();
+            await communication.Disconnect(model);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task TheDebugWindowWritesAnEepromByteReadsItBackAndSendsARawCommand()
     {
         UseLogServiceTarget();

@@ -54,7 +54,7 @@ public class LogService : Target,ILogService
         var log = new LogModel
         {
             Date = logEvent.TimeStamp,
-            Message = logEvent.Message.EndsWith('\n') ? logEvent.Message[..^1] : logEvent.Message,
+            Message = logEvent.FormattedMessage.EndsWith('\n') ? logEvent.FormattedMessage[..^1] : logEvent.FormattedMessage,
             LogLevel = logEvent.Level,
             Source = ExtractSource(logEvent.LoggerName),
             Device = sourceDevice,
