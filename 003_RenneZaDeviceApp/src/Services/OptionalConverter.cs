@@ -54,7 +54,7 @@ public class OptionalConverter : JsonConverterFactory
             Optional<T> value,
             JsonSerializerOptions options)
         {
-            JsonSerializer.Serialize(writer, value.Value, options);
+            JsonSerializer.Serialize(writer, value.GetValueOrDefault(), options);
         }
     }
 }
