@@ -127,7 +127,7 @@ public class EventLogService : BaseService, IEventLogService
                     // startEntry are skipped and only the unread count is kept. Read 130 and end
                     // 200 give startBlock 2, startEntry 0, endBlock 3, endEntry 1, so (3-2)*8+1-0
                     // = 9 entries.
-                    if (loadOnlyUnread && startPosition > 0)
+                    if (loadOnlyUnread)
                     {
                         var startBlock = startPosition / 64;
                         var startEntry = startPosition % 64 / 8;
@@ -138,8 +138,7 @@ public class EventLogService : BaseService, IEventLogService
                     }
                     else
                     {
-                        // A read position of 0 keeps every converted entry; the trailing entries
-                        // of the last block past endPosition are not trimmed here.
+                        // A full read keeps every converted entry.
                         filteredEntries = convertedEventLogEntries;
                     }
 

@@ -73,11 +73,10 @@ public class OfflineMigrationService(
                     var task = offlineDeviceService.WriteToFile(cacheItem, $"{cacheItem.Id}.json",  directory);
                     cacheTasks.Add(task);
                 }
-                
-                deviceModel.OfflineDeviceStatus = OfflineDeviceStatus.Synced;
             }
             
             await Task.WhenAll(cacheTasks);
+            tasks.ForEach(x => x.Result.model.OfflineDeviceStatus = OfflineDeviceStatus.Synced);
         } catch (Exception e)
         {
             // A failed read or write is reported to the user instead of being thrown to the
