@@ -55,9 +55,9 @@ public partial class IntParameterViewModel : SingleParameterViewModel
          // unchanged so validation can flag it.
          if (IntOption.Multiplier != null && int.TryParse(IntOption.Multiplier, out int mul) && mul > 0 && value != null && int.TryParse(value, out int val))
          {
-            // The multiplication is unchecked, so a very large entry can wrap around to a
-            // different number before range checking.
-            Value = (val * mul).ToString();
+            // Multiplied in long, so a very large entry stays too large and fails validation
+            // rather than wrapping around to a different number.
+            Value = ((long)val * mul).ToString();
             return;
          }
          
