@@ -77,7 +77,7 @@ public class ConnectedDevicesPageTests(PageUnits units) : IClassFixture<PageUnit
         return (window, page);
     }
 
-    private static DeviceModel Model(StandInDevice x) => new(new DiscoveredDevice
+    internal static DeviceModel Model(StandInDevice x) => new(new DiscoveredDevice
     {
         DisplayName = x.Name, Family = x.Family, IPAddress = x.Address.ToString(), Port = x.Port,
         MACAddress = string.Join(":", x.Mac.ToUpperInvariant().ChunkSplitString(2))

@@ -130,12 +130,7 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
     public async Task AnOptionSetOnAUnitWhoseLinkIsGoneShowsTheErrorInTheApplicationLog()
     {
         UseLogServiceTarget();
-        var standIn = unit.Host.Devices[0];
-        var model = new DeviceModel(new DiscoveredDevice
-        {
-            DisplayName = standIn.Name, Family = standIn.Family, IPAddress = standIn.Address.ToString(), Port = standIn.Port,
-            MACAddress = string.Join(":", standIn.Mac.ToUpperInvariant().Chunk(2).Select(x => new string(x)))
-        });
+        var model = ConnectedDevicesPageTests.Model(unit.Host.Devices[0]);
         var communication = Get<IGenericDeviceCommunicationService>();
         var log = Get<ApplicationLogViewModel>();
         await log.LoadAsync();
