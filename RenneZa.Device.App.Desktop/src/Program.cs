@@ -34,7 +34,6 @@ public static class PlatformsExtensions
 
 class Program
 {
-    // Avalonia configuration, don't remove; also used by visual designer.
     [STAThread]
     public static void Main(string[] args)
     {
