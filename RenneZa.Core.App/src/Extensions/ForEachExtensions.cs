@@ -1,4 +1,4 @@
-// The namespace the list view models import this from (BaseListViewModel.cs); 003 adds to it.
+// The namespace the list view models import this from (BaseListViewModel.cs); RenneZa.Device.App adds to it.
 namespace RenneZa.Device.App.Extensions;
 
 public static class ForEachExtensions
