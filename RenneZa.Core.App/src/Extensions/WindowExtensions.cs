@@ -199,15 +199,15 @@ public static class WindowExtensions
                 firstDataGrid.CollectionView.CollectionChanged += OnCollectionChanged;
             }
 
-            if (control is Window window2)
+            if (control is Window controlWindow)
             {
-                window2.KeyDown += OnKeyDown;
-                window2.Closing += OwnerOnClosing;
-                viewModel.Close = () => { window2.Close(); };
-                viewModel.Hide = () => { window2?.Hide(); };
+                controlWindow.KeyDown += OnKeyDown;
+                controlWindow.Closing += OwnerOnClosing;
+                viewModel.Close = () => { controlWindow.Close(); };
+                viewModel.Hide = () => { controlWindow?.Hide(); };
                 // Runs after the window has a frame size; windows lying off their screen are
                 // maximised.
-                RestoreOutOfBoundsWindow(window2);
+                RestoreOutOfBoundsWindow(controlWindow);
             }
 
             StrongReferenceMessenger.Default.RegisterAll(control);
