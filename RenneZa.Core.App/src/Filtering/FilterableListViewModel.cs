@@ -169,7 +169,7 @@ namespace RenneZa.Core.App.Filtering
         /// <summary>
         /// Command to clear all filters
         /// </summary>
-        public System.Windows.Input.ICommand ClearAllFiltersCommand => CreateCommand(ClearAllFilters, "ClearAllFiltersCommand", true);
+        public System.Windows.Input.ICommand ClearAllFiltersCommand => CreateCommand(ClearAllFilters);
         
         /// <summary>
         /// Clears all column filters
