@@ -14,9 +14,7 @@ public static class TopLevelHelper
             WindowHelper.GetActiveWindow() ??
             throw new Exception("Failed to find active window");
 
-        var topLevel = TopLevel.GetTopLevel(activeWindow) ??
+        return TopLevel.GetTopLevel(activeWindow) ??
             throw new Exception("Failed to find parent");
-
-        return topLevel;
     }
 }
