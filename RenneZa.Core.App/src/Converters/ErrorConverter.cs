@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
-using Brush = Avalonia.Media.IBrush;
 
 namespace RenneZa.Core.App.Converters;
 
@@ -16,24 +15,24 @@ public static class ErrorConverter
     /// <summary>
     /// A missing resource makes the converter return null rather than throw.
     /// </summary>
-    public static readonly IValueConverter IsErrorToBrush = new FuncValueConverter<bool, Brush?>(
-        s => Application.Current!.TryFindResource(s ? "SystemControlErrorTextForegroundBrush" : "TextControlBorderBrush", Application.Current.ActualThemeVariant, out object? b) 
-            ? b as Brush
+    public static readonly IValueConverter IsErrorToBrush = new FuncValueConverter<bool, IBrush?>(
+        isError => Application.Current!.TryFindResource(isError ? "SystemControlErrorTextForegroundBrush" : "TextControlBorderBrush", Application.Current.ActualThemeVariant, out object? b) 
+            ? b as IBrush
             : null);
     
     /// <summary>
     /// A valid row gets Transparent rather than null, so no background is painted.
     /// </summary>
-    public static readonly IValueConverter IsDataGridBackgroundErrorToBrush = new FuncValueConverter<bool, Brush?>(
-        s => 
+    public static readonly IValueConverter IsDataGridBackgroundErrorToBrush = new FuncValueConverter<bool, IBrush?>(
+        isError => 
         {
-            if (!s)
+            if (!isError)
                 return Brushes.Transparent; // No background for valid entries
             
             // Try to get a notification card error background from a resource
             if (Application.Current!.TryFindResource("NotificationCardErrorBackgroundBrush", 
                 Application.Current.ActualThemeVariant, out object? errorBg))
-                return errorBg as Brush;
+                return errorBg as IBrush;
                 
             // Null means the theme defines no such resource.
             return null;
@@ -42,16 +41,16 @@ public static class ErrorConverter
     /// <summary>
     /// This mirrors the error background, but with a warning resource.
     /// </summary>
-    public static readonly IValueConverter IsDataGridBackgroundWarningToBrush = new FuncValueConverter<bool, Brush?>(
-        s => 
+    public static readonly IValueConverter IsDataGridBackgroundWarningToBrush = new FuncValueConverter<bool, IBrush?>(
+        isWarning => 
         {
-            if (!s)
+            if (!isWarning)
                 return Brushes.Transparent; // No background for valid entries
             
             // Try to get a warning background from a resource
             if (Application.Current!.TryFindResource("ErrorLowBrush", 
                 Application.Current.ActualThemeVariant, out object? warningBg))
-                return warningBg as Brush;
+                return warningBg as IBrush;
                 
             return null;
         });
@@ -60,38 +59,38 @@ public static class ErrorConverter
     /// For a valid entry, the base foreground is used if the theme has it. Otherwise lookup
     /// continues to the accent foreground that error rows use.
     /// </summary>
-    public static readonly IValueConverter IsDataGridForegroundErrorToBrush = new FuncValueConverter<bool, Brush?>(
-        s => 
+    public static readonly IValueConverter IsDataGridForegroundErrorToBrush = new FuncValueConverter<bool, IBrush?>(
+        isError => 
         {
-            if (!s)
+            if (!isError)
             {
                 // Return base foreground color for valid entries
                 if (Application.Current!.TryFindResource("SystemControlForegroundBaseHighBrush", 
                     Application.Current.ActualThemeVariant, out object? baseColor))
-                    return baseColor as Brush;
+                    return baseColor as IBrush;
             }
             
             // Try to get accent button foreground from a resource
             if (Application.Current!.TryFindResource("AccentButtonForeground", 
                 Application.Current.ActualThemeVariant, out object? errorColor))
-                return errorColor as Brush;
+                return errorColor as IBrush;
                 
             return null;
         });
     
-    public static readonly IValueConverter IsErrorToForegroundBrush = new FuncValueConverter<bool, Brush?>(
-        s => Application.Current!.TryFindResource(s ? "SystemControlErrorTextForegroundBrush" : "SystemControlForegroundBaseHighBrush", 
+    public static readonly IValueConverter IsErrorToForegroundBrush = new FuncValueConverter<bool, IBrush?>(
+        isError => Application.Current!.TryFindResource(isError ? "SystemControlErrorTextForegroundBrush" : "SystemControlForegroundBaseHighBrush", 
             Application.Current.ActualThemeVariant, out object? b) 
-            ? b as Brush
+            ? b as IBrush
             : null);
             
     /// <summary>
     /// A non-error state uses the focused text colour instead of the border colour.
     /// </summary>
-    public static readonly IValueConverter IsFocusedErrorToBrush = new FuncValueConverter<bool, Brush?>(
-        s => Application.Current!.TryFindResource(s ? "SystemControlErrorTextForegroundBrush" : "TextControlForegroundFocused", 
+    public static readonly IValueConverter IsFocusedErrorToBrush = new FuncValueConverter<bool, IBrush?>(
+        isError => Application.Current!.TryFindResource(isError ? "SystemControlErrorTextForegroundBrush" : "TextControlForegroundFocused", 
             Application.Current.ActualThemeVariant, out object? b) 
-            ? b as Brush
+            ? b as IBrush
             : null);
     
 }
