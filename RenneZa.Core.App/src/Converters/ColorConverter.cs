@@ -15,15 +15,15 @@ public static class ColorConverter
     /// the converter runs again.
     /// </summary>
     public static readonly IValueConverter IsHighlightedButtonBackground =
-        new FuncValueConverter<bool, IBrush?>(s =>
-            Application.Current!.TryFindResource(s ? "SystemControlHighlightAccentBrush" : "ButtonBackground",
+        new FuncValueConverter<bool, IBrush?>(isHighlighted =>
+            Application.Current!.TryFindResource(isHighlighted ? "SystemControlHighlightAccentBrush" : "ButtonBackground",
                 Application.Current.ActualThemeVariant, out var value)
                 ? value as IBrush
                 : null);
 
     public static readonly IValueConverter IsEnabledToAccentOrGray =
-        new FuncValueConverter<bool, IBrush?>(s =>
-            Application.Current!.TryFindResource(s ? "SystemControlHighlightAccentBrush" : "ButtonBackgroundDisabled",
+        new FuncValueConverter<bool, IBrush?>(isEnabled =>
+            Application.Current!.TryFindResource(isEnabled ? "SystemControlHighlightAccentBrush" : "ButtonBackgroundDisabled",
                 Application.Current.ActualThemeVariant, out var value)
                 ? value as IBrush
                 : null);

@@ -25,9 +25,9 @@ public static class StringExtConverter
         : s is "1");
     
     public static readonly IMultiValueConverter SelectionCountsToDeviceString = new FuncMultiValueConverter<int, string>(
-        i =>
+        counts =>
         {
-            var arr = i.ToArray();
+            var arr = counts.ToArray();
             // This needs exactly two values, selected first and total second. Any other count
             // gives an empty string.
             return arr.Length == 2
