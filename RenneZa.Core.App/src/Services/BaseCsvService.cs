@@ -118,8 +118,8 @@ public abstract class BaseCsvService<T> : BaseService, IBaseCsvService<T>
         catch (IOException ex)
         {
             // Matched on the message text, so other wording or languages get the generic message.
-            var targetProcessExceptionCheck = ex.Message.Contains("because it is being used by another process");
-            NotificationService.NotifyError("File open exception", targetProcessExceptionCheck ? "Please close the file, before trying to write to it." : "Failed to open file stream - " + ex.Message);
+            var isFileInUse = ex.Message.Contains("because it is being used by another process");
+            NotificationService.NotifyError("File open exception", isFileInUse ? "Please close the file, before trying to write to it." : "Failed to open file stream - " + ex.Message);
             // Open failures are reported to the user and return normally, so the caller's task
             // does not fault.
             return;
@@ -180,8 +180,8 @@ public abstract class BaseCsvService<T> : BaseService, IBaseCsvService<T>
         }
         catch (IOException ex)
         {
-            var targetProcessExceptionCheck = ex.Message.Contains("because it is being used by another process");
-            NotificationService.NotifyError("File open exception", targetProcessExceptionCheck ? "Please close the file, before trying to read from it." : "Failed to open file stream - " + ex.Message);
+            var isFileInUse = ex.Message.Contains("because it is being used by another process");
+            NotificationService.NotifyError("File open exception", isFileInUse ? "Please close the file, before trying to read from it." : "Failed to open file stream - " + ex.Message);
             // Open failures give an empty list, not null.
             return [];
         }
