@@ -4,18 +4,18 @@ using System.Collections;
 namespace RenneZa.Core.App.Messages;
 
 /// <summary>
-/// Messenger payload with the selection manager that raised the change and the items added to the
+/// Messenger payload with the selection manager that raised the change and all the items now in its
 /// selection.
 /// </summary>
 public class BaseListSelectionChanged :
     ValueChangedMessage<(
         object? selectionManager,
-        IList added)>
+        IList selectedItems)>
 {
     public BaseListSelectionChanged(
         (
         object? selectionManager,
-        IList added) value) : base(value)
+        IList selectedItems) value) : base(value)
     {
     }
 }

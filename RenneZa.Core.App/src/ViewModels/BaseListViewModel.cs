@@ -21,10 +21,10 @@ namespace RenneZa.Core.App.ViewModels
         {
             // The sender is compared by reference, so only the instance named in the message
             // updates its selection.
-            if (this != message.Value.Item1)
+            if (this != message.Value.selectionManager)
                 return;
 
-            OnBaseListSelectionChanged(message.Value.Item2);
+            OnBaseListSelectionChanged(message.Value.selectedItems);
         }
         protected abstract void OnBaseListSelectionChanged(IList list);
     }
