@@ -14,11 +14,11 @@ namespace RenneZa.Core.App.Helpers
         /// Created once and shared by every binding that uses it.
         /// </summary>
         public static IRelayCommand<NotificationCard> CopyNotificationCardCommand = new AsyncRelayCommand<NotificationCard>(CopyNotificationCard);
-        private static async Task CopyNotificationCard(NotificationCard? arg)
+        private static async Task CopyNotificationCard(NotificationCard? card)
         {
             // Only copies when the card holds a Notification, as "Title - Message". With no active
             // window or clipboard it does nothing.
-            if (arg?.Content is Notification notification)
+            if (card?.Content is Notification notification)
             {
                 var copyTask = WindowHelper.GetActiveWindow()?.Clipboard?.SetTextAsync(
                     $"{notification.Title} - {notification.Message}");
