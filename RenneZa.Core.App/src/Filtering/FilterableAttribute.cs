@@ -19,7 +19,7 @@ namespace RenneZa.Core.App.Filtering
         public string DisplayName { get; set; }
         
         /// <summary>
-        /// Whether text filtering should be case-sensitive (only applies to TextSearch)
+        /// Whether text filtering should be case-sensitive (only applies to Text)
         /// </summary>
         public bool IsCaseSensitive { get; set; } = false;
         
