@@ -110,12 +110,12 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
         scannerInstance = ZeroconfResolver.ResolveContinuous("_mbarx._tcp.local.", TimeSpan.FromSeconds(seconds), 2, 2000).Subscribe(OnDeviceFound);
     }
 
-    public void StopCountinousScanner()
+    public void StopDiscoveryScanner()
     {
         scannerInstance.Dispose();
     }
 
-    public void StopCountinuousScanner()
+    public void StopDiscoveryTest()
     {
         _cts.Cancel();
         _cts.Dispose();

@@ -19,6 +19,6 @@ namespace RenneZa.Device.Common
         Task<IEnumerable<IZeroconfHost>> DiscoverDevices(int scanSeconds = 60);
         void StartDiscoveryScanner(int seconds);
         void StartDiscoveryTest();
-        void StopCountinousScanner();
+        void StopDiscoveryScanner();
     }
 }

@@ -389,7 +389,7 @@ public partial class Mk64LinkTests(StandInUnits units)
 
         discovery.StartDiscoveryScanner(1);
         await both.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        discovery.StopCountinousScanner();
+        discovery.StopDiscoveryScanner();
 
         Assert.Equal(
             [("Stand-in 1", "VIK02", "18:E8:0F:5B:00:01"), ("Stand-in 2", "VIK01", "18:E8:0F:5B:00:02")],
