@@ -74,7 +74,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
 
                 var allInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 
-                var result = ZeroconfResolver.ResolveAsync(
+                var mbarxTask = ZeroconfResolver.ResolveAsync(
                                 "_mbarx._tcp.local.",
                                 scanTime: TimeSpan.FromSeconds(60),
                                 retries: 2,
@@ -83,7 +83,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
                                 cancellationToken: cancellationToken,
                                 netInterfacesToSendRequestOn: allInterfaces);
 
-                var result2 = ZeroconfResolver.ResolveAsync(
+                var zSeriesTask = ZeroconfResolver.ResolveAsync(
                                 "_https._tcp.local.",
                                 scanTime: TimeSpan.FromSeconds(60),
                                 retries: 2,
@@ -94,7 +94,7 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
 
 
 
-                await Task.WhenAll(result, result2);
+                await Task.WhenAll(mbarxTask, zSeriesTask);
 
 
             }
@@ -199,9 +199,9 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
                     }
                     else
                     {
-                        var mac2 = await NetworkUtility.GetMacAddress(device.IPAddress);
+                        var lookedUpMac = await NetworkUtility.GetMacAddress(device.IPAddress);
 
-                        macString = mac2?.Replace("-", "");
+                        macString = lookedUpMac?.Replace("-", "");
                         unformattedMac = macString;
                     }
                 }
@@ -251,24 +251,24 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
 
             // Extract DisplayName info (Model(Mac)) from the device name
             var displayName = device.DisplayName;
-            var index1 = 0;
-            var index2 = 0;
+            var familyEnd = 0;
+            var familyStart = 0;
             var family = "";
 
 
-            index2 = displayName.IndexOf('(') + 1;
-            index1 = displayName.IndexOf(')', index2);
-            family = displayName.Substring(index2, index1-index2);
+            familyStart = displayName.IndexOf('(') + 1;
+            familyEnd = displayName.IndexOf(')', familyStart);
+            family = displayName.Substring(familyStart, familyEnd-familyStart);
 
-            displayName = displayName.Substring(0, index2 - 2);
-            var macIndex1 = device.DisplayName.IndexOf('(', index1) + 1;
-            var macIndex2 = device.DisplayName.IndexOf(')', macIndex1);
+            displayName = displayName.Substring(0, familyStart - 2);
+            var macStart = device.DisplayName.IndexOf('(', familyEnd) + 1;
+            var macEnd = device.DisplayName.IndexOf(')', macStart);
 
             string mac;
             string unformattedMac;
-            if (family != "VIKMX" && (macIndex2 > 0) && (macIndex1 > 0))
+            if (family != "VIKMX" && (macEnd > 0) && (macStart > 0))
             {
-                 var tempMac = device.DisplayName.Substring(macIndex1, macIndex2 - macIndex1);
+                 var tempMac = device.DisplayName.Substring(macStart, macEnd - macStart);
                  if(!tempMac.StartsWith(MacRange, StringComparison.OrdinalIgnoreCase) && !IsDebugEnabled)
                  {
                     Logger.Debug($"Non Viking Device {tempMac} detected");
@@ -292,9 +292,9 @@ public class DeviceDiscovery : IDeviceDiscovery, IDisposable
                     }
                     else
                     {
-                        var mac2 = NetworkUtility.GetMacAddress(device.IPAddress);
-                        mac2.Wait();
-                        mac = mac2?.Result?.Replace("-","");
+                        var macLookup = NetworkUtility.GetMacAddress(device.IPAddress);
+                        macLookup.Wait();
+                        mac = macLookup?.Result?.Replace("-","");
                         unformattedMac = mac;
                     }
                 }
