@@ -24,12 +24,12 @@ public class BinaryOptions
         {
             // The highest bit index sets the array size: max 10 gives 10/8 + 1 = 2 bytes. Options
             // must be non-empty and every FlagBitMask must be a decimal integer, or this throws.
-            int intValue = Options.Max(x => int.Parse(x.FlagBitMask));
+            int highestBitIndex = Options.Max(x => int.Parse(x.FlagBitMask));
             // this code byte wise divides so that 3 uint true/false parameters are treated as a shared memory location (i.e. you have device.IsBeepingOn, device.IsVolumeButtonsEnabled, and 
             // device.IsInstructionScriptEnabled from one option group with a flag bit mask of "0", "1", and "2". This ensures that data is not overwritten, since we're only setting the value
             // when the control data context attempts to change in the gui. If two bits from a checkbox option are off and one is on, one bit will clear, but one deparat parameter would be
             // set as all off at any given moment)
-            var values = new byte[intValue / 8 + 1];
+            var values = new byte[highestBitIndex / 8 + 1];
 
             if (!string.IsNullOrEmpty(IsAnyBitMask))
             {
@@ -37,15 +37,15 @@ public class BinaryOptions
                 {
                     // IsAnyBitMask is set when any option is on, and it must be within the array
                     // size derived from the options.
-                    int trueVal = int.Parse(IsAnyBitMask);
-                    values[trueVal / 8] |= (byte)(1 << (trueVal % 8) & 0xFF);
+                    int anyBitIndex = int.Parse(IsAnyBitMask);
+                    values[anyBitIndex / 8] |= (byte)(1 << (anyBitIndex % 8) & 0xFF);
                 }
             }
 
             foreach (BinaryOption binaryOption in Options.Where(x => x.IsEnabled))
             {
-                int option = int.Parse(binaryOption.FlagBitMask);
-                values[option / 8] |= (byte)(1 << (option % 8) & 0xFF);
+                int bitIndex = int.Parse(binaryOption.FlagBitMask);
+                values[bitIndex / 8] |= (byte)(1 << (bitIndex % 8) & 0xFF);
             }
 
             return values;
