@@ -16,17 +16,17 @@ public static class EmbeddedDataFormatter
     public static byte[] GetPayloadSecurityBytes(string securityCode, string macAddress)
     {
         byte[] answer = new byte[6];
-        var asciiArray = Encoding.ASCII.GetBytes(securityCode);
+        var securityCodeBytes = Encoding.ASCII.GetBytes(securityCode);
         
         var formattedMac = macAddress.Replace(":", "");
 
         formattedMac = formattedMac.ToLower();
-        var answerTemp = formattedMac.Substring(formattedMac.Length - 6);
-        var answerArray = Encoding.ASCII.GetBytes(answerTemp);
+        var macTail = formattedMac.Substring(formattedMac.Length - 6);
+        var macTailBytes = Encoding.ASCII.GetBytes(macTail);
 
         for (var i=0;  i < 6; i++)
         {
-            answer[i] = (byte)(asciiArray[i] + answerArray[i]);
+            answer[i] = (byte)(securityCodeBytes[i] + macTailBytes[i]);
         }
         return answer;
     }
