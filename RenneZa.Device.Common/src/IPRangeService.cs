@@ -79,7 +79,7 @@ public class IPRangeService : IIPRangeService
         return Enumerable.Range(start, end - start + 1);
     }
 
-    private static bool IsValidPart(int parsedInt, int x)
+    private static bool IsValidPart(int parsedInt, int i)
     {
         return parsedInt >= MinValue && parsedInt <= MaxValue;
     }
@@ -92,21 +92,21 @@ public class IPRangeService : IIPRangeService
         var queue = new Queue<List<int>>();
 
         int i = 0;
-        foreach (string z in parts)
+        foreach (string part in parts)
         {
             List<int> enumerable;
 
-            if (IsWildCard(z, i))
+            if (IsWildCard(part, i))
             {
                 enumerable = GetWildcardEnumerable().ToList();
             }
-            else if (IsInteger(z, i))
+            else if (IsInteger(part, i))
             {
-                enumerable = GetIntegerEnumerable(z).ToList();
+                enumerable = GetIntegerEnumerable(part).ToList();
             }
-            else if (IsRange(z, i))
+            else if (IsRange(part, i))
             {
-                enumerable = GetRangeEnumerable(z).ToList();
+                enumerable = GetRangeEnumerable(part).ToList();
             }
             else
             {
@@ -131,11 +131,11 @@ public class IPRangeService : IIPRangeService
 
     public IEnumerable<IPAddress> GetEnumerableIPsFromRange(string ipRange)
     {
-        var enumerable1 = GetEnumerableList(ipRange);
-        var part1 = enumerable1.Dequeue().ToList();
-        var part2 = enumerable1.Dequeue().ToList();
-        var part3 = enumerable1.Dequeue().ToList();
-        var part4 = enumerable1.Dequeue().ToList();
+        var partValues = GetEnumerableList(ipRange);
+        var part1 = partValues.Dequeue().ToList();
+        var part2 = partValues.Dequeue().ToList();
+        var part3 = partValues.Dequeue().ToList();
+        var part4 = partValues.Dequeue().ToList();
         // Addresses come out lazily with the last part varying fastest.
         return from x in part1
                from y in part2
