@@ -25,5 +25,5 @@ public class MemoryWrite
 
     public MemoryDataType MemoryDataType =>
         Enum.TryParse((MemoryType ?? string.Empty).Replace("-", "").Replace(" ", ""), true,
-            out MemoryDataType parameterDataType) ? parameterDataType : MemoryDataType.Unknown;
+            out MemoryDataType memoryDataType) ? memoryDataType : MemoryDataType.Unknown;
 }

@@ -91,7 +91,7 @@ public class WritableParameter
     /// </summary>
     public MemoryDataType MemoryDataType =>
         Enum.TryParse((MemoryType ?? string.Empty).Replace("-", "").Replace(" ", ""), true,
-            out MemoryDataType parameterDataType) ? parameterDataType : MemoryDataType.Unknown;
+            out MemoryDataType memoryDataType) ? memoryDataType : MemoryDataType.Unknown;
 
     /// <summary>
     /// A 0x or 0b mask is used as is; a plain integer is a bit index, so "3" gives 1 &lt;&lt; 3 =
