@@ -672,7 +672,7 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
             var displayName = lines[1].Trim();
             var mac = lines[2].Trim();
 
-            var device = new DiscoveredDevice
+            return new DiscoveredDevice
             {
                 DisplayName = displayName,
                 Family = "RC4A",
@@ -682,8 +682,6 @@ public class UDPDiscoveryService : IUDPDiscoveryService, IDisposable
                 Status = DeviceStatus.Discovered,
                 LastSeen = DateTime.Now
             };
-
-            return device;
         }
         catch
         {
