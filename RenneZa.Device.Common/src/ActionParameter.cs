@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace RenneZa.Device.Common;
 
 public class ActionParameter : IAppParameter

@@ -1,9 +1,3 @@
-using ArpLookup;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Collections.Concurrent;
-using System.Net.Http;
-
 namespace RenneZa.Device.Common
 {
     public class DeviceDefinition

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.NetworkInformation;
 using System.Threading;
 
 namespace RenneZa.Device.Common;

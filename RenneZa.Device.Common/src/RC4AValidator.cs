@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-
 namespace RenneZa.Device.Common;
 
 public class RC4AValidator : IRC4AValidator
