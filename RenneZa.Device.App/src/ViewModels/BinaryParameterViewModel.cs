@@ -67,13 +67,13 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
         var buffer = new byte[options.Select(x => int.Parse(x.BinaryOption.FlagBitMask!)).Max() / 8 + 1];
 
         // IsAnyBitMask names an extra bit that is set whenever at least one flag is enabled.
-        var aimValue = Parameter.BinOption?.IsAnyBitMask;
+        var isAnyBitMask = Parameter.BinOption?.IsAnyBitMask;
 
-        if (!string.IsNullOrEmpty(aimValue))
+        if (!string.IsNullOrEmpty(isAnyBitMask))
         {
             if (options.Any(x => x.IsEnabled))
             {
-                var bit = int.Parse(aimValue);
+                var bit = int.Parse(isAnyBitMask);
                 // That bit is dropped if it lies past the highest flag's byte, since the buffer is
                 // not grown for it.
                 if (bit / 8 < buffer.Length)

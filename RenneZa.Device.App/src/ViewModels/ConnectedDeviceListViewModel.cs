@@ -770,7 +770,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             }
             finally
             {
-                semaphoreSlim?.Release();
+                semaphore.Release();
             }
 
             return deviceModel;

@@ -90,15 +90,15 @@ public partial class DiscoveredDeviceListViewModel : BaseDeviceListViewModel, IR
 
         // A device shown as Rebooting that is no longer in RebootingList is set to NotFound, so a
         // stale reboot state does not survive a reload.
-        foreach (var connectedDevice in FullBaseList)
+        foreach (var device in FullBaseList)
         {
-            if (_deviceCacheSession.RebootingList.Any(x => x.MacAddress == connectedDevice.MacAddress))
+            if (_deviceCacheSession.RebootingList.Any(x => x.MacAddress == device.MacAddress))
             {
-                connectedDevice.DeviceStatus = DeviceStatus.Rebooting;
+                device.DeviceStatus = DeviceStatus.Rebooting;
             }
-            else if (connectedDevice.DeviceStatus == DeviceStatus.Rebooting)
+            else if (device.DeviceStatus == DeviceStatus.Rebooting)
             {
-                connectedDevice.DeviceStatus = DeviceStatus.NotFound;
+                device.DeviceStatus = DeviceStatus.NotFound;
             }
         }
 
@@ -145,9 +145,9 @@ public partial class DiscoveredDeviceListViewModel : BaseDeviceListViewModel, IR
 
     public void Receive(MacRebootedMessage message)
     {
-        foreach (var t in FullBaseList.Where(x => x.MacAddress == message.Value))
+        foreach (var device in FullBaseList.Where(x => x.MacAddress == message.Value))
         {
-            t.DeviceStatus = DeviceStatus.NotFound;
+            device.DeviceStatus = DeviceStatus.NotFound;
         }
     }
 

@@ -237,7 +237,7 @@ public class ManualDeviceEntryListViewModel : BaseDeviceListViewModel, IRecipien
         {
             // Devices still in the reboot list keep waiting; ones shown as waiting that have left
             // the list are marked complete.
-            if (_deviceCacheSession.RebootingList.Any(x => x.Item2 == deviceModel.IpAddress))
+            if (_deviceCacheSession.RebootingList.Any(x => x.IpAddress == deviceModel.IpAddress))
                 deviceModel.DeviceStatus = DeviceStatus.RebootingWaitComplete;
             else if (deviceModel.DeviceStatus == DeviceStatus.RebootingWaitComplete)
                 deviceModel.DeviceStatus = DeviceStatus.RebootingComplete;

@@ -94,9 +94,9 @@ public partial class OfflineConfigurationSelectionViewModel : ViewModelBase
 
     public override async Task LoadAsync()
     {
-        var materials = await _productService.GetSupportedProductFamilies();
+        var productFamilies = await _productService.GetSupportedProductFamilies();
 
-        materials.SelectMany(x => x.Products.GetOrEmpty()).Where(x => x.IsVisible).ForEach(x =>
+        productFamilies.SelectMany(x => x.Products.GetOrEmpty()).Where(x => x.IsVisible).ForEach(x =>
         {
             this.AvailableProducts.Add(x);
         });

@@ -217,7 +217,7 @@ public class OfflineDeviceListViewModel : BaseDeviceListViewModel
 	    // Duplicates are dropped before ToDictionary so a repeated MAC address cannot throw, and
 	    // entries with no MAC address are excluded because they cannot be matched to a selected
 	    // device.
-	    var parameterList = devices.DistinctBy(x => x.MacAddress).Where(x => !string.IsNullOrEmpty(x.MacAddress))
+	    var savedDevices = devices.DistinctBy(x => x.MacAddress).Where(x => !string.IsNullOrEmpty(x.MacAddress))
 		    .Where(x => selectedDevices.Any(d => d.MacAddress == x.MacAddress))
 		    .ToDictionary(x => x.MacAddress, x => x);
 
@@ -228,7 +228,7 @@ public class OfflineDeviceListViewModel : BaseDeviceListViewModel
 	    foreach (var groupedFirmwareParameters in parameters.GetOrEmpty())
 	    foreach (var parameterViewModel in groupedFirmwareParameters.ParameterViewModels.GetOrEmpty())
 	    foreach (var deviceModel in selectedDevices)
-		    if (deviceModel.MacAddress != null && parameterList.TryGetValue(deviceModel.MacAddress, out var device))
+		    if (deviceModel.MacAddress != null && savedDevices.TryGetValue(deviceModel.MacAddress, out var device))
 		    {
 			    // Find the changed value for the parameter, if it exists
 			    var changedValue = device.OfflineDeviceChanges.GetOrEmpty().FirstOrDefault(x => x.FullyQualifiedName == parameterViewModel.Parameter.FullyQualifiedName);

@@ -19,7 +19,7 @@ public partial class OptionParameterViewModel : SingleParameterViewModel
     /// old and new options are. The new option is always published as true last, so it ends
     /// selected even when it was also among those cleared.
     /// </summary>
-    private void OnSelectionChangedAsync(EnumerableOption? oldValue, EnumerableOption? newValue)
+    private void OnSelectionChanged(EnumerableOption? oldValue, EnumerableOption? newValue)
     {
         if (oldValue == null)
         {
@@ -69,7 +69,7 @@ public partial class OptionParameterViewModel : SingleParameterViewModel
 
         OnPropertyChanged(nameof(Value));
 
-        OnSelectionChangedAsync(oldValue, newValue);
+        OnSelectionChanged(oldValue, newValue);
 
         if (IsDisabled)
             ValidateErrors(false);

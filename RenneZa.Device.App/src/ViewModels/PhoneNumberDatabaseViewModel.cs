@@ -367,14 +367,14 @@ namespace RenneZa.Device.App.ViewModels
         {
             // Returns true without prompting when the empty rows (all rows, when they are to be
             // overwritten) can hold every record, counting from 0 up to an exact fit.
-            var items = overwrite ? this.FullBaseList.Count : this.FullBaseList.Count(x => x.IsEmptyRow);
-            if (items >= objects.Count)
+            var freeRows = overwrite ? this.FullBaseList.Count : this.FullBaseList.Count(x => x.IsEmptyRow);
+            if (freeRows >= objects.Count)
             {
                 return true;
             }
 
             return await MessageBoxManager.GetMessageBoxStandard("Import too large",
-                $"Import contains {objects.Count} entries, but there are only {items} empty slots.\n" +
+                $"Import contains {objects.Count} entries, but there are only {freeRows} empty slots.\n" +
                 $"Would you like to trim the import?\n\nYes - Trim the import\nNo - Cancel the import", ButtonEnum.YesNo).ShowWindowDialogAsync(WindowHelper.GetActiveWindow()) == ButtonResult.Yes;
         }
 

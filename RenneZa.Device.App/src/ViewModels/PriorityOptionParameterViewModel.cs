@@ -99,12 +99,12 @@ public class PriorityOptionParameterViewModel : OptionParameterViewModel
         if (viewModel.ValueTasks == null)
             return null;
 
-        var temp = await viewModel.ValueTasks[index];
-        if (temp == null)
+        var value = await viewModel.ValueTasks[index];
+        if (value == null)
             return null;
 
         // Only long values are used, and only their low byte: 0x105 gives 5.
-        return temp is not long ? null : (byte)((long)temp & 0xFF);
+        return value is not long ? null : (byte)((long)value & 0xFF);
     }
 
     public override async Task InitializeAsync(List<BaseParameterViewModel>? viewModels)

@@ -435,11 +435,11 @@ public partial class SettingsViewModel : ViewModelBase
     private async Task DisableEncryption()
     {
         // Get an encrypted credential to use as unlock text
-        var encryptedText = await GetEncryptedCredentialSampleAsync();
+        var sample = await GetEncryptedCredentialSampleAsync();
         
         // Disabling needs an encrypted sample so the login dialog can verify the password before
         // anything is decrypted.
-        if (encryptedText == null)
+        if (sample == null)
         {
             NotifyError("Failed to disable encryption", "No encrypted credentials found");
             return;
@@ -448,8 +448,8 @@ public partial class SettingsViewModel : ViewModelBase
         var window = Ioc.Default.GetRequiredService<CredentialManagementLoginWindow>();
         await window.ShowWithActiveWindow<CredentialManagementLoginViewModel>(vm =>
         {
-            vm.EncryptedText = encryptedText.Value.encryptedText;
-            vm.Salt = encryptedText.Value.salt;
+            vm.EncryptedText = sample.Value.encryptedText;
+            vm.Salt = sample.Value.salt;
         });
 
         if (window.DataContext is CredentialManagementLoginViewModel viewModel && viewModel.IsCompleted)
