@@ -152,9 +152,9 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         }
 
         // Calculate start and end time in minutes.
-        var start = (int)StartTime.TotalMinutes % 1440;
+        var start = (int)StartTime.TotalMinutes % TimeSpan.MinutesPerDay;
         // Minutes are taken modulo one day, so 24:30 counts as 30 and seconds are dropped.
-        var end = (int)EndTime.TotalMinutes % 1440;
+        var end = (int)EndTime.TotalMinutes % TimeSpan.MinutesPerDay;
 
         // If end time is later than start time, all is fine.
         if (start < end)
@@ -334,10 +334,10 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         value = ConvertToOnlyNumbers(value, true);
 
         // If associated ushort max, return that instead.
-        if (int.TryParse(value, out var code) && code > 65535)
+        if (int.TryParse(value, out var code) && code > ushort.MaxValue)
         {
             // This clamps to the ushort range, so "70000" becomes "65535".
-            value = 65535.ToString();
+            value = ushort.MaxValue.ToString();
         }
 
         // Schedule update.
@@ -357,10 +357,10 @@ public partial class AddEntryCodeViewModel : ViewModelBase
         value = ConvertToOnlyNumbers(value, true);
 
         // If associated byte max, return that instead.
-        if (int.TryParse(value, out var code) && code > 255)
+        if (int.TryParse(value, out var code) && code > byte.MaxValue)
         {
             // This clamps to the byte range, so "300" becomes "255".
-            value = 255.ToString();
+            value = byte.MaxValue.ToString();
         }
 
         // Schedule update.

@@ -241,7 +241,7 @@ public partial class BinaryParameterViewModel : SingleParameterViewModel
                                 continue;
                             }
                             var mask = (byte)((1 << (bit % 8)) & 0xFF);
-                            var current = (byte)(buffer[byteIndex] & 0xFF);
+                            var current = buffer[byteIndex];
                             option.IsEnabled = (current & mask) == mask;
                         }
 

@@ -434,7 +434,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         DeviceLoadParameterListWindow loadWindow = Ioc.Default.GetRequiredService<DeviceLoadParameterListWindow>();
         await loadWindow.ShowWithActiveWindow<DeviceLoadParameterListViewModel>(viewModel =>
         {
-            viewModel.SetupDevices(devices.Select(x => x).ToList());
+            viewModel.SetupDevices(devices.ToList());
         });
 
         if (!((DeviceLoadParameterListViewModel)loadWindow.DataContext!).Loaded)
@@ -488,7 +488,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         DeviceLoadParameterListWindow loadWindow = Ioc.Default.GetRequiredService<DeviceLoadParameterListWindow>();
         await loadWindow.ShowWithActiveWindow<DeviceLoadParameterListViewModel>(viewModel =>
         {
-            viewModel.SetupDevices(devices.Select(x => x).ToList());
+            viewModel.SetupDevices(devices.ToList());
         });
 
         // Loaded is false when the load window did not finish loading, so nothing further opens.
@@ -504,7 +504,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
             DeviceParameterListWindow window = Ioc.Default.GetRequiredService<DeviceParameterListWindow>();
             await window.ShowWithActiveWindow<DeviceParameterListViewModel>(viewModel =>
             {
-                viewModel.AuthenticatedDevices = new ObservableCollection<DeviceModel>(devices.Select(x => x));
+                viewModel.AuthenticatedDevices = new ObservableCollection<DeviceModel>(devices);
                 viewModel.GroupedFirmwareParameters = groupedFirmwareParametersList.ToObservableCollection();
             });
 
@@ -571,7 +571,7 @@ public class ConnectedDeviceListViewModel : BaseDeviceListViewModel,
         DeviceLoadParameterListWindow loadWindow = Ioc.Default.GetRequiredService<DeviceLoadParameterListWindow>();
         await loadWindow.ShowWithActiveWindow<DeviceLoadParameterListViewModel>(vm =>
         {
-            vm.SetupDevices(devices.Select(x => x).ToList());
+            vm.SetupDevices(devices.ToList());
         });
 
         if (!((DeviceLoadParameterListViewModel)loadWindow.DataContext!).Loaded)

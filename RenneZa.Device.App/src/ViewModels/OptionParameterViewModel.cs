@@ -180,7 +180,7 @@ public partial class OptionParameterViewModel : SingleParameterViewModel
         {
             if (viewModels?.Count(x => x.Parameter.Name.StartsWith("Ext.Relay.Number")) > 1)
             {
-                uint integerValue = (uint)(uint.TryParse(array[0], out uint parsedValue) ? parsedValue : 0);
+                uint integerValue = uint.TryParse(array[0], out uint parsedValue) ? parsedValue : 0;
                 SelectedItem = this.Options!.FirstOrDefault(x => x.Values is { Length: > 0 } && NumberHelper.ConvertHexOrBinaryToInteger(x.Values[0]) == integerValue);
             }
         }

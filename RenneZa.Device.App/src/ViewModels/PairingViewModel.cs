@@ -103,7 +103,7 @@ namespace RenneZa.Device.App.ViewModels
          IsPairing = true;
          // The loop runs while RemainingSeconds is above zero, so a timeout of 0 starts the device
          // session but skips polling entirely.
-         RemainingSeconds = (int)PairingTimeoutSeconds;
+         RemainingSeconds = PairingTimeoutSeconds;
          PairingStatus = $"Pairing... ({RemainingSeconds}s remaining)";
 
          // The token is created before StartPairing so a stop issued while that call is awaited is

@@ -140,8 +140,7 @@ public class PriorityOptionParameterViewModel : OptionParameterViewModel
         }
         else if (ValueTasks.Count == 2)
         {
-            var left = await ExtractValue(this);
-            var incoming = left;
+            var incoming = await ExtractValue(this);
             var right = await ExtractValue(this, 1);
             if (right == null || incoming == null)
                 return;
