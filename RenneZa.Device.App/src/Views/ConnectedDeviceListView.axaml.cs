@@ -143,8 +143,8 @@ public partial class ConnectedDeviceListView : UserControl
         // the search text. If no TextBox ancestor exists, the click does nothing.
         clearSearchButton.Command = new RelayCommand(() => clearSearchButton.FindLogicalAncestorOfType<TextBox>()?.Clear());
 
-        // Text and SelectedItem are bound separately. Typing filters the list by SearchKey with a
-        // contains match, while picking an entry sets SelectedSearchDevice.
+        // Text and SelectedItem are bound separately. Typing filters the list by DisplayName with a
+        // contains match, while picking an entry sets SelectedFilterItem.
         filterPanel.Children.Add(new AutoCompleteBox
         {
             [!AutoCompleteBox.ItemsSourceProperty] = new Binding("FullBaseList"),
@@ -237,7 +237,7 @@ public partial class ConnectedDeviceListView : UserControl
             }
         });
 
-        // Fifth column is Version. The tooltip is only enabled when VersionToolTip has text, so
+        // Fifth column is Version. The tooltip is only enabled when SoftwareUpgradeToolTip has text, so
         // rows without a message show no empty popup.
         DataGrid.Styles.Add(new Style(x => x.OfType<DataGridCell>().NthChild(1, 5))
         {
@@ -250,7 +250,7 @@ public partial class ConnectedDeviceListView : UserControl
             }
         });
 
-        // Sixth column is SIP Server. It is coloured by HasSipServerError, and its tooltip stays
+        // Sixth column is SIP Server. It is coloured by IsAlternateServerSet, and its tooltip stays
         // off.
         DataGrid.Styles.Add(new Style(x => x.OfType<DataGridCell>().NthChild(1, 6))
         {
@@ -325,7 +325,7 @@ public partial class ConnectedDeviceListView : UserControl
             }
         });
 
-        // The submenu and each item are gated by HasSelectedDevices, so the commands never run
+        // The submenu and each item are gated by IsAnySelectedBaseList, so the commands never run
         // with an empty selection from this menu.
         var alarmMenu = new MenuItem
         {
@@ -368,7 +368,7 @@ public partial class ConnectedDeviceListView : UserControl
                 new MenuItem
                 {
                     // Restore Settings needs both a selection and the licensed feature. Its
-                    // visibility is controlled separately by CanRestoreSettings.
+                    // visibility is controlled separately by IsAnySelectedNeedsSyncDevices.
                     Header = "Settings",
                     [!MenuItem.CommandProperty] = new Binding("ConfigureDevicesCommand"),
                     [!InputElement.IsEnabledProperty] = new Binding("IsAnySelectedBaseList"),
@@ -481,7 +481,7 @@ public partial class ConnectedDeviceListView : UserControl
             }
         };
 
-        // Most entries are enabled by HasSelectedDevices. Tag submenus take their items from view
+        // Most entries are enabled by IsAnySelectedBaseList. Tag submenus take their items from view
         // model collections rather than fixed entries.
         DataGrid.ContextMenu = new ContextMenu
         {
@@ -663,7 +663,7 @@ public partial class ConnectedDeviceListView : UserControl
             [!Button.CommandProperty] = new Binding("OpenDiscoveredDevicesCommand"),
             Height = 32
         };
-        // The accent class is toggled from IsDiscoverAccent, so the button's emphasis follows view
+        // The accent class is toggled from IsAnyDiscoverableDevice, so the button's emphasis follows view
         // model state while its text and command are bound separately.
         discoverButton.BindClass("accent", new Binding("IsAnyDiscoverableDevice"), null);
         actionPanel.Children.Add(discoverButton);

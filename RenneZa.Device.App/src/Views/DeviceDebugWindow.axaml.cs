@@ -148,7 +148,7 @@ public partial class DeviceDebugWindow : Window, IRecipient<DebugScrollMessage>
         Grid.SetRow(readPicToggle, 2);
         Grid.SetColumn(readPicToggle, 0);
         ToolTip.SetTip(readPicToggle, "Read the PIC data automatically when connecting");
-        // Two-way by default for IsChecked, so toggling writes Options.AutoReadPic back to the
+        // Two-way by default for IsChecked, so toggling writes Options.IsReadPic back to the
         // view model.
         readPicToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("Options.IsReadPic"));
         commandGrid.Children.Add(readPicToggle);
