@@ -19,7 +19,7 @@ public partial class OptionParameterViewModel : SingleParameterViewModel
     /// old and new options are. The new option is always published as true last, so it ends
     /// selected even when it was also among those cleared.
     /// </summary>
-    private void OnSelectionChangedAsync(EnumerableOption? oldValue, EnumerableOption? newValue)
+    private void OnSelectionChanged(EnumerableOption? oldValue, EnumerableOption? newValue)
     {
         if (oldValue == null)
         {
@@ -69,7 +69,7 @@ public partial class OptionParameterViewModel : SingleParameterViewModel
 
         OnPropertyChanged(nameof(Value));
 
-        OnSelectionChangedAsync(oldValue, newValue);
+        OnSelectionChanged(oldValue, newValue);
 
         if (IsDisabled)
             ValidateErrors(false);
@@ -180,7 +180,7 @@ public partial class OptionParameterViewModel : SingleParameterViewModel
         {
             if (viewModels?.Count(x => x.Parameter.Name.StartsWith("Ext.Relay.Number")) > 1)
             {
-                uint integerValue = (uint)(uint.TryParse(array[0], out uint parsedValue) ? parsedValue : 0);
+                uint integerValue = uint.TryParse(array[0], out uint parsedValue) ? parsedValue : 0;
                 SelectedItem = this.Options!.FirstOrDefault(x => x.Values is { Length: > 0 } && NumberHelper.ConvertHexOrBinaryToInteger(x.Values[0]) == integerValue);
             }
         }

@@ -99,12 +99,12 @@ public class PriorityOptionParameterViewModel : OptionParameterViewModel
         if (viewModel.ValueTasks == null)
             return null;
 
-        var temp = await viewModel.ValueTasks[index];
-        if (temp == null)
+        var value = await viewModel.ValueTasks[index];
+        if (value == null)
             return null;
 
         // Only long values are used, and only their low byte: 0x105 gives 5.
-        return temp is not long ? null : (byte)((long)temp & 0xFF);
+        return value is not long ? null : (byte)((long)value & 0xFF);
     }
 
     public override async Task InitializeAsync(List<BaseParameterViewModel>? viewModels)
@@ -140,8 +140,7 @@ public class PriorityOptionParameterViewModel : OptionParameterViewModel
         }
         else if (ValueTasks.Count == 2)
         {
-            var left = await ExtractValue(this);
-            var incoming = left;
+            var incoming = await ExtractValue(this);
             var right = await ExtractValue(this, 1);
             if (right == null || incoming == null)
                 return;
