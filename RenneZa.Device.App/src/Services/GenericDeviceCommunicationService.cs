@@ -93,13 +93,13 @@ namespace RenneZa.Device.App.Services
 
         private IDeviceValidator GetDeviceService(IDevice device)
         {
-            var deviceFamily = _deviceValidators.FirstOrDefault(x => x.IsDeviceFamily(device));
-            if (deviceFamily == null)
+            var deviceValidator = _deviceValidators.FirstOrDefault(x => x.IsDeviceFamily(device));
+            if (deviceValidator == null)
             {
                 throw new UnsupportedDeviceFamilyException();
             }
 
-            return deviceFamily;
+            return deviceValidator;
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace RenneZa.Device.App.Services
                 // An entry made by IP address has no family until the unit reports it; it is reached
                 // over the MK64 link, whose log in refuses other platforms.
                 case ManualDeviceEntryModel { Family: null } manualDeviceEntryModel:
-                    return ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService).ConvertToDevice(manualDeviceEntryModel);
+                    return Mk64CommunicationService.ConvertToDevice(manualDeviceEntryModel);
                 case ManualDeviceEntryModel manualDeviceEntryModel:
                     return ConvertToSupportedDeviceFamily(manualDeviceEntryModel);
             }
@@ -170,7 +170,7 @@ namespace RenneZa.Device.App.Services
                 DeviceStatus status;
                 if (supportedDevice is MK64Device mk64Device)
                 {
-                    status = await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    status = await Mk64CommunicationService
                         .Connect(mk64Device, _debugService.IsDebugModeEnabled, _debugService.IsReadPic, false, skipAuth)
                         .ConfigureAwait(false);
                 }
@@ -229,7 +229,7 @@ namespace RenneZa.Device.App.Services
                 try
                 {
                     await mk64Device.DeviceSemaphore.WaitAsync();
-                    var deviceStatus = await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    var deviceStatus = await Mk64CommunicationService
                         .AuthenticateDevice(mk64Device, _debugService.IsDebugModeEnabled, _debugService.IsReadPic)
                         .ConfigureAwait(false);
 
@@ -291,7 +291,7 @@ namespace RenneZa.Device.App.Services
                 if (_announcementHandlers.TryRemove(deviceModel, out var onAnnouncement)) device.OnAnnouncementReceived -= onAnnouncement;
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .Disconnect(mk64Device, clearFlags);
                 }
 
@@ -321,7 +321,7 @@ namespace RenneZa.Device.App.Services
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .GetAsciiParameterAsByteArray(mk64Device, parameter, forceRefresh, excludeZero)
                         .ConfigureAwait(false);
                 }
@@ -382,7 +382,7 @@ namespace RenneZa.Device.App.Services
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .GetAsciiParameter(mk64Device, parameter, forceRefresh, excludeZero)
                         .ConfigureAwait(false);
                 }
@@ -405,7 +405,7 @@ namespace RenneZa.Device.App.Services
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .GetBinaryParameter(mk64Device, parameter, forceRefresh)
                         .ConfigureAwait(false);
                 }
@@ -427,7 +427,7 @@ namespace RenneZa.Device.App.Services
                 ctsToken.ThrowIfCancellationRequested();
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .GetBoolParameter(mk64Device, parameter)
                         .ConfigureAwait(false);
                 }
@@ -480,7 +480,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .SetAsciiParameter(mk64Device, parameter, value, immediateWrite).ConfigureAwait(false);
                 }
             }
@@ -505,7 +505,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .SetBinaryParameter(mk64Device, parameter, value).ConfigureAwait(false);
                 }
             }
@@ -526,7 +526,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .SetBoolParameter(mk64Device, parameter, value).ConfigureAwait(false);
                 }
             }
@@ -550,7 +550,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    await Mk64CommunicationService
                         .RebootPIC(mk64Device)
                         .ConfigureAwait(false);
                 }
@@ -579,9 +579,9 @@ namespace RenneZa.Device.App.Services
                 DeviceStatus deviceStatus;
                 if (device is MK64Device mk64Device)
                 {
-                    if (!sendCommand) await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    if (!sendCommand) await Mk64CommunicationService
                         .Disconnect(mk64Device, false).ConfigureAwait(false);
-                    deviceStatus = !sendCommand ? DeviceStatus.Rebooting : await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    deviceStatus = !sendCommand ? DeviceStatus.Rebooting : await Mk64CommunicationService
                         .RebootDevice(mk64Device).ConfigureAwait(false);
                 }
                 else
@@ -620,7 +620,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    return (await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return (await Mk64CommunicationService
                         .GetMemoryWriteList(mk64Device, skipProcessing));
                 }
             }
@@ -640,7 +640,7 @@ namespace RenneZa.Device.App.Services
                 if (takeLock) await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    return await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    return await Mk64CommunicationService
                         .WriteMemory(mk64Device, memoryWrite).ConfigureAwait(false);
                 }
             }
@@ -660,7 +660,7 @@ namespace RenneZa.Device.App.Services
                 DeviceInteractionStatus result;
                 if (device is MK64Device mk64Device)
                 {
-                    result = await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    result = await Mk64CommunicationService
                         .InitializeFlash(mk64Device).ConfigureAwait(false);
                 }
                 else
@@ -714,7 +714,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    await Mk64CommunicationService
                         .SetUsername(mk64Device, username)
                         .ConfigureAwait(false);
                     // The cached username is updated only after the unit accepts the change. If
@@ -738,7 +738,7 @@ namespace RenneZa.Device.App.Services
                 await device.DeviceSemaphore.WaitAsync().ConfigureAwait(false);
                 if (device is MK64Device mk64Device)
                 {
-                    await ((IDeviceCommunicationService<MK64Device>)Mk64CommunicationService)
+                    await Mk64CommunicationService
                         .SetPassword(mk64Device, password)
                         .ConfigureAwait(false);
                     mk64Device.Password = password;

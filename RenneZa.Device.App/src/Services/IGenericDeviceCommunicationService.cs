@@ -94,7 +94,7 @@ public interface IGenericDeviceCommunicationService
     /// The nonce is one byte.
     /// </summary>
     Task<byte> GetNonce(ISupportedDevice device);
-    (string username, string password, string authChallenge) GetDefaultCredentials(ISupportedDevice supportedDevice);
+    (string username, string password, string securityCode) GetDefaultCredentials(ISupportedDevice supportedDevice);
 
     Task SetUsername(ISupportedDevice device, string username);
     Task SetPassword(ISupportedDevice device, string password);
