@@ -33,13 +33,13 @@ public class EventLogService : BaseService, IEventLogService
     /// </summary>
     public ProgressBarModel LoadEventLogFromDevice(DeviceModel deviceModel, string[] entryCodeTenantNames, string[] phoneNumberTenantNames, Action<List<EventLog>> onComplete, CancellationToken cancellationToken, bool loadOnlyUnread = true)
     {
-        var session = deviceModel.Device as ISupportedDevice;
-        if (session is null)
+        var device = deviceModel.Device as ISupportedDevice;
+        if (device is null)
         {
             throw new UnsupportedDeviceFamilyException();
         }
         // Read before the task runs, so it bounds both the full read and the unread range.
-        var maxBlocks = _deviceCommunicationService.GetTotalEventLogBlocks(session);
+        var maxBlocks = _deviceCommunicationService.GetTotalEventLogBlocks(device);
         var taskList = new List<ProgressTask>();
         var totalBlocks = new List<byte[]>();
         var startPosition = 0;
@@ -51,14 +51,14 @@ public class EventLogService : BaseService, IEventLogService
             {
                 // Holds the device semaphore for the whole read so other operations cannot
                 // interleave commands on the same session.
-                await session.DeviceSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+                await device.DeviceSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 try
                 {
                     if (loadOnlyUnread)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        startPosition = await _deviceCommunicationService.GetEventLogReadPosition(session, false).ConfigureAwait(false);
-                        endPosition = await _deviceCommunicationService.GetEventLogEndPosition(session, false).ConfigureAwait(false);
+                        startPosition = await _deviceCommunicationService.GetEventLogReadPosition(device, false).ConfigureAwait(false);
+                        endPosition = await _deviceCommunicationService.GetEventLogEndPosition(device, false).ConfigureAwait(false);
                         // Equal positions mean nothing unread; no blocks are fetched and an empty
                         // list is delivered below.
                         if (startPosition == endPosition)
@@ -92,7 +92,7 @@ public class EventLogService : BaseService, IEventLogService
                         for (var block = firstBlock; block < lastBlock; block++)
                         {
                             cancellationToken.ThrowIfCancellationRequested();
-                            var flashBytes = await _deviceCommunicationService.GetEventLogBlock(session, block, cancellationToken, false).ConfigureAwait(false);
+                            var flashBytes = await _deviceCommunicationService.GetEventLogBlock(device, block, cancellationToken, false).ConfigureAwait(false);
                             // An all-zero block ends the read; blocks after it are not requested.
                             if (IsAllZeroes(flashBytes))
                             {
@@ -121,7 +121,7 @@ public class EventLogService : BaseService, IEventLogService
                         return;
                     }
 
-                    var convertedEventLogEntries = _deviceCommunicationService.ConvertFlashBlocksToEventLogEntries(session, totalBlocks, entryCodeTenantNames, phoneNumberTenantNames);
+                    var convertedEventLogEntries = _deviceCommunicationService.ConvertFlashBlocksToEventLogEntries(device, totalBlocks, entryCodeTenantNames, phoneNumberTenantNames);
                     List<EventLog> filteredEntries;
                     // Converted entries start at the first entry of firstBlock, so entries before
                     // startEntry are skipped and only the unread count is kept. Read 130 and end
@@ -154,7 +154,7 @@ public class EventLogService : BaseService, IEventLogService
                 }
                 finally
                 {
-                    session.DeviceSemaphore.Release();
+                    device.DeviceSemaphore.Release();
                 }
             }
             catch (OperationCanceledException)
@@ -172,53 +172,53 @@ public class EventLogService : BaseService, IEventLogService
     /// </summary>
     public async Task MarkAllAsRead(DeviceModel deviceModel)
     {
-        var session = deviceModel.Device as ISupportedDevice;
-        if (session is null)
+        var device = deviceModel.Device as ISupportedDevice;
+        if (device is null)
         {
             throw new UnsupportedDeviceFamilyException();
         }
-        var lastEventPosition = await _deviceCommunicationService.GetEventLogEndPosition(session, true);
-        await _deviceCommunicationService.SetEventLogReadPosition(session, lastEventPosition, true);
+        var lastEventPosition = await _deviceCommunicationService.GetEventLogEndPosition(device, true);
+        await _deviceCommunicationService.SetEventLogReadPosition(device, lastEventPosition, true);
     }
 
     public async Task<bool> GetLogDialPadErrors(DeviceModel deviceModel)
     {
-        var session = deviceModel.Device as ISupportedDevice;
-        if (session is null)
+        var device = deviceModel.Device as ISupportedDevice;
+        if (device is null)
         {
             throw new UnsupportedDeviceFamilyException();
         }
-        return await _deviceCommunicationService.GetLogDialPadErrors(session, true);
+        return await _deviceCommunicationService.GetLogDialPadErrors(device, true);
     }
 
     public async Task SetLogDialPadErrors(DeviceModel deviceModel, bool value)
     {
-        var session = deviceModel.Device as ISupportedDevice;
-        if (session is null)
+        var device = deviceModel.Device as ISupportedDevice;
+        if (device is null)
         {
             throw new UnsupportedDeviceFamilyException();
         }
-        await _deviceCommunicationService.SetLogDialPadErrors(session, value, true);
+        await _deviceCommunicationService.SetLogDialPadErrors(device, value, true);
     }
 
     public async Task<bool> GetDisplayLiveLogging(DeviceModel deviceModel)
     {
-        var session = deviceModel.Device as ISupportedDevice;
-        if (session is null)
+        var device = deviceModel.Device as ISupportedDevice;
+        if (device is null)
         {
             throw new UnsupportedDeviceFamilyException();
         }
-        return await _deviceCommunicationService.GetDisplayLiveLogging(session, true);
+        return await _deviceCommunicationService.GetDisplayLiveLogging(device, true);
     }
 
     public async Task SetDisplayLiveLogging(DeviceModel deviceModel, bool value)
     {
-        var session = deviceModel.Device as ISupportedDevice;
-        if (session is null)
+        var device = deviceModel.Device as ISupportedDevice;
+        if (device is null)
         {
             throw new UnsupportedDeviceFamilyException();
         }
-        await _deviceCommunicationService.SetDisplayLiveLogging(session, value, true);
+        await _deviceCommunicationService.SetDisplayLiveLogging(device, value, true);
     }
 
     /// <summary>
@@ -227,14 +227,13 @@ public class EventLogService : BaseService, IEventLogService
     /// </summary>
     public List<EventLog> DecodeEventLogData(DeviceModel deviceModel, byte[] eventData, string[] entryCodeTenantNames, string[] phoneNumberTenantNames)
     {
-        var session = deviceModel.Device as ISupportedDevice;
-        if (session is null)
+        var device = deviceModel.Device as ISupportedDevice;
+        if (device is null)
         {
             throw new UnsupportedDeviceFamilyException();
         }
         var flashBlocks = new List<byte[]> { eventData };
-        var eventLog = _deviceCommunicationService.ConvertFlashBlocksToEventLogEntries(session, flashBlocks, entryCodeTenantNames, phoneNumberTenantNames);
-        return eventLog;
+        return _deviceCommunicationService.ConvertFlashBlocksToEventLogEntries(device, flashBlocks, entryCodeTenantNames, phoneNumberTenantNames);
     }
 
     // Helper to check if a block is all zeroes
