@@ -58,13 +58,10 @@ public abstract class BaseAssetService : IBaseAssetService
         await Task.WhenAll(
             fileReaderTasks);
 
-        var models = fileReaderTasks
+        return fileReaderTasks
             .Select(fileTask => fileTask.Result)
             .Select(DeserializeObject<T>)
-            .Select(x => x)
             .ToList();
-        
-        return models;
     }
 
     protected async Task<T> ReadModel<T>(Uri path)

@@ -15,7 +15,7 @@ public class CompanyService : ICompanyService
 
         // Get the short company name from the assembly metadata
         _companyName = assembly?.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .FirstOrDefault(a => a.Key == "ShortName")?.Value;;
+            .FirstOrDefault(a => a.Key == "ShortName")?.Value;
 
         // Company comes from the assembly's AssemblyCompany attribute and is null if it is absent.
         _verboseCompanyName = assembly?.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;

@@ -374,8 +374,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
                 // ConnectAfterReboot is set before RebootDevice so the reboot handling sees the
                 // chosen value. No reboot command is sent; only the resulting status is applied.
                 deviceModel.DeviceModel.ConnectAfterReboot = reconnectAfterReboot;
-                var deviceViewModel = deviceModel.DeviceModel;
-                deviceViewModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, takeLock: false, sendCommand: false);
+                deviceModel.DeviceModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, takeLock: false, sendCommand: false);
                 ReleaseLockIfTaken(deviceModel);
             });
         }
@@ -598,8 +597,7 @@ public class DeviceFirmwareService : AppDataService, IDeviceFirmwareService
             return new ProgressTask(async () =>
             {
                 deviceModel.DeviceModel.ConnectAfterReboot = reconnectAfterReboot;
-                var deviceViewModel = deviceModel.DeviceModel;
-                deviceViewModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, takeLock: false, sendCommand: false).ConfigureAwait(false);
+                deviceModel.DeviceModel.DeviceStatus = await _deviceCommunicationService.RebootDevice(deviceModel.DeviceModel, takeLock: false, sendCommand: false).ConfigureAwait(false);
                 ReleaseLockIfTaken(deviceModel);
             });
         }

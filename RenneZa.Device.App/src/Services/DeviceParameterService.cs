@@ -296,7 +296,6 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
         parameterInformation ??= await GetAllFirmwareInformation();
 
         var deviceGroups = devices
-            .Select(x => x)
             .GroupBy(x => (x.FirmwareName, x.FirmwareVersion, x.MiddlewareVersion, x.ProductCode))
             .Select(x =>
             {

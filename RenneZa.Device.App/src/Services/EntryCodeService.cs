@@ -57,7 +57,7 @@ public class EntryCodeService : BaseService, IEntryCodeService
         // running one after another in list order.
         var totalFlashBlocks = new List<byte[]>((int) totalBlocks);
 
-        tasks.Add(new Core.App.Models.ProgressTask((new Func<Task>(async () =>
+        tasks.Add(new Core.App.Models.ProgressTask(async () =>
         {
             // The device lock is taken here and held across all block reads; it is released by
             // CreateEntryCodes or by OnError, never in this task.
@@ -66,7 +66,7 @@ public class EntryCodeService : BaseService, IEntryCodeService
             {
                 await _genericDeviceCommunicationService.SetCTSMode(device, false, false);
             }
-        }))));
+        }));
 
         // Each block read is its own progress task so the bar advances once per block.
         async Task GetBlock(uint block)

@@ -34,7 +34,7 @@ public class FactoryResetService : BaseService, IFactoryResetService
             // Set before the reset call so the reconnect choice is already on the model while the
             // IP reset runs.
             factoryResetDeviceModel.DeviceModel.ConnectAfterReboot = reconnectAfterReboot;
-            await _deviceCommunicationService.ResetIPSettings(factoryResetDeviceModel.DeviceModel).ConfigureAwait(false); ;
+            await _deviceCommunicationService.ResetIPSettings(factoryResetDeviceModel.DeviceModel).ConfigureAwait(false);
             return true;
         }
         catch (Exception e)

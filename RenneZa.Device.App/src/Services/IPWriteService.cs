@@ -125,12 +125,10 @@ public class IPWriteService : BaseService, IIPWriteService
             {
                 // write ascii (device will convert to binary based on
                 // parameter.type)
-                var result = await this.deviceCommunicationService.SetAsciiParameter(
+                status = await this.deviceCommunicationService.SetAsciiParameter(
                     supportedDevice,
                     parameter,
                     value ?? string.Empty);
-
-                status = result;
             }
             else if (parameter.ParameterDataType == ParameterDataType.Binary)
             {
@@ -142,9 +140,7 @@ public class IPWriteService : BaseService, IIPWriteService
                 }
 
                 // write binary
-                var result = await this.deviceCommunicationService.SetBinaryParameter(supportedDevice, parameter, intVal);
-
-                status = result;
+                status = await this.deviceCommunicationService.SetBinaryParameter(supportedDevice, parameter, intVal);
             }
 
             // Any other data type leaves status null, which also leads to this warning.

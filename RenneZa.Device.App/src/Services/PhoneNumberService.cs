@@ -33,7 +33,7 @@ public class PhoneNumberService(
         var tasks = new List<ProgressTask>();
 
         var totalBlocks = new List<byte[]>((int)totalPhoneBlocks);
-        var totalDialBlocks = (List<byte[]>?)null;
+        List<byte[]>? totalDialBlocks = null;
 
         tasks.Add(new ProgressTask(async () =>
         {
