@@ -51,9 +51,9 @@ public class CredentialService : BaseService, ICredentialService
                 Retries = 2
             };
             
-            string name2 = $"Setting password for {device.DeviceModel.DisplayName}";
+            string passwordTaskName = $"Setting password for {device.DeviceModel.DisplayName}";
             yield return new ProgressTask(() => _deviceCommunicationService.SetPassword(supportedDevice, password),
-                name2)
+                passwordTaskName)
             {
                 Retries = 2
             };

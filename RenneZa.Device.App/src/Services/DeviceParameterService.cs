@@ -32,10 +32,10 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
     public async Task<IPParameters> GetMK64IPParameters()
     {
         // Get all firmware information
-        var allFirmwareInformation = (await GetAllFirmwareInformation()).First(x => x.FirmwareName == "MK64");
+        var mk64FirmwareInformation = (await GetAllFirmwareInformation()).First(x => x.FirmwareName == "MK64");
 
         // Merge all parameters into one dictionary
-        var parameterLookup = allFirmwareInformation.FamilyParameterGroups.GetOrEmpty().SelectMany(x => x.ParameterGroups.GetOrEmpty()).SelectMany(x => x.AppParameters).GroupBy(x => x.FullyQualifiedName).ToDictionary(x => x.Key, x => x.First());
+        var parameterLookup = mk64FirmwareInformation.FamilyParameterGroups.GetOrEmpty().SelectMany(x => x.ParameterGroups.GetOrEmpty()).SelectMany(x => x.AppParameters).GroupBy(x => x.FullyQualifiedName).ToDictionary(x => x.Key, x => x.First());
 
         // Get the IP Parameters
         var ipParameters = new IPParameters
@@ -118,10 +118,10 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
         var templateFilesFolder = GetAssetPath("TemplateParameters");
         var templateUris = GetAssetUris(templateFilesFolder);
         var deviceTemplateTasks = templateUris.Select(ReadModel<List<JsonParameter>>).ToList();
-        var firmwareInformationTasks = await ReadAllModels<FirmwareInformation>();
+        var firmwareInformations = await ReadAllModels<FirmwareInformation>();
 
         // Filter out nulls
-        var allFirmwareInformation = firmwareInformationTasks.Where(x => x is { FirmwareName: not null }).ToList();
+        var allFirmwareInformation = firmwareInformations.Where(x => x is { FirmwareName: not null }).ToList();
 
         // The template reads were started before the firmware files were awaited so both run
         // together; the lookup below needs them all finished.
@@ -175,10 +175,10 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
                     foreach (var parameter in parameterGroup.Parameters.GetOrEmpty())
                     {
                         // Lookup the parameter using the parameter id
-                        JsonParameter? param = null;
+                        JsonParameter? template = null;
                         // An empty or null ParameterId skips the lookup and converts with a null
                         // template; a non-empty id that cannot be found aborts loading entirely.
-                        if (!string.IsNullOrEmpty(parameter.ParameterId) && !dictionary.TryGetValue(parameter.ParameterId, out param))
+                        if (!string.IsNullOrEmpty(parameter.ParameterId) && !dictionary.TryGetValue(parameter.ParameterId, out template))
                         {
                             throw new Exception($"Failed to lookup ParameterId: {parameter.ParameterId}");
                         }
@@ -192,7 +192,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
 
                         try
                         {
-                            parameterGroup.AppParameters.Add(parameter.ConvertToGenericParameter(param));
+                            parameterGroup.AppParameters.Add(parameter.ConvertToGenericParameter(template));
                         }
                         catch (Exception)
                         {
@@ -241,7 +241,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
                     var joinedGroups = inheritedGroups.GroupJoin(currentGroups,
                         x => (x.FirmwareVersion?.Min, x.FirmwareVersion?.Max, x.MiddlewareVersion?.Min, x.MiddlewareVersion?.Max),
                         x => (x.FirmwareVersion?.Min, x.FirmwareVersion?.Max, x.MiddlewareVersion?.Min, x.MiddlewareVersion?.Max),
-                        (inheritedParameter, versionGroup) => (inheritedParameter, versionGroup));
+                        (inheritedGroup, versionGroup) => (inheritedGroup, versionGroup));
 
                     foreach (var (inheritedGroup, versionGroup) in joinedGroups)
                     {

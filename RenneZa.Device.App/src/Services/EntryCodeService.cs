@@ -134,14 +134,14 @@ public class EntryCodeService : BaseService, IEntryCodeService
 
         string UpdateMessageToUser((int, int) arg)
         {
-            double x = 4.923076923076923;
+            double entryCodesPerStep = 4.923076923076923;
             // Task 0 is the CTS step, so the block count starts at the next index; e.g. index 14
             // shows (13 * 4.923...) = 64 codes, capped at totalEntryCodes.
             if (arg.Item1 == 0)
             {
                 return "Setting CTS Mode";
             }
-            var size = (long) (((arg.Item1-1) * x));
+            var size = (long) (((arg.Item1-1) * entryCodesPerStep));
             if (size > totalEntryCodes)
             {
                 size = totalEntryCodes;

@@ -90,9 +90,9 @@ public static class IpNetTableHelper
                         // dwAddr holds the address in network byte order, and on a little-endian
                         // machine GetBytes gives the octets in the order IPAddress expects.
                         var bytes = BitConverter.GetBytes(ipNetRow.dwAddr);
-                        var ipAdder = new IPAddress(bytes);
+                        var ipAddress = new IPAddress(bytes);
 
-                        resultSet.Add(ipAdder);
+                        resultSet.Add(ipAddress);
                     }
                 }
 

@@ -25,13 +25,13 @@ namespace RenneZa.Device.App.Services;
         {
             if (key == Key.Escape)
             {
-                var wind = WindowHelper.GetActiveWindow();
+                var activeWindow = WindowHelper.GetActiveWindow();
                 // Escape never closes the main window; when it is active the key falls through to
                 // the checks below, none of which act on Escape.
-                if (wind != null && wind is not MainWindow)
+                if (activeWindow != null && activeWindow is not MainWindow)
                 {
-                    if(wind is not MainWindow)
-                        wind.Close();
+                    if(activeWindow is not MainWindow)
+                        activeWindow.Close();
                     return;
                 }
             }

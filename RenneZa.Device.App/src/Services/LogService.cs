@@ -34,19 +34,19 @@ public class LogService : Target,ILogService
 
         string sourceDeviceName = null;
         IDevice sourceDevice = null;
-        if (logEvent.HasProperties && logEvent.Properties.TryGetValue("IDevice", out var sourceDevice1))
+        if (logEvent.HasProperties && logEvent.Properties.TryGetValue("IDevice", out var deviceProperty))
         {
-            if (sourceDevice1 is IDevice sd)
+            if (deviceProperty is IDevice device)
             {
-                sourceDeviceName = sd.DisplayName;
-                sourceDevice = sd;
+                sourceDeviceName = device.DisplayName;
+                sourceDevice = device;
                 // Devices without a MAC address still tag the entry but are not listed as sources,
                 // because the MAC is the dictionary key.
-                if (sd.MACAddress != null)
+                if (device.MACAddress != null)
                 {
                     lock (Lock)
-                        DeviceSources[sd.MACAddress] = sd;
-                    StrongReferenceMessenger.Default.Send(new NewLogDeviceSource(sd));
+                        DeviceSources[device.MACAddress] = device;
+                    StrongReferenceMessenger.Default.Send(new NewLogDeviceSource(device));
                 }
             }
         }

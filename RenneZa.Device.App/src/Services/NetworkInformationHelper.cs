@@ -14,7 +14,7 @@ public static class NetworkInformationHelper
     /// </summary>
     public static HashSet<IPAddress> GetReservedIPAddresses()
     {
-        var hs = new HashSet<IPAddress>();
+        var reservedAddresses = new HashSet<IPAddress>();
         try
         {
             // Get all network interfaces
@@ -26,7 +26,7 @@ public static class NetworkInformationHelper
                 {
                     if (gateway.Address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        hs.Add(gateway.Address); // Gateway Address
+                        reservedAddresses.Add(gateway.Address); // Gateway Address
                     }
                 }
 
@@ -34,7 +34,7 @@ public static class NetworkInformationHelper
                 {
                     if (dnsServer.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        hs.Add(dnsServer); // DNS Server
+                        reservedAddresses.Add(dnsServer); // DNS Server
                     }
                 }
 
@@ -46,7 +46,7 @@ public static class NetworkInformationHelper
                     {
                         if (dhcpServer.AddressFamily == AddressFamily.InterNetwork)
                         {
-                            hs.Add(dhcpServer); // DHCP Server
+                            reservedAddresses.Add(dhcpServer); // DHCP Server
                         }
                     }
                 }
@@ -57,7 +57,7 @@ public static class NetworkInformationHelper
                     {
                         if (winsServer.AddressFamily == AddressFamily.InterNetwork)
                         {
-                            hs.Add(winsServer); // WINS Server
+                            reservedAddresses.Add(winsServer); // WINS Server
                         }
                     }
                 }
@@ -73,8 +73,8 @@ public static class NetworkInformationHelper
                         var networkAddress = GetNetworkAddress(unicastAddress.Address, subnetMask);
                         var broadcastAddress = GetBroadcastAddress(unicastAddress.Address, subnetMask);
 
-                        hs.Add(networkAddress); // Network Address
-                        hs.Add(broadcastAddress); // Broadcast Address
+                        reservedAddresses.Add(networkAddress); // Network Address
+                        reservedAddresses.Add(broadcastAddress); // Broadcast Address
                     }
                 }
             }
@@ -84,7 +84,7 @@ public static class NetworkInformationHelper
             LogManager.GetCurrentClassLogger().Error(e, $"Failed to get reserved IP addresses");
         }
 
-        return hs;
+        return reservedAddresses;
     }
     
     /// <summary>

@@ -58,14 +58,14 @@ public class OfflineMigrationService(
             // Waiting happens inside the try, so the finally releases the slot even when waiting
             // itself was the step that threw.
             await _offlineMigrationSemaphore.WaitAsync();
-            var offlineDeviceDtoViewModels = await GetAllOfflineDtos();
+            var offlineDeviceDtos = await GetAllOfflineDtos();
 
             var cacheTasks = new List<Task>();
             foreach (var (deviceModel, offlineValues) in tasks.Select(x => x.Result))
             {
                 // One unit can have a copy in several projects; every match gets the same values.
                 // With no match, nothing is written, yet the unit is still marked synced.
-                var sameMacAddresses = offlineDeviceDtoViewModels.Where(x => x.MacAddress == deviceModel.MacAddress);
+                var sameMacAddresses = offlineDeviceDtos.Where(x => x.MacAddress == deviceModel.MacAddress);
                 foreach (var cacheItem in sameMacAddresses)
                 {
                     cacheItem.OfflineDeviceValues = offlineValues;
