@@ -74,19 +74,19 @@ namespace RenneZa.Device.App.Comparers
                 return 1;
             }
 
-            byte[] bytesX = addressY.GetAddressBytes();
-            byte[] bytesY = addressX.GetAddressBytes();
+            byte[] bytesY = addressY.GetAddressBytes();
+            byte[] bytesX = addressX.GetAddressBytes();
 
             // Only the shared length is compared, so an IPv4 (4 bytes) and an IPv6 (16 bytes)
             // address with equal leading bytes compare as 0.
             for (int i = 0; i < Math.Min(bytesX.Length, bytesY.Length); i++)
             {
-                if (bytesX[i] > bytesY[i])
+                if (bytesY[i] > bytesX[i])
                 {
                     return -1;
                 }
 
-                if (bytesX[i] < bytesY[i])
+                if (bytesY[i] < bytesX[i])
                 {
                     return 1;
                 }
