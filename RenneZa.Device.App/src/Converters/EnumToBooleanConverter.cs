@@ -22,7 +22,7 @@ namespace RenneZa.Device.App.Converters
         {
             // Only a button becoming checked writes back. Unchecking does nothing, so the source
             // keeps the value set by the newly checked button of the group.
-            if (value is bool && (bool)value && parameter != null)
+            if (value is true && parameter != null)
                 return Enum.Parse(targetType, parameter.ToString(), true);
             return BindingOperations.DoNothing;
         }

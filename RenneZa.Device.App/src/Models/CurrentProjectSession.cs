@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -61,6 +62,6 @@ public partial class CurrentProjectSession : ObservableObject, ICurrentProjectSe
     {
         // The message is sent on the default strong-reference messenger. Recipients stay
         // registered until they unregister themselves.
-        CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger.Default, new ProjectChangedMessage(value));
+        StrongReferenceMessenger.Default.Send(new ProjectChangedMessage(value));
     }
 }

@@ -9,7 +9,7 @@ namespace RenneZa.Device.App.Models;
 
 public partial class TagModel : ObservableObject
 {
-    static Regex LastTokenRegex = LastIdentifierRegom();
+    static Regex LastTokenRegex = LastIdentifierRegex();
     static int counter = 0;
 
     /// <summary>
@@ -28,11 +28,10 @@ public partial class TagModel : ObservableObject
     {
         get
         {
-            var result = new TagModel
+            return new TagModel
             {
                 Name = "Tag" + ++counter
             };
-            return result;
         }
     }
 
@@ -76,10 +75,10 @@ public partial class TagModel : ObservableObject
     [JsonIgnore]
     public ImmutableSolidColorBrush? ScreenColor
     {
-        get => _ImmutableSolidColorBrush;
-        set => SetProperty(ref _ImmutableSolidColorBrush, value, nameof(ScreenColor));
+        get => _ScreenColor;
+        set => SetProperty(ref _ScreenColor, value, nameof(ScreenColor));
     }
-    ImmutableSolidColorBrush? _ImmutableSolidColorBrush;
+    ImmutableSolidColorBrush? _ScreenColor;
 
     #endregion
 
@@ -112,16 +111,16 @@ public partial class TagModel : ObservableObject
     [JsonIgnore]
     public ImmutableSolidColorBrush RandomBrush => new ImmutableSolidColorBrush(Color.Parse($"#38{GenerateTagColor()}"));
 
-    static readonly Random r = new();
+    static readonly Random random = new();
 
     public static string GenerateTagColor()
     {
         // Random is not thread-safe, so both it and count are used only inside this lock.
-        lock (r)
+        lock (random)
         {
             // 0x10000 * 0x100 = 0x1000000, so the result runs from 0 to 0xFFFFFF and "x6" pads it
             // to exactly six hex digits.
-            var result = r.Next(0, 0x10000 * 0x100).ToString("x6");
+            var result = random.Next(0, 0x10000 * 0x100).ToString("x6");
             // Only the very first call in the process returns the fixed colour "C67BAE"; every
             // later call returns a random one.
             if (count++ == 0)
@@ -136,5 +135,5 @@ public partial class TagModel : ObservableObject
     static int count;
 
     [GeneratedRegex(@"^(.*)(\d+)$")]
-    private static partial Regex LastIdentifierRegom();
+    private static partial Regex LastIdentifierRegex();
 }
