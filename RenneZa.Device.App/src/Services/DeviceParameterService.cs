@@ -128,7 +128,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
         await Task.WhenAll(deviceTemplateTasks);
 
         // Take all the Id's and generate a lookup dictionary
-        var dictionary = deviceTemplateTasks
+        var templateLookup = deviceTemplateTasks
             .SelectMany(x => x?.Result.GetOrEmpty() ?? []) // Select all parameters
             .ToDictionary(x => x.ParameterId, x => x);
         
@@ -178,7 +178,7 @@ public class DeviceParameterService : BaseAssetService, IDeviceParameterService
                         JsonParameter? template = null;
                         // An empty or null ParameterId skips the lookup and converts with a null
                         // template; a non-empty id that cannot be found aborts loading entirely.
-                        if (!string.IsNullOrEmpty(parameter.ParameterId) && !dictionary.TryGetValue(parameter.ParameterId, out template))
+                        if (!string.IsNullOrEmpty(parameter.ParameterId) && !templateLookup.TryGetValue(parameter.ParameterId, out template))
                         {
                             throw new Exception($"Failed to lookup ParameterId: {parameter.ParameterId}");
                         }

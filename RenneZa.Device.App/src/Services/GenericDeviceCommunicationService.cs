@@ -1018,7 +1018,7 @@ namespace RenneZa.Device.App.Services
                         {
                             // A device with no batch id never reads or stores a blanket answer, so
                             // it gets the plain yes/no dialog every time.
-                            var batchResponse = batchId != null && _alarmBatchState.TryGetValue(batchId.Value, out var bRes) ? bRes : null;
+                            var batchResponse = batchId != null && _alarmBatchState.TryGetValue(batchId.Value, out var storedResponse) ? storedResponse : null;
                             if (batchResponse == true)
                             {
                                 // User already selected Yes to All for this batch, perform mute without more UI prompts
