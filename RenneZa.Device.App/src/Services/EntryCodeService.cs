@@ -57,7 +57,7 @@ public class EntryCodeService : BaseService, IEntryCodeService
         // running one after another in list order.
         var totalFlashBlocks = new List<byte[]>((int) totalBlocks);
 
-        tasks.Add(new Core.App.Models.ProgressTask((new Func<Task>(async () =>
+        tasks.Add(new Core.App.Models.ProgressTask(async () =>
         {
             // The device lock is taken here and held across all block reads; it is released by
             // CreateEntryCodes or by OnError, never in this task.
@@ -66,7 +66,7 @@ public class EntryCodeService : BaseService, IEntryCodeService
             {
                 await _genericDeviceCommunicationService.SetCTSMode(device, false, false);
             }
-        }))));
+        }));
 
         // Each block read is its own progress task so the bar advances once per block.
         async Task GetBlock(uint block)
@@ -134,14 +134,14 @@ public class EntryCodeService : BaseService, IEntryCodeService
 
         string UpdateMessageToUser((int, int) arg)
         {
-            double x = 4.923076923076923;
+            double entryCodesPerStep = 4.923076923076923;
             // Task 0 is the CTS step, so the block count starts at the next index; e.g. index 14
             // shows (13 * 4.923...) = 64 codes, capped at totalEntryCodes.
             if (arg.Item1 == 0)
             {
                 return "Setting CTS Mode";
             }
-            var size = (long) (((arg.Item1-1) * x));
+            var size = (long) (((arg.Item1-1) * entryCodesPerStep));
             if (size > totalEntryCodes)
             {
                 size = totalEntryCodes;
