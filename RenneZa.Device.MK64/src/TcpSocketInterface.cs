@@ -79,9 +79,9 @@ public class TcpSocketInterface : IDisposable
         {
             try
             {
-                _client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, 1);
+                _client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 1);
                 _client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 30);
-                _client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.DontRoute, 10);
+                _client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 10);
             }
             catch (Exception ex)
             {
@@ -257,7 +257,7 @@ public class TcpSocketInterface : IDisposable
                                 continue;
                             }
 
-                            if (message.StartsWith("ND[") && bytes.Length >= 8 && bytes[7] is 87)
+                            if (message.StartsWith("ND[") && bytes.Length >= 8 && bytes[7] is (byte)PayloadResponse.StreamingLog)
                             {
                                 Task.Run(() => { OnLiveEventLogReceived?.Invoke(bytes); }, token);
                                 continue;
