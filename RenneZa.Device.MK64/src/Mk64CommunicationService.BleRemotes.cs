@@ -451,8 +451,7 @@ namespace RenneZa.Device.MK64
       {
         // An unrecognised response byte maps to the enum's default value in the exception.
         var actualResponse = Enum.GetValues<BLEGenericResponse>().FirstOrDefault(x => x.ToByte() == response);
-        var ex = new BLEMismatchResponseException(actualResponse, expectedResponse);
-        throw ex;
+        throw new BLEMismatchResponseException(actualResponse, expectedResponse);
       }
     }
 

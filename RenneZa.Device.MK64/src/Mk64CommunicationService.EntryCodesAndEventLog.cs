@@ -11,13 +11,12 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 {
     private async Task<double?> GetDeviceTimezoneOffset(MK64Device mk64Device, DateTime? deviceUtcTime)
     {
-        var exportableDevice = (ISupportedDevice)mk64Device;
-        if(exportableDevice?.Parameters == null) return null;
+        if(mk64Device?.Parameters == null) return null;
 
-        var timezoneParam = exportableDevice.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.Time.Zone");
-        var dstParam = exportableDevice.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.DST");
-        var dstStartParam = exportableDevice.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.DST.Start");
-        var dstEndParam = exportableDevice.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.DST.End");
+        var timezoneParam = mk64Device.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.Time.Zone");
+        var dstParam = mk64Device.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.DST");
+        var dstStartParam = mk64Device.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.DST.Start");
+        var dstEndParam = mk64Device.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "Time.Zone.DST.End");
 
         if (timezoneParam?.Parameters == null || timezoneParam.Parameters.Count == 0) return null;
         var timezone = timezoneParam.Parameters.First();
@@ -119,8 +118,8 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         var year = await GetDeviceRAM(mk64Device, ntpBaseAddress, true).ConfigureAwait(false);
         var month = await GetDeviceRAM(mk64Device, ntpBaseAddress + 1, true).ConfigureAwait(false);
         var date = await GetDeviceRAM(mk64Device, ntpBaseAddress + 2, true).ConfigureAwait(false);
-        var timeLowByte = (byte)await GetDeviceRAM(mk64Device, ntpBaseAddress + 3, true).ConfigureAwait(false);
-        var timeHighByte = (byte)await GetDeviceRAM(mk64Device, ntpBaseAddress + 4, true).ConfigureAwait(false);
+        var timeLowByte = await GetDeviceRAM(mk64Device, ntpBaseAddress + 3, true).ConfigureAwait(false);
+        var timeHighByte = await GetDeviceRAM(mk64Device, ntpBaseAddress + 4, true).ConfigureAwait(false);
         var dayOfWeekByte = await GetDeviceRAM(mk64Device, ntpBaseAddress + 5, true).ConfigureAwait(false);
 
         // A zero year means no NTP time has been received, so there is nothing to format.

@@ -47,7 +47,6 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 var flagBuffer = new byte[1];
                 // The whole EE byte is returned; masking is left to the caller.
                 flagBuffer[0] = await GetDeviceInternalEE(device, (byte)parameter.Address.Value).ConfigureAwait(false);
-                flagBuffer[0] &= flagBuffer[0];
                 return flagBuffer;
             case MemoryDataType.RAM:
                 if(parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");

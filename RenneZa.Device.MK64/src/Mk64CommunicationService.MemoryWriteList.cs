@@ -150,9 +150,8 @@ namespace RenneZa.Device.MK64
                         bool syncPersonalEdition = eeSipServer is not null && eeSipAltServer is not null && !string.IsNullOrEmpty(sipServerParameterValue);
                         if (syncPersonalEdition)
                         {
-                            var sipServerParameterValueCopy = sipServerParameterValue;
                             var currentPeSipAltServer = await this.GetAsciiParameter(device, eeSipAltServer).ConfigureAwait(false);
-                            syncPersonalEdition = sipServerParameterValueCopy == currentPeSipAltServer;
+                            syncPersonalEdition = sipServerParameterValue == currentPeSipAltServer;
                         }
 
                         if (syncPersonalEdition)

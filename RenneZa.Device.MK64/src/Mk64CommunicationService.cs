@@ -101,9 +101,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             sum = sum + b;
         }
 
-        var checksum = (byte)(256-(sum % 256));
-            
-        return checksum;
+        return (byte)(256-(sum % 256));
     }
 
     public async Task<bool> GetBoolParameter(MK64Device device, WritableParameter parameter, bool forceRefresh = false)
@@ -231,13 +229,13 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         if (value)
         {
             // Setting ORs the mask in. Example: 0b1001 | mask 0b0010 = 0b1011.
-            byteValue = (byte)(byteValue | (uint)(parameter.BitMask.Value));
+            byteValue = (byte)(byteValue | parameter.BitMask.Value);
         }
         else
         {
             // Clearing ANDs with the inverted mask, leaving the other bits unchanged. Example:
             // 0b1011 & ~0b0010 = 0b1001.
-            byteValue = (byte)(byteValue & ~(uint)(parameter.BitMask.Value));
+            byteValue = (byte)(byteValue & ~parameter.BitMask.Value);
         }
 
         device.UpdateCachedPICParameter(parameter.Address.Value, parameter.MemoryDataType, byteValue);
