@@ -41,10 +41,10 @@ namespace RenneZa.Device.MK64
                 .ToArray();
             // Byte array keys compare by reference in a dictionary lookup, so each entry is
             // scanned and compared by content instead.
-            foreach (var (name, code) in FirmwareName)
+            foreach (var (pattern, name) in FirmwareNames)
             {
-                if(section.SequenceEqual(name))
-                    return code;
+                if(section.SequenceEqual(pattern))
+                    return name;
             }
             // Reached for any unrecognized name, including blocks too short to hold one.
             return null;
@@ -72,7 +72,7 @@ namespace RenneZa.Device.MK64
         /// <summary>
         /// A readonly dictionary that holds the firmware name buffer array.
         /// </summary>
-        private static readonly Dictionary<byte[], string> FirmwareName = new()
+        private static readonly Dictionary<byte[], string> FirmwareNames = new()
         {
             { [0x31, 0x34, 0x36, 0x34, 0x49, 0x34, 0x50, 0x34, 0x20], "E16IP" },
             { [0x31, 0x34, 0x36, 0x34, 0x50, 0x34, 0x47, 0x34, 0x20], "E16PG" },

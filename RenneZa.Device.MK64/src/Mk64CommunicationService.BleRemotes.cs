@@ -105,7 +105,7 @@ namespace RenneZa.Device.MK64
       return !string.IsNullOrEmpty(doorStatus) ? doorStatus : null;
     }
 
-    private string ParseEventLogSpeedDialInfo(byte data6, string[] speedDialNames, string productType, byte verByte, ref string logType)
+    private string ParseEventLogSpeedDialInfo(byte data6, string[] speedDialNames, string productType, byte productCode, ref string logType)
     {
       // 0xFF and 0xFE are markers rather than speed-dial numbers. Both also rewrite the caller's
       // logType through the ref parameter.
@@ -128,7 +128,7 @@ namespace RenneZa.Device.MK64
 
       // For this product and version, values 10 to 12 are shown as keypad 0, * and #. The name
       // lookup is shifted down by one so that dial 1 maps to name slot 0.
-      if (productType == "K17IP" && verByte == 2)
+      if (productType == "K17IP" && productCode == 2)
       {
         if (speedDialIndex == "10") speedDialIndex = "0";
         if (speedDialIndex == "11") speedDialIndex = "*";

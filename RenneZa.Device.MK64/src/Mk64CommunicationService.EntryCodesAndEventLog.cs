@@ -388,11 +388,11 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             .Chunk(2)
             .Select(bytes =>
             {
-                var primaryPhoneNumber = ConvertBytesToHexString(bytes[0]);
+                var primaryPhoneNumber = ConvertBytesToAsciiString(bytes[0]);
                 var rollOverPhoneNumber = "";
                 if (bytes.Length == 2) 
                 {
-                    rollOverPhoneNumber = ConvertBytesToHexString(bytes[1]);
+                    rollOverPhoneNumber = ConvertBytesToAsciiString(bytes[1]);
                 }
                 return new PhoneEntry(primaryPhoneNumber, rollOverPhoneNumber);
             })
@@ -663,7 +663,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         return events;
     }
 
-    private EventLog? ParseEventLogEntry(byte[] datachunk, int offset, string[] speedDialNames, string[] entryCodeNames, string productType, byte verByte)
+    private EventLog? ParseEventLogEntry(byte[] datachunk, int offset, string[] speedDialNames, string[] entryCodeNames, string productType, byte productCode)
     {
         // A trailing partial record shorter than 8 bytes is ignored.
         if (datachunk.Length < offset + 8)
@@ -691,14 +691,14 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
             var min = data[2] * 256 + data[1];
             var hour = min / 60;
             min = min % 60;
-            var day = data[0] / 4;
+            var second = data[0] / 4;
             var date = data[3];
             try
             {
                 // The log holds no year, so the current year is used. The seconds slot takes the
                 // value from data[0] / 4. Any impossible month, day or time makes the constructor
                 // throw, and the entry then falls back to DateTime.MinValue.
-                timestamp = new DateTime(DateTime.Now.Year, mon, date, hour, min, day);
+                timestamp = new DateTime(DateTime.Now.Year, mon, date, hour, min, second);
             }
             catch
             {
@@ -717,7 +717,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         // an error record.
         if ((data[4] >> 4) == 0)
         {
-            entryDescription = ParseNormalEventLogEntry(data, speedDialNames, entryCodeNames, productType, verByte, out doorStatus, out speedDialInfo, out positionInfo);
+            entryDescription = ParseNormalEventLogEntry(data, speedDialNames, entryCodeNames, productType, productCode, out doorStatus, out speedDialInfo, out positionInfo);
         }
         else
         {
@@ -728,7 +728,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         return new EventLog(timestamp, entryDescription, doorStatus, speedDialInfo, positionInfo, error);
     }
 
-    private string ParseNormalEventLogEntry(byte[] data, string[] speedDialNames, string[] entryCodeNames, string productType, byte verByte, out string? doorStatus, out string? speedDialInfo, out string? positionInfo)
+    private string ParseNormalEventLogEntry(byte[] data, string[] speedDialNames, string[] entryCodeNames, string productType, byte productCode, out string? doorStatus, out string? speedDialInfo, out string? positionInfo)
     {
         doorStatus = null;
         speedDialInfo = null;
@@ -764,7 +764,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 
         if (entryDescription.Contains("Call"))
         {
-            speedDialInfo = ParseEventLogSpeedDialInfo(offsetByte, speedDialNames, productType, verByte, ref entryDescription);
+            speedDialInfo = ParseEventLogSpeedDialInfo(offsetByte, speedDialNames, productType, productCode, ref entryDescription);
         }
         else if (entryDescription.StartsWith("Re"))
         {

@@ -258,7 +258,7 @@ public partial class Mk64CommunicationService
     /// Phone numbers are written as ASCII (SetPhoneNumber), so they are read back as ASCII up to the
     /// first 0x00 or blank (0xFF) byte.
     /// </summary>
-    private static string ConvertBytesToHexString(byte[] bytes) =>
+    private static string ConvertBytesToAsciiString(byte[] bytes) =>
         Encoding.ASCII.GetString(bytes.TakeWhile(b => b is not (0x00 or 0xFF)).ToArray());
 
     /// <summary>

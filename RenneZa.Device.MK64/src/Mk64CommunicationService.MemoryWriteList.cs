@@ -147,14 +147,14 @@ namespace RenneZa.Device.MK64
                     {
                         sipServerParameterValue = this.GetNextASDValue(device, pSipServerParameter.ASDCommand);
 
-                        bool syncPersonalEdition = eeSipServer is not null && eeSipAltServer is not null && !string.IsNullOrEmpty(sipServerParameterValue);
-                        if (syncPersonalEdition)
+                        bool isOnAlternateServer = eeSipServer is not null && eeSipAltServer is not null && !string.IsNullOrEmpty(sipServerParameterValue);
+                        if (isOnAlternateServer)
                         {
                             var currentPeSipAltServer = await this.GetAsciiParameter(device, eeSipAltServer).ConfigureAwait(false);
-                            syncPersonalEdition = sipServerParameterValue == currentPeSipAltServer;
+                            isOnAlternateServer = sipServerParameterValue == currentPeSipAltServer;
                         }
 
-                        if (syncPersonalEdition)
+                        if (isOnAlternateServer)
                         {
                             var currentPeSipServer = await this.GetAsciiParameter(device, eeSipServer).ConfigureAwait(false);
                             if (!string.IsNullOrEmpty(currentPeSipServer))

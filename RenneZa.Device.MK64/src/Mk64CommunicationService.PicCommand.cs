@@ -44,26 +44,26 @@ namespace RenneZa.Device.MK64
             FlagBitMask = "0",
         };
 
-        private static WritableParameter GetPermanentAlarmStatus(string productType)
+        private static WritableParameter GetPermanentAlarmMuteParameter(string productType)
         {
             uint address;
-            int flagMask;
+            int flagBit;
             switch (productType)
             {
                 case "4TBIP":
                 case "4TBIN":
                 case "E16PG":
                     address = 0x2D;
-                    flagMask = 0x06;
+                    flagBit = 0x06;
                     break;
                 case "KIOSK":
                 case "K17IP":
                     address = 0x3E;
-                    flagMask = 0x02;
+                    flagBit = 0x02;
                     break;
                 default:
                     address = 0x2D;
-                    flagMask = 0x04;
+                    flagBit = 0x04;
                     break;
             }
 
@@ -71,13 +71,13 @@ namespace RenneZa.Device.MK64
             {
                 Address = address,
                 MemoryType = MemoryDataType.RAM.ToString(),
-                FlagBitMask = flagMask.ToString(),
+                FlagBitMask = flagBit.ToString(),
             };
         }
 
         public async Task<AlarmMuteStatus> GetAlarmStatus(MK64Device mk64Device)
         {
-            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmStatus(
+            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmMuteParameter(
                 productType: mk64Device.FirmwareName);
             if (await this.GetBoolParameter(mk64Device, parameter: permanentParameter).ConfigureAwait(false))
             {
@@ -95,7 +95,7 @@ namespace RenneZa.Device.MK64
 
         public async Task SetAlarmStatus(MK64Device device, AlarmMuteStatus alarmMuteStatus)
         {
-            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmStatus(productType: device.FirmwareName);
+            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmMuteParameter(productType: device.FirmwareName);
             var tempParameter = Mk64CommunicationService.AlarmMuteParameter;
 
             var initialPermanent = await this.GetBoolParameter(device, permanentParameter, true).ConfigureAwait(false);
@@ -541,16 +541,16 @@ namespace RenneZa.Device.MK64
                 return false;
             }
 
-            var setSipProxyParameter = device.Parameters.FirstOrDefault(x => x.FullyQualifiedName == "SIP.EE.Server");
-            if (setSipProxyParameter is null)
+            var picSipServerParameter = device.Parameters.FirstOrDefault(x => x.FullyQualifiedName == "SIP.EE.Server");
+            if (picSipServerParameter is null)
             {
                 return false;
             }
 
-            var setServer = await this.GetAsciiParameter(device, setSipProxyParameter.Parameters.First(), false)
+            var picSipServer = await this.GetAsciiParameter(device, picSipServerParameter.Parameters.First(), false)
                 .ConfigureAwait(false);
             
-            return currentSetServer != setServer;
+            return currentSetServer != picSipServer;
         }
         
         /// <summary>
@@ -588,13 +588,13 @@ namespace RenneZa.Device.MK64
             if (setProxyParameter is not null && picSipProxyParameter is not null)
             {
                 isSwitchingSupported = true;
-                var currentSetServer = await this.GetASDCommand(device, setProxyParameter.Parameters.First().ASDCommand)
+                var currentSetProxy = await this.GetASDCommand(device, setProxyParameter.Parameters.First().ASDCommand)
                     .ConfigureAwait(false);
-                var picSetServer = await this.GetAsciiParameter(device, picSipProxyParameter.Parameters.First(), false)
+                var picSetProxy = await this.GetAsciiParameter(device, picSipProxyParameter.Parameters.First(), false)
                     .ConfigureAwait(false);
-                if (currentSetServer != picSetServer)
+                if (currentSetProxy != picSetProxy)
                 {
-                    await this.SetAsciiParameter(device, setProxyParameter.Parameters.First(), picSetServer)
+                    await this.SetAsciiParameter(device, setProxyParameter.Parameters.First(), picSetProxy)
                         .ConfigureAwait(false);
                 }
             }

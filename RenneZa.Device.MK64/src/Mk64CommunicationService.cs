@@ -307,19 +307,19 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 case "UX":
                 {
                     // The ASD value is read first so both comparisons below use the same reading.
-                    var backupSip = await GetCachedASDValue(parameter.ASDCommand).ConfigureAwait(false);
+                    var asdSipValue = await GetCachedASDValue(parameter.ASDCommand).ConfigureAwait(false);
                     if (device.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "SIP.EE.Proxy") is FirmwareParameter mainSipProxy &&
                         device.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "SIP.EE.Alternate.Proxy") is FirmwareParameter backupSipProxy)
                     {
                         var eeBackupSip = await GetAsciiParameter(device, backupSipProxy.Parameters.First(), forceRefresh, excludeZero).ConfigureAwait(false);
                         // An empty ASD value is never treated as matching the backup, so it is
                         // returned as is.
-                        if (!string.IsNullOrEmpty(backupSip) && backupSip == eeBackupSip)
+                        if (!string.IsNullOrEmpty(asdSipValue) && asdSipValue == eeBackupSip)
                         {
                             return await GetAsciiParameter(device, mainSipProxy.Parameters.First(), forceRefresh, excludeZero).ConfigureAwait(false);
                         }
 
-                        return backupSip;
+                        return asdSipValue;
                     }
 
                     // This path is used only when the proxy entries are missing. It falls back to
@@ -328,12 +328,12 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                         device.Parameters.FirstOrDefault(p => p.FullyQualifiedName == "SIP.EE.Alternate.Server") is FirmwareParameter backupSipServer)
                     {
                         var eeBackupSip = await GetAsciiParameter(device, backupSipServer.Parameters.First(), forceRefresh, excludeZero).ConfigureAwait(false);
-                        if (!string.IsNullOrEmpty(backupSip) && backupSip == eeBackupSip)
+                        if (!string.IsNullOrEmpty(asdSipValue) && asdSipValue == eeBackupSip)
                         {
                             return await GetAsciiParameter(device, mainSipServer.Parameters.First(), forceRefresh, excludeZero).ConfigureAwait(false);
                         }
                     }
-                    return backupSip;
+                    return asdSipValue;
                 }
                 default:
                     return await GetCachedASDValue(parameter.ASDCommand).ConfigureAwait(false);
