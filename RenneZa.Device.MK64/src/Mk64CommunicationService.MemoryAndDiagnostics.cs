@@ -19,7 +19,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
     /// <exception cref="ArgumentOutOfRangeException">Parameter uses a memory type that is not handled</exception>
     public async Task<byte[]> GetDevicePICParameter(MK64Device device, WritableParameter parameter, bool stopOnStringEnd = false, bool retry = true)
     {
-        byte tempVal;
+        byte eeByte;
         int i;
 
         switch (parameter.MemoryDataType)
@@ -33,12 +33,12 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 {
                     // Only the low 8 bits of the address are sent, so an address of 250 plus an
                     // offset of 10 reaches byte 4 rather than byte 260.
-                    tempVal = await GetDeviceInternalEE(device, (byte)(parameter.Address.Value + i)).ConfigureAwait(false);
+                    eeByte = await GetDeviceInternalEE(device, (byte)(parameter.Address.Value + i)).ConfigureAwait(false);
                     // A zero byte ends the read at any offset, but 0xff ends it only at offset 0
                     // and only when stopOnStringEnd is set. Bytes after the stop stay zero, so the
                     // buffer is always MemoryBlockSize long.
-                    if ((stopOnStringEnd && i == 0 && tempVal == 0xff) || tempVal == 0x00) break;
-                    returnBuffer[i] = tempVal;
+                    if ((stopOnStringEnd && i == 0 && eeByte == 0xff) || eeByte == 0x00) break;
+                    returnBuffer[i] = eeByte;
                 }
                 return returnBuffer;
             case MemoryDataType.EEFlag:

@@ -173,7 +173,7 @@ namespace RenneZa.Device.MK64
             return key;
         }
 
-        private byte[] miniARCFOUR_CreateSBox(byte[] CryptKey)
+        private byte[] miniARCFOUR_CreateSBox(byte[] cryptKey)
         {
             int m, k = 0;
             byte x, y;
@@ -188,7 +188,7 @@ namespace RenneZa.Device.MK64
             m = 0;
             do
             {
-                k = ((k + byteSBox[m] + CryptKey[m % CryptKey.Length]) & 15);
+                k = ((k + byteSBox[m] + cryptKey[m % cryptKey.Length]) & 15);
                 x = byteSBox[m];
                 byteSBox[m] = byteSBox[k];
                 byteSBox[k] = x;
@@ -219,10 +219,10 @@ namespace RenneZa.Device.MK64
             return byteSBox;
         }
 
-        private byte[] miniARCFOUR_Encrypt(byte[] SBox360, byte[] data)
+        private byte[] miniARCFOUR_Encrypt(byte[] sBox, byte[] data)
         {
-            var newSBox360 = new byte[16];
-            Array.Copy(SBox360, newSBox360, 16);
+            var box = new byte[16];
+            Array.Copy(sBox, box, 16);
 
             var i = 0; /* state in this routine       */
             byte j = 0; /* state in this routine       */
@@ -239,28 +239,28 @@ namespace RenneZa.Device.MK64
             {
                 i++;
                 i &= 15;
-                k = newSBox360[i];
+                k = box[i];
                 j += k;
                 j &= 15;
-                tt = newSBox360[j];
-                newSBox360[i] = tt;
-                newSBox360[j] = k;
+                tt = box[j];
+                box[i] = tt;
+                box[j] = k;
                 k += tt;
                 k &= 15;
-                tt = newSBox360[k];
+                tt = box[k];
                 r = tt;
 
                 i++;
                 i &= 15;
-                k = newSBox360[i];
+                k = box[i];
                 j += k;
                 j &= 15;
-                tt = newSBox360[j];
-                newSBox360[i] = tt;
-                newSBox360[j] = k;
+                tt = box[j];
+                box[i] = tt;
+                box[j] = k;
                 k += tt;
                 k &= 15;
-                tt = newSBox360[k];
+                tt = box[k];
                 r += (byte) (tt << 4);
                 data[l] ^= r;
             }
@@ -288,10 +288,10 @@ namespace RenneZa.Device.MK64
 
             //creates key for password encryption
             var key = this.CreateKey(Encoding.ASCII.GetBytes(device.SecurityCode));
-            var SBox = this.miniARCFOUR_CreateSBox(key);
+            var sBox = this.miniARCFOUR_CreateSBox(key);
 
             var payloadBytes = Encoding.ASCII.GetBytes(command);
-            var encryptedCommand = this.miniARCFOUR_Encrypt(SBox, payloadBytes);
+            var encryptedCommand = this.miniARCFOUR_Encrypt(sBox, payloadBytes);
             var payload = new byte[encryptedCommand.Length + 1];
             payload[0] = await nonceTask.ConfigureAwait(false);
             encryptedCommand.CopyTo(payload, 1);
