@@ -16,13 +16,13 @@ namespace RenneZa.Device.MK64
         public const int BootloaderPayloadLength = 66;
 
         /// <summary>
-        /// The length of the address space that must preceed payload, when writing.
+        /// The length of the address space that must precede the payload, when writing.
         /// </summary>
         /// <seealso cref="BootloaderPayloadLength"/>
         public const int BootloaderAddressLength = 2;
 
         /// <summary>
-        /// The length of just podestrian payload that must succuceed address, when writing.
+        /// The length of just the data payload that must succeed the address, when writing.
         /// </summary>
         /// <seealso cref="BootloaderPayloadLength"/>
         public const int BootloaderDataLength = BootloaderPayloadLength - BootloaderAddressLength;

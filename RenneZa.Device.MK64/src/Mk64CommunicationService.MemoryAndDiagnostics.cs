@@ -654,7 +654,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 
         if (state == MicrophoneTestResponse.Passed) return MicrophoneTestResponse.Passed;
 
-        // Any result other than Passed or Failed is reported as PicLockup.
+        // Any result other than Passed or Failed is reported as Error.
         return state == MicrophoneTestResponse.Failed
             ? MicrophoneTestResponse.Failed
             : MicrophoneTestResponse.Error;
@@ -682,7 +682,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         }
 
         // Any defined state other than Running is returned as is. Bytes outside the enum map to
-        // PicLockup.
+        // Error.
         return Enum.IsDefined(typeof(PlayAudioResponse), state)
             ? state
             : PlayAudioResponse.Error;
