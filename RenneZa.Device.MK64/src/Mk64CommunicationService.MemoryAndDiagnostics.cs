@@ -587,7 +587,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         do
         {
             // Once the 10 second limit passes, the delay throws instead of returning a result.
-            await Task.Delay(200, cancellationToken).ConfigureAwait(false);
+            await Task.Delay(RetryTime, cancellationToken).ConfigureAwait(false);
             intResponse = await GetDeviceInternalEE(device, index).ConfigureAwait(false);
         } while (intResponse == RelayTestResponse.Running.ToByte());
 
