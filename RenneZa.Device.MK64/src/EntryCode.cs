@@ -47,7 +47,6 @@ namespace RenneZa.Device.MK64
             return entryCode.RelayFunction == EntryCodeRelayFunction.None &&
                    !entryCode.IsRelay1Enabled &&
                    !entryCode.IsRelay2Enabled &&
-                   entryCode.RelayFunction == EntryCodeRelayFunction.None &&
                    string.IsNullOrEmpty(entryCode.KeylessCode) &&
                    (string.IsNullOrEmpty(entryCode.CardNumber) || entryCode.CardNumber == "0") &&
                    (string.IsNullOrEmpty(entryCode.FacilityCode) || entryCode.FacilityCode == "0") &&
