@@ -19,7 +19,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
     /// <exception cref="ArgumentOutOfRangeException">Parameter uses a memory type that is not handled</exception>
     public async Task<byte[]> GetDevicePICParameter(MK64Device device, WritableParameter parameter, bool stopOnStringEnd = false, bool retry = true)
     {
-        byte tempVal;
+        byte eeByte;
         int i;
 
         switch (parameter.MemoryDataType)
@@ -33,12 +33,12 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 {
                     // Only the low 8 bits of the address are sent, so an address of 250 plus an
                     // offset of 10 reaches byte 4 rather than byte 260.
-                    tempVal = await GetDeviceInternalEE(device, (byte)(parameter.Address.Value + i)).ConfigureAwait(false);
+                    eeByte = await GetDeviceInternalEE(device, (byte)(parameter.Address.Value + i)).ConfigureAwait(false);
                     // A zero byte ends the read at any offset, but 0xff ends it only at offset 0
                     // and only when stopOnStringEnd is set. Bytes after the stop stay zero, so the
                     // buffer is always MemoryBlockSize long.
-                    if ((stopOnStringEnd && i == 0 && tempVal == 0xff) || tempVal == 0x00) break;
-                    returnBuffer[i] = tempVal;
+                    if ((stopOnStringEnd && i == 0 && eeByte == 0xff) || eeByte == 0x00) break;
+                    returnBuffer[i] = eeByte;
                 }
                 return returnBuffer;
             case MemoryDataType.EEFlag:
@@ -47,7 +47,6 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
                 var flagBuffer = new byte[1];
                 // The whole EE byte is returned; masking is left to the caller.
                 flagBuffer[0] = await GetDeviceInternalEE(device, (byte)parameter.Address.Value).ConfigureAwait(false);
-                flagBuffer[0] &= flagBuffer[0];
                 return flagBuffer;
             case MemoryDataType.RAM:
                 if(parameter.Address == null) throw new InvalidDataException("EE Parameter is missing memory address");
@@ -588,7 +587,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         do
         {
             // Once the 10 second limit passes, the delay throws instead of returning a result.
-            await Task.Delay(200, cancellationToken).ConfigureAwait(false);
+            await Task.Delay(RetryTime, cancellationToken).ConfigureAwait(false);
             intResponse = await GetDeviceInternalEE(device, index).ConfigureAwait(false);
         } while (intResponse == RelayTestResponse.Running.ToByte());
 
@@ -655,7 +654,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
 
         if (state == MicrophoneTestResponse.Passed) return MicrophoneTestResponse.Passed;
 
-        // Any result other than Passed or Failed is reported as PicLockup.
+        // Any result other than Passed or Failed is reported as Error.
         return state == MicrophoneTestResponse.Failed
             ? MicrophoneTestResponse.Failed
             : MicrophoneTestResponse.Error;
@@ -683,7 +682,7 @@ public partial class Mk64CommunicationService : IMk64CommunicationService
         }
 
         // Any defined state other than Running is returned as is. Bytes outside the enum map to
-        // PicLockup.
+        // Error.
         return Enum.IsDefined(typeof(PlayAudioResponse), state)
             ? state
             : PlayAudioResponse.Error;

@@ -44,26 +44,26 @@ namespace RenneZa.Device.MK64
             FlagBitMask = "0",
         };
 
-        private static WritableParameter GetPermanentAlarmStatus(string productType)
+        private static WritableParameter GetPermanentAlarmMuteParameter(string productType)
         {
             uint address;
-            int flagMask;
+            int flagBit;
             switch (productType)
             {
                 case "4TBIP":
                 case "4TBIN":
                 case "E16PG":
                     address = 0x2D;
-                    flagMask = 0x06;
+                    flagBit = 0x06;
                     break;
                 case "KIOSK":
                 case "K17IP":
                     address = 0x3E;
-                    flagMask = 0x02;
+                    flagBit = 0x02;
                     break;
                 default:
                     address = 0x2D;
-                    flagMask = 0x04;
+                    flagBit = 0x04;
                     break;
             }
 
@@ -71,13 +71,13 @@ namespace RenneZa.Device.MK64
             {
                 Address = address,
                 MemoryType = MemoryDataType.RAM.ToString(),
-                FlagBitMask = flagMask.ToString(),
+                FlagBitMask = flagBit.ToString(),
             };
         }
 
         public async Task<AlarmMuteStatus> GetAlarmStatus(MK64Device mk64Device)
         {
-            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmStatus(
+            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmMuteParameter(
                 productType: mk64Device.FirmwareName);
             if (await this.GetBoolParameter(mk64Device, parameter: permanentParameter).ConfigureAwait(false))
             {
@@ -95,7 +95,7 @@ namespace RenneZa.Device.MK64
 
         public async Task SetAlarmStatus(MK64Device device, AlarmMuteStatus alarmMuteStatus)
         {
-            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmStatus(productType: device.FirmwareName);
+            var permanentParameter = Mk64CommunicationService.GetPermanentAlarmMuteParameter(productType: device.FirmwareName);
             var tempParameter = Mk64CommunicationService.AlarmMuteParameter;
 
             var initialPermanent = await this.GetBoolParameter(device, permanentParameter, true).ConfigureAwait(false);
@@ -173,7 +173,7 @@ namespace RenneZa.Device.MK64
             return key;
         }
 
-        private byte[] miniARCFOUR_CreateSBox(byte[] CryptKey)
+        private byte[] miniARCFOUR_CreateSBox(byte[] cryptKey)
         {
             int m, k = 0;
             byte x, y;
@@ -188,7 +188,7 @@ namespace RenneZa.Device.MK64
             m = 0;
             do
             {
-                k = ((k + byteSBox[m] + CryptKey[m % CryptKey.Length]) & 15);
+                k = ((k + byteSBox[m] + cryptKey[m % cryptKey.Length]) & 15);
                 x = byteSBox[m];
                 byteSBox[m] = byteSBox[k];
                 byteSBox[k] = x;
@@ -219,10 +219,10 @@ namespace RenneZa.Device.MK64
             return byteSBox;
         }
 
-        private byte[] miniARCFOUR_Encrypt(byte[] SBox360, byte[] data)
+        private byte[] miniARCFOUR_Encrypt(byte[] sBox, byte[] data)
         {
-            var newSBox360 = new byte[16];
-            Array.Copy(SBox360, newSBox360, 16);
+            var box = new byte[16];
+            Array.Copy(sBox, box, 16);
 
             var i = 0; /* state in this routine       */
             byte j = 0; /* state in this routine       */
@@ -239,28 +239,28 @@ namespace RenneZa.Device.MK64
             {
                 i++;
                 i &= 15;
-                k = newSBox360[i];
+                k = box[i];
                 j += k;
                 j &= 15;
-                tt = newSBox360[j];
-                newSBox360[i] = tt;
-                newSBox360[j] = k;
+                tt = box[j];
+                box[i] = tt;
+                box[j] = k;
                 k += tt;
                 k &= 15;
-                tt = newSBox360[k];
+                tt = box[k];
                 r = tt;
 
                 i++;
                 i &= 15;
-                k = newSBox360[i];
+                k = box[i];
                 j += k;
                 j &= 15;
-                tt = newSBox360[j];
-                newSBox360[i] = tt;
-                newSBox360[j] = k;
+                tt = box[j];
+                box[i] = tt;
+                box[j] = k;
                 k += tt;
                 k &= 15;
-                tt = newSBox360[k];
+                tt = box[k];
                 r += (byte) (tt << 4);
                 data[l] ^= r;
             }
@@ -288,10 +288,10 @@ namespace RenneZa.Device.MK64
 
             //creates key for password encryption
             var key = this.CreateKey(Encoding.ASCII.GetBytes(device.SecurityCode));
-            var SBox = this.miniARCFOUR_CreateSBox(key);
+            var sBox = this.miniARCFOUR_CreateSBox(key);
 
             var payloadBytes = Encoding.ASCII.GetBytes(command);
-            var encryptedCommand = this.miniARCFOUR_Encrypt(SBox, payloadBytes);
+            var encryptedCommand = this.miniARCFOUR_Encrypt(sBox, payloadBytes);
             var payload = new byte[encryptedCommand.Length + 1];
             payload[0] = await nonceTask.ConfigureAwait(false);
             encryptedCommand.CopyTo(payload, 1);
@@ -541,16 +541,16 @@ namespace RenneZa.Device.MK64
                 return false;
             }
 
-            var setSipProxyParameter = device.Parameters.FirstOrDefault(x => x.FullyQualifiedName == "SIP.EE.Server");
-            if (setSipProxyParameter is null)
+            var picSipServerParameter = device.Parameters.FirstOrDefault(x => x.FullyQualifiedName == "SIP.EE.Server");
+            if (picSipServerParameter is null)
             {
                 return false;
             }
 
-            var setServer = await this.GetAsciiParameter(device, setSipProxyParameter.Parameters.First(), false)
+            var picSipServer = await this.GetAsciiParameter(device, picSipServerParameter.Parameters.First(), false)
                 .ConfigureAwait(false);
             
-            return currentSetServer != setServer;
+            return currentSetServer != picSipServer;
         }
         
         /// <summary>
@@ -588,13 +588,13 @@ namespace RenneZa.Device.MK64
             if (setProxyParameter is not null && picSipProxyParameter is not null)
             {
                 isSwitchingSupported = true;
-                var currentSetServer = await this.GetASDCommand(device, setProxyParameter.Parameters.First().ASDCommand)
+                var currentSetProxy = await this.GetASDCommand(device, setProxyParameter.Parameters.First().ASDCommand)
                     .ConfigureAwait(false);
-                var picSetServer = await this.GetAsciiParameter(device, picSipProxyParameter.Parameters.First(), false)
+                var picSetProxy = await this.GetAsciiParameter(device, picSipProxyParameter.Parameters.First(), false)
                     .ConfigureAwait(false);
-                if (currentSetServer != picSetServer)
+                if (currentSetProxy != picSetProxy)
                 {
-                    await this.SetAsciiParameter(device, setProxyParameter.Parameters.First(), picSetServer)
+                    await this.SetAsciiParameter(device, setProxyParameter.Parameters.First(), picSetProxy)
                         .ConfigureAwait(false);
                 }
             }
