@@ -156,7 +156,7 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
     }
 
     [AvaloniaFact]
-    public async Task TheDebugWindowWritesAnEepromByteReadsItBackAndSendsARawCommand()
+    public async Task TheDebugWindowWritesAnEepromByteReadsItBackSendsARawCommandAndRebootsTheUnit()
     {
         UseLogServiceTarget();
         var standIn = unit.Host.Devices[0];
@@ -167,6 +167,11 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
         });
         var communication = Get<IGenericDeviceCommunicationService>();
         var debug = Get<DeviceDebugViewModel>();
+        var settings = Get<IApplicationSettingsService>();
+        var saved = await settings.GetApplicationSettings();
+        var reconnectOnReboot = saved.IsReconnectOnRebootEnabled;
+        saved.IsReconnectOnRebootEnabled = true;
+        await settings.SaveApplicationSettings(saved);
         try
         {
             Assert.Equal(DeviceStatus.AuthenticatedButNotAccessControlCode, await communication.Connect(model));
@@ -186,10 +191,22 @@ public class HelpLogDebugTests(DebugStandInUnit unit) : IClassFixture<DebugStand
             Assert.Equal("5A", debug.EepromValue.Text);
             var answer = await WaitFor(() => debug.Logs.FirstOrDefault(x => x.Message.StartsWith("ID -> ")));
             Assert.Contains($";{standIn.Mac};", answer.Message);
+
+            // Reboot Unit does what the page's reboot does: the unit is rebooting, to be connected again as the setting says.
+            await Run(debug.RebootUnitCommand);
+            Assert.Equal(DeviceStatus.Rebooting, model.DeviceStatus);
+            Assert.True(model.ConnectAfterReboot);
+            Assert.False(debug.IsConnected);
         }
         finally
         {
+            saved.IsReconnectOnRebootEnabled = reconnectOnReboot;
+            await settings.SaveApplicationSettings(saved);
             debug.UnRegister();
+            await communication.Disconnect(model);
+            // The unit answers again after its restart, for the class's other tests.
+            for (var attempt = 0; attempt < 40 && await communication.Connect(model) != DeviceStatus.AuthenticatedButNotAccessControlCode; attempt++)
+                await Task.Delay(250);
             await communication.Disconnect(model);
         }
     }

@@ -31,15 +31,18 @@ public partial class DeviceDebugViewModel : FilterableListViewModel<LogModel>, I
     private readonly IConnectedDeviceSession _connectedDeviceSession;
     private readonly IGenericDeviceCommunicationService _communication;
     private readonly ILogService _logService;
+    private readonly IApplicationSettingsService _applicationSettingsService;
     private readonly CTSMode _ctsMode = new() { Name = "CTS" };
     private byte[] _flashBytes = new byte[FlashBlockSize];
 
     public DeviceDebugViewModel(IConnectedDeviceSession connectedDeviceSession,
-        IGenericDeviceCommunicationService communication, IDebugService debugService, ILogService logService)
+        IGenericDeviceCommunicationService communication, IDebugService debugService, ILogService logService,
+        IApplicationSettingsService applicationSettingsService)
     {
         _connectedDeviceSession = connectedDeviceSession;
         _communication = communication;
         _logService = logService;
+        _applicationSettingsService = applicationSettingsService;
         Options = debugService;
         SourceFilter = AddFilter(nameof(LogModel.Source), ColumnFilterType.Text);
         MessageFilter = AddFilter(nameof(LogModel.Message), ColumnFilterType.Text);
@@ -156,7 +159,12 @@ public partial class DeviceDebugViewModel : FilterableListViewModel<LogModel>, I
 
     public ICommand ResetPicCommand => CreateCommand(() => _communication.RebootPIC(SelectedDevice!));
 
-    public ICommand RebootUnitCommand => CreateCommand(() => _communication.RebootDevice(SelectedDevice!));
+    public ICommand RebootUnitCommand => CreateCommand(async () =>
+    {
+        var device = SelectedDevice!;
+        device.ConnectAfterReboot = (await _applicationSettingsService.GetApplicationSettings()).IsReconnectOnRebootEnabled;
+        device.DeviceStatus = await _communication.RebootDevice(device);
+    });
 
     public ICommand InitFlashCommand => CreateCommand(async () =>
         Log($"Init flash: {await _communication.InitializeFlash(Device)}"));
